@@ -1,0 +1,21 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty component with no state or behaviour of its own.
+/// </summary>
+public class AlphaPlaceholder : MonoBehaviour
+{
+  public AlphaPlaceholder (): base ()
+  {
+  }
+
+	// Use this for initialization
+	void Start () {
+	
+	}
+	
+	// Update is called once per frame
+	void Update () {
+	
+	}
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class Availability
+{
+    public enum Status
+    {
+        Available, Unavailable
+    }
+}

@@ -1,0 +1,52 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+internal class BearDetailsView : MonoBehaviour
+{
+	[SerializeField]
+	private RectTransform bearAnchor;
+
+	[SerializeField]
+	private Text nameLabel;
+
+	[SerializeField]
+	private Text descLabel;
+
+	private AlphaBear bearInstance;
+
+	public void SetBear(BearDefinition newBear)
+	{
+		nameLabel.text = newBear.Name.ToUpper();
+		if (descLabel != null)
+		{
+			string text = ((newBear.Line1 != null) ? newBear.Line1 : string.Empty);
+			string text2 = ((newBear.Line2 != null) ? newBear.Line2 : string.Empty);
+			descLabel.text = string.Format("{0}\n{1}", text, text2);
+		}
+		// Without an anchor only the text is updated, and no bear model is spawned.
+		if (!(bearAnchor != null))
+		{
+			return;
+		}
+		if (bearInstance == null)
+		{
+			// The bear model is spawned once and reused, and each later call only reapplies the
+			// skin.
+			bearInstance = SingletonBehaviour<AlphaGame>.Instance.boardElements.AppearAlphaBear(0, 0, 2, 2, bearAnchor, isAnimated: false);
+			bearInstance.transform.localPosition = Vector3.zero;
+			bearInstance.transform.localRotation = Quaternion.identity;
+			bearInstance.transform.localScale = Vector3.one;
+		}
+		SkinAlphaBear skin = newBear.Skin;
+		skin.Apply(bearInstance);
+	}
+
+	public void Clear()
+	{
+		if (bearInstance != null)
+		{
+			SingletonBehaviour<AlphaGame>.Instance.boardElements.ForceDisappear(bearInstance.gameObject);
+			bearInstance = null;
+		}
+	}
+}

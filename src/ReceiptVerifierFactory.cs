@@ -1,0 +1,7 @@
+internal static class ReceiptVerifierFactory
+{
+    public static IReceiptVerifier Create()
+    {
+        return new AndroidReceiptVerifier();
+    }
+}

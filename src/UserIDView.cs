@@ -1,0 +1,13 @@
+using VeldeNia.VersionCheckEntry;
+using UnityEngine;
+using UnityEngine.UI;
+
+[RequireComponent(typeof(Text))]
+class UserIDView : MonoBehaviour
+{
+    void Start()
+    {
+        var text = GetComponent<Text>();
+        text.text = AlphaGame.Instance.Info.UserID;
+    }
+}

@@ -10,7 +10,6 @@ using Holoville.HOTween;
 using CodeStage.AntiCheat.ObscuredTypes;
 using Thinksquirrel.WordGameBuilder;
 
-using Galrelin;
 
 public class AlphaMatch : SingletonBehaviour<AlphaMatch>
 {

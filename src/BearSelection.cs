@@ -4,7 +4,6 @@ using UnityEngine.Events;
 using System.Collections.Generic;
 using System.Collections;
 using Holoville.HOTween;
-using ValrotoCommon;
 using VeldeNia.Common;
 
 [RequireComponent(typeof(Animator))]

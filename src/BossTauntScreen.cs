@@ -1,5 +1,4 @@
 using UnityEngine;
-using WGB.Runtime.Randomness;
 
 using UIText = UnityEngine.UI.Text;
 

@@ -1,6 +1,5 @@
 using System.Collections;
 
-using Game.Util;
 
 using VeldeNia.Common;
 

@@ -7,7 +7,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
-using HarmonyExtensions;
 
 [System.Serializable]
 public class RemoteFileCacher : MonoBehaviour

@@ -1,6 +1,4 @@
-using VeldeNia.Analytics;
 using VeldeNia.Common;
-using VeldeNia.Unity.UI.Toolkit;
 using System;
 using System.Net.Mail;
 using System.Text.RegularExpressions;

@@ -1,4 +1,3 @@
-using VeldeNia.VersionCheckEntry;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,0 +1,50 @@
+using System;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// The options screen: sound on/off (kept in the player's progress), credits, and support by
+/// mail.
+/// </summary>
+public class OptionsMenu : MonoBehaviour
+{
+	public enum SupportRequest
+	{
+		Email,
+		Cancelled
+	}
+
+	public event Action<SupportRequest> AskedForSupport;
+
+	[SerializeField] Toggle soundToggle;
+	[SerializeField] Button supportButton;
+	[SerializeField] string supportAddress = "support@example.com";
+
+	ScreenStacker stacker = new ScreenStacker(ScreenStack.Type.ChildMenu);
+
+	void Awake()
+	{
+		soundToggle.onValueChanged.AddListener(OnSoundToggled);
+		supportButton.onClick.AddListener(AskForSupport);
+	}
+
+	public void Show()
+	{
+		soundToggle.isOn = !MetaGameService.Instance.GetMuted();
+		gameObject.SetActive(true);
+		stacker.OnShow(gameObject);
+	}
+
+	void OnSoundToggled(bool isOn)
+	{
+		MetaGameService.Instance.SetMuted(!isOn);
+		AudioListener.volume = isOn ? 1f : 0f;
+	}
+
+	void AskForSupport()
+	{
+		string subject = WWW.EscapeURL("Support request " + AlphaGame.Instance.Info.UserID);
+		Application.OpenURL("mailto:" + supportAddress + "?subject=" + subject);
+		if (AskedForSupport != null) AskedForSupport(SupportRequest.Email);
+	}
+}

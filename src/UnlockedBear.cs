@@ -1,0 +1,116 @@
+using System;
+using UnityEngine;
+
+/// <summary>
+/// A bear the player owns: its definition, how many copies were collected (the level), and its
+/// sleep after being played, which lasts the definition's recharge time.
+/// </summary>
+public class UnlockedBear
+{
+	public class Model
+	{
+		public string name = "";
+		public int count = 1;
+		public string lastWake = "";
+		public bool sleeping;
+		public double lastWakeDuration;
+	}
+
+	readonly Model data;
+
+	public UnlockedBear(Model model)
+	{
+		data = model;
+		Definition = AlphaGame.HasInstance && AlphaGame.Instance.bearDB != null ? AlphaGame.Instance.bearDB.FindBearDefinitionNamed(model.name) : null;
+	}
+
+	public UnlockedBear(BearDefinition def, int count)
+	{
+		data = new Model { name = def.Name, count = count };
+		Definition = def;
+	}
+
+	public Model Data { get { return data; } }
+	public BearDefinition Definition { get; private set; }
+	public int Count { get { return data.count; } }
+	public int Level { get { return Mathf.Min(data.count, Definition.MaxLevel); } }
+	public bool IsMaxLevel { get { return Level >= Definition.MaxLevel; } }
+	public string Line1 { get { return Definition.GetDescriptionLineAtLevel(Level, 1, GetFinalScoreMultiplier()); } }
+	public string Line2 { get { return Definition.GetDescriptionLineAtLevel(Level, 2, GetFinalScoreMultiplier()); } }
+
+	public void AddCopies(int count)
+	{
+		data.count += count;
+	}
+
+	public float GetFinalScoreMultiplier()
+	{
+		return Definition.ComputeScoreMultiplierForBearAtLevel(Level);
+	}
+
+	/// <summary>
+	/// The bonus on top of 1 that the bear adds against a weak affinity (its level counts double).
+	/// </summary>
+	public float GetFinalScoreMultiplierAgainstAffinity(Affinity? weakAffinity)
+	{
+		return Definition.ComputeScoreMultiplierForBearAtLevel(this.GetAffinityModifiedLevel(weakAffinity)) - 1f;
+	}
+
+	public FinalScoreBonus GetFirstFinalScoreBonus()
+	{
+		return Definition.GetFirstFinalScoreBonus();
+	}
+
+	public TimeSpan GetRechargeTime()
+	{
+		return TimeSpan.FromSeconds(Definition.GetRechargeTimeWithQuantity(data.count));
+	}
+
+	public TimeSpan CalculateWallTimeSinceWake()
+	{
+		DateTime last;
+		if (!DateTime.TryParse(data.lastWake, null, System.Globalization.DateTimeStyles.RoundtripKind, out last))
+		{
+			return TimeSpan.MaxValue;
+		}
+		return DateTime.UtcNow - last;
+	}
+
+	public TimeSpan LastWakeDuration { get { return TimeSpan.FromSeconds(data.lastWakeDuration); } }
+
+	public bool IsSleeping()
+	{
+		if (data.sleeping && GetRechargeTimeLeft() <= TimeSpan.Zero)
+		{
+			data.sleeping = false;
+		}
+		return data.sleeping;
+	}
+
+	public TimeSpan GetRechargeTimeLeft()
+	{
+		if (!data.sleeping) return TimeSpan.Zero;
+		var left = GetRechargeTime() - CalculateWallTimeSinceWake();
+		return left < TimeSpan.Zero ? TimeSpan.Zero : left;
+	}
+
+	/// <summary>
+	/// Coins to wake the bear now: one per ten seconds of sleep left, at least one.
+	/// </summary>
+	public int GetWakeCost()
+	{
+		return Math.Max(1, (int)Math.Ceiling(GetRechargeTimeLeft().TotalSeconds / 10.0));
+	}
+
+	public void Sleep()
+	{
+		data.sleeping = true;
+		data.lastWakeDuration = GetRechargeTime().TotalSeconds;
+		data.lastWake = DateTime.UtcNow.ToString("o");
+	}
+
+	public void Wake()
+	{
+		data.sleeping = false;
+	}
+}

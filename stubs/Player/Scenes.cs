@@ -1,0 +1,33 @@
+// Stand-in for the editor's scenes (written for this project): each builder creates only the
+// root objects whose components the scene holds, and joins the references between those roots
+// that the scene held. Everything else comes from the game's code and the serialized-field rule.
+using UnityEngine;
+using UnityEngine.StandIn;
+
+namespace StandIn.Player
+{
+    public static class Scenes
+    {
+        public const string Boot = "Boot";
+
+        public static void RegisterAll()
+        {
+            UnityEngine.StandIn.Player.RegisterScene(0, "DefaultScene", BuildDefaultScene);
+            UnityEngine.StandIn.Player.RegisterScene(-1, Boot, () => new GameObject("Boot", typeof(BootOnAwake)));
+        }
+
+        static void BuildDefaultScene()
+        {
+            var game = new GameObject("AlphaGame", typeof(AlphaGame)).GetComponent<AlphaGame>();
+            var loader = new GameObject("LoadingController", typeof(RectTransform)).AddComponent<LoadingController>();
+            loader.internet = game.internet;
+        }
+
+        /// <summary>Starts the game as the player does: the boot scene, whose BootOnAwake loads scene 0.</summary>
+        public static void Start()
+        {
+            RegisterAll();
+            UnityEngine.StandIn.Player.LoadScene(-1);
+        }
+    }
+}

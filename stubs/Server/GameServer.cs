@@ -1,0 +1,51 @@
+// Stand-in for the game's server and the other web services the game calls (written for this
+// project): one minimal API on 127.0.0.1, routes /<host>/<path>, each reply computed from the
+// request and the state kept in memory.
+using System;
+using System.Globalization;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+
+namespace StandIn.Server
+{
+    public sealed class GameServer : IAsyncDisposable
+    {
+        readonly WebApplication app;
+
+        /// <summary>The base URL that the game's redirect setting points at.</summary>
+        public string Url { get; private set; }
+
+        GameServer(WebApplication app) { this.app = app; }
+
+        /// <summary>Starts the server on a free port of 127.0.0.1.</summary>
+        public static async Task<GameServer> StartAsync()
+        {
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.Logging.ClearProviders();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            var app = builder.Build();
+            var server = new GameServer(app);
+            server.MapRoutes();
+            await app.StartAsync();
+            server.Url = app.Urls is System.Collections.Generic.ICollection<string> urls ? System.Linq.Enumerable.First(urls) : null;
+            return server;
+        }
+
+        void MapRoutes()
+        {
+            const string backend = "/gamebackend.example/ab-server";
+            // The connectivity check: an empty answer means online; the Date header carries the time.
+            app.MapGet(backend + "/ping", () => Results.Text(""));
+            app.MapGet(backend + "/time", () => Results.Json(new { time = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture) }));
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await app.StopAsync();
+            await app.DisposeAsync();
+        }
+    }
+}

@@ -1,0 +1,289 @@
+// Stand-in for Unity's rendering, animation, audio, physics and layout components (written for
+// this project): they hold the state the game sets; nothing is drawn or heard.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+        public bool enabled = true;
+        public int sortingOrder;
+        public string sortingLayerName = "Default";
+        public Bounds bounds { get { return new Bounds(transform.position, Vector3.one); } }
+    }
+
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite;
+        public Color color = Color.white;
+        public bool flipX, flipY;
+    }
+
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public class RuntimeAnimatorController : Object { }
+
+    public struct AnimatorStateInfo
+    {
+        internal string name;
+        public float normalizedTime { get { return 1f; } }
+        public int fullPathHash { get { return (name ?? "").GetHashCode(); } }
+        public bool IsName(string n) { return name == n || ("Base." + name) == n || ("Base Layer." + name) == n; }
+    }
+
+    /// <summary>Parameters are stored; every state reports finished.</summary>
+    public class Animator : Behaviour
+    {
+        readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
+        public AnimatorCullingMode cullingMode;
+        public RuntimeAnimatorController runtimeAnimatorController;
+        public float speed = 1f;
+        /// <summary>Triggers set and not reset, in order: what the game asked the animation to do.</summary>
+        public readonly List<string> Triggers = new List<string>();
+        public void SetTrigger(string n) { parameters[n] = true; Triggers.Add(n); }
+        public void ResetTrigger(string n) { parameters[n] = false; }
+        public void SetBool(string n, bool v) { parameters[n] = v; }
+        public bool GetBool(string n) { return parameters.TryGetValue(n, out var v) && v is bool b && b; }
+        public void SetFloat(string n, float v) { parameters[n] = v; }
+        public float GetFloat(string n) { return parameters.TryGetValue(n, out var v) && v is float f ? f : 0f; }
+        public void SetInteger(string n, int v) { parameters[n] = v; }
+        public int GetInteger(string n) { return parameters.TryGetValue(n, out var v) && v is int i ? i : 0; }
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) { return new AnimatorStateInfo { name = "Static" }; }
+        public void Play(string state) { }
+        public void Rebind() { }
+    }
+
+    public class AnimationClip : Object { public float length; }
+    public class AnimationState
+    {
+        public float normalizedTime;
+        public float speed = 1f;
+        public string name = "";
+    }
+    public class Animation : Behaviour, IEnumerable
+    {
+        readonly List<AnimationState> states = new List<AnimationState>();
+        public AnimationClip clip;
+        public bool isPlaying { get { return false; } }
+        public bool Play() { return true; }
+        public bool Play(string n) { return true; }
+        public void Rewind() { foreach (var s in states) s.normalizedTime = 0; }
+        public void Stop() { }
+        public IEnumerator GetEnumerator() { return states.GetEnumerator(); }
+    }
+
+    public class AudioClip : Object { public float length; }
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip;
+        public float volume = 1f;
+        public float pitch = 1f;
+        public bool loop, mute, playOnAwake;
+        public bool isPlaying { get; private set; }
+        /// <summary>Every clip played, in order.</summary>
+        public readonly List<AudioClip> Played = new List<AudioClip>();
+        public void Play() { isPlaying = true; Played.Add(clip); }
+        public void Stop() { isPlaying = false; }
+        public void PlayOneShot(AudioClip c) { Played.Add(c); }
+        public void PlayOneShot(AudioClip c, float v) { Played.Add(c); }
+    }
+    public class AudioListener : Behaviour
+    {
+        public static float volume = 1f;
+        public static bool pause;
+    }
+
+    public class Collider2D : Behaviour { }
+    public class BoxCollider2D : Collider2D
+    {
+        public Vector2 size = Vector2.one;
+        public Vector2 offset;
+    }
+    public struct RaycastHit2D
+    {
+        public Collider2D collider;
+        public Transform transform { get { return collider == null ? null : collider.transform; } }
+        public static implicit operator bool(RaycastHit2D h) { return h.collider != null; }
+    }
+    public static class Physics2D
+    {
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction) { return new RaycastHit2D(); }
+    }
+
+    public struct Ray
+    {
+        public Vector3 origin, direction;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction; }
+    }
+
+    public class Camera : Behaviour
+    {
+        public float orthographicSize = 5f;
+        public Color backgroundColor;
+        public static Camera main { get { return Object.FindObjectOfType<Camera>(); } }
+        public Vector3 ScreenToWorldPoint(Vector3 p) { return p; }
+        public Vector3 WorldToScreenPoint(Vector3 p) { return p; }
+        public Ray ScreenPointToRay(Vector3 p) { return new Ray(p, Vector3.forward); }
+    }
+
+    public class ParticleSystem : Component
+    {
+        public int maxParticles = 1000;
+        public int particleCount { get; private set; }
+        public void Emit(int count) { particleCount += count; }
+        public void Play() { }
+        public void Stop() { }
+    }
+
+    public enum TextureFormat { ARGB32 = 5, RGB24 = 3, RGBA32 = 4 }
+    public class Texture : Object
+    {
+        public virtual int width { get; protected set; }
+        public virtual int height { get; protected set; }
+    }
+    public class Texture2D : Texture
+    {
+        Color[] pixels;
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipmap)
+        {
+            this.width = width; this.height = height;
+            pixels = new Color[width * height];
+        }
+        public Color GetPixel(int x, int y) { return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        public Color[] GetPixels() { return (Color[])pixels.Clone(); }
+        public Color[] GetPixels(int x, int y, int w, int h)
+        {
+            var r = new Color[w * h];
+            for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) r[j * w + i] = GetPixel(x + i, y + j);
+            return r;
+        }
+        public void SetPixels(Color[] c) { pixels = (Color[])c.Clone(); }
+        public void SetPixels(int x, int y, int w, int h, Color[] c) { for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, c[j * w + i]); }
+        public void Apply() { }
+        public bool Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
+        public bool LoadImage(byte[] data) { return data != null && data.Length > 0; }
+        /// <summary>Uncompressed PNG (stored deflate blocks) of the pixels.</summary>
+        public byte[] EncodeToPNG() { return ImageEncoding.Png(width, height, pixels); }
+        /// <summary>Encoded the same lossless way; the stand-in has no JPEG codec.</summary>
+        public byte[] EncodeToJPG() { return EncodeToPNG(); }
+        public byte[] EncodeToJPG(int quality) { return EncodeToPNG(); }
+    }
+
+    static class ImageEncoding
+    {
+        internal static byte[] Png(int w, int h, Color[] px)
+        {
+            var raw = new MemoryStream();
+            for (int y = h - 1; y >= 0; y--)
+            {
+                raw.WriteByte(0);
+                for (int x = 0; x < w; x++)
+                {
+                    Color32 c = px[y * w + x];
+                    raw.WriteByte(c.r); raw.WriteByte(c.g); raw.WriteByte(c.b); raw.WriteByte(c.a);
+                }
+            }
+            var z = new MemoryStream();
+            using (var zs = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Optimal, true)) raw.WriteTo(zs);
+            var png = new MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
+            var ihdr = new MemoryStream();
+            WriteBE(ihdr, w); WriteBE(ihdr, h); ihdr.Write(new byte[] { 8, 6, 0, 0, 0 }, 0, 5);
+            Chunk(png, "IHDR", ihdr.ToArray());
+            Chunk(png, "IDAT", z.ToArray());
+            Chunk(png, "IEND", new byte[0]);
+            return png.ToArray();
+        }
+        static uint Crc(byte[] data)
+        {
+            uint c = 0xFFFFFFFF;
+            foreach (var b in data)
+            {
+                c ^= b;
+                for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
+            }
+            return c ^ 0xFFFFFFFF;
+        }
+        static void WriteBE(Stream s, int v) { s.WriteByte((byte)(v >> 24)); s.WriteByte((byte)(v >> 16)); s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v); }
+        static void Chunk(Stream s, string type, byte[] data)
+        {
+            WriteBE(s, data.Length);
+            var td = System.Text.Encoding.ASCII.GetBytes(type);
+            s.Write(td, 0, 4); s.Write(data, 0, data.Length);
+            var crcData = new byte[4 + data.Length];
+            td.CopyTo(crcData, 0); data.CopyTo(crcData, 4);
+            WriteBE(s, (int)Crc(crcData));
+        }
+    }
+
+    public enum FullScreenMovieControlMode { Full, Minimal, CancelOnInput, Hidden }
+    public static class Handheld
+    {
+        public static bool PlayFullScreenMovie(string path, Color bg, FullScreenMovieControlMode mode) { Debug.Log("movie " + path); return true; }
+    }
+
+    public class GUIStyle { public TextAnchor alignment; }
+    public class GUISkin { public GUIStyle label = new GUIStyle(); }
+    public static class GUI
+    {
+        public static GUISkin skin = new GUISkin();
+        public static Color color = Color.white;
+        public static void Label(Rect r, string text) { }
+    }
+
+    public enum DrivenTransformProperties { None = 0, AnchoredPositionX = 2, AnchoredPositionY = 4, SizeDelta = 12288 }
+    public struct DrivenRectTransformTracker
+    {
+        public void Add(Object driver, RectTransform rt, DrivenTransformProperties p) { }
+        public void Clear() { }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public class PointerEventData
+    {
+        public Vector2 position;
+    }
+    public interface IEventSystemHandler { }
+    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
+    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+}
+
+namespace UnityEngine.UI
+{
+    public interface ILayoutController { void SetLayoutHorizontal(); void SetLayoutVertical(); }
+    public interface ILayoutSelfController : ILayoutController { }
+    public static class LayoutRebuilder { public static void MarkLayoutForRebuild(RectTransform rt) { } }
+    public class LayoutElement : UnityEngine.EventSystems.UIBehaviour
+    {
+        public float minWidth = -1, minHeight = -1, preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1;
+        public bool ignoreLayout;
+    }
+    public class LayoutGroup : UnityEngine.EventSystems.UIBehaviour { }
+    public class GridLayoutGroup : LayoutGroup
+    {
+        public Vector2 cellSize = new Vector2(100, 100);
+        public Vector2 spacing;
+        public int constraintCount = 2;
+    }
+    public class ScrollRect : UnityEngine.EventSystems.UIBehaviour
+    {
+        public RectTransform content;
+        public bool horizontal = true, vertical = true;
+        public float verticalNormalizedPosition = 1f, horizontalNormalizedPosition;
+        public Vector2 normalizedPosition { get { return new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition); } set { horizontalNormalizedPosition = value.x; verticalNormalizedPosition = value.y; } }
+    }
+}
+
+namespace UnityEngine.Serialization
+{
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+    public sealed class FormerlySerializedAsAttribute : Attribute { public FormerlySerializedAsAttribute(string oldName) { } }
+}

@@ -1,0 +1,198 @@
+// Stand-in for what Unity's editor and deserializer would have set on a component (written for
+// this project): each serialized field still unset gets (1) its value from
+// Resources/Serialized/<TypeName>.json, (2) else the SingletonBehaviour instance or a component
+// of its type up the parent chain, (3) else a blank object of its type.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+
+namespace UnityEngine.StandIn
+{
+    public static class Serialization
+    {
+        const int MaxDepth = 6;
+        static readonly Dictionary<string, JsonElement?> jsonCache = new Dictionary<string, JsonElement?>();
+        [ThreadStatic] static int depth;
+
+        internal static bool IsSerialized(FieldInfo f)
+        {
+            if (f.IsStatic || f.IsInitOnly || f.IsNotSerialized) return false;
+            if (typeof(Delegate).IsAssignableFrom(f.FieldType)) return false;
+            if (f.Name.Contains("<")) return false;
+            return f.IsPublic || f.IsDefined(typeof(SerializeField), true);
+        }
+
+        static IEnumerable<FieldInfo> SerializedFields(Type t)
+        {
+            var chain = new List<Type>();
+            for (var cur = t; cur != null && cur != typeof(MonoBehaviour) && cur != typeof(ScriptableObject) && cur != typeof(Object) && cur != typeof(object); cur = cur.BaseType) chain.Insert(0, cur);
+            foreach (var c in chain)
+                foreach (var f in c.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (IsSerialized(f)) yield return f;
+        }
+
+        static JsonElement? LoadJson(Type t)
+        {
+            if (jsonCache.TryGetValue(t.Name, out var cached)) return cached;
+            var path = Path.Combine(Resources.RootPath, "Serialized", t.Name + ".json");
+            JsonElement? result = null;
+            if (File.Exists(path)) result = JsonDocument.Parse(File.ReadAllText(path)).RootElement.Clone();
+            jsonCache[t.Name] = result;
+            return result;
+        }
+
+
+        static void Fill(object target, GameObject host, JsonElement? json)
+        {
+            if (depth > MaxDepth) return;
+            depth++;
+            try
+            {
+                foreach (var f in SerializedFields(target.GetType()))
+                {
+                    if (json.HasValue && json.Value.ValueKind == JsonValueKind.Object && json.Value.TryGetProperty(f.Name, out var jv))
+                    {
+                        f.SetValue(target, FromJson(jv, f.FieldType, host, f.Name, f.GetValue(target)));
+                        continue;
+                    }
+                    var value = f.GetValue(target);
+                    var blank = Blank(f.FieldType, value, host, f.Name);
+                    if (!ReferenceEquals(blank, value)) f.SetValue(target, blank);
+                }
+            }
+            finally { depth--; }
+        }
+
+        static bool IsSerializableClass(Type t)
+        {
+            return t.IsClass && !typeof(Object).IsAssignableFrom(t) && t != typeof(string) && t.IsSerializable && !t.IsAbstract
+                && !typeof(IDictionary).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null;
+        }
+
+        static Type ElementType(Type t)
+        {
+            if (t.IsArray) return t.GetElementType();
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return t.GetGenericArguments()[0];
+            return null;
+        }
+
+        static object Blank(Type t, object value, GameObject host, string fieldName)
+        {
+            if (t == typeof(string)) return value ?? "";
+            var elem = ElementType(t);
+            if (elem != null)
+            {
+                var count = value == null ? 0 : ((ICollection)value).Count;
+                if (count > 0) return value;
+                var items = new List<object>();
+                if (typeof(Object).IsAssignableFrom(elem)) { var one = MakeReference(elem, host, fieldName); if (one != null) items.Add(one); }
+                return MakeCollection(t, elem, items);
+            }
+            if (typeof(Object).IsAssignableFrom(t)) return value is Object o && o ? value : MakeReference(t, host, fieldName);
+            if (IsSerializableClass(t))
+            {
+                var n = value ?? Activator.CreateInstance(t);
+                Fill(n, host, null);
+                return n;
+            }
+            return value;
+        }
+
+        static object MakeCollection(Type t, Type elem, List<object> items)
+        {
+            if (t.IsArray)
+            {
+                var arr = Array.CreateInstance(elem, items.Count);
+                for (int i = 0; i < items.Count; i++) arr.SetValue(items[i], i);
+                return arr;
+            }
+            var list = (IList)Activator.CreateInstance(t);
+            foreach (var i in items) list.Add(i);
+            return list;
+        }
+
+        static bool IsSingletonType(Type t)
+        {
+            for (var cur = t; cur != null; cur = cur.BaseType)
+                if (cur.IsGenericType && cur.GetGenericTypeDefinition().Name.StartsWith("SingletonBehaviour")) return true;
+            return false;
+        }
+
+        static Object MakeReference(Type t, GameObject host, string fieldName, JsonElement? json = null)
+        {
+            if (t.IsAbstract || t.IsInterface) return null;
+            if (typeof(Component).IsAssignableFrom(t))
+            {
+                if (!json.HasValue)
+                {
+                    if (IsSingletonType(t))
+                    {
+                        var existing = Runtime.AllGameObjects().SelectMany(g => g.components).FirstOrDefault(c => !c.destroyed && t.IsInstanceOfType(c));
+                        if (existing != null) return existing;
+                    }
+                    for (var p = host.transform; p != null; p = p.parent)
+                    {
+                        var found = p.gameObject.GetComponent(t);
+                        if (found != null) return found;
+                    }
+                }
+                if (depth >= MaxDepth) return null;
+                var child = new GameObject(fieldName, t == typeof(RectTransform) || host.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
+                child.transform.SetParent(host.transform, false);
+                if (t == typeof(Transform) || t == typeof(RectTransform)) return child.transform;
+                var c2 = Runtime.AddComponentWith(child, t, json);
+                return c2;
+            }
+            if (t == typeof(GameObject))
+            {
+                var go = new GameObject(fieldName);
+                go.transform.SetParent(host.transform, false);
+                return go;
+            }
+            if (typeof(ScriptableObject).IsAssignableFrom(t))
+            {
+                var so = ScriptableObject.CreateInstance(t);
+                Fill(so, host, json ?? LoadJson(t));
+                return so;
+            }
+            var blank = (Object)Activator.CreateInstance(t, true);
+            blank.name = fieldName;
+            return blank;
+        }
+
+        internal static void FillWith(Component c, JsonElement? json)
+        {
+            var own = LoadJson(c.GetType());
+            Fill(c, c.gameObject, json ?? own);
+        }
+
+        static object FromJson(JsonElement j, Type t, GameObject host, string name, object current)
+        {
+            if (j.ValueKind == JsonValueKind.Null) return null;
+            if (t == typeof(string)) return j.ValueKind == JsonValueKind.String ? j.GetString() : j.GetRawText();
+            if (t == typeof(bool)) return j.ValueKind == JsonValueKind.True;
+            if (t.IsEnum) return j.ValueKind == JsonValueKind.String ? Enum.Parse(t, j.GetString()) : Enum.ToObject(t, j.GetInt32());
+            if (t.IsPrimitive) return Convert.ChangeType(j.GetDouble(), t);
+            if (t == typeof(decimal)) return j.GetDecimal();
+            var elem = ElementType(t);
+            if (elem != null)
+            {
+                var items = j.EnumerateArray().Select((e, i) => FromJson(e, elem, host, name + i, null)).ToList();
+                return MakeCollection(t, elem, items);
+            }
+            if (typeof(Object).IsAssignableFrom(t)) return MakeReference(t, host, name, j);
+            if (t == typeof(Vector2)) return new Vector2(Num(j, "x"), Num(j, "y"));
+            if (t == typeof(Vector3)) return new Vector3(Num(j, "x"), Num(j, "y"), Num(j, "z"));
+            if (t == typeof(Color)) return new Color(Num(j, "r"), Num(j, "g"), Num(j, "b"), j.TryGetProperty("a", out _) ? Num(j, "a") : 1f);
+            var obj = current ?? Activator.CreateInstance(t, true);
+            Fill(obj, host, j);
+            return obj;
+        }
+
+        static float Num(JsonElement j, string key) { return j.TryGetProperty(key, out var v) ? v.GetSingle() : 0f; }
+    }
+}

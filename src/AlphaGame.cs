@@ -32,9 +32,35 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	public TimescaleController timescaler;
 	public RefCountedGameObjectActivation pleaseWaitOverlay;
 	public SocialController socialControl;
+	public RemoteFileCacher remoteConfigFiles;
+	public MatchEventsView events;
+	public News news;
+	public ABTestService Tests;
+	public AntiTimeScumming antiTimeScumming;
+	public BackgroundCanvasController menuBg;
+	public BoardElementFactory boardElements;
+	public LogWatcher Logger;
+	public UpsellDialog upselling;
+	public CompetitiveModeCache competModeCache;
+	public CompetitiveModeBooter competModeBooter;
+	public AlphaBearStoreAssets storeAssets;
+	public AppStore appStore;
+	public ResourcesMonitor resources;
+	public ShareDialog sharingDialog;
+	public CloudSaveController cloudSaveController;
+	public SocialCloudSaveController socialCloudSaveController;
+	public IdleDetector idleDetector;
+	public BranchIOService branch;
+	public DailyBonusController dailyBonus;
+	public EnergyController energyController;
+	public AlphaPhantasmMediator Phantasm;
 
 	public InstanceInfo Info { get; private set; }
 	public Raygunner Raygunner { get; private set; }
+	public BearDatabase bearDB { get; private set; }
+	public IAP_Manager IAP_Managing { get; private set; }
+	public PlayfabMediator PlayfabMediation { get; private set; }
+	public BreadcrumbsLog Breadcrumbs { get; private set; }
 
 	static MenuMode s_currentMenuMode = MenuMode.None;
 	public static MenuMode CurrentMenuMode { get { return s_currentMenuMode; } }

@@ -348,6 +348,16 @@ public class MetaGameService
 		get { return HasFlag("iap-bought"); }
 	}
 
+	/// <summary>
+	/// A verified store purchase: the coins of a pack, or ads removed.
+	/// </summary>
+	public void RecordPurchase(bool removesAds, int coins)
+	{
+		SetFlag("iap-bought", true);
+		if (removesAds) SetFlag("iap-removed-ads", true);
+		if (coins > 0) PayForItem(BoughtItem.IAP, -coins);
+	}
+
 	public DateTime GetNextFreePlayTime()
 	{
 		DateTime last;

@@ -332,3 +332,12 @@ namespace UnityEngine.StandIn
         }
     }
 }
+
+namespace UnityEngine
+{
+    public class UnityException : System.Exception
+    {
+        public UnityException() { }
+        public UnityException(string message) : base(message) { }
+    }
+}

@@ -6,7 +6,7 @@ namespace CodeStage.AntiCheat.ObscuredTypes
 {
     static class CryptoKey
     {
-        internal static int New() { return Random.Shared.Next(1, int.MaxValue); }
+        internal static int New() { return System.Random.Shared.Next(1, int.MaxValue); }
     }
 
     /// <summary>An int held encrypted; default(ObscuredInt) is 0.</summary>

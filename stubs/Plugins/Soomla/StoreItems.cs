@@ -15,8 +15,6 @@ namespace Soomla
 
 namespace Soomla.Store
 {
-    using Soomla;
-
     public abstract class VirtualItem : SoomlaEntity
     {
         protected VirtualItem(string name, string description, string itemId) : base(itemId, name, description) { }

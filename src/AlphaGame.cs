@@ -97,13 +97,35 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 		DontDestroyOnLoad(gameObject);
 		Info = new InstanceInfo();
 		Raygunner = new Raygunner();
+		MetaGameService.Load();
+		Breadcrumbs = new BreadcrumbsLog();
+		bearDB = new BearDatabase();
+		bearDB.Init();
+		PlayfabMediation = new PlayfabMediator();
+		IAP_Managing = new IAP_Manager();
 		lastScreenWidth = Screen.width;
 		lastScreenHeight = Screen.height;
 	}
 
 	void Start()
 	{
-		if (BootingToMenu != null) BootingToMenu();
+		IAP_Managing.Init();
+	}
+
+	/// <summary>
+	/// The menu scene (1) has loaded: the game boots to the menu.
+	/// </summary>
+	void OnLevelWasLoaded(int level)
+	{
+		if (level == 1 && BootingToMenu != null) BootingToMenu();
+	}
+
+	protected override void OnDestroy()
+	{
+		IAP_Managing.Shutdown();
+		bearDB.Shutdown();
+		MetaGameService.Unload();
+		base.OnDestroy();
 	}
 
 	void Update()

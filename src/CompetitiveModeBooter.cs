@@ -530,7 +530,7 @@ public class CompetitiveModeBooter : MonoBehaviour
             new PopUpDialogRequest("challenge-parse-error", "Sorry, but your challenge couldn't be loaded.", PopUpPriority.Info)
                 .WithYesLabel("RETURN TO MENU", PopUpIcon.Check)
                 .WithModifiers(PopUpDialog.Modifiers.ShowUserID)
-                .WithCallback(delegate{ OnChallengeDecision(false); })
+                .WithCallback((System.Action)delegate{ OnChallengeDecision(false); })
                 .Commit();
         }
 

@@ -103,19 +103,21 @@ public class MetaGameService
 	static readonly string s_fileName = "metagame.json";
 	static readonly TimeSpan s_freePlayInterval = TimeSpan.FromHours(4);
 
-	static MetaGameService s_instance;
-	public static MetaGameService Instance
+	public static MetaGameService Instance { get; private set; }
+	public static bool HasInstance { get { return Instance != null; } }
+
+	/// <summary>
+	/// Loads the saved progress, or creates the starting progress on a first start.
+	/// </summary>
+	public static void Load()
 	{
-		get
-		{
-			if (s_instance == null)
-			{
-				s_instance = new MetaGameService();
-			}
-			return s_instance;
-		}
+		Instance = new MetaGameService();
 	}
-	public static bool HasInstance { get { return s_instance != null; } }
+
+	public static void Unload()
+	{
+		Instance = null;
+	}
 
 	public event Action MetaChanged;
 	public event Action<int> CurrencyUpdated;
@@ -171,7 +173,7 @@ public class MetaGameService
 	{
 		model = newModel;
 		while (model.modeStats.Count < StatsModeNames.Length) model.modeStats.Add(new ModeStats());
-		unlockedBears = model.bears.Select(b => new UnlockedBear(b)).Where(b => b.Definition != null).ToList();
+		unlockedBears = model.bears.Select(b => new UnlockedBear(b)).ToList();
 		LocalLeaderboards = new LocalLeaderboards(model.leaderboards, ForceSave);
 		CachedRewards = new RewardCacheService(model.rewardCache, ForceSave);
 		OpenLootBuckets = new OpenLootBuckets(model.lootBuckets, ForceSave);
@@ -411,7 +413,7 @@ public class MetaGameService
 	public UnlockedBear FindExistingUnlockedBear(BearDefinition def)
 	{
 		if (def == null) return null;
-		return unlockedBears.FirstOrDefault(b => b.Definition.Equals(def));
+		return unlockedBears.FirstOrDefault(b => b.Data.name == def.Name);
 	}
 
 	public int GetBearLevel(BearDefinition def)

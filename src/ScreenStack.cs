@@ -35,13 +35,23 @@ public class ScreenStack
 
     /// <summary>
     /// Pushes a screen that stays open until whileOpen is cancelled. An already cancelled token
-    /// pushes nothing.
+    /// pushes nothing. A token that is pushed again (after a Reset dropped its handlers) first
+    /// takes its earlier screen off.
     /// </summary>
     public void PushUntil(string screenName, Type screenType, CancellationToken whileOpen)
     {
         if (whileOpen.IsCancelled)
         {
             return;
+        }
+
+        for (int i = screens.Count - 1; i >= 0; --i)
+        {
+            if (screens[i].Token == whileOpen)
+            {
+                whileOpen.OnCancel -= screens[i].OnPopped;
+                screens.RemoveAt(i);
+            }
         }
 
         var screen = new OpenScreen { Name = screenName, ScreenType = screenType, Token = whileOpen };

@@ -17,21 +17,35 @@ public class UnlockedBear
 	}
 
 	readonly Model data;
+	BearDefinition definition;
 
 	public UnlockedBear(Model model)
 	{
 		data = model;
-		Definition = AlphaGame.HasInstance && AlphaGame.Instance.bearDB != null ? AlphaGame.Instance.bearDB.FindBearDefinitionNamed(model.name) : null;
 	}
 
 	public UnlockedBear(BearDefinition def, int count)
 	{
 		data = new Model { name = def.Name, count = count };
-		Definition = def;
+		definition = def;
 	}
 
 	public Model Data { get { return data; } }
-	public BearDefinition Definition { get; private set; }
+
+	/// <summary>
+	/// Looked up by name once the bears are loaded, since progress loads before the config.
+	/// </summary>
+	public BearDefinition Definition
+	{
+		get
+		{
+			if (definition == null)
+			{
+				definition = AlphaGame.Instance.bearDB.FindBearDefinitionNamed(data.name);
+			}
+			return definition;
+		}
+	}
 	public int Count { get { return data.count; } }
 	public int Level { get { return Mathf.Min(data.count, Definition.MaxLevel); } }
 	public bool IsMaxLevel { get { return Level >= Definition.MaxLevel; } }

@@ -13,6 +13,7 @@ namespace StandIn.Player
         public static void RegisterAll()
         {
             UnityEngine.StandIn.Player.RegisterScene(0, "DefaultScene", BuildDefaultScene);
+            UnityEngine.StandIn.Player.RegisterScene(1, "Menu", BuildMenuScene);
             UnityEngine.StandIn.Player.RegisterScene(-1, Boot, () => new GameObject("Boot", typeof(BootOnAwake)));
         }
 
@@ -21,6 +22,11 @@ namespace StandIn.Player
             var game = new GameObject("AlphaGame", typeof(AlphaGame)).GetComponent<AlphaGame>();
             var loader = new GameObject("LoadingController", typeof(RectTransform)).AddComponent<LoadingController>();
             loader.internet = game.internet;
+        }
+
+        static void BuildMenuScene()
+        {
+            new GameObject("AlphaMenu", typeof(RectTransform), typeof(AlphaMenu));
         }
 
         /// <summary>Starts the game as the player does: the boot scene, whose BootOnAwake loads scene 0.</summary>

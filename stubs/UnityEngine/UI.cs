@@ -35,12 +35,29 @@ namespace UnityEngine.Events
         public void Invoke(T0 arg) { foreach (var l in listeners.ToArray()) l(arg); }
         protected override void Clear() { listeners.Clear(); }
     }
+
+    [Serializable]
+    public class UnityEvent<T0, T1> : UnityEventBase
+    {
+        readonly List<UnityAction<T0, T1>> listeners = new List<UnityAction<T0, T1>>();
+        public void AddListener(UnityAction<T0, T1> a) { listeners.Add(a); }
+        public void RemoveListener(UnityAction<T0, T1> a) { listeners.Remove(a); }
+        public void Invoke(T0 a, T1 b) { foreach (var l in listeners.ToArray()) l(a, b); }
+        protected override void Clear() { listeners.Clear(); }
+    }
 }
 
 namespace UnityEngine.EventSystems
 {
     public class UIBehaviour : MonoBehaviour
     {
+        protected virtual void Awake() { }
+        protected virtual void OnEnable() { }
+        protected virtual void Start() { }
+        protected virtual void OnDisable() { }
+        protected virtual void OnDestroy() { }
+        protected virtual void OnRectTransformDimensionsChange() { }
+        protected virtual void OnTransformParentChanged() { }
         public virtual bool IsActive() { return isActiveAndEnabled; }
     }
 

@@ -78,6 +78,7 @@ namespace UnityEngine.StandIn
                 ActiveScene = new Scene { name = s.name, buildIndex = s.index };
             }
             Runtime.BuildDeferred(s.build);
+            Runtime.SendApplicationMessage("OnLevelWasLoaded", s.index);
         }
 
         /// <summary>Runs one frame: pending scene loads, then the player loop; HTTP answers

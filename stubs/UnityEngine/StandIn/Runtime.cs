@@ -77,10 +77,21 @@ namespace UnityEngine.StandIn
             if (type == typeof(RectTransform) || type == typeof(Transform)) return go.transform;
             var c = (Component)Activator.CreateInstance(type, true);
             go.AttachComponent(c);
+            var mb = c as MonoBehaviour;
+            if (mb != null) behaviours.Add(mb);
+            // In a scene build the owner wakes before the objects its fields create.
+            if (mb != null && deferredAwake != null) deferredAwake.Add(mb);
             if (serialized || serializedCreation) Serialization.FillWith(c, json);
-            Adopt(c);
+            if (mb != null && deferredAwake == null && go.activeInHierarchy) Activate(mb);
             return c;
         }
+
+        static readonly Dictionary<Type, int> executionOrder = new Dictionary<Type, int>();
+
+        /// <summary>The project's script execution order setting: lower runs first (Awake in a
+        /// scene load, Start and Update); unlisted scripts run at 0.</summary>
+        public static void SetExecutionOrder(Type type, int order) { executionOrder[type] = order; }
+        static int ExecutionOrder(MonoBehaviour mb) { return executionOrder.TryGetValue(mb.GetType(), out var o) ? o : 0; }
 
         internal static void Adopt(Component c)
         {
@@ -106,7 +117,7 @@ namespace UnityEngine.StandIn
             deferredAwake = new List<MonoBehaviour>();
             try { build(); }
             catch { deferredAwake = outer; throw; }
-            var list = deferredAwake;
+            var list = deferredAwake.OrderBy(ExecutionOrder).ToList();
             deferredAwake = outer;
             foreach (var mb in list) if (!mb.destroyed && mb.gameObject.activeInHierarchy) Activate(mb);
         }
@@ -192,7 +203,7 @@ namespace UnityEngine.StandIn
         {
             Time.Advance();
             Input.BeginFrame();
-            var snapshot = behaviours.ToList();
+            var snapshot = behaviours.OrderBy(ExecutionOrder).ToList();
             foreach (var mb in snapshot)
                 if (!mb.destroyed && !mb.started && mb.isActiveAndEnabled && mb.awoken) { mb.started = true; Call(mb, "Start"); }
             foreach (var mb in snapshot)

@@ -1,0 +1,8 @@
+/// <summary>
+/// Blocker requests are shown before Info requests.
+/// </summary>
+public enum PopUpPriority
+{
+    Info,
+    Blocker,
+}

@@ -1,0 +1,43 @@
+// Device stand-in for Unity's Java bridge (AndroidJavaClass/AndroidJavaObject), written for this
+// project: there is no Android device, so static calls are recorded, a string answer is a stable
+// per-device value named after the call, and an object answer is a blank Java object.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class AndroidJavaObject : IDisposable
+    {
+        /// <summary>Every static call made on a Java class, as "Class.method".</summary>
+        public static readonly List<string> Calls = new List<string>();
+        protected readonly string className;
+
+        public AndroidJavaObject(string className, params object[] args) { this.className = className; }
+
+        public void CallStatic(string method, params object[] args) { Calls.Add(className + "." + method); }
+
+        public T CallStatic<T>(string method, params object[] args)
+        {
+            Calls.Add(className + "." + method);
+            return Answer<T>(method);
+        }
+
+        public T GetStatic<T>(string field) { return Answer<T>(field); }
+
+        T Answer<T>(string member)
+        {
+            if (typeof(T) == typeof(string))
+                return (T)(object)(SystemInfo.deviceUniqueIdentifier + "-" + member);
+            if (typeof(AndroidJavaObject).IsAssignableFrom(typeof(T)))
+                return (T)(object)new AndroidJavaObject(className + "." + member);
+            return default(T);
+        }
+
+        public void Dispose() { }
+    }
+
+    public class AndroidJavaClass : AndroidJavaObject
+    {
+        public AndroidJavaClass(string className) : base(className) { }
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using StandIn.Server;
+using UnityEngine;
+using Host = UnityEngine.StandIn.Player;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Game.Tests
+{
+    /// <summary>Starts the game as the Player does, against the server stand-in, in a data folder
+    /// of the test's own.</summary>
+    public static class GameHost
+    {
+        static GameServer server;
+
+        public static string ServerUrl
+        {
+            get
+            {
+                if (server == null) server = GameServer.StartAsync().GetAwaiter().GetResult();
+                return server.Url;
+            }
+        }
+
+        public static string NewDataFolder()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>Boots in the given data folder (a new one when null); online unless told otherwise.</summary>
+        public static void Boot(string dataFolder = null, bool online = true)
+        {
+            Host.Reset();
+            Environment.SetEnvironmentVariable(Application.DataFolderSetting, dataFolder ?? NewDataFolder());
+            Environment.SetEnvironmentVariable(WWW.RedirectSetting, online ? ServerUrl : null);
+            StandIn.Player.Scenes.Start();
+        }
+    }
+}

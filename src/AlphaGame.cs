@@ -54,6 +54,7 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	public DailyBonusController dailyBonus;
 	public EnergyController energyController;
 	public AlphaPhantasmMediator Phantasm;
+	public PersistenceService persistence;
 
 	public InstanceInfo Info { get; private set; }
 	public Raygunner Raygunner { get; private set; }
@@ -67,12 +68,29 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	public static event Action<MenuMode, MenuMode> CurrentMenuModeChanging;
 	public static event Action<MenuMode, MenuMode> CurrentMenuModeChanged;
 
+	public event Action<AlphaMatchDefinition> StartingMatch;
+	public event Action<AlphaMatch> StartedMatch;
+	public event Action<int, MatchRewardsCard.Reward, MatchRewardTier, AlphaMatchDefinition> MatchCompleted;
+	public event Action ReturnToMenuRequested;
+	public event Action ReturningToMenu;
+	public event Action ReturnedToMenu;
+	public event Action<int, string, int> ReachedTutorialStep;
+	public event Action<string, int, int, MatchRewardsCard.Reward, MatchRewardTier> ClaimedChallengerReward;
+	public event Action DarkConfigPreloadComplete;
 	public event Action BootingToMenu;
 	public event Action ResolutionChanged;
 	public event Action<bool> ApplicationPaused;
 	public event Action<bool> ApplicationFocused;
 
 	RefCounter handbrake = new RefCounter();
+	readonly List<IMenuController> postMatchMenus = new List<IMenuController>();
+	AlphaMatch currentMatch;
+	AlphaClient client = new AlphaClient();
+
+	/// <summary>
+	/// Identifies the match being played, for analytics and shared links.
+	/// </summary>
+	public string CurrentMatchID { get; private set; }
 	int lastScreenWidth, lastScreenHeight;
 
 	/// <summary>
@@ -179,5 +197,158 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	public bool IsHandbrakeEnabled
 	{
 		get { return handbrake.IsRequested; }
+	}
+
+	public static string GetCantAccessMessage(AccessAbility ability, string verbPhrase)
+	{
+		switch (ability)
+		{
+			case AccessAbility.NotOnline:
+				return "You need to be online to " + verbPhrase + ".";
+			default:
+				return string.Empty;
+		}
+	}
+
+	/// <summary>
+	/// Coins are spent and bought only online, where the server can vouch for the clock.
+	/// </summary>
+	public AccessAbility CanSpendOrBuyCoins()
+	{
+		return internet.IsConnected ? AccessAbility.OK : AccessAbility.NotOnline;
+	}
+
+	/// <summary>
+	/// Events start online, or offline once offline mode is on.
+	/// </summary>
+	public AccessAbility CanStartEvent()
+	{
+		return internet.IsConnected || CurrentMenuMode == MenuMode.Offline ? AccessAbility.OK : AccessAbility.NotOnline;
+	}
+
+	public bool IsCompetitiveModeAvailable()
+	{
+		return internet.IsConnected && !IsHandbrakeEnabled;
+	}
+
+	/// <summary>
+	/// Offline play is allowed once the player has finished a match online (the flag the match
+	/// sets); without it the loader insists on a connection.
+	/// </summary>
+	public void decideOfflineModeAvailability()
+	{
+		if (MetaGameService.Instance.GetLifetimeGamesCompleted() > 0)
+		{
+			internet.IsOfflineModeAllowed = true;
+		}
+	}
+
+	public void RegisterPostMatchMenu(IMenuController menu)
+	{
+		if (!postMatchMenus.Contains(menu)) postMatchMenus.Add(menu);
+	}
+
+	public void UnregisterPostMatchMenu(IMenuController menu)
+	{
+		postMatchMenus.Remove(menu);
+	}
+
+	/// <summary>
+	/// Starts a match of the definition: a saved match of it is resumed, anything else starts fresh.
+	/// </summary>
+	public void StartNewMatch(AlphaMatchDefinition def)
+	{
+		if (StartingMatch != null) StartingMatch(def);
+		CurrentMatchID = Guid.NewGuid().ToString("N");
+		currentMatch = Instantiate(Resources.Load<AlphaMatch>("AlphaMatch"));
+		currentMatch.name = "AlphaMatch";
+		currentMatch.InitMatch(def);
+		if (StartedMatch != null) StartedMatch(currentMatch);
+	}
+
+	public void TriggerMatchCompleted(int score, MatchRewardsCard.Reward reward, MatchRewardTier tier, AlphaMatchDefinition def)
+	{
+		persistence.ClearAllSaveGames();
+		if (MatchCompleted != null) MatchCompleted(score, reward, tier, def);
+	}
+
+	public void TriggerReachedTutorialStep(int step, string stepName, int lastStep)
+	{
+		if (ReachedTutorialStep != null) ReachedTutorialStep(step, stepName, lastStep);
+	}
+
+	/// <summary>
+	/// Leaves the match for the menu, then runs the menus registered to follow a match.
+	/// </summary>
+	public void QuitToMenu(QuitFlag flag = QuitFlag.None)
+	{
+		if (ReturnToMenuRequested != null) ReturnToMenuRequested();
+		if (flag != QuitFlag.KeepSaveGame)
+		{
+			persistence.ClearAllSaveGames();
+		}
+		StartCoroutine(ReturnToMenu(flag));
+	}
+
+	IEnumerator ReturnToMenu(QuitFlag flag)
+	{
+		var curtainDown = new CancellationToken();
+		yield return StartCoroutine(LowerCurtain(Curtain.Drop.Fade, curtainDown, true));
+		if (ReturningToMenu != null) ReturningToMenu();
+		if (currentMatch != null)
+		{
+			currentMatch.RequestShutdown();
+			currentMatch = null;
+		}
+		if (flag == QuitFlag.FORCE_ALL_REFRESH)
+		{
+			remoteConfigFiles.TryRefresh();
+		}
+		curtainDown.Cancel();
+		if (ReturnedToMenu != null) ReturnedToMenu();
+		foreach (var menu in postMatchMenus.ToArray())
+		{
+			yield return StartCoroutine(menu.Execute());
+			menu.Hide();
+		}
+	}
+
+	/// <summary>
+	/// Restarts from the loader scene, as after adopting a cloud save.
+	/// </summary>
+	public void RebootEntireGame()
+	{
+		UnityVersionHelpers.LoadLevel(0);
+		Destroy(gameObject);
+	}
+
+	public void ChangeOfflineModeAndRestart()
+	{
+		RequestNewMenuMode(CurrentMenuMode == MenuMode.Offline ? MenuMode.None : MenuMode.Offline);
+		RebootEntireGame();
+	}
+
+	/// <summary>
+	/// Claims a versus challenger's reward from the server and grants the tier its result earns:
+	/// gold for the top of the leaderboard, silver for beating most responders, bronze for some,
+	/// booby otherwise.
+	/// </summary>
+	public void ClaimChallengerReward(string challengeID, int beatenResponders, int totalResponders, bool isInTopOfGlobalLeaderboard)
+	{
+		var config = events.CompetitiveConfig;
+		MatchRewardTier tier;
+		MatchRewardsCard card;
+		if (isInTopOfGlobalLeaderboard) { tier = MatchRewardTier.Gold; card = config.ChallengerGold; }
+		else if (totalResponders > 0 && beatenResponders * 2 > totalResponders) { tier = MatchRewardTier.Silver; card = config.ChallengerSilver; }
+		else if (beatenResponders > 0) { tier = MatchRewardTier.Bronze; card = config.ChallengerBronze; }
+		else { tier = MatchRewardTier.Booby; card = config.ChallengerBooby; }
+		var tiered = new MatchRewardsCard.TieredRewards(card, tier);
+		var reward = tiered.GetConcreteReward(new LootTableSelector(tier, challengeID, null));
+		StartCoroutine(client.TryClaimCompetitiveReward(challengeID, claimed =>
+		{
+			if (!claimed || reward == null) return;
+			MetaGameService.Instance.RecieveReward(reward, tier, 0);
+			if (ClaimedChallengerReward != null) ClaimedChallengerReward(challengeID, beatenResponders, totalResponders, reward, tier);
+		}));
 	}
 }

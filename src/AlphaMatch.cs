@@ -1029,7 +1029,7 @@ public class AlphaMatch : SingletonBehaviour<AlphaMatch>
 	{
 		// Only generated boards are checked for a playable word; loaded boards are used as they
 		// are, and play starts either way.
-		if (popSource == AlphaBoard.PopulationSource.Generate)
+		if (popSource == AlphaBoard.PopulationSource.TurnZero)
 		{
 			EnsurePlayableBoard();
 		}

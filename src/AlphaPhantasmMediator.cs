@@ -733,7 +733,7 @@ public class AlphaPhantasmMediator : MonoBehaviour
                 bearAvailabilityEvent["seconds_awake"] = unlockedBear.CalculateWallTimeSinceWake().TotalSeconds;
             }
             bearAvailabilityEvent["is_awake"] = !isSleeping;
-            int maxCooldownTime = unlockedBear.GetRechargeTime();
+            long maxCooldownTime = unlockedBear.GetRechargeTime();
             bearAvailabilityEvent["max_cooldown_seconds"] = maxCooldownTime;
             AddCommonBearFields(unlockedBear, bearAvailabilityEvent);
             Phantasm.Track("bear_availabilities", bearAvailabilityEvent);

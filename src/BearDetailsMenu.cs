@@ -28,7 +28,7 @@ internal class BearDetailsMenu : MonoBehaviour
 		EventNameText.text = def.EventName;
 		EventDescriptionText.text = def.EventDesc;
 		BearDatabase bearDB = AlphaGame.Instance.bearDB;
-		string[] selectedBearNames = def.SelectedBearNames;
+		var selectedBearNames = def.SelectedBearNames;
 		foreach (string bearName in selectedBearNames)
 		{
 			BearDefinition bearDefinition = bearDB.FindBearDefinitionNamed(bearName);

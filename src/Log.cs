@@ -7,4 +7,13 @@ public class Log
 	/// </summary>
 	public static bool LogSpawns = false;
 
+	/// <summary>
+	/// Every message the engine logs.
+	/// </summary>
+	public static event Application.LogCallback Callbacks
+	{
+		add { Application.logMessageReceived += value; }
+		remove { Application.logMessageReceived -= value; }
+	}
+
 }

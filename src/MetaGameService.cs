@@ -86,6 +86,7 @@ public class MetaGameService
 		public string nickname = "";
 		public string minCVersion = "";
 		public int adFreePlayCredits;
+		public int highestCurrencyReward;
 		public string lastFreePlayTime = "";
 		public int coinAdsWatchedToday;
 		public string coinAdsDay = "";
@@ -149,7 +150,7 @@ public class MetaGameService
 	{
 		string contents = File.Exists(FilePath) ? File.ReadAllText(FilePath) : null;
 		MetaSizeAtBoot = contents == null ? 0 : contents.Length;
-		if (contents == null || !PrevalidateFileContents(contents))
+		if (contents == null || !IsValidFileContents(contents))
 		{
 			Adopt(CreateStartingModel());
 			ForceSave();
@@ -183,10 +184,11 @@ public class MetaGameService
 
 	public string SaveID { get { return model.saveID; } }
 
-	public void RequestNewSaveID()
+	public string RequestNewSaveID()
 	{
 		model.saveID = Guid.NewGuid().ToString("N");
 		ForceSave();
+		return model.saveID;
 	}
 
 	public string GetFileContents()
@@ -198,7 +200,12 @@ public class MetaGameService
 	/// <summary>
 	/// True when the text is a progress document this service can load.
 	/// </summary>
-	public static bool PrevalidateFileContents(string contents)
+	public bool PrevalidateFileContents(string contents)
+	{
+		return IsValidFileContents(contents);
+	}
+
+	static bool IsValidFileContents(string contents)
 	{
 		try
 		{
@@ -237,7 +244,7 @@ public class MetaGameService
 
 	public static double GetCloudPlaytimeFromSave(string contents)
 	{
-		return PrevalidateFileContents(contents) ? JsonMapper.ToObject<Model>(contents).cloudTotalPlaytime : 0.0;
+		return IsValidFileContents(contents) ? JsonMapper.ToObject<Model>(contents).cloudTotalPlaytime : 0.0;
 	}
 
 	// ---- currency and honey ----
@@ -467,6 +474,7 @@ public class MetaGameService
 		if (reward == null || reward.IsEmpty) return;
 		if (reward.IsGoldReward && reward.Gold > 0)
 		{
+			model.highestCurrencyReward = Math.Max(model.highestCurrencyReward, reward.Gold);
 			AddCurrency(reward.Gold);
 		}
 		if (reward.IsBearReward)
@@ -504,12 +512,21 @@ public class MetaGameService
 
 	public int GetHighestCurrencyReward()
 	{
-		return model.rewardCache == null ? 0 : CachedRewards.GetHighestCurrencyReward();
+		return model.highestCurrencyReward;
 	}
 
 	// ---- stats ----
 
 	public int GetLifetimeGamesCompleted() { return model.lifetimeGamesCompleted; }
+
+	/// <summary>
+	/// Raises the count of completed games to at least count (a deep link's progress grant).
+	/// </summary>
+	public void EnsureLifetimeGamesCompleted(int count)
+	{
+		model.lifetimeGamesCompleted = Math.Max(model.lifetimeGamesCompleted, count);
+		ForceSave();
+	}
 	public long GetLifetimeScore() { return model.lifetimeScore; }
 	public string GetLastCompletedEventID() { return model.lastCompletedEventID; }
 	public ModeStats GetModeStats(StatsMode mode) { return model.modeStats[(int)mode]; }

@@ -125,8 +125,8 @@ public static class RewardCollectionMethods
         }
 
         LootTableCard.PlayerType playerType = MetaGameService.Instance.IsPlayerEverBoughtIAP
-            ? LootTableCard.PlayerType.Purchaser
-            : LootTableCard.PlayerType.NonPurchaser;
+            ? LootTableCard.PlayerType.BoughtIAP
+            : LootTableCard.PlayerType.Any;
         LootTableCard lootTable = rewardsTier.Rewards.GetLootOnConditions(
             orderings,
             playerType);

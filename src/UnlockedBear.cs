@@ -75,9 +75,12 @@ public class UnlockedBear
 		return Definition.GetFirstFinalScoreBonus();
 	}
 
-	public TimeSpan GetRechargeTime()
+	/// <summary>
+	/// Seconds the bear sleeps after a match.
+	/// </summary>
+	public long GetRechargeTime()
 	{
-		return TimeSpan.FromSeconds(Definition.GetRechargeTimeWithQuantity(data.count));
+		return Definition.GetRechargeTimeWithQuantity(data.count);
 	}
 
 	public TimeSpan CalculateWallTimeSinceWake()
@@ -94,32 +97,35 @@ public class UnlockedBear
 
 	public bool IsSleeping()
 	{
-		if (data.sleeping && GetRechargeTimeLeft() <= TimeSpan.Zero)
+		if (data.sleeping && GetRechargeTimeLeft() <= 0)
 		{
 			data.sleeping = false;
 		}
 		return data.sleeping;
 	}
 
-	public TimeSpan GetRechargeTimeLeft()
+	/// <summary>
+	/// Whole seconds of sleep left; 0 when awake.
+	/// </summary>
+	public long GetRechargeTimeLeft()
 	{
-		if (!data.sleeping) return TimeSpan.Zero;
-		var left = GetRechargeTime() - CalculateWallTimeSinceWake();
-		return left < TimeSpan.Zero ? TimeSpan.Zero : left;
+		if (!data.sleeping) return 0;
+		long left = (long)Math.Ceiling(GetRechargeTime() - CalculateWallTimeSinceWake().TotalSeconds);
+		return Math.Max(0, left);
 	}
 
 	/// <summary>
-	/// Coins to wake the bear now: one per ten seconds of sleep left, at least one.
+	/// Coins to wake the bear now: one per ten seconds of sleep left, 0 when awake.
 	/// </summary>
 	public int GetWakeCost()
 	{
-		return Math.Max(1, (int)Math.Ceiling(GetRechargeTimeLeft().TotalSeconds / 10.0));
+		return IsSleeping() ? (int)Math.Ceiling(GetRechargeTimeLeft() / 10.0) : 0;
 	}
 
 	public void Sleep()
 	{
 		data.sleeping = true;
-		data.lastWakeDuration = GetRechargeTime().TotalSeconds;
+		data.lastWakeDuration = CalculateWallTimeSinceWake() == TimeSpan.MaxValue ? 0 : CalculateWallTimeSinceWake().TotalSeconds;
 		data.lastWake = DateTime.UtcNow.ToString("o");
 	}
 

@@ -13,6 +13,8 @@ namespace UnityEngine
         public bool enabled = true;
         public int sortingOrder;
         public string sortingLayerName = "Default";
+        /// <summary>Visible while enabled and active: nothing is culled by a camera here.</summary>
+        public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
         public Bounds bounds { get { return new Bounds(transform.position, Vector3.one); } }
     }
 

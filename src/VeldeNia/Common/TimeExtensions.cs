@@ -49,7 +49,7 @@ namespace VeldeNia.Common {
     /// Returns only the largest unit, up to maxDetail, that fits, rounded down: 90,000 seconds
     /// gives "1 day".
     /// </summary>
-    public static string SecondsToTimeString(long seconds, MaxTimeStringDetail maxDetail = MaxTimeStringDetail.Default) {
+    public static string SecondsToTimeString(this long seconds, MaxTimeStringDetail maxDetail = MaxTimeStringDetail.Default) {
       // allows us to override the default time string detail when calling this function
       if (maxDetail == MaxTimeStringDetail.Default)
         maxDetail = defaultMaxTimeStringDetail;
@@ -94,7 +94,7 @@ namespace VeldeNia.Common {
     /// Hours are never folded into days, and leftover seconds are dropped: 7,290 gives "2 hours and
     /// 1 minute".
     /// </summary>
-    public static string SecondsToTimeStringHoursAndMinutes(long seconds) {
+    public static string SecondsToTimeStringHoursAndMinutes(this long seconds) {
       int hour = 60 * 60;
       int value = (int)(seconds / hour);
       string hourStr = string.Empty;

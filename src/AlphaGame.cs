@@ -53,8 +53,12 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	public BranchIOService branch;
 	public DailyBonusController dailyBonus;
 	public EnergyController energyController;
-	public AlphaPhantasmMediator Phantasm;
 	public PersistenceService persistence;
+
+	/// <summary>
+	/// The analytics mediator lives in the menu scene.
+	/// </summary>
+	public AlphaPhantasmMediator Phantasm { get { return FindObjectOfType<AlphaPhantasmMediator>(); } }
 
 	public InstanceInfo Info { get; private set; }
 	public Raygunner Raygunner { get; private set; }

@@ -1,7 +1,7 @@
 // The program a user starts (written for this project): stands in for the Unity player. It
 // starts the server stand-in in the same process and points the game's URLs at it, boots the
 // game and runs the commands given, each after the frames before it:
-//   "frames N" | "tap PATH" | "key KEYCODE" | "type PATH TEXT" | "dump" (one argument each)
+//   "frames N" | "tap PATH" | "key KEYCODE" | "type PATH TEXT" | "dump" | "dump all" (one argument each)
 // Options: --offline (no redirect: requests fail as offline), --no-server (keep GAME_URL_REDIRECT).
 using System;
 using System.Collections.Generic;
@@ -63,7 +63,7 @@ namespace StandIn.Player
                     case "tap": if (!Host.Tap(c[1])) Console.Error.WriteLine("tap: no active object " + c[1]); Host.Step(); break;
                     case "key": Host.Key((KeyCode)Enum.Parse(typeof(KeyCode), c[1])); Host.Step(); break;
                     case "type": if (!Host.Type(c[1], c.Length > 2 ? c[2] : "")) Console.Error.WriteLine("type: no input field " + c[1]); Host.Step(); break;
-                    case "dump": Console.WriteLine(Host.Dump()); break;
+                    case "dump": Console.WriteLine(Host.Dump(c.Length > 1 && c[1] == "all")); break;
                 }
             }
         }

@@ -12,6 +12,8 @@ namespace StandIn.Player
 
         public static void RegisterAll()
         {
+            // The project's script execution order: input is ready before anything wakes.
+            Runtime.SetExecutionOrder(typeof(InputManager), -100);
             UnityEngine.StandIn.Player.RegisterScene(0, "DefaultScene", BuildDefaultScene);
             UnityEngine.StandIn.Player.RegisterScene(1, "Menu", BuildMenuScene);
             UnityEngine.StandIn.Player.RegisterScene(-1, Boot, () => new GameObject("Boot", typeof(BootOnAwake)));
@@ -19,7 +21,8 @@ namespace StandIn.Player
 
         static void BuildDefaultScene()
         {
-            var game = new GameObject("AlphaGame", typeof(AlphaGame)).GetComponent<AlphaGame>();
+            var game = new GameObject("AlphaGame", typeof(AlphaGame), typeof(InputManager), typeof(UnityEngine.EventSystems.EventSystem)).GetComponent<AlphaGame>();
+            new GameObject("cloth", typeof(RectTransform), typeof(UnityEngine.UI.Image)).transform.SetParent(game.curtain.transform, false);
             var loader = new GameObject("LoadingController", typeof(RectTransform)).AddComponent<LoadingController>();
             loader.internet = game.internet;
         }
@@ -27,6 +30,7 @@ namespace StandIn.Player
         static void BuildMenuScene()
         {
             new GameObject("AlphaMenu", typeof(RectTransform), typeof(AlphaMenu));
+            new GameObject("AlphaPhantasmMediator", typeof(AlphaPhantasmMediator));
         }
 
         /// <summary>Starts the game as the player does: the boot scene, whose BootOnAwake loads scene 0.</summary>

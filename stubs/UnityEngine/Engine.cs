@@ -107,7 +107,8 @@ namespace UnityEngine
         {
             var text = message == null ? "Null" : message.ToString();
             stack = stack ?? Environment.StackTrace;
-            if (Application.LogToConsole || type == LogType.Exception) Console.Error.WriteLine("[" + type + "] " + text);
+            if (Application.LogToConsole || type == LogType.Exception)
+                Console.Error.WriteLine("[" + type + "] " + text + (type == LogType.Exception ? "\n" + stack : ""));
             Application.RaiseLog(text, stack, type);
         }
     }
@@ -308,6 +309,7 @@ namespace UnityEngine.StandIn
                 Runtime.BuildDeferred(() =>
                 {
                     go = new GameObject(name);
+                    go.placeholder = true;
                     go.transform.SetParent(PrefabRoot, false);
                     if (type != typeof(GameObject)) go.AddComponent(type);
                 });

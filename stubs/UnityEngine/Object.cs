@@ -74,6 +74,9 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         bool activeSelfFlag = true;
+        /// <summary>Created by the stand-in in place of an editor-made object: it holds every
+        /// component the game asks it for, as the scene or prefab did.</summary>
+        internal bool placeholder;
         public string tag = "Untagged";
         public int layer;
 
@@ -115,6 +118,8 @@ namespace UnityEngine
             if (was != now) Runtime.HierarchyActivationChanged(this, now);
         }
 
+        internal void ReplaceTransform(Transform t) { transform = t; }
+
         internal void AttachComponent(Component c)
         {
             c.gameObjectRef = this;
@@ -126,13 +131,26 @@ namespace UnityEngine
         public Component AddComponent(Type type) { return Runtime.AddComponent(this, type, false); }
 
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
-        public Component GetComponent(Type type) { return components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c)); }
+        public Component GetComponent(Type type) { return components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c)) ?? Placeholder(type); }
+        Component Placeholder(Type type)
+        {
+            if (!placeholder || destroyed || type.IsAbstract || type.IsInterface || !typeof(Component).IsAssignableFrom(type)) return null;
+            // A singleton is one object elsewhere: none found means none exists.
+            if (StandIn.Serialization.IsSingletonType(type)) return null;
+            if (type == typeof(RectTransform)) return Runtime.MakeRect(this);
+            return Runtime.AddComponent(this, type, true);
+        }
         public Component GetComponent(string type) { return components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == type); }
         public T[] GetComponents<T>() { return components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray(); }
+        internal Component GetOwnComponent(Type type) { return components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c)); }
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
-        public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            var found = GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+            return found != null ? found : (T)(object)Placeholder(typeof(T));
+        }
         public Component GetComponentInChildren(Type t) { return GetComponentsInChildren(t, false).FirstOrDefault(); }
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray(); }
@@ -140,11 +158,15 @@ namespace UnityEngine
         internal IEnumerable<Component> GetComponentsInChildren(Type t, bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) yield break;
-            foreach (var c in components) if (!c.destroyed && t.IsInstanceOfType(c)) yield return c;
+            foreach (var c in components.ToList()) if (!c.destroyed && t.IsInstanceOfType(c)) yield return c;
             foreach (var child in transform.children.ToList())
                 foreach (var c in child.gameObject.GetComponentsInChildren(t, includeInactive)) yield return c;
         }
-        public T GetComponentInParent<T>() { return GetComponentsInParent<T>().FirstOrDefault(); }
+        public T GetComponentInParent<T>()
+        {
+            var found = GetComponentsInParent<T>().FirstOrDefault();
+            return found != null ? found : (T)(object)Placeholder(typeof(T));
+        }
         public T[] GetComponentsInParent<T>(bool includeInactive = false)
         {
             var list = new List<T>();

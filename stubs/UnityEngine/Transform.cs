@@ -16,6 +16,13 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get { return parentRef; } set { SetParent(value, true); } }
+
+        internal void AdoptHierarchy(Transform old)
+        {
+            parentRef = old.parentRef;
+            children.AddRange(old.children);
+            foreach (var c in children) c.parentRef = this;
+        }
         public Transform root { get { var t = this; while (t.parentRef != null) t = t.parentRef; return t; } }
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int i) { return children[i]; }

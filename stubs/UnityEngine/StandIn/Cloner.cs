@@ -48,6 +48,7 @@ namespace UnityEngine.StandIn
         {
             var go = new GameObject(src.name, src.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
             go.tag = src.tag;
+            go.placeholder = src.placeholder;
             go.SetActive(src.activeSelf);
             map[src] = go;
             map[src.transform] = go.transform;

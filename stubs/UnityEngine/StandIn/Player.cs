@@ -117,8 +117,8 @@ namespace UnityEngine.StandIn
             var go = Find(path);
             if (go == null || !go.activeInHierarchy) return false;
             Input.Tap(go.transform.position);
-            var button = go.GetComponent<UI.Button>();
-            var toggle = go.GetComponent<UI.Toggle>();
+            var button = (UI.Button)go.GetOwnComponent(typeof(UI.Button));
+            var toggle = (UI.Toggle)go.GetOwnComponent(typeof(UI.Toggle));
             if (button != null) { if (button.interactable) button.onClick.Invoke(); }
             else if (toggle != null) { if (toggle.interactable) toggle.isOn = !toggle.isOn; }
             else
@@ -135,7 +135,7 @@ namespace UnityEngine.StandIn
         /// <summary>The user types into an input field: its text is set and its end-edit event raised.</summary>
         public static bool Type(string path, string text)
         {
-            var field = Find(path)?.GetComponent<UI.InputField>();
+            var field = (UI.InputField)Find(path)?.GetOwnComponent(typeof(UI.InputField));
             if (field == null) return false;
             field.text = text;
             field.onEndEdit.Invoke(text);
@@ -152,23 +152,24 @@ namespace UnityEngine.StandIn
         public static void Quit() { Runtime.SendApplicationMessage("OnApplicationQuit"); }
 
         /// <summary>The active object tree, one line an object, with the text of each active Text.</summary>
-        public static string Dump()
+        public static string Dump(bool includeInactive = false)
         {
             var sb = new StringBuilder();
-            foreach (var root in Runtime.Roots.Where(r => r.activeSelf)) DumpObject(sb, root, 0);
+            foreach (var root in Runtime.Roots.Where(r => includeInactive || r.activeSelf)) DumpObject(sb, root, 0, includeInactive);
             return sb.ToString();
         }
 
-        static void DumpObject(StringBuilder sb, GameObject go, int indent)
+        static void DumpObject(StringBuilder sb, GameObject go, int indent, bool includeInactive)
         {
             sb.Append(' ', indent * 2).Append(go.name);
-            var text = go.GetComponent<UI.Text>();
+            if (includeInactive) sb.Append(go.activeSelf ? "" : " (inactive)").Append(" [").Append(string.Join(",", go.components.Select(c => c.GetType().Name))).Append(']');
+            var text = (UI.Text)go.GetOwnComponent(typeof(UI.Text));
             if (text != null && text.enabled && !string.IsNullOrEmpty(text.text)) sb.Append(" \"").Append(text.text.Replace("\n", "\\n")).Append('"');
-            var field = go.GetComponent<UI.InputField>();
+            var field = (UI.InputField)go.GetOwnComponent(typeof(UI.InputField));
             if (field != null) sb.Append(" [").Append(field.text).Append(']');
             sb.AppendLine();
             foreach (var child in go.transform.children.ToList())
-                if (child.gameObject.activeSelf) DumpObject(sb, child.gameObject, indent + 1);
+                if (includeInactive || child.gameObject.activeSelf) DumpObject(sb, child.gameObject, indent + 1, includeInactive);
         }
 
         /// <summary>Clears every object and all engine state, for a fresh start in the same process.</summary>

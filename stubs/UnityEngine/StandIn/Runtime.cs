@@ -64,6 +64,21 @@ namespace UnityEngine.StandIn
 
         // ---- components and lifecycle ----
 
+        /// <summary>Gives a placeholder the RectTransform a UI object has, in place of its Transform.</summary>
+        internal static RectTransform MakeRect(GameObject go)
+        {
+            var old = go.transform;
+            var rect = new RectTransform { localPosition = old.localPosition, localRotation = old.localRotation, localScale = old.localScale };
+            go.components[go.components.IndexOf(old)] = rect;
+            rect.gameObjectRef = go;
+            go.ReplaceTransform(rect);
+            var parent = old.parent;
+            if (parent != null) parent.children[parent.children.IndexOf(old)] = rect;
+            rect.AdoptHierarchy(old);
+            old.destroyed = true;
+            return rect;
+        }
+
         internal static Component AddComponentWith(GameObject go, Type type, System.Text.Json.JsonElement? json)
         {
             return AddComponent(go, type, true, json);
@@ -73,7 +88,7 @@ namespace UnityEngine.StandIn
         {
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var req in new[] { rc.m_Type0, rc.m_Type1 })
-                    if (req != null && go.GetComponent(req) == null && !req.IsAbstract) AddComponent(go, req, serialized);
+                    if (req != null && go.GetOwnComponent(req) == null && !req.IsAbstract) AddComponent(go, req, serialized);
             if (type == typeof(RectTransform) || type == typeof(Transform)) return go.transform;
             var c = (Component)Activator.CreateInstance(type, true);
             go.AttachComponent(c);

@@ -115,7 +115,7 @@ namespace UnityEngine.StandIn
             return list;
         }
 
-        static bool IsSingletonType(Type t)
+        internal static bool IsSingletonType(Type t)
         {
             for (var cur = t; cur != null; cur = cur.BaseType)
                 if (cur.IsGenericType && cur.GetGenericTypeDefinition().Name.StartsWith("SingletonBehaviour")) return true;
@@ -136,12 +136,13 @@ namespace UnityEngine.StandIn
                     }
                     for (var p = host.transform; p != null; p = p.parent)
                     {
-                        var found = p.gameObject.GetComponent(t);
+                        var found = p.gameObject.GetOwnComponent(t);
                         if (found != null) return found;
                     }
                 }
                 if (depth >= MaxDepth) return null;
                 var child = new GameObject(fieldName, t == typeof(RectTransform) || host.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
+                child.placeholder = true;
                 child.transform.SetParent(host.transform, false);
                 if (t == typeof(Transform) || t == typeof(RectTransform)) return child.transform;
                 var c2 = Runtime.AddComponentWith(child, t, json);
@@ -150,6 +151,7 @@ namespace UnityEngine.StandIn
             if (t == typeof(GameObject))
             {
                 var go = new GameObject(fieldName);
+                go.placeholder = true;
                 go.transform.SetParent(host.transform, false);
                 return go;
             }

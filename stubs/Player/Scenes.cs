@@ -29,8 +29,7 @@ namespace StandIn.Player
 
         static void BuildMenuScene()
         {
-            new GameObject("AlphaMenu", typeof(RectTransform), typeof(AlphaMenu));
-            new GameObject("AlphaPhantasmMediator", typeof(AlphaPhantasmMediator));
+            new GameObject("Menu", typeof(RectTransform));
         }
 
         /// <summary>Starts the game as the player does: the boot scene, whose BootOnAwake loads scene 0.</summary>

@@ -122,7 +122,8 @@ namespace UnityEngine
     {
         /// <summary>Environment variable naming the folder of persistent data (PlayerPrefs, saves).</summary>
         public const string DataFolderSetting = "GAME_DATA_DIR";
-        internal static bool LogToConsole = Environment.GetEnvironmentVariable("GAME_QUIET") == null;
+        /// <summary>Logs go to stderr unless the setting GAME_QUIET is set; exceptions always do.</summary>
+        internal static bool LogToConsole { get { return Environment.GetEnvironmentVariable("GAME_QUIET") == null; } }
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         internal static void RaiseLog(string c, string s, LogType t) { logMessageReceived?.Invoke(c, s, t); }

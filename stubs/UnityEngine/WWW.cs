@@ -22,7 +22,9 @@ namespace UnityEngine
         public string url { get; private set; }
         public string error { get; private set; }
         public Dictionary<string, string> responseHeaders { get; private set; } = new Dictionary<string, string>();
-        public bool isDone { get { return task.IsCompleted; } }
+        readonly int createdFrame = Time.frameCount;
+        /// <summary>As in the player, an answer arrives at the earliest on the next frame.</summary>
+        public bool isDone { get { return task.IsCompleted && Time.frameCount > createdFrame; } }
         public float progress { get { return isDone ? 1f : 0f; } }
         public string text { get { return isDone ? Encoding.UTF8.GetString(body) : ""; } }
         public byte[] bytes { get { return isDone ? body : new byte[0]; } }

@@ -14,6 +14,8 @@ namespace Game.Tests
     {
         static GameServer server;
 
+        static GameHost() { Environment.SetEnvironmentVariable("GAME_QUIET", "1"); }
+
         public static string ServerUrl
         {
             get

@@ -39,6 +39,7 @@ namespace StandIn.Server
             const string backend = "/gamebackend.example/ab-server";
             // The connectivity check: an empty answer means online; the Date header carries the time.
             app.MapGet(backend + "/ping", () => Results.Text(""));
+            app.MapGet("/gamebackend.example/ping", () => Results.Text(""));
             app.MapGet(backend + "/time", () => Results.Json(new { time = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture) }));
         }
 

@@ -25,7 +25,6 @@ public class PopUpDialog : MonoBehaviour
 		ShowCurrencyLabel = 8
 	}
 
-	[SerializeField] GameObject panel;
 	[SerializeField] Text messageLabel;
 	[SerializeField] Button yesButton;
 	[SerializeField] Text yesLabel;
@@ -44,7 +43,7 @@ public class PopUpDialog : MonoBehaviour
 		yesButton.onClick.AddListener(() => Answer(r => r.ChooseYes()));
 		noButton.onClick.AddListener(() => Answer(r => r.ChooseNo()));
 		maybeButton.onClick.AddListener(() => Answer(r => r.ChooseMaybe()));
-		panel.SetActive(false);
+		SetShown(false);
 	}
 
 	void Answer(Action<PopUpDialogRequest> choose)
@@ -66,7 +65,7 @@ public class PopUpDialog : MonoBehaviour
 	void Refresh()
 	{
 		showing = PopUpDialogRequest.PeekNext();
-		panel.SetActive(showing != null);
+		SetShown(showing != null);
 		if (showing == null) return;
 		messageLabel.text = showing.Message;
 		SetButton(yesButton, yesLabel, showing.YesLabel);
@@ -77,6 +76,14 @@ public class PopUpDialog : MonoBehaviour
 		bool showUserID = (showing.Modifiers & Modifiers.ShowUserID) != 0;
 		userIDLabel.gameObject.SetActive(showUserID);
 		if (showUserID) userIDLabel.text = "ID: " + AlphaGame.Instance.Info.UserID;
+	}
+
+	/// <summary>
+	/// The dialog's parts are its children; hidden together when no request waits.
+	/// </summary>
+	void SetShown(bool shown)
+	{
+		foreach (Transform part in transform) part.gameObject.SetActive(shown);
 	}
 
 	static void SetButton(Button button, Text label, string text)

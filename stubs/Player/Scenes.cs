@@ -21,7 +21,7 @@ namespace StandIn.Player
 
         static void BuildDefaultScene()
         {
-            var game = new GameObject("AlphaGame", typeof(AlphaGame), typeof(InputManager), typeof(UnityEngine.EventSystems.EventSystem)).GetComponent<AlphaGame>();
+            var game = new GameObject("AlphaGame", typeof(AlphaGame), typeof(InputManager), typeof(UnityEngine.EventSystems.EventSystem), typeof(VideoAdManager)).GetComponent<AlphaGame>();
             new GameObject("cloth", typeof(RectTransform), typeof(UnityEngine.UI.Image)).transform.SetParent(game.curtain.transform, false);
             var loader = new GameObject("LoadingController", typeof(RectTransform)).AddComponent<LoadingController>();
             loader.internet = game.internet;
@@ -29,7 +29,8 @@ namespace StandIn.Player
 
         static void BuildMenuScene()
         {
-            new GameObject("Menu", typeof(RectTransform));
+            new GameObject("AlphaMenu", typeof(RectTransform), typeof(AlphaMenu));
+            new GameObject("AlphaPhantasmMediator", typeof(AlphaPhantasmMediator));
         }
 
         /// <summary>Starts the game as the player does: the boot scene, whose BootOnAwake loads scene 0.</summary>

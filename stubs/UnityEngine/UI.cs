@@ -12,8 +12,28 @@ namespace UnityEngine.Events
     [Serializable]
     public abstract class UnityEventBase
     {
+        /// <summary>Calls set in the editor: a method by name on the object at a scene path.</summary>
+        internal readonly List<(string target, string method, object argument)> persistentCalls = new List<(string, string, object)>();
         public void RemoveAllListeners() { Clear(); }
         protected abstract void Clear();
+
+        protected void InvokePersistent(object eventArg)
+        {
+            foreach (var (target, method, argument) in persistentCalls)
+            {
+                var go = UnityEngine.StandIn.Runtime.FindByPath(target);
+                if (go == null) { Debug.LogWarning("UnityEvent target missing: " + target); continue; }
+                foreach (var c in go.GetComponents<Component>())
+                {
+                    var m = c.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                    if (m == null || m.GetParameters().Length > 1) continue;
+                    var ps = m.GetParameters();
+                    object arg = argument ?? eventArg;
+                    m.Invoke(c, ps.Length == 0 ? null : new[] { arg == null ? null : Convert.ChangeType(arg, ps[0].ParameterType) });
+                    break;
+                }
+            }
+        }
     }
 
     [Serializable]
@@ -22,7 +42,7 @@ namespace UnityEngine.Events
         readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction a) { listeners.Add(a); }
         public void RemoveListener(UnityAction a) { listeners.Remove(a); }
-        public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
+        public void Invoke() { foreach (var l in listeners.ToArray()) l(); InvokePersistent(null); }
         protected override void Clear() { listeners.Clear(); }
     }
 
@@ -32,7 +52,7 @@ namespace UnityEngine.Events
         readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> a) { listeners.Add(a); }
         public void RemoveListener(UnityAction<T0> a) { listeners.Remove(a); }
-        public void Invoke(T0 arg) { foreach (var l in listeners.ToArray()) l(arg); }
+        public void Invoke(T0 arg) { foreach (var l in listeners.ToArray()) l(arg); InvokePersistent(arg); }
         protected override void Clear() { listeners.Clear(); }
     }
 

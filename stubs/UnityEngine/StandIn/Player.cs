@@ -119,14 +119,18 @@ namespace UnityEngine.StandIn
             Input.Tap(go.transform.position);
             var button = (UI.Button)go.GetOwnComponent(typeof(UI.Button));
             var toggle = (UI.Toggle)go.GetOwnComponent(typeof(UI.Toggle));
-            if (button != null) { if (button.interactable) button.onClick.Invoke(); }
-            else if (toggle != null) { if (toggle.interactable) toggle.isOn = !toggle.isOn; }
-            else
+            try
             {
-                go.SendMessage("OnMouseDown", SendMessageOptions.DontRequireReceiver);
-                go.SendMessage("OnMouseUpAsButton", SendMessageOptions.DontRequireReceiver);
-                go.SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
+                if (button != null) { if (button.interactable) button.onClick.Invoke(); }
+                else if (toggle != null) { if (toggle.interactable) toggle.isOn = !toggle.isOn; }
+                else
+                {
+                    go.SendMessage("OnMouseDown", SendMessageOptions.DontRequireReceiver);
+                    go.SendMessage("OnMouseUpAsButton", SendMessageOptions.DontRequireReceiver);
+                    go.SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
+                }
             }
+            catch (Exception ex) { Runtime.Report(ex is TargetInvocationException t ? t.InnerException : ex); }
             return true;
         }
 

@@ -144,15 +144,17 @@ namespace UnityEngine.StandIn
                 var child = new GameObject(fieldName, t == typeof(RectTransform) || host.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
                 child.placeholder = true;
                 child.transform.SetParent(host.transform, false);
+                SetActiveFromJson(child, json);
                 if (t == typeof(Transform) || t == typeof(RectTransform)) return child.transform;
-                var c2 = Runtime.AddComponentWith(child, t, json);
-                return c2;
+                return Runtime.AddComponentWith(child, t, json);
             }
             if (t == typeof(GameObject))
             {
                 var go = new GameObject(fieldName);
                 go.placeholder = true;
                 go.transform.SetParent(host.transform, false);
+                SetActiveFromJson(go, json);
+                AddSceneContent(go, json);
                 return go;
             }
             if (typeof(ScriptableObject).IsAssignableFrom(t))
@@ -166,10 +168,48 @@ namespace UnityEngine.StandIn
             return blank;
         }
 
+        /// <summary>What the editor put on an object beyond its fields: "$components" (more
+        /// components, each filled from its own values file) and "$children" (named child objects,
+        /// each an object of the same form).</summary>
+        internal static void AddSceneContent(GameObject go, JsonElement? json)
+        {
+            if (!json.HasValue || json.Value.ValueKind != JsonValueKind.Object) return;
+            if (json.Value.TryGetProperty("$components", out var comps))
+                foreach (var entry in comps.EnumerateArray())
+                {
+                    if (entry.ValueKind == JsonValueKind.String) Runtime.AddComponent(go, FindType(entry.GetString()), true);
+                    else Runtime.AddComponentWith(go, FindType(entry.GetProperty("$type").GetString()), entry);
+                }
+            if (json.Value.TryGetProperty("$children", out var children))
+                foreach (var child in children.EnumerateObject())
+                {
+                    var c = new GameObject(child.Name, go.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
+                    c.transform.SetParent(go.transform, false);
+                    SetActiveFromJson(c, child.Value);
+                    AddSceneContent(c, child.Value);
+                }
+        }
+
+        static Type FindType(string name)
+        {
+            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+                foreach (var t in asm.GetTypes())
+                    if (t.Name == name && typeof(Component).IsAssignableFrom(t)) return t;
+            throw new ArgumentException("No component type " + name);
+        }
+
+        /// <summary>"$active": false in an object's values: the editor saved it inactive.</summary>
+        static void SetActiveFromJson(GameObject go, JsonElement? json)
+        {
+            if (json.HasValue && json.Value.ValueKind == JsonValueKind.Object && json.Value.TryGetProperty("$active", out var a) && a.ValueKind == JsonValueKind.False)
+                go.SetActive(false);
+        }
+
         internal static void FillWith(Component c, JsonElement? json)
         {
-            var own = LoadJson(c.GetType());
-            Fill(c, c.gameObject, json ?? own);
+            var values = json ?? LoadJson(c.GetType());
+            Fill(c, c.gameObject, values);
+            AddSceneContent(c.gameObject, values);
         }
 
         static object FromJson(JsonElement j, Type t, GameObject host, string name, object current)
@@ -180,6 +220,13 @@ namespace UnityEngine.StandIn
             if (t.IsEnum) return j.ValueKind == JsonValueKind.String ? Enum.Parse(t, j.GetString()) : Enum.ToObject(t, j.GetInt32());
             if (t.IsPrimitive) return Convert.ChangeType(j.GetDouble(), t);
             if (t == typeof(decimal)) return j.GetDecimal();
+            if (j.ValueKind == JsonValueKind.String)
+            {
+                // A type the editor shows as text, such as an obscured string: its conversion from string.
+                var convert = t.GetMethods(BindingFlags.Public | BindingFlags.Static)
+                    .FirstOrDefault(m => m.Name == "op_Implicit" && m.ReturnType == t && m.GetParameters()[0].ParameterType == typeof(string));
+                if (convert != null) return convert.Invoke(null, new object[] { j.GetString() });
+            }
             var elem = ElementType(t);
             if (elem != null)
             {
@@ -187,6 +234,14 @@ namespace UnityEngine.StandIn
                 return MakeCollection(t, elem, items);
             }
             if (typeof(Object).IsAssignableFrom(t)) return MakeReference(t, host, name, j);
+            if (typeof(Events.UnityEventBase).IsAssignableFrom(t) && j.TryGetProperty("$calls", out var calls))
+            {
+                var ev = (Events.UnityEventBase)(current ?? Activator.CreateInstance(t, true));
+                foreach (var call in calls.EnumerateArray())
+                    ev.persistentCalls.Add((call.GetProperty("target").GetString(), call.GetProperty("method").GetString(),
+                        call.TryGetProperty("argument", out var a) ? (object)(a.ValueKind == JsonValueKind.String ? a.GetString() : a.GetRawText()) : null));
+                return ev;
+            }
             if (t == typeof(Vector2)) return new Vector2(Num(j, "x"), Num(j, "y"));
             if (t == typeof(Vector3)) return new Vector3(Num(j, "x"), Num(j, "y"), Num(j, "z"));
             if (t == typeof(Color)) return new Color(Num(j, "r"), Num(j, "g"), Num(j, "b"), j.TryGetProperty("a", out _) ? Num(j, "a") : 1f);

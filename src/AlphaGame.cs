@@ -119,10 +119,10 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 		DontDestroyOnLoad(gameObject);
 		Info = new InstanceInfo();
 		Raygunner = new Raygunner();
-		MetaGameService.Load();
 		Breadcrumbs = new BreadcrumbsLog();
 		bearDB = new BearDatabase();
 		bearDB.Init();
+		MetaGameService.Load();
 		PlayfabMediation = new PlayfabMediator();
 		IAP_Managing = new IAP_Manager();
 		lastScreenWidth = Screen.width;

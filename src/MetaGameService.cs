@@ -113,11 +113,30 @@ public class MetaGameService
 	public static void Load()
 	{
 		Instance = new MetaGameService();
+		AlphaGame.Instance.bearDB.BearsUpdated += Instance.UnlockDefaultBears;
 	}
 
 	public static void Unload()
 	{
+		AlphaGame.Instance.bearDB.BearsUpdated -= Instance.UnlockDefaultBears;
 		Instance = null;
+	}
+
+	/// <summary>
+	/// Every player owns the bears the config unlocks by default.
+	/// </summary>
+	void UnlockDefaultBears()
+	{
+		bool added = false;
+		foreach (var def in AlphaGame.Instance.bearDB.AllBearDefs)
+		{
+			if (def.IsUnlockedByDefault && FindExistingUnlockedBear(def) == null)
+			{
+				unlockedBears.Add(new UnlockedBear(def, 1));
+				added = true;
+			}
+		}
+		if (added) ForceSave();
 	}
 
 	public event Action MetaChanged;

@@ -14,6 +14,8 @@ namespace StandIn.Player
         {
             // The project's script execution order: input is ready before anything wakes.
             Runtime.SetExecutionOrder(typeof(InputManager), -100);
+            // The remote file cache hands out its files in its Awake, so it wakes after the views that listen to it.
+            Runtime.SetExecutionOrder(typeof(RemoteFileCacher), 100);
             UnityEngine.StandIn.Player.RegisterScene(0, "DefaultScene", BuildDefaultScene);
             UnityEngine.StandIn.Player.RegisterScene(1, "Menu", BuildMenuScene);
             UnityEngine.StandIn.Player.RegisterScene(-1, Boot, () => new GameObject("Boot", typeof(BootOnAwake)));

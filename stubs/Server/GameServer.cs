@@ -34,8 +34,12 @@ namespace StandIn.Server
             return server;
         }
 
+        /// <summary>The remote config release published on the config host; none (-1) until one is.</summary>
+        public int PublishedConfigVersion { get; set; } = -1;
+
         void MapRoutes()
         {
+            app.MapGet("/config.example/alphabear/header.json", () => Results.Json(new { release_version = PublishedConfigVersion, debug_version = PublishedConfigVersion }));
             const string backend = "/gamebackend.example/ab-server";
             // The connectivity check: an empty answer means online; the Date header carries the time.
             app.MapGet(backend + "/ping", () => Results.Text(""));

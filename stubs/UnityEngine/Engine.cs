@@ -325,7 +325,7 @@ namespace UnityEngine.StandIn
         }
 
         static GameObject prefabs;
-        static Transform PrefabRoot
+        internal static Transform PrefabRoot
         {
             get
             {

@@ -32,7 +32,8 @@ namespace Game.Tests
             string saveID = MetaGameService.Instance.SaveID;
             Assert.Empty(Runtime.Exceptions);
 
-            BootToChapters(data);
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
             Assert.Equal(saveID, MetaGameService.Instance.SaveID);
             Assert.Empty(Runtime.Exceptions);
         }

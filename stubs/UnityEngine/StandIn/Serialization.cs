@@ -122,6 +122,13 @@ namespace UnityEngine.StandIn
             return false;
         }
 
+        /// <summary>A field named for a prefab refers to an asset, kept out of the scene (inactive,
+        /// so it never wakes); any other object is a child of the object that holds the field.</summary>
+        static Transform ParentFor(GameObject host, string fieldName)
+        {
+            return fieldName.EndsWith("prefab", StringComparison.OrdinalIgnoreCase) ? Placeholders.PrefabRoot : host.transform;
+        }
+
         static Object MakeReference(Type t, GameObject host, string fieldName, JsonElement? json = null)
         {
             if (t.IsAbstract || t.IsInterface) return null;
@@ -143,16 +150,16 @@ namespace UnityEngine.StandIn
                 if (depth >= MaxDepth) return null;
                 var child = new GameObject(fieldName, t == typeof(RectTransform) || host.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
                 child.placeholder = true;
-                child.transform.SetParent(host.transform, false);
+                child.transform.SetParent(ParentFor(host, fieldName), false);
                 SetActiveFromJson(child, json);
                 if (t == typeof(Transform) || t == typeof(RectTransform)) return child.transform;
                 return Runtime.AddComponentWith(child, t, json);
             }
             if (t == typeof(GameObject))
             {
-                var go = new GameObject(fieldName);
+                var go = new GameObject(fieldName, host.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
                 go.placeholder = true;
-                go.transform.SetParent(host.transform, false);
+                go.transform.SetParent(ParentFor(host, fieldName), false);
                 SetActiveFromJson(go, json);
                 AddSceneContent(go, json);
                 return go;

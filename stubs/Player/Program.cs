@@ -50,7 +50,7 @@ namespace StandIn.Player
         /// <summary>Each argument is one command with its words, e.g. "tap Menu/Play".</summary>
         static List<string[]> ParseCommands(List<string> args)
         {
-            return args.Select(a => a.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries)).Where(c => c.Length > 0).ToList();
+            return args.Select(a => a.Split(' ', a.StartsWith("type ") ? 3 : 2, StringSplitOptions.RemoveEmptyEntries)).Where(c => c.Length > 0).ToList();
         }
 
         static void RunCommands(List<string[]> commands)

@@ -23,7 +23,7 @@ namespace StandIn.Player
 
         static void BuildDefaultScene()
         {
-            var game = new GameObject("AlphaGame", typeof(AlphaGame), typeof(InputManager), typeof(UnityEngine.EventSystems.EventSystem), typeof(VideoAdManager)).GetComponent<AlphaGame>();
+            var game = new GameObject("AlphaGame", typeof(AlphaGame), typeof(InputManager), typeof(UnityEngine.EventSystems.EventSystem), typeof(VideoAdManager), typeof(SoundManager)).GetComponent<AlphaGame>();
             new GameObject("cloth", typeof(RectTransform), typeof(UnityEngine.UI.Image)).transform.SetParent(game.curtain.transform, false);
             var loader = new GameObject("LoadingController", typeof(RectTransform)).AddComponent<LoadingController>();
             loader.internet = game.internet;

@@ -13,7 +13,7 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         /// <summary>Calls set in the editor: a method by name on the object at a scene path.</summary>
-        internal readonly List<(string target, string method, object argument)> persistentCalls = new List<(string, string, object)>();
+        internal readonly List<(object target, string method, object argument)> persistentCalls = new List<(object, string, object)>();
         public void RemoveAllListeners() { Clear(); }
         protected abstract void Clear();
 
@@ -21,7 +21,7 @@ namespace UnityEngine.Events
         {
             foreach (var (target, method, argument) in persistentCalls)
             {
-                var go = UnityEngine.StandIn.Runtime.FindByPath(target);
+                var go = target as GameObject ?? UnityEngine.StandIn.Runtime.FindByPath((string)target);
                 if (go == null) { Debug.LogWarning("UnityEvent target missing: " + target); continue; }
                 foreach (var c in go.GetComponents<Component>())
                 {

@@ -90,6 +90,13 @@ namespace UnityEngine.StandIn
             if (v is Object o) return map.TryGetValue(o, out var m) ? m : o;
             var t = v.GetType();
             if (t.IsPrimitive || t.IsEnum || v is string || v is Delegate) return v;
+            if (v is Events.UnityEventBase ev)
+            {
+                var copy = (Events.UnityEventBase)Activator.CreateInstance(t, true);
+                foreach (var (target, method, argument) in ev.persistentCalls)
+                    copy.persistentCalls.Add((target is Object o2 && map.TryGetValue(o2, out var m2) ? m2 : target, method, argument));
+                return copy;
+            }
             if (v is Array arr)
             {
                 var na = Array.CreateInstance(t.GetElementType(), arr.Length);

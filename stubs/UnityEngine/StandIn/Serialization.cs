@@ -14,7 +14,7 @@ namespace UnityEngine.StandIn
 {
     public static class Serialization
     {
-        const int MaxDepth = 6;
+        const int MaxDepth = 10;
         static readonly Dictionary<string, JsonElement?> jsonCache = new Dictionary<string, JsonElement?>();
         [ThreadStatic] static int depth;
 
@@ -245,7 +245,7 @@ namespace UnityEngine.StandIn
             {
                 var ev = (Events.UnityEventBase)(current ?? Activator.CreateInstance(t, true));
                 foreach (var call in calls.EnumerateArray())
-                    ev.persistentCalls.Add((call.GetProperty("target").GetString(), call.GetProperty("method").GetString(),
+                    ev.persistentCalls.Add((Target(host, call.GetProperty("target").GetString()), call.GetProperty("method").GetString(),
                         call.TryGetProperty("argument", out var a) ? (object)(a.ValueKind == JsonValueKind.String ? a.GetString() : a.GetRawText()) : null));
                 return ev;
             }
@@ -255,6 +255,14 @@ namespace UnityEngine.StandIn
             var obj = current ?? Activator.CreateInstance(t, true);
             Fill(obj, host, j);
             return obj;
+        }
+
+        /// <summary>"." is the object holding the event, ".." its parent; anything else a scene path.</summary>
+        static object Target(GameObject host, string target)
+        {
+            if (target == ".") return host;
+            if (target == "..") return host.transform.parent.gameObject;
+            return target;
         }
 
         static float Num(JsonElement j, string key) { return j.TryGetProperty(key, out var v) ? v.GetSingle() : 0f; }

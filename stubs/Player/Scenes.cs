@@ -16,6 +16,9 @@ namespace StandIn.Player
             Runtime.SetExecutionOrder(typeof(InputManager), -100);
             // The remote file cache hands out its files in its Awake, so it wakes after the views that listen to it.
             Runtime.SetExecutionOrder(typeof(RemoteFileCacher), 100);
+            // The match and the grass subscribe to the board's events in Start, before the board fills itself in its Start.
+            Runtime.SetExecutionOrder(typeof(AlphaMatch), -50);
+            Runtime.SetExecutionOrder(typeof(AlphaGrass), -50);
             UnityEngine.StandIn.Player.RegisterScene(0, "DefaultScene", BuildDefaultScene);
             UnityEngine.StandIn.Player.RegisterScene(1, "Menu", BuildMenuScene);
             UnityEngine.StandIn.Player.RegisterScene(-1, Boot, () => new GameObject("Boot", typeof(BootOnAwake)));

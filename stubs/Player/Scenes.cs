@@ -34,7 +34,7 @@ namespace StandIn.Player
 
         static void BuildMenuScene()
         {
-            new GameObject("AlphaMenu", typeof(RectTransform), typeof(AlphaMenu));
+            new GameObject("AlphaMenu", typeof(RectTransform), typeof(Canvas), typeof(AlphaMenu));
             new GameObject("AlphaPhantasmMediator", typeof(AlphaPhantasmMediator));
         }
 

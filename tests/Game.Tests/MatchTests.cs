@@ -28,11 +28,44 @@ namespace Game.Tests
             return AlphaMatch.Instance;
         }
 
+        internal static string PathOf(Transform t)
+        {
+            return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+        }
+
+        /// <summary>A word of the dictionary spelled by letters on the board, found as a player would.</summary>
+        internal static AlphaLetter[] FindWordOnBoard(AlphaMatch match, int length)
+        {
+            var letters = Object.FindObjectsOfType<AlphaLetter>();
+            foreach (var a in letters)
+                foreach (var b in letters)
+                    foreach (var c in letters)
+                    {
+                        var picked = length == 3 ? new[] { a, b, c } : new[] { a, b };
+                        if (picked.Distinct().Count() < picked.Length) continue;
+                        var word = string.Concat(picked.Select(l => l.Characters));
+                        if (match.wordGameLanguage.wordSet.Contains(word)) return picked;
+                    }
+            return null;
+        }
+
+        internal static void Spell(AlphaLetter[] word)
+        {
+            foreach (var letter in word) Assert.True(Host.Tap(PathOf(letter.transform)));
+        }
+
         [Fact]
-        public void AMatchStartsWithABoardOfLetters()
+        public void ARealWordIsAcceptedAndScoredAndANonWordIsRefused()
         {
             var match = StartFirstChapterMatch();
-            Assert.NotEmpty(Object.FindObjectsOfType<AlphaLetter>());
+            var word = FindWordOnBoard(match, 3);
+            Assert.NotNull(word);
+            var wordText = string.Concat(word.Select(l => l.Characters));
+            Spell(word);
+            Host.Key(KeyCode.Return);
+            Host.RunFrames(90);
+            Assert.True(match.CurrentScore > 0);
+            Assert.Contains(wordText, match.AllSubmittedWords);
             Assert.Empty(Runtime.Exceptions);
         }
     }

@@ -162,6 +162,8 @@ namespace UnityEngine.StandIn
                 go.transform.SetParent(ParentFor(host, fieldName), false);
                 SetActiveFromJson(go, json);
                 AddSceneContent(go, json);
+                // An object whose components the values list is what it says: no more are added.
+                if (json.HasValue && json.Value.ValueKind == JsonValueKind.Object && json.Value.TryGetProperty("$components", out _)) go.placeholder = false;
                 return go;
             }
             if (typeof(ScriptableObject).IsAssignableFrom(t))

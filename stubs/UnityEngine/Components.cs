@@ -28,12 +28,14 @@ namespace UnityEngine
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
     public class RuntimeAnimatorController : Object { }
 
+    /// <summary>Animations play out at once: the frame a trigger is set the animator is in
+    /// transition; from the next frame on it is at rest, in whatever state the game asks about.</summary>
     public struct AnimatorStateInfo
     {
-        internal string name;
-        public float normalizedTime { get { return 1f; } }
-        public int fullPathHash { get { return (name ?? "").GetHashCode(); } }
-        public bool IsName(string n) { return name == n || ("Base." + name) == n || ("Base Layer." + name) == n; }
+        internal bool atRest;
+        public float normalizedTime { get { return atRest ? 1f : 0f; } }
+        public int fullPathHash { get { return atRest ? 0 : 1; } }
+        public bool IsName(string n) { return atRest; }
     }
 
     /// <summary>Parameters are stored; every state reports finished.</summary>
@@ -45,7 +47,8 @@ namespace UnityEngine
         public float speed = 1f;
         /// <summary>Triggers set and not reset, in order: what the game asked the animation to do.</summary>
         public readonly List<string> Triggers = new List<string>();
-        public void SetTrigger(string n) { parameters[n] = true; Triggers.Add(n); }
+        int lastTriggerFrame = -1;
+        public void SetTrigger(string n) { parameters[n] = true; Triggers.Add(n); lastTriggerFrame = Time.frameCount; }
         public void ResetTrigger(string n) { parameters[n] = false; }
         public void SetBool(string n, bool v) { parameters[n] = v; }
         public bool GetBool(string n) { return parameters.TryGetValue(n, out var v) && v is bool b && b; }
@@ -53,7 +56,7 @@ namespace UnityEngine
         public float GetFloat(string n) { return parameters.TryGetValue(n, out var v) && v is float f ? f : 0f; }
         public void SetInteger(string n, int v) { parameters[n] = v; }
         public int GetInteger(string n) { return parameters.TryGetValue(n, out var v) && v is int i ? i : 0; }
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) { return new AnimatorStateInfo { name = "Static" }; }
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) { return new AnimatorStateInfo { atRest = Time.frameCount > lastTriggerFrame }; }
         public void Play(string state) { }
         public void Rebind() { }
     }

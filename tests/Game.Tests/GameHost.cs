@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using StandIn.Server;
 using UnityEngine;
 using Host = UnityEngine.StandIn.Player;
@@ -36,6 +37,9 @@ namespace Game.Tests
         public static void Boot(string dataFolder = null, bool online = true)
         {
             Host.Reset();
+            // A new process starts with AlphaGame's statics unset: no menu mode, no mode listeners.
+            foreach (var f in typeof(AlphaGame).GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                if (!f.IsInitOnly && !f.IsLiteral) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
             Environment.SetEnvironmentVariable(Application.DataFolderSetting, dataFolder ?? NewDataFolder());
             Environment.SetEnvironmentVariable(WWW.RedirectSetting, online ? ServerUrl : null);
             StandIn.Player.Scenes.Start();

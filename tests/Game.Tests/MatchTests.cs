@@ -28,11 +28,6 @@ namespace Game.Tests
             return AlphaMatch.Instance;
         }
 
-        internal static string PathOf(Transform t)
-        {
-            return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
-        }
-
         /// <summary>A word of the dictionary spelled by letters on the board, found as a player would.</summary>
         internal static AlphaLetter[] FindWordOnBoard(AlphaMatch match, int length)
         {
@@ -49,23 +44,43 @@ namespace Game.Tests
             return null;
         }
 
+        /// <summary>As a player, waits out the board's animations (input is barred during them).</summary>
+        internal static void Settle()
+        {
+            for (int calm = 0, frames = 0; calm < 30; frames++) { Assert.True(frames < 900, "input never settled"); Host.Step(); calm = InputManager.instance.IsInputAllowed ? calm + 1 : 0; }
+        }
+
         internal static void Spell(AlphaLetter[] word)
         {
-            foreach (var letter in word) Assert.True(Host.Tap(PathOf(letter.transform)));
+            foreach (var letter in word) { Assert.True(Host.Tap(letter.gameObject)); Host.Step(); }
         }
 
         [Fact]
-        public void ARealWordIsAcceptedAndScoredAndANonWordIsRefused()
+        public void ANonWordIsRefusedAndARealWordIsAcceptedAndScored()
         {
             var match = StartFirstChapterMatch();
+            Settle();
+            var nonWord = Object.FindObjectsOfType<AlphaLetter>().Where(l => l.IsSelectable)
+                .GroupBy(l => l.Characters).Select(g => g.First()).Take(4).ToArray();
+            while (match.wordGameLanguage.wordSet.Contains(string.Concat(nonWord.Select(l => l.Characters)))) nonWord = nonWord.Take(nonWord.Length - 1).ToArray();
+            Spell(nonWord);
+            Assert.Equal(string.Concat(nonWord.Select(l => l.Characters)), match.inputText.text);
+            Host.Key(KeyCode.Return);
+            Host.RunFrames(10);
+            Assert.Equal(0, match.CurrentScore);
+            Assert.Empty(match.AllSubmittedWords);
+
+            Host.Key(KeyCode.Escape);
+            Settle();
             var word = FindWordOnBoard(match, 3);
             Assert.NotNull(word);
             var wordText = string.Concat(word.Select(l => l.Characters));
             Spell(word);
             Host.Key(KeyCode.Return);
-            Host.RunFrames(90);
+            Settle();
             Assert.True(match.CurrentScore > 0);
-            Assert.Contains(wordText, match.AllSubmittedWords);
+            Assert.Equal(new[] { wordText }, match.AllSubmittedWords);
+            Assert.NotEmpty(Object.FindObjectsOfType<AlphaBear>().Where(b => b.transform.IsChildOf(match.transform)));
             Assert.Empty(Runtime.Exceptions);
         }
     }

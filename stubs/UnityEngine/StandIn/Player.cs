@@ -112,9 +112,10 @@ namespace UnityEngine.StandIn
         public static GameObject Find(string path) { return Runtime.FindByPath(path); }
 
         /// <summary>The user's tap on an object: a Button's onClick, a Toggle flipped, else OnMouseDown then OnMouseUp.</summary>
-        public static bool Tap(string path)
+        public static bool Tap(string path) { return Tap(Find(path)); }
+
+        public static bool Tap(GameObject go)
         {
-            var go = Find(path);
             if (go == null || !go.activeInHierarchy) return false;
             Input.Tap(go.transform.position);
             var button = (UI.Button)go.GetOwnComponent(typeof(UI.Button));

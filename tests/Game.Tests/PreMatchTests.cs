@@ -1,0 +1,47 @@
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Host = UnityEngine.StandIn.Player;
+
+namespace Game.Tests
+{
+    public class PreMatchTests
+    {
+        const string EventButton = "AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Meadow Walk";
+        const string BrownBear = "AlphaMenu/bearSelectionMenu/bearGrid/Happy bears/bearContainer/Bear Brown Bear";
+
+        static bool IsActive(string path) { var go = Host.Find(path); return go != null && go.activeInHierarchy; }
+
+        [Fact]
+        public void PickingABearAndPlayingStartsTheEventsMatchWithThatBearWhoThenNaps()
+        {
+            GameHost.Boot();
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Host.RunFrames(30);
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/chapters"));
+            Host.RunFrames(60);
+            var def = Host.Find(EventButton).GetComponent<GameModeUIController>().ModeDefinition;
+            AlphaMatchDefinition started = null;
+            int exceptionsBeforeMatch = -1;
+            AlphaGame.Instance.StartingMatch += d => { started = d; exceptionsBeforeMatch = Runtime.Exceptions.Count; };
+
+            Assert.True(Host.Tap(EventButton));
+            Assert.True(Host.RunUntil(() => IsActive(BrownBear), 300));
+            Host.RunFrames(10);
+            // A double tap selects the bear; a player command steps a frame after each tap.
+            Assert.True(Host.Tap(BrownBear));
+            Host.Step();
+            Assert.True(Host.Tap(BrownBear));
+            Host.Step();
+            Assert.True(Host.Tap("AlphaMenu/bearSelectionMenu/play"));
+            Assert.True(Host.RunUntil(() => started != null, 300));
+            Assert.Equal(0, exceptionsBeforeMatch);
+
+            Assert.Same(def, started);
+            Assert.Equal("Meadow Walk", started.EventName);
+            Assert.Equal(new[] { "Brown Bear" }, started.SelectedBearNames);
+            var brown = AlphaGame.Instance.bearDB.FindBearDefinitionNamed("Brown Bear");
+            Assert.True(MetaGameService.Instance.FindExistingUnlockedBear(brown).IsSleeping());
+        }
+    }
+}

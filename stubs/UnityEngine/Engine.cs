@@ -309,7 +309,7 @@ namespace UnityEngine.StandIn
                 GameObject go = null;
                 Runtime.BuildDeferred(() =>
                 {
-                    go = new GameObject(name);
+                    go = new GameObject(name, typeof(RectTransform));
                     go.placeholder = true;
                     go.transform.SetParent(PrefabRoot, false);
                     if (type != typeof(GameObject)) go.AddComponent(type);

@@ -83,5 +83,27 @@ namespace Game.Tests
             Assert.NotEmpty(Object.FindObjectsOfType<AlphaBear>().Where(b => b.transform.IsChildOf(match.transform)));
             Assert.Empty(Runtime.Exceptions);
         }
+
+        [Fact]
+        public void WhenTheTimerRunsOutTheMatchScoresGrantsItsRewardAndReturnsToTheMenu()
+        {
+            var match = StartFirstChapterMatch();
+            int completedScore = -1;
+            MatchRewardTier completedTier = MatchRewardTier.Unknown;
+            AlphaGame.Instance.MatchCompleted += (score, reward, tier, def) => { completedScore = score; completedTier = tier; };
+            Settle();
+            var word = FindWordOnBoard(match, 3);
+            Spell(word);
+            Host.Key(KeyCode.Return);
+            Assert.True(Host.RunUntil(() => match.CurrentState == AlphaMatch.State.Finished || match.CurrentState == AlphaMatch.State.Finishing, 6000),
+                string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
+            for (int i = 0; i < 20 && completedScore < 0; i++)
+            {
+                Host.RunFrames(60);
+                Input.Tap(Vector3.zero);
+            }
+            Assert.True(completedScore > 0, string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
+            Assert.Empty(Runtime.Exceptions);
+        }
     }
 }

@@ -148,7 +148,8 @@ namespace UnityEngine.StandIn
                     }
                 }
                 if (depth >= MaxDepth) return null;
-                var child = new GameObject(fieldName, t == typeof(RectTransform) || host.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
+                // Blank objects get a RectTransform, which is also a Transform: UI code casts to it.
+                var child = new GameObject(fieldName, typeof(RectTransform));
                 child.placeholder = true;
                 child.transform.SetParent(ParentFor(host, fieldName), false);
                 SetActiveFromJson(child, json);
@@ -157,7 +158,7 @@ namespace UnityEngine.StandIn
             }
             if (t == typeof(GameObject))
             {
-                var go = new GameObject(fieldName, host.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
+                var go = new GameObject(fieldName, typeof(RectTransform));
                 go.placeholder = true;
                 go.transform.SetParent(ParentFor(host, fieldName), false);
                 SetActiveFromJson(go, json);
@@ -192,7 +193,7 @@ namespace UnityEngine.StandIn
             if (json.Value.TryGetProperty("$children", out var children))
                 foreach (var child in children.EnumerateObject())
                 {
-                    var c = new GameObject(child.Name, go.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
+                    var c = new GameObject(child.Name, typeof(RectTransform));
                     c.transform.SetParent(go.transform, false);
                     SetActiveFromJson(c, child.Value);
                     AddSceneContent(c, child.Value);

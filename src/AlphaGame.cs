@@ -139,7 +139,13 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	/// </summary>
 	void OnLevelWasLoaded(int level)
 	{
-		if (level == 1 && BootingToMenu != null) BootingToMenu();
+		if (level != 1) return;
+		if (BootingToMenu != null) BootingToMenu();
+		// A match left by quitting is resumed: its definition comes from the save.
+		if (persistence.IsSaveGameAvailableForCurrentMatch)
+		{
+			BeginMatch(null);
+		}
 	}
 
 	protected override void OnDestroy()
@@ -258,9 +264,18 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	}
 
 	/// <summary>
-	/// Starts a match of the definition: a saved match of it is resumed, anything else starts fresh.
+	/// Starts a fresh match of the definition, dropping any saved one.
 	/// </summary>
 	public void StartNewMatch(AlphaMatchDefinition def)
+	{
+		persistence.ClearAllSaveGames();
+		BeginMatch(def);
+	}
+
+	/// <summary>
+	/// A null definition resumes the saved match.
+	/// </summary>
+	void BeginMatch(AlphaMatchDefinition def)
 	{
 		if (StartingMatch != null) StartingMatch(def);
 		CurrentMatchID = Guid.NewGuid().ToString("N");

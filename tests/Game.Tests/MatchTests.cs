@@ -105,5 +105,35 @@ namespace Game.Tests
             Assert.True(completedScore > 0, string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
             Assert.Empty(Runtime.Exceptions);
         }
+
+        [Fact]
+        public void AMatchLeftByQuittingResumesWithTheSameBoardScoreAndWordsLessTheTimePenalty()
+        {
+            var data = GameHost.NewDataFolder();
+            var match = StartFirstChapterMatch(data);
+            Settle();
+            Spell(FindWordOnBoard(match, 3));
+            Host.Key(KeyCode.Return);
+            Settle();
+            int score = match.CurrentScore;
+            var words = match.AllSubmittedWords.ToList();
+            var board = string.Join(",", Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(match.transform) && l.IsSelectable).Select(l => l.Tile.x + ":" + l.Tile.y + l.Characters).OrderBy(x => x));
+            float secondsLeft = match.secondsLeft;
+            Host.Quit();
+
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance && AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 3000),
+                string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
+            var resumed = AlphaMatch.Instance;
+            Assert.Equal(score, resumed.CurrentScore);
+            Assert.Equal(words, resumed.AllSubmittedWords.ToList());
+            var resumedBoard = string.Join(",", Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(resumed.transform) && l.IsSelectable).Select(l => l.Tile.x + ":" + l.Tile.y + l.Characters).OrderBy(x => x));
+            // The resumed board holds the saved letters at their cells; the word's used letters,
+            // still leaving the screen when the game was quit, are not part of it.
+            Assert.Subset(board.Split(',').ToHashSet(), resumedBoard.Split(',').ToHashSet());
+            Assert.True(resumedBoard.Split(',').Length >= board.Split(',').Length - 3);
+            Assert.InRange(resumed.secondsLeft, secondsLeft - 6f, secondsLeft - 4f);
+            Assert.Empty(Runtime.Exceptions);
+        }
     }
 }

@@ -103,6 +103,18 @@ namespace Game.Tests
                 Input.Tap(Vector3.zero);
             }
             Assert.True(completedScore > 0, string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
+            Assert.NotEqual(MatchRewardTier.Unknown, completedTier);
+
+            Assert.True(Host.RunUntil(() => match.scoreScreen.continueButtonGroup.GetComponent<UnityEngine.UI.Button>().interactable, 900));
+            Assert.True(Host.Tap(match.scoreScreen.continueButtonGroup.gameObject));
+            EggRewardScreen screen = null;
+            Assert.True(Host.RunUntil(() => (screen = Object.FindObjectOfType<EggRewardScreen>()) != null, 600),
+                string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
+            Host.RunFrames(120);
+            Assert.True(Host.Tap("AlphaMatch/scoreScreen/" + screen.name + "/continueButton"));
+            Assert.True(Host.RunUntil(() => !AlphaMatch.HasInstance, 600));
+            Host.RunFrames(60);
+            Assert.True(AlphaMenu.Instance.modeMenu.IsVisible);
             Assert.Empty(Runtime.Exceptions);
         }
 

@@ -282,7 +282,19 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 		currentMatch = Instantiate(Resources.Load<AlphaMatch>("AlphaMatch"));
 		currentMatch.name = "AlphaMatch";
 		currentMatch.InitMatch(def);
-		if (StartedMatch != null) StartedMatch(currentMatch);
+		if (def != null)
+		{
+			if (StartedMatch != null) StartedMatch(currentMatch);
+			return;
+		}
+		// A resumed match has started once its save is loaded: its definition comes from there.
+		Action started = null;
+		started = () =>
+		{
+			persistence.LoadCompleted -= started;
+			if (StartedMatch != null) StartedMatch(currentMatch);
+		};
+		persistence.LoadCompleted += started;
 	}
 
 	public void TriggerMatchCompleted(int score, MatchRewardsCard.Reward reward, MatchRewardTier tier, AlphaMatchDefinition def)

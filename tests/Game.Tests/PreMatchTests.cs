@@ -12,28 +12,39 @@ namespace Game.Tests
 
         static bool IsActive(string path) { var go = Host.Find(path); return go != null && go.activeInHierarchy; }
 
-        [Fact]
-        public void PickingABearAndPlayingStartsTheEventsMatchWithThatBearWhoThenNaps()
+        /// <summary>The user's taps from boot to a chapter event's bear selection.</summary>
+        internal static AlphaMatchDefinition BootToMeadowWalkBearSelection(string dataFolder = null)
         {
-            GameHost.Boot();
+            GameHost.Boot(dataFolder);
             Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
             Host.RunFrames(30);
             Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/chapters"));
             Host.RunFrames(60);
             var def = Host.Find(EventButton).GetComponent<GameModeUIController>().ModeDefinition;
-            AlphaMatchDefinition started = null;
-            int exceptionsBeforeMatch = -1;
-            AlphaGame.Instance.StartingMatch += d => { started = d; exceptionsBeforeMatch = Runtime.Exceptions.Count; };
-
             Assert.True(Host.Tap(EventButton));
             Assert.True(Host.RunUntil(() => IsActive(BrownBear), 300));
             Host.RunFrames(10);
-            // A double tap selects the bear; a player command steps a frame after each tap.
+            return def;
+        }
+
+        /// <summary>A double tap selects the bear (a player command steps a frame after each tap), then play.</summary>
+        internal static void PickBrownBearAndPlay()
+        {
             Assert.True(Host.Tap(BrownBear));
             Host.Step();
             Assert.True(Host.Tap(BrownBear));
             Host.Step();
             Assert.True(Host.Tap("AlphaMenu/bearSelectionMenu/play"));
+        }
+
+        [Fact]
+        public void PickingABearAndPlayingStartsTheEventsMatchWithThatBearWhoThenNaps()
+        {
+            var def = BootToMeadowWalkBearSelection();
+            AlphaMatchDefinition started = null;
+            int exceptionsBeforeMatch = -1;
+            AlphaGame.Instance.StartingMatch += d => { started = d; exceptionsBeforeMatch = Runtime.Exceptions.Count; };
+            PickBrownBearAndPlay();
             Assert.True(Host.RunUntil(() => started != null, 300));
             Assert.Equal(0, exceptionsBeforeMatch);
 

@@ -146,6 +146,29 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 		{
 			BeginMatch(null);
 		}
+		// A first start plays the tutorial match first.
+		else if (!MetaGameService.Instance.IsTutorialCompleted && events.FindTutorialEvent() != null)
+		{
+			StartNewMatch(CreateMatchDefinition(events.FindTutorialEvent().Event));
+		}
+	}
+
+	/// <summary>
+	/// The definition of an event's match, as its menu button and the pre-match menu fill it.
+	/// </summary>
+	static AlphaMatchDefinition CreateMatchDefinition(MatchEventCard ev)
+	{
+		return new AlphaMatchDefinition
+		{
+			Rules = ev.Rules,
+			EventRarity = ev.Rarity,
+			ID = ev.ID,
+			CoverStarName = ev.BearCoverStar,
+			Rewards = ev.Rewards,
+			BaseScore = ev.BaseScore,
+			EventName = ev.DisplayName,
+			EventDesc = ev.Description
+		};
 	}
 
 	protected override void OnDestroy()

@@ -18,6 +18,43 @@ namespace Game.Tests
             return AlphaMatch.Instance;
         }
 
+        /// <summary>Lets the timer run out, then taps through the score and reward screens to the menu.</summary>
+        internal static void PlayOutToMenu(AlphaMatch match)
+        {
+            bool completed = false;
+            AlphaGame.Instance.MatchCompleted += (score, reward, tier, def) => completed = true;
+            Assert.True(Host.RunUntil(() => match.CurrentState == AlphaMatch.State.Finished || match.CurrentState == AlphaMatch.State.Finishing, 6000));
+            for (int i = 0; i < 20 && !completed; i++)
+            {
+                Host.RunFrames(60);
+                Input.Tap(Vector3.zero);
+            }
+            Assert.True(completed, string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
+            Assert.True(Host.RunUntil(() => match.scoreScreen.continueButtonGroup.GetComponent<UnityEngine.UI.Button>().interactable, 900));
+            Assert.True(Host.Tap(match.scoreScreen.continueButtonGroup.gameObject));
+            EggRewardScreen screen = null;
+            if (Host.RunUntil(() => (screen = Object.FindObjectOfType<EggRewardScreen>()) != null || !AlphaMatch.HasInstance, 600) && screen != null)
+            {
+                Host.RunFrames(120);
+                Assert.True(Host.Tap("AlphaMatch/scoreScreen/" + screen.name + "/continueButton"));
+            }
+            Assert.True(Host.RunUntil(() => !AlphaMatch.HasInstance, 600));
+            Host.RunFrames(60);
+        }
+
+        /// <summary>Boots to the menu: a first start's tutorial match is played out first.</summary>
+        internal static void BootToMenu(string dataFolder = null)
+        {
+            GameHost.Boot(dataFolder);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Host.RunFrames(30);
+            if (AlphaMatch.HasInstance)
+            {
+                Assert.True(Host.RunUntil(() => AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 600));
+                PlayOutToMenu(AlphaMatch.Instance);
+            }
+        }
+
         /// <summary>A word of the dictionary spelled by letters on the board, found as a player would.</summary>
         internal static AlphaLetter[] FindWordOnBoard(AlphaMatch match, int length)
         {
@@ -82,28 +119,11 @@ namespace Game.Tests
             MatchRewardTier completedTier = MatchRewardTier.Unknown;
             AlphaGame.Instance.MatchCompleted += (score, reward, tier, def) => { completedScore = score; completedTier = tier; };
             Settle();
-            var word = FindWordOnBoard(match, 3);
-            Spell(word);
+            Spell(FindWordOnBoard(match, 3));
             Host.Key(KeyCode.Return);
-            Assert.True(Host.RunUntil(() => match.CurrentState == AlphaMatch.State.Finished || match.CurrentState == AlphaMatch.State.Finishing, 6000),
-                string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
-            for (int i = 0; i < 20 && completedScore < 0; i++)
-            {
-                Host.RunFrames(60);
-                Input.Tap(Vector3.zero);
-            }
-            Assert.True(completedScore > 0, string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
+            PlayOutToMenu(match);
+            Assert.True(completedScore > 0);
             Assert.NotEqual(MatchRewardTier.Unknown, completedTier);
-
-            Assert.True(Host.RunUntil(() => match.scoreScreen.continueButtonGroup.GetComponent<UnityEngine.UI.Button>().interactable, 900));
-            Assert.True(Host.Tap(match.scoreScreen.continueButtonGroup.gameObject));
-            EggRewardScreen screen = null;
-            Assert.True(Host.RunUntil(() => (screen = Object.FindObjectOfType<EggRewardScreen>()) != null, 600),
-                string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
-            Host.RunFrames(120);
-            Assert.True(Host.Tap("AlphaMatch/scoreScreen/" + screen.name + "/continueButton"));
-            Assert.True(Host.RunUntil(() => !AlphaMatch.HasInstance, 600));
-            Host.RunFrames(60);
             Assert.True(AlphaMenu.Instance.modeMenu.IsVisible);
             Assert.Empty(Runtime.Exceptions);
         }
@@ -135,6 +155,35 @@ namespace Game.Tests
             Assert.Subset(board.Split(',').ToHashSet(), resumedBoard.Split(',').ToHashSet());
             Assert.True(resumedBoard.Split(',').Length >= board.Split(',').Length - 3);
             Assert.InRange(resumed.secondsLeft, secondsLeft - 6f, secondsLeft - 4f);
+            Assert.Empty(Runtime.Exceptions);
+        }
+
+        [Fact]
+        public void AFirstStartPlaysTheTutorialBoardOnceStepByStep()
+        {
+            var data = GameHost.NewDataFolder();
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance && AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 3000));
+            var match = AlphaMatch.Instance;
+            Assert.True(match.MatchDefinition.IsTutorial);
+            var steps = new System.Collections.Generic.List<string>();
+            AlphaGame.Instance.ReachedTutorialStep += (step, name, last) => steps.Add(name);
+            Settle();
+            var letters = Object.FindObjectsOfType<AlphaLetter>();
+            var h = letters.Single(l => l.Tile.x == -1 && l.Tile.y == 0);
+            var i = letters.Single(l => l.Tile.x == 1 && l.Tile.y == 0);
+            Assert.Equal("hi", h.Characters + i.Characters);
+            Spell(new[] { h, i });
+            Host.Key(KeyCode.Return);
+            Settle();
+            Assert.Equal(new[] { "spell-big" }, steps);
+            PlayOutToMenu(match);
+            Assert.True(MetaGameService.Instance.IsTutorialCompleted);
+
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Host.RunFrames(60);
+            Assert.False(AlphaMatch.HasInstance);
             Assert.Empty(Runtime.Exceptions);
         }
     }

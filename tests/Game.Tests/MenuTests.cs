@@ -10,9 +10,7 @@ namespace Game.Tests
     {
         static void BootToChapters(string dataFolder)
         {
-            GameHost.Boot(dataFolder);
-            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
-            Host.RunFrames(30);
+            MatchTests.BootToMenu(dataFolder);
             Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/chapters"));
             Host.RunFrames(60);
         }

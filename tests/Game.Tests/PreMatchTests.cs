@@ -15,9 +15,7 @@ namespace Game.Tests
         /// <summary>The user's taps from boot to a chapter event's bear selection.</summary>
         internal static AlphaMatchDefinition BootToMeadowWalkBearSelection(string dataFolder = null)
         {
-            GameHost.Boot(dataFolder);
-            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
-            Host.RunFrames(30);
+            MatchTests.BootToMenu(dataFolder);
             Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/chapters"));
             Host.RunFrames(60);
             var def = Host.Find(EventButton).GetComponent<GameModeUIController>().ModeDefinition;

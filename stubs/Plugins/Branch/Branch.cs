@@ -41,8 +41,6 @@ public static class Branch
     static BranchCallbackWithParams sessionCallback;
     static string identity;
     static string pendingOpen;
-    static readonly List<Action> pending = new List<Action>();
-    static bool hooked;
 
     /// <summary>Starts the session. The callback hears the open that started it: the link given to
     /// OpenLink before this call, if any, else an open with no link ("+clicked_branch_link" false);
@@ -127,20 +125,6 @@ public static class Branch
     static string Folder { get { var d = Path.Combine(Application.persistentDataPath, "branch"); Directory.CreateDirectory(d); return d; } }
     static string InstallMarker { get { return Path.Combine(Folder, "installed"); } }
 
-    static void Later(Action answer)
-    {
-        if (!hooked) { hooked = true; Frame.EndOfFrame += Flush; }
-        pending.Add(answer);
-    }
+    static void Later(Action answer) { Frame.Later(answer); }
 
-    static void Flush()
-    {
-        var now = pending.ToList();
-        pending.Clear();
-        foreach (var answer in now)
-        {
-            try { answer(); }
-            catch (Exception ex) { Runtime.Report(ex); }
-        }
-    }
 }

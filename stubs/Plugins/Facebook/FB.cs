@@ -47,8 +47,6 @@ namespace Facebook.Unity
         }
 
         static readonly JsonSerializerOptions json = new JsonSerializerOptions { IncludeFields = true };
-        static readonly List<Action> pending = new List<Action>();
-        static bool hooked;
         static Session session;
         static int posts;
 
@@ -265,21 +263,7 @@ namespace Facebook.Unity
         static string SessionFile { get { return Path.Combine(Folder, "session.json"); } }
         static string PhotoFolder { get { var d = Path.Combine(Folder, "photos"); Directory.CreateDirectory(d); return d; } }
 
-        static void Later(Action answer)
-        {
-            if (!hooked) { hooked = true; Frame.EndOfFrame += Flush; }
-            pending.Add(answer);
-        }
+        static void Later(Action answer) { Frame.Later(answer); }
 
-        static void Flush()
-        {
-            var now = pending.ToList();
-            pending.Clear();
-            foreach (var answer in now)
-            {
-                try { answer(); }
-                catch (Exception ex) { Runtime.Report(ex); }
-            }
-        }
     }
 }

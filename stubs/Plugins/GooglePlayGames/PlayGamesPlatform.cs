@@ -98,27 +98,9 @@ namespace GooglePlayGames
     /// <summary>Delivers SDK callbacks on the main loop at the end of the frame, as the SDK answers later rather than inside the call.</summary>
     internal static class Callbacks
     {
-        static readonly List<Action> s_pending = new List<Action>();
-        static bool s_hooked;
-
         internal static void Post<T>(Action<T> callback, T arg) { if (callback != null) Post(() => callback(arg)); }
         internal static void Post<T1, T2>(Action<T1, T2> callback, T1 a, T2 b) { if (callback != null) Post(() => callback(a, b)); }
 
-        internal static void Post(Action action)
-        {
-            s_pending.Add(action);
-            if (!s_hooked) { s_hooked = true; Frame.EndOfFrame += Run; }
-        }
-
-        static void Run()
-        {
-            var batch = s_pending.ToArray();
-            s_pending.Clear();
-            foreach (var action in batch)
-            {
-                try { action(); }
-                catch (Exception ex) { Runtime.Report(ex); }
-            }
-        }
+        internal static void Post(Action action) { Frame.Later(action); }
     }
 }

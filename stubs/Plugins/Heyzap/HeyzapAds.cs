@@ -31,8 +31,6 @@ namespace Heyzap
         const string Tag = "default";
         static AdDisplayListener listener;
         static bool fetched;
-        static readonly List<Action> pending = new List<Action>();
-        static bool hooked;
 
         public static void SetDisplayListener(AdDisplayListener displayListener) { listener = displayListener; }
 
@@ -62,17 +60,7 @@ namespace Heyzap
             catch (Exception ex) { Runtime.Report(ex); }
         }
 
-        static void Later(Action answer)
-        {
-            if (!hooked) { hooked = true; Frame.EndOfFrame += Flush; }
-            pending.Add(answer);
-        }
+        static void Later(Action answer) { Frame.Later(answer); }
 
-        static void Flush()
-        {
-            var now = pending.ToList();
-            pending.Clear();
-            foreach (var answer in now) answer();
-        }
     }
 }

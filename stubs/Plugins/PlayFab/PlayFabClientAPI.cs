@@ -46,8 +46,6 @@ namespace PlayFab
     /// request when it answers.</summary>
     public static class PlayFabClientAPI
     {
-        static readonly List<Action> pending = new List<Action>();
-        static bool hooked;
         static string loggedInPlayerId;
         static string loggedInTitleId;
 
@@ -164,24 +162,12 @@ namespace PlayFab
 
         static void Call<TResult>(object request, Action<TResult> onResult, Action<PlayFabError> onError, Func<object> serve)
         {
-            if (!hooked) { hooked = true; Frame.EndOfFrame += Flush; }
-            pending.Add(() =>
+            Frame.Later(() =>
             {
                 object answer = request == null ? Fail(PlayFabErrorCode.InvalidParams, "Invalid input parameters", "request", "The request is required.") : serve();
                 if (answer is PlayFabError error) onError?.Invoke(error);
                 else onResult?.Invoke((TResult)answer);
             });
-        }
-
-        static void Flush()
-        {
-            var now = pending.ToList();
-            pending.Clear();
-            foreach (var answer in now)
-            {
-                try { answer(); }
-                catch (Exception ex) { Runtime.Report(ex); }
-            }
         }
 
         static PlayFabError NotLoggedIn() { return Fail(PlayFabErrorCode.NotAuthenticated, "Must be logged in to call this method", status: 401); }

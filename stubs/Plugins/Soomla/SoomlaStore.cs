@@ -21,24 +21,8 @@ namespace Soomla.Store
         public static event Action<bool> OnRestoreTransactionsFinished;
         public static event Action<string> OnUnexpectedErrorInStore;
 
-        static readonly List<Action> pending = new List<Action>();
-        static bool hooked;
 
-        static void Later(Action raise)
-        {
-            if (!hooked) { hooked = true; Frame.EndOfFrame += Flush; }
-            pending.Add(raise);
-        }
-        static void Flush()
-        {
-            var now = pending.ToList();
-            pending.Clear();
-            foreach (var raise in now)
-            {
-                try { raise(); }
-                catch (Exception ex) { Runtime.Report(ex); }
-            }
-        }
+        static void Later(Action raise) { Frame.Later(raise); }
 
         internal static void StoreInitialized() { Later(() => OnSoomlaStoreInitialized?.Invoke()); }
         internal static void MarketItemsRefreshFinished(Func<List<MarketItem>> items) { Later(() => OnMarketItemsRefreshFinished?.Invoke(items())); }

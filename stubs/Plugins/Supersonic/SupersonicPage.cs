@@ -17,8 +17,6 @@ namespace Supersonic
     {
         static string target;
         static int offers;
-        static readonly List<Action> pending = new List<Action>();
-        static bool hooked;
 
         /// <summary>Runs the page function; false when it is not one of the ad SDK's.</summary>
         public static bool ExternalCall(string functionName, params object[] args)
@@ -55,21 +53,7 @@ namespace Supersonic
             receiver.SendMessage(message, arg, SendMessageOptions.DontRequireReceiver);
         }
 
-        static void Later(Action answer)
-        {
-            if (!hooked) { hooked = true; Frame.EndOfFrame += Flush; }
-            pending.Add(answer);
-        }
+        static void Later(Action answer) { Frame.Later(answer); }
 
-        static void Flush()
-        {
-            var now = pending.ToList();
-            pending.Clear();
-            foreach (var answer in now)
-            {
-                try { answer(); }
-                catch (Exception ex) { Runtime.Report(ex); }
-            }
-        }
     }
 }

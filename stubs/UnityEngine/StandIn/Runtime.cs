@@ -315,6 +315,7 @@ namespace UnityEngine.StandIn
             roots.Clear(); behaviours.Clear(); destroyQueue.Clear(); delayedDestroys.Clear(); invokes.Clear();
             Exceptions.Clear();
             Coroutines.Clear();
+            Frame.Clear();
             Time.Reset();
             Input.Reset();
             PlayerPrefs.Reload();
@@ -324,7 +325,25 @@ namespace UnityEngine.StandIn
     /// <summary>Frame-level hooks for the plugin replacements (tweens) that run on simulated time.</summary>
     public static class Frame
     {
+        static readonly List<Action> later = new List<Action>();
         public static event Action EndOfFrame;
-        internal static void RaiseEndOfFrame() { EndOfFrame?.Invoke(); }
+
+        /// <summary>Runs an answer at the end of this frame, as an SDK's callback arrives; an
+        /// answer given from inside another runs a frame later.</summary>
+        public static void Later(Action answer) { later.Add(answer); }
+
+        internal static void RaiseEndOfFrame()
+        {
+            EndOfFrame?.Invoke();
+            var now = later.ToList();
+            later.Clear();
+            foreach (var answer in now)
+            {
+                try { answer(); }
+                catch (Exception ex) { Runtime.Report(ex); }
+            }
+        }
+
+        internal static void Clear() { later.Clear(); }
     }
 }

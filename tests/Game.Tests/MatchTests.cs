@@ -102,10 +102,14 @@ namespace Game.Tests
             var word = FindWordOnBoard(match, 3);
             Assert.NotNull(word);
             var wordText = string.Concat(word.Select(l => l.Characters));
+            var bystander = Object.FindObjectsOfType<AlphaLetter>().First(l => l.IsSelectable && !word.Contains(l) && l.TurnsToLive > 1);
+            int turnsToLive = bystander.TurnsToLive;
             Spell(word);
             Host.Key(KeyCode.Return);
             Settle();
             Assert.True(match.CurrentScore > 0);
+            // An unused letter ages a turn with each word: it counts down towards a rock.
+            Assert.Equal(turnsToLive - 1, bystander.TurnsToLive);
             Assert.Equal(new[] { wordText }, match.AllSubmittedWords);
             Assert.NotEmpty(Object.FindObjectsOfType<AlphaBear>().Where(b => b.transform.IsChildOf(match.transform)));
             Assert.Empty(Runtime.Exceptions);

@@ -68,7 +68,7 @@ namespace Game.Tests
                         var word = string.Concat(picked.Select(l => l.Characters));
                         if (match.wordGameLanguage.wordSet.Contains(word)) return picked;
                     }
-            return null;
+            return length > 2 ? FindWordOnBoard(match, length - 1) : null;
         }
 
         /// <summary>As a player, waits out the board's animations (input is barred during them).</summary>

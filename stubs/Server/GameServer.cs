@@ -39,7 +39,7 @@ namespace StandIn.Server
 
         void MapRoutes()
         {
-            app.MapGet("/config.example/alphabear/header.json", () => Results.Json(new { release_version = PublishedConfigVersion, debug_version = PublishedConfigVersion }));
+            app.MapGet("/config.example/wordgame/header.json", () => Results.Json(new { release_version = PublishedConfigVersion, debug_version = PublishedConfigVersion }));
             const string backend = "/gamebackend.example/ab-server";
             // The connectivity check: an empty answer means online; the Date header carries the time.
             app.MapGet(backend + "/ping", () => Results.Text(""));

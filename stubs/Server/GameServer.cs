@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 
 namespace StandIn.Server
 {
-    public sealed class GameServer : IAsyncDisposable
+    public sealed partial class GameServer : IAsyncDisposable
     {
         readonly WebApplication app;
 
@@ -26,9 +26,12 @@ namespace StandIn.Server
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
             builder.WebHost.UseUrls("http://127.0.0.1:0");
+            // Telemetry GETs carry a whole event (an error's stack trace too) in their query.
+            builder.WebHost.ConfigureKestrel(o => { o.Limits.MaxRequestLineSize = 1 << 20; o.Limits.MaxRequestHeadersTotalSize = 1 << 20; });
             var app = builder.Build();
             var server = new GameServer(app);
             server.MapRoutes();
+            server.MapServiceRoutes();
             await app.StartAsync();
             server.Url = app.Urls is System.Collections.Generic.ICollection<string> urls ? System.Linq.Enumerable.First(urls) : null;
             return server;
@@ -44,7 +47,7 @@ namespace StandIn.Server
             // The connectivity check: an empty answer means online; the Date header carries the time.
             app.MapGet(backend + "/ping", () => Results.Text(""));
             app.MapGet("/gamebackend.example/ping", () => Results.Text(""));
-            app.MapGet(backend + "/time", () => Results.Json(new { time = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture) }));
+            app.MapGet(backend + "/time", () => Results.Json(new { time = Now.ToString("o", CultureInfo.InvariantCulture) }));
         }
 
         public async ValueTask DisposeAsync()

@@ -246,7 +246,7 @@ public class RemoteFileCacher : MonoBehaviour
 		if (candidateCaches.Count > 0)
 		{
 			// Outside the idle menu, swapping content waits until the curtain hides the screen.
-			if (!SingletonBehaviour<AlphaMenu>.Instance.IsIdleInMenu)
+			if (!SingletonBehaviour<AlphaMenu>.HasInstance || !SingletonBehaviour<AlphaMenu>.Instance.IsIdleInMenu)
 			{
 				while (!SingletonBehaviour<AlphaGame>.Instance.curtain.IsCurtainFullyDown)
 					yield return null;

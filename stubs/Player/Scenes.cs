@@ -30,6 +30,7 @@ namespace StandIn.Player
             new GameObject("cloth", typeof(RectTransform), typeof(UnityEngine.UI.Image)).transform.SetParent(game.curtain.transform, false);
             var loader = new GameObject("LoadingController", typeof(RectTransform)).AddComponent<LoadingController>();
             loader.internet = game.internet;
+            new GameObject("Phantasm", typeof(Phantasm));
             new GameObject("forceUpdate", typeof(RectTransform), typeof(ForceUpdate));
         }
 

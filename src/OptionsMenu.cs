@@ -41,10 +41,17 @@ public class OptionsMenu : MonoBehaviour
 		AudioListener.volume = isOn ? 1f : 0f;
 	}
 
+	/// <summary>
+	/// Posts the log first (LogWatcher), so the mail carries its link when the post succeeded.
+	/// </summary>
 	void AskForSupport()
 	{
-		string subject = WWW.EscapeURL("Support request " + AlphaGame.Instance.Info.UserID);
-		Application.OpenURL("mailto:" + supportAddress + "?subject=" + subject);
-		if (AskedForSupport != null) AskedForSupport(SupportRequest.Email);
+		AlphaGame.Instance.Logger.CreateLogPost(logURL =>
+		{
+			string subject = WWW.EscapeURL("Support request " + AlphaGame.Instance.Info.UserID);
+			string body = logURL == null ? "" : "&body=" + WWW.EscapeURL("Log: " + logURL);
+			Application.OpenURL("mailto:" + supportAddress + "?subject=" + subject + body);
+			if (AskedForSupport != null) AskedForSupport(SupportRequest.Email);
+		});
 	}
 }

@@ -17,14 +17,16 @@ namespace Game.Tests
 
         static GameHost() { Environment.SetEnvironmentVariable("GAME_QUIET", "1"); }
 
-        public static string ServerUrl
+        public static GameServer Server
         {
             get
             {
                 if (server == null) server = GameServer.StartAsync().GetAwaiter().GetResult();
-                return server.Url;
+                return server;
             }
         }
+
+        public static string ServerUrl { get { return Server.Url; } }
 
         public static string NewDataFolder()
         {
@@ -40,6 +42,11 @@ namespace Game.Tests
             // A new process starts with AlphaGame's statics unset: no menu mode, no mode listeners.
             foreach (var f in typeof(AlphaGame).GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 if (!f.IsInitOnly && !f.IsLiteral) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+            // Nor has it a server time yet, nor telemetry in flight.
+            const BindingFlags statics = BindingFlags.Static | BindingFlags.NonPublic;
+            typeof(InternetConnectionMonitor).GetField("s_lastServerTime", statics).SetValue(null, DateTime.MinValue);
+            typeof(InternetConnectionMonitor).GetField("s_secondsAheadOfServer", statics).SetValue(null, double.MinValue);
+            typeof(Phantasm).GetField("m_activeRequests", statics).SetValue(null, new System.Collections.Generic.HashSet<string>());
             Environment.SetEnvironmentVariable(Application.DataFolderSetting, dataFolder ?? NewDataFolder());
             Environment.SetEnvironmentVariable(WWW.RedirectSetting, online ? ServerUrl : null);
             StandIn.Player.Scenes.Start();

@@ -307,6 +307,9 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 		currentMatch.InitMatch(def);
 		if (def != null)
 		{
+			// The entry cost held in escrow is spent once the match is on, and the start counted.
+			MetaGameService.Instance.CommitPreMatchEscrow();
+			MetaGameService.Instance.RecordMatchStarted(StatsModeOf(CurrentMenuMode));
 			if (StartedMatch != null) StartedMatch(currentMatch);
 			return;
 		}
@@ -323,7 +326,23 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	public void TriggerMatchCompleted(int score, MatchRewardsCard.Reward reward, MatchRewardTier tier, AlphaMatchDefinition def)
 	{
 		persistence.ClearAllSaveGames();
+		// Recorded before the listeners run, so the events view reads the new score and unlocks.
+		var meta = MetaGameService.Instance;
+		bool coverStar = reward != null && reward.IsBearReward && reward.Bear == def.CoverStarName;
+		meta.LocalLeaderboards.RecordHighScore(def.ID, new LocalLeaderboards.Entry { Score = score, SavedTier = tier }, coverStar ? LeaderboardRewardType.CoverStar : LeaderboardRewardType.NA);
+		meta.RecordMatchCompleted(def.ID, StatsModeOf(CurrentMenuMode), score);
 		if (MatchCompleted != null) MatchCompleted(score, reward, tier, def);
+	}
+
+	static MetaGameService.StatsMode StatsModeOf(MenuMode mode)
+	{
+		switch (mode)
+		{
+			case MenuMode.Competitive: case MenuMode.NewCompetitive: return MetaGameService.StatsMode.Competitive;
+			case MenuMode.Special: return MetaGameService.StatsMode.Special;
+			case MenuMode.Treasure: return MetaGameService.StatsMode.Treasure;
+			default: return MetaGameService.StatsMode.Chapter;
+		}
 	}
 
 	public void TriggerReachedTutorialStep(int step, string stepName, int lastStep)

@@ -5,7 +5,7 @@ public partial class LocalLeaderboards
 {
 	public class Entry
 	{
-		public static readonly Entry Invalid = new Entry { Score = -1 };
+		internal static readonly Entry Invalid = new Entry { Score = -1 };
 
 		/// <summary>
 		/// Zero counts as invalid too, so a score of 0 is never stored as a best.

@@ -48,7 +48,13 @@ namespace UnityEngine
         /// <summary>Triggers set and not reset, in order: what the game asked the animation to do.</summary>
         public readonly List<string> Triggers = new List<string>();
         int lastTriggerFrame = -1;
-        public void SetTrigger(string n) { parameters[n] = true; Triggers.Add(n); lastTriggerFrame = Time.frameCount; }
+        public void SetTrigger(string n)
+        {
+            parameters[n] = true; Triggers.Add(n); lastTriggerFrame = Time.frameCount;
+            // A dialog's show state makes its CanvasGroup interactable and its hide state not, as its clips do.
+            var group = n == "on-show" || n == "on-hide" ? GetComponent<CanvasGroup>() : null;
+            if (group != null) group.interactable = n == "on-show";
+        }
         public void ResetTrigger(string n) { parameters[n] = false; }
         public void SetBool(string n, bool v) { parameters[n] = v; }
         public bool GetBool(string n) { return parameters.TryGetValue(n, out var v) && v is bool b && b; }

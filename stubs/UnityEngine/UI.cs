@@ -181,6 +181,11 @@ namespace UnityEngine.UI
         public OnChangeEvent onValueChanged = new OnChangeEvent();
         public string text { get { return m_Text; } set { m_Text = value ?? ""; onValueChanged.Invoke(m_Text); } }
     }
+
+    public class CanvasScaler : UIBehaviour
+    {
+        public float matchWidthOrHeight;
+    }
 }
 
 namespace UnityEngine

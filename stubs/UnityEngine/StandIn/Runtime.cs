@@ -56,8 +56,13 @@ namespace UnityEngine.StandIn
                       ?? roots.FirstOrDefault(r => !r.destroyed && r.name == parts[0]);
             for (int i = 1; cur != null && i < parts.Length; i++)
             {
-                var kids = cur.transform.children.Where(c => c.name == parts[i]).ToList();
-                cur = (kids.FirstOrDefault(c => c.gameObject.activeInHierarchy) ?? kids.FirstOrDefault())?.gameObject;
+                // "name#n": the n-th active child of that name, where several share it.
+                var name = parts[i];
+                int hash = name.LastIndexOf('#'), nth = 0;
+                if (hash > 0 && int.TryParse(name.Substring(hash + 1), out nth)) name = name.Substring(0, hash);
+                var kids = cur.transform.children.Where(c => c.name == name).ToList();
+                cur = (nth > 0 ? kids.Where(c => c.gameObject.activeInHierarchy).ElementAtOrDefault(nth - 1)
+                    : kids.FirstOrDefault(c => c.gameObject.activeInHierarchy) ?? kids.FirstOrDefault())?.gameObject;
             }
             return cur;
         }

@@ -178,12 +178,13 @@ namespace UnityEngine.StandIn
             return blank;
         }
 
-        /// <summary>What the editor put on an object beyond its fields: "$components" (more
+        /// <summary>What the editor put on an object beyond its fields: "$tag", "$components" (more
         /// components, each filled from its own values file) and "$children" (named child objects,
         /// each an object of the same form).</summary>
         internal static void AddSceneContent(GameObject go, JsonElement? json)
         {
             if (!json.HasValue || json.Value.ValueKind != JsonValueKind.Object) return;
+            if (json.Value.TryGetProperty("$tag", out var tag)) go.tag = tag.GetString();
             if (json.Value.TryGetProperty("$components", out var comps))
                 foreach (var entry in comps.EnumerateArray())
                 {

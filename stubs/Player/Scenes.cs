@@ -36,6 +36,7 @@ namespace StandIn.Player
         {
             new GameObject("AlphaMenu", typeof(RectTransform), typeof(Canvas), typeof(AlphaMenu));
             new GameObject("AlphaPhantasmMediator", typeof(AlphaPhantasmMediator));
+            new GameObject("CheatMenu", typeof(RectTransform), typeof(CheatMenu));
         }
 
         /// <summary>Starts the game as the player does: the boot scene, whose BootOnAwake loads scene 0.</summary>

@@ -225,7 +225,7 @@ namespace UnityEngine.StandIn
             Input.BeginFrame();
             var snapshot = behaviours.OrderBy(ExecutionOrder).ToList();
             foreach (var mb in snapshot)
-                if (!mb.destroyed && !mb.started && mb.isActiveAndEnabled && mb.awoken) { mb.started = true; Call(mb, "Start"); }
+                if (!mb.destroyed && !mb.started && mb.isActiveAndEnabled && mb.awoken && !IsBeingDestroyed(mb)) { mb.started = true; Call(mb, "Start"); }
             foreach (var mb in snapshot)
                 if (!mb.destroyed && mb.started && mb.isActiveAndEnabled) Call(mb, "Update");
             RunInvokes();
@@ -237,6 +237,13 @@ namespace UnityEngine.StandIn
             for (int i = delayedDestroys.Count - 1; i >= 0; i--)
                 if (delayedDestroys[i].at <= Time.time) { QueueDestroy(delayedDestroys[i].obj); delayedDestroys.RemoveAt(i); }
             FlushDestroys();
+        }
+
+        /// <summary>As in Unity, an object destroyed before its first frame (in Awake) never starts.</summary>
+        static bool IsBeingDestroyed(Component c)
+        {
+            for (var t = c.transform; t != null; t = t.parent) if (destroyQueue.Contains(t.gameObject)) return true;
+            return destroyQueue.Contains(c);
         }
 
         internal static void DestroyAfter(Object o, float delay) { delayedDestroys.Add((o, Time.time + delay)); }

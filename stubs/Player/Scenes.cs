@@ -32,6 +32,7 @@ namespace StandIn.Player
             loader.internet = game.internet;
             new GameObject("Phantasm", typeof(Phantasm));
             new GameObject("forceUpdate", typeof(RectTransform), typeof(ForceUpdate));
+            new GameObject("alwaysOnline", typeof(RectTransform), typeof(AlwaysOnline));
         }
 
         static void BuildMenuScene()

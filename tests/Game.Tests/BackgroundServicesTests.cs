@@ -1,4 +1,5 @@
 using System;
+using Object = UnityEngine.Object;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -36,6 +37,7 @@ namespace Game.Tests
                 Assert.False(AlphaGame.Instance.IsHandbrakeEnabled);
                 Assert.True(Host.RunUntil(() => label() == "Go to Play Store", 1500));
                 Assert.True(AlphaGame.Instance.IsHandbrakeEnabled);
+                Assert.True(Host.Find("forceUpdate").GetComponent<GenericDialog>().IsVisible);
                 Assert.True(Host.Tap("forceUpdate/button"));
                 Assert.Equal("market://details?id=com.veldenia.alphabear", Application.OpenedURLs.Last());
             }
@@ -65,6 +67,28 @@ namespace Game.Tests
                 Assert.StartsWith("Clock error", Host.Find("AlphaMenu/dialog/messageLabel").GetComponent<UnityEngine.UI.Text>().text);
             }
             finally { GameHost.Server.ClockOffset = TimeSpan.Zero; }
+        }
+
+        [Fact]
+        public void OfflinePlayIsRefusedBeforeAFinishedMatchAndOffersTheOfflineEventsAfter()
+        {
+            var data = GameHost.NewDataFolder();
+            GameHost.Boot(data, online: false);
+            Host.RunFrames(600);
+            Assert.True(Object.FindObjectOfType<LoadingController>().noInternet.activeSelf);
+
+            MatchTests.BootToMenu(data);
+            GameHost.Boot(data, online: false);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Host.RunFrames(30);
+            Assert.Equal(MenuMode.Offline, AlphaGame.CurrentMenuMode);
+            var buttons = Object.FindObjectsOfType<GameModeUIController>();
+            Assert.NotEmpty(buttons);
+            Assert.All(buttons, b => Assert.True(b.eventInstance.Event.Rules.OfflineModeOnly));
+            Assert.False(Host.Find("AlphaMenu/modeMenu/chaptersMenu/back").activeSelf);
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Rainy Day"));
+            Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance && AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 600));
+            Assert.True(AlphaMatch.Instance.MatchDefinition.Rules.OfflineModeOnly);
         }
 
         [Fact]

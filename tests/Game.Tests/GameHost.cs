@@ -42,11 +42,12 @@ namespace Game.Tests
             // A new process starts with AlphaGame's statics unset: no menu mode, no mode listeners.
             foreach (var f in typeof(AlphaGame).GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 if (!f.IsInitOnly && !f.IsLiteral) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-            // Nor has it a server time yet, nor telemetry in flight.
+            // Nor has it a server time yet, nor telemetry in flight, nor pop-ups waiting.
             const BindingFlags statics = BindingFlags.Static | BindingFlags.NonPublic;
             typeof(InternetConnectionMonitor).GetField("s_lastServerTime", statics).SetValue(null, DateTime.MinValue);
             typeof(InternetConnectionMonitor).GetField("s_secondsAheadOfServer", statics).SetValue(null, double.MinValue);
             typeof(Phantasm).GetField("m_activeRequests", statics).SetValue(null, new System.Collections.Generic.HashSet<string>());
+            ((System.Collections.IList)typeof(PopUpDialogRequest).GetField("s_pending", statics).GetValue(null)).Clear();
             Environment.SetEnvironmentVariable(Application.DataFolderSetting, dataFolder ?? NewDataFolder());
             Environment.SetEnvironmentVariable(WWW.RedirectSetting, online ? ServerUrl : null);
             StandIn.Player.Scenes.Start();

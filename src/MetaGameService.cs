@@ -112,7 +112,7 @@ public class MetaGameService
 	/// </summary>
 	public static void Load()
 	{
-		Instance = new MetaGameService();
+		new MetaGameService();
 		AlphaGame.Instance.bearDB.BearsUpdated += Instance.UnlockDefaultBears;
 	}
 
@@ -167,6 +167,8 @@ public class MetaGameService
 
 	MetaGameService()
 	{
+		// The sub-services use Instance as they are made (the newsletter bribe pays at load).
+		Instance = this;
 		string contents = File.Exists(FilePath) ? File.ReadAllText(FilePath) : null;
 		MetaSizeAtBoot = contents == null ? 0 : contents.Length;
 		if (contents == null || !IsValidFileContents(contents))
@@ -525,6 +527,12 @@ public class MetaGameService
 			{
 				AddUnlockedBear(kv.Key, kv.Value);
 			}
+		}
+		// A chapter gift unlocks the chapters before it, as beating their bosses does.
+		var events = AlphaGame.Instance.events;
+		while (events.MaxUnlockedLeagueIndex >= 0 && events.MaxUnlockedLeagueIndex < Math.Min(gifts.MinLeagueIndex, events.MaxLeagueCount - 1))
+		{
+			events.ForceWinMaxUnlockedLeague();
 		}
 		if (GiftsReceived != null) GiftsReceived(code, gifts);
 	}

@@ -177,9 +177,16 @@ namespace UnityEngine.UI
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [SerializeField] string m_Text = "";
+        /// <summary>The Text that shows what is typed; the game reads it there.</summary>
+        [SerializeField] Text m_TextComponent;
         public SubmitEvent onEndEdit = new SubmitEvent();
         public OnChangeEvent onValueChanged = new OnChangeEvent();
-        public string text { get { return m_Text; } set { m_Text = value ?? ""; onValueChanged.Invoke(m_Text); } }
+        public Text textComponent { get { return m_TextComponent; } set { m_TextComponent = value; } }
+        public string text
+        {
+            get { return m_Text; }
+            set { m_Text = value ?? ""; if (m_TextComponent != null) m_TextComponent.text = m_Text; onValueChanged.Invoke(m_Text); }
+        }
     }
 
     public class CanvasScaler : UIBehaviour

@@ -40,6 +40,18 @@ namespace UnityEngine
             lock (inFlight) inFlight.Add(task);
         }
 
+        WWW(string url, string text)
+        {
+            this.url = url;
+            body = Encoding.UTF8.GetBytes(text);
+            task = Task.CompletedTask;
+            createdFrame = -1;
+        }
+
+        /// <summary>Host side: a download already finished with this text, for host tools that run
+        /// the game's own readers on a text.</summary>
+        public static WWW Downloaded(string url, string text) { return new WWW(url, text); }
+
         /// <summary>Maps an absolute URL to the server stand-in, or null when the setting is unset.</summary>
         public static string Redirect(string url)
         {

@@ -111,7 +111,7 @@ namespace UnityEngine.StandIn
 
         public static GameObject Find(string path) { return Runtime.FindByPath(path); }
 
-        /// <summary>The user's tap on an object: a Button's onClick, a Toggle flipped, else OnMouseDown then OnMouseUp.</summary>
+        /// <summary>The user's tap on an object: its pointer-down handlers, then a Button's onClick, a Toggle flipped, else OnMouseDown then OnMouseUp.</summary>
         public static bool Tap(string path) { return Tap(Find(path)); }
 
         public static bool Tap(GameObject go)
@@ -122,6 +122,9 @@ namespace UnityEngine.StandIn
             var toggle = (UI.Toggle)go.GetOwnComponent(typeof(UI.Toggle));
             try
             {
+                // The press reaches the object's pointer handlers first, as the event system sends it.
+                foreach (var handler in go.components.OfType<EventSystems.IPointerDownHandler>().ToList())
+                    handler.OnPointerDown(new EventSystems.PointerEventData { position = Input.mousePosition });
                 if (button != null) { if (button.interactable) button.onClick.Invoke(); }
                 else if (toggle != null) { if (toggle.interactable) toggle.isOn = !toggle.isOn; }
                 else
@@ -170,6 +173,8 @@ namespace UnityEngine.StandIn
             if (includeInactive) sb.Append(go.activeSelf ? "" : " (inactive)").Append(" [").Append(string.Join(",", go.components.Select(c => c.GetType().Name))).Append(']');
             var text = (UI.Text)go.GetOwnComponent(typeof(UI.Text));
             if (text != null && text.enabled && !string.IsNullOrEmpty(text.text)) sb.Append(" \"").Append(text.text.Replace("\n", "\\n")).Append('"');
+            var image = (UI.Image)go.GetOwnComponent(typeof(UI.Image));
+            if (image != null && !image.enabled) sb.Append(" (image off)");
             var field = (UI.InputField)go.GetOwnComponent(typeof(UI.InputField));
             if (field != null) sb.Append(" [").Append(field.text).Append(']');
             sb.AppendLine();

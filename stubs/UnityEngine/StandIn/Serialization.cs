@@ -244,10 +244,11 @@ namespace UnityEngine.StandIn
                 var items = j.EnumerateArray().Select((e, i) => FromJson(e, elem, host, name + i, null)).ToList();
                 return MakeCollection(t, elem, items);
             }
-            if (typeof(Component).IsAssignableFrom(t) && j.ValueKind == JsonValueKind.Object && j.TryGetProperty("$ref", out var r))
+            if ((typeof(Component).IsAssignableFrom(t) || t == typeof(GameObject)) && j.ValueKind == JsonValueKind.Object && j.TryGetProperty("$ref", out var r))
             {
-                // The same component as another entry: {"$ref": "<name of a child of the holder>"}.
-                return host.transform.Find(r.GetString()).gameObject.GetOwnComponent(t);
+                // The same object as another entry: {"$ref": "<path of a child of the holder>"}.
+                var target = host.transform.Find(r.GetString()).gameObject;
+                return t == typeof(GameObject) ? target : (object)target.GetOwnComponent(t);
             }
             if (typeof(Object).IsAssignableFrom(t)) return MakeReference(t, host, name, j);
             if (typeof(Events.UnityEventBase).IsAssignableFrom(t) && j.TryGetProperty("$calls", out var calls))

@@ -1,4 +1,4 @@
-// Link stand-in for the Branch deep-link SDK (written for this project): short links made locally (https://links.example/ + a hash of what they carry) and kept under Application.persistentDataPath/branch, a session that opens with no link, and a host-side OpenLink that opens the app through one of the links.
+// Link stand-in for the Branch deep-link SDK (written for this project): short links made locally (https://links.example/ + a hash of what they carry) and kept under Application.persistentDataPath/branch, a session that opens with no link, and a host-side OpenLink that opens the app through one of the links (a "$one_time_use" link carries its data once).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -101,6 +101,12 @@ public static class Branch
         using (var doc = JsonDocument.Parse(File.ReadAllText(file)))
             foreach (var p in doc.RootElement.EnumerateObject())
                 result[p.Name] = Value(p.Value);
+        // A one-time link carries its data on its first open only.
+        if (result.TryGetValue("$one_time_use", out var once) && Convert.ToBoolean(once))
+        {
+            if (File.Exists(file + ".used")) return null;
+            File.WriteAllText(file + ".used", "");
+        }
         result["+clicked_branch_link"] = true;
         result["+is_first_session"] = false;
         result["~referring_link"] = url;

@@ -6,6 +6,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using StandIn.Server;
 using Host = UnityEngine.StandIn.Player;
@@ -25,6 +27,7 @@ namespace StandIn.Player
             if (!noServer)
             {
                 server = GameServer.StartAsync().GetAwaiter().GetResult();
+                JoinServer(server);
                 Environment.SetEnvironmentVariable(WWW.RedirectSetting, server.Url);
             }
             if (offline) Environment.SetEnvironmentVariable(WWW.RedirectSetting, null);
@@ -39,6 +42,19 @@ namespace StandIn.Player
             Host.Quit();
             server?.DisposeAsync().AsTask().GetAwaiter().GetResult();
             return UnityEngine.StandIn.Runtime.Exceptions.Count == 0 ? 0 : 1;
+        }
+
+        /// <summary>Joins the server stand-in to the game: the news file's code is what the game's
+        /// own reader (News.FormatNews) computes over the text served.</summary>
+        public static void JoinServer(GameServer server)
+        {
+            const BindingFlags own = BindingFlags.Instance | BindingFlags.NonPublic;
+            server.NewsCode = text =>
+            {
+                var news = (News)RuntimeHelpers.GetUninitializedObject(typeof(News));
+                typeof(News).GetField("www", own).SetValue(news, WWW.Downloaded(null, text));
+                return (string)typeof(News).GetMethod("FormatNews", own).Invoke(news, null);
+            };
         }
 
         /// <summary>Booted: the loader is gone, so the menu scene is up and the curtain lifted.</summary>

@@ -21,7 +21,11 @@ namespace Game.Tests
         {
             get
             {
-                if (server == null) server = GameServer.StartAsync().GetAwaiter().GetResult();
+                if (server == null)
+                {
+                    server = GameServer.StartAsync().GetAwaiter().GetResult();
+                    StandIn.Player.Program.JoinServer(server);
+                }
                 return server;
             }
         }

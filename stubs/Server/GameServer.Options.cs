@@ -1,0 +1,68 @@
+// Stand-in for the news host, the newsletter list and the game server's gift codes and upsell
+// mail (written for this project). The news file is YAML: "code:", the checksum of the text from
+// "news:" on, which the host works out with the game's own reader (NewsCode), then "news:", the
+// cards held, newest first. Setting (environment variable, read at start): GAME_SERVER_NEWS, a
+// JSON list of more news cards. The "?sig=" of the game server's requests is not checked.
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+
+namespace StandIn.Server
+{
+    public sealed partial class GameServer
+    {
+        const string HeldNews = "[{\"id\": 1, \"elements\": [{\"text\": \"Welcome! Spell words to grow your bears.\"}]}," +
+            " {\"id\": 2, \"elements\": [{\"centeredText\": \"Chapter 2\"}, {\"text\": \"The Mountain Top waits for you.\"}], \"reward\": {\"coins\": 50}}]";
+
+        /// <summary>The news cards: {id, elements: [{text | centeredText | button, url}], reward: {coins}}.</summary>
+        public JsonArray News { get; } = new JsonArray(((JsonArray)JsonNode.Parse(HeldNews))
+            .Concat((JsonArray)JsonNode.Parse(Setting("GAME_SERVER_NEWS") ?? "[]")).Select(c => c.DeepClone()).ToArray());
+
+        /// <summary>The checksum of the news text, as the game computes it; the host sets it.</summary>
+        public Func<string, string> NewsCode { get; set; }
+
+        /// <summary>The gift codes not yet claimed, each {coins, bears: {name: level}, chapter}.</summary>
+        public ConcurrentDictionary<string, JsonObject> GiftCodes { get; } = new ConcurrentDictionary<string, JsonObject>
+        {
+            ["BEARHUG"] = (JsonObject)JsonNode.Parse("{\"coins\": 200, \"bears\": {\"Star Bear\": 2}, \"chapter\": 1}"),
+        };
+
+        /// <summary>The newsletter sign-ups ({email, source}) and the upsell mails ({to, progress}) received.</summary>
+        public ConcurrentQueue<JsonElement> NewsletterSignups { get; } = new ConcurrentQueue<JsonElement>();
+        public ConcurrentQueue<JsonElement> UpsellMails { get; } = new ConcurrentQueue<JsonElement>();
+
+        void MapOptionsRoutes()
+        {
+            app.MapGet("/news.example/{game}/news_version2.bytes", () =>
+            {
+                var cards = News.OrderByDescending(c => (int)c["id"]).Select(c => c.ToJsonString());
+                var text = "news: [" + string.Join(", ", cards) + "]\n";
+                return Results.Text("code: " + NewsCode?.Invoke(text) + "\n" + text);
+            });
+            app.MapPost("/kvs.newsletter.example/kvs/newsletter", async (HttpContext ctx) =>
+            {
+                var entry = (await JsonDocument.ParseAsync(ctx.Request.Body)).RootElement.Clone();
+                if (!entry.TryGetProperty("email", out _)) return Results.BadRequest();
+                NewsletterSignups.Enqueue(entry);
+                return Results.Text("");
+            });
+            const string backend = "/gamebackend.example/ab-server";
+            app.MapPost(backend + "/gifting/claim", async (HttpContext ctx) =>
+            {
+                var code = (await JsonDocument.ParseAsync(ctx.Request.Body)).RootElement.GetProperty("code").GetString();
+                return GiftCodes.TryRemove(code, out var gifts) ? Results.Json(gifts) : Results.Text("unknown code", statusCode: 404);
+            });
+            app.MapPost(backend + "/upsell", async (HttpContext ctx) =>
+            {
+                var mail = (await JsonDocument.ParseAsync(ctx.Request.Body)).RootElement.Clone();
+                if (!mail.TryGetProperty("to", out _) || !mail.TryGetProperty("progress", out _)) return Results.BadRequest();
+                UpsellMails.Enqueue(mail);
+                return Results.Text("");
+            });
+        }
+    }
+}

@@ -35,10 +35,19 @@ public class OptionsMenu : MonoBehaviour
 		stacker.OnShow(gameObject);
 	}
 
+	public void Hide()
+	{
+		stacker.OnHide();
+		gameObject.SetActive(false);
+	}
+
+	/// <summary>
+	/// The sound manager keeps the choice in the player's progress and mutes again at the next start.
+	/// </summary>
 	void OnSoundToggled(bool isOn)
 	{
-		MetaGameService.Instance.SetMuted(!isOn);
-		AudioListener.volume = isOn ? 1f : 0f;
+		if (isOn) SoundManager.Instance.UnMute();
+		else SoundManager.Instance.Mute();
 	}
 
 	/// <summary>

@@ -37,7 +37,9 @@ namespace StandIn.Player
 
         static void BuildMenuScene()
         {
-            new GameObject("AlphaMenu", typeof(RectTransform), typeof(Canvas), typeof(AlphaMenu));
+            var menu = new GameObject("AlphaMenu", typeof(RectTransform), typeof(Canvas), typeof(AlphaMenu)).GetComponent<AlphaMenu>();
+            // The game's news reader is the one on the menu's news dialog, which it fills.
+            AlphaGame.Instance.news = menu.newsMenu.GetComponent<News>();
             new GameObject("AlphaPhantasmMediator", typeof(AlphaPhantasmMediator));
             new GameObject("CheatMenu", typeof(RectTransform), typeof(CheatMenu));
         }

@@ -1,0 +1,200 @@
+using System;
+using System.Linq;
+using System.Text.Json.Nodes;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Host = UnityEngine.StandIn.Player;
+
+namespace Game.Tests
+{
+    /// <summary>Jobs 16-19, 26 and 27: news, newsletter, gift codes, nickname, upsell, settings and help.</summary>
+    public class OptionsNewsCodesTests
+    {
+        const string Options = "AlphaMenu/optionsMenu/";
+
+        static void BootAndOpenOptions(string data = null)
+        {
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            AlphaMenu.Instance.ShowOptionsOrNews();
+            Host.Step();
+        }
+
+        static string Text(string path) { return Host.Find(path).GetComponent<Text>().text; }
+
+        /// <summary>Answers the pop-up's yes (or its only) button and lets it close.</summary>
+        static string AnswerPopUp()
+        {
+            var message = Text("AlphaMenu/dialog/messageLabel");
+            Assert.True(Host.Tap("AlphaMenu/dialog/yesButton"));
+            Host.RunFrames(2);
+            return message;
+        }
+
+        static void TypeAndTap(string field, string text, string button)
+        {
+            Assert.True(Host.Type(field, text));
+            Assert.True(Host.Tap(button));
+            Host.RunFrames(2);
+        }
+
+        /// <summary>Boots and waits for the news check of the second ping.</summary>
+        static News BootAndFetchNews(string data)
+        {
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            var news = AlphaGame.Instance.news;
+            Assert.True(Host.RunUntil(() => news.latestNewsID != 0, 2400));
+            return news;
+        }
+
+        [Fact]
+        public void NewNewsArrivesOnceWithItsCoinsAndCountsAsReadOnOpenAndAWrongChecksumIsRefused()
+        {
+            var data = GameHost.NewDataFolder();
+            Assert.Equal(2, BootAndFetchNews(data).latestNewsID);
+            // What the first check finds is already known: no news to read.
+            AlphaMenu.Instance.ShowOptionsOrNews();
+            Assert.False(AlphaMenu.Instance.newsMenu.IsVisible);
+
+            var card = JsonNode.Parse("{\"id\": 3, \"elements\": [{\"text\": \"Honey season!\"}], \"reward\": {\"coins\": 40}}");
+            GameHost.Server.News.Add(card);
+            try
+            {
+                int coins = MetaGameService.Instance.Currency;
+                Assert.Equal(3, BootAndFetchNews(data).latestNewsID);
+                Assert.Equal(coins + 40, MetaGameService.Instance.Currency);
+                AlphaMenu.Instance.ShowOptionsOrNews();
+                Host.RunFrames(2);
+                Assert.True(AlphaMenu.Instance.newsMenu.IsVisible);
+                Assert.Contains("\"Honey season!\"", Host.Dump());
+                Assert.Equal(3, MetaGameService.Instance.LatestNewsIDSeen);
+
+                BootAndFetchNews(data);
+                AlphaMenu.Instance.ShowOptionsOrNews();
+                Host.RunFrames(2);
+                Assert.False(AlphaMenu.Instance.newsMenu.IsVisible);
+                Assert.Equal(coins + 40, MetaGameService.Instance.Currency);
+
+                var logs = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (message, stack, type) => logs.Add(message);
+                Application.logMessageReceived += log;
+                var code = GameHost.Server.NewsCode;
+                GameHost.Server.NewsCode = text => code(text + " ");
+                try
+                {
+                    GameHost.Boot();
+                    Assert.True(Host.RunUntil(() => logs.Contains("wrong checksum on loading news"), 3000));
+                    Assert.False(MetaGameService.Instance.IsFirstNewsIDSet());
+                }
+                finally { GameHost.Server.NewsCode = code; Application.logMessageReceived -= log; }
+            }
+            finally { GameHost.Server.News.Remove(card); }
+        }
+
+        [Fact]
+        public void TheOptionsScreenKeepsMuteAcrossStartsOpensRateFeedbackAndCreditsAndShowsTheUserID()
+        {
+            var data = GameHost.NewDataFolder();
+            BootAndOpenOptions(data);
+            Assert.Equal(AlphaGame.Instance.Info.UserID, Text(Options + "userID"));
+            Assert.True(Host.Tap(Options + "soundToggle"));
+            Assert.Equal(0f, AudioListener.volume);
+            Assert.True(Host.Tap(Options + "rate"));
+            Assert.Equal("market://details?id=com.veldenia.alphabear", Application.OpenedURLs.Last());
+            Assert.True(Host.Tap(Options + "feedback"));
+            Assert.StartsWith("mailto:", Application.OpenedURLs.Last());
+            Assert.True(Host.Tap(Options + "credits"));
+            Assert.Contains("YamlDotNet", Host.Dump());
+            Assert.True(Host.Tap(Options + "back"));
+            Assert.False(Host.Find(Options.TrimEnd('/')).activeSelf);
+
+            BootAndOpenOptions(data);
+            Host.RunFrames(2);
+            Assert.Equal(0f, AudioListener.volume);
+            Assert.False(Host.Find(Options + "soundToggle").GetComponent<Toggle>().isOn);
+            Assert.True(Host.Tap(Options + "soundToggle"));
+            Assert.Equal(1f, AudioListener.volume);
+        }
+
+        [Fact]
+        public void ANewsletterSignupRefusesABadAddressPostsAGoodOneAndPaysTheBribeOnceAtTheNextStarts()
+        {
+            var data = GameHost.NewDataFolder();
+            BootAndOpenOptions(data);
+            Assert.True(Host.Tap(Options + "newsletter"));
+            Host.RunFrames(3);
+            TypeAndTap("AlphaMenu/newsletterDialog/emailLabel", "not an address", "AlphaMenu/newsletterDialog/send");
+            Assert.Equal("Invalid email address, please try again.", Text("AlphaMenu/newsletterDialog/errorLabel"));
+            TypeAndTap("AlphaMenu/newsletterDialog/emailLabel", "bear@mail.example", "AlphaMenu/newsletterDialog/send");
+            Assert.StartsWith("Thanks for subscribing!", AnswerPopUp());
+            Host.RunFrames(10);
+            Assert.Contains(GameHost.Server.NewsletterSignups, e => e.GetProperty("email").GetString() == "bear@mail.example");
+
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            int coins = MetaGameService.Instance.Currency;
+            Assert.Contains(MetaGameService.Instance.SessionPurchaseHistory, p => p.Item == MetaGameService.BoughtItem.NewsletterBribe && p.Cost == -300);
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Assert.Equal(coins, MetaGameService.Instance.Currency);
+            Assert.Empty(MetaGameService.Instance.SessionPurchaseHistory);
+        }
+
+        [Fact]
+        public void AGiftCodeIsRefusedEmptyOrUnknownAndGrantsItsCoinsBearAndChapterOnce()
+        {
+            GameHost.Server.GiftCodes["TESTGIFT"] = (JsonObject)JsonNode.Parse("{\"coins\": 120, \"bears\": {\"Clock Bear\": 1}, \"chapter\": 1}");
+            BootAndOpenOptions();
+            const string dialog = Options + "codeDialog/";
+            Assert.True(Host.Tap(Options + "giftCode"));
+            Host.RunFrames(3);
+            TypeAndTap(dialog + "codeInput", "", dialog + "submit");
+            Assert.Equal("Please enter a code", Text(dialog + "errorLabel"));
+            TypeAndTap(dialog + "codeInput", "NOSUCHCODE", dialog + "submit");
+            AnswerPopUp();
+            Host.RunFrames(5);
+            Assert.Equal("An unknown error occurred. Try again soon.", Text(dialog + "errorLabel"));
+
+            int coins = MetaGameService.Instance.Currency;
+            TypeAndTap(dialog + "codeInput", "TESTGIFT", dialog + "submit");
+            AnswerPopUp();
+            Host.RunFrames(5);
+            Assert.StartsWith("You've received the following:", AnswerPopUp());
+            Assert.Equal(coins + 120, MetaGameService.Instance.Currency);
+            Assert.NotNull(MetaGameService.Instance.FindExistingUnlockedBear(AlphaGame.Instance.bearDB.FindBearDefinitionNamed("Clock Bear")));
+            Assert.Equal(1, AlphaGame.Instance.events.MaxUnlockedLeagueIndex);
+
+            Assert.True(Host.Tap(Options + "giftCode"));
+            Host.RunFrames(3);
+            TypeAndTap(dialog + "codeInput", "TESTGIFT", dialog + "submit");
+            AnswerPopUp();
+            Host.RunFrames(5);
+            Assert.Equal("An unknown error occurred. Try again soon.", Text(dialog + "errorLabel"));
+            Assert.Equal(coins + 120, MetaGameService.Instance.Currency);
+        }
+
+        [Fact]
+        public void AnUpsellLinkGrantsItsProgressOnce()
+        {
+            GameHost.Boot();
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            string link = null;
+            AlphaGame.Instance.branch.CreateUpsellLink("post-tutorial", url => link = url);
+            Assert.True(Host.RunUntil(() => link != null, 10));
+            int installs = 0;
+            AlphaGame.Instance.upselling.UpsellInstalled += () => installs++;
+            Branch.OpenLink(link);
+            Host.RunFrames(30);
+            Assert.Equal(1, installs);
+            Assert.True(MetaGameService.Instance.SelectedFistBear());
+            Assert.Equal(3, MetaGameService.Instance.GetLifetimeGamesCompleted());
+            Assert.True(AlphaGame.Instance.events.GetLeagueAtIndex(0).Events[1].IsCompleted());
+
+            Branch.OpenLink(link);
+            Host.RunFrames(30);
+            Assert.Equal(1, installs);
+        }
+    }
+}

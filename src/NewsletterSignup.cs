@@ -61,8 +61,13 @@ class NewsletterSignup : MonoBehaviour, IMenuController
     public IEnumerator Execute()
     {
         var requestIndex = MetaGameService.Instance.NewsletterController.GetDueRequest();
-        SingletonBehaviour<AlphaMenu>.Instance.TriggerNewsletterSignupCallback(requestIndex);
-        MetaGameService.Instance.NewsletterController.MarkAutomaticShow();
+        // Only a due request (after a match) is a stage of the automatic requests; a manual open
+        // (AlphaMenu.OpenNewsletterSignup) has reported itself and leaves the stage alone.
+        if (requestIndex > 0)
+        {
+            SingletonBehaviour<AlphaMenu>.Instance.TriggerNewsletterSignupCallback(requestIndex);
+            MetaGameService.Instance.NewsletterController.MarkAutomaticShow();
+        }
         errorLabel.enabled = false;
         errorLabel.text = string.Empty;
 

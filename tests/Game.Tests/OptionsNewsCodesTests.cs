@@ -131,6 +131,11 @@ namespace Game.Tests
             Assert.StartsWith("Thanks for subscribing!", AnswerPopUp());
             Host.RunFrames(10);
             Assert.Contains(GameHost.Server.NewsletterSignups, e => e.GetProperty("email").GetString() == "bear@mail.example");
+            // Opened again by hand, it asks nothing more of a subscriber.
+            AlphaMenu.Instance.OpenNewsletterSignup();
+            Host.RunFrames(3);
+            Assert.True(Host.Tap("AlphaMenu/newsletterDialog/close"));
+            Assert.True(MetaGameService.Instance.NewsletterController.IsComplete);
 
             GameHost.Boot(data);
             Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));

@@ -175,6 +175,8 @@ namespace UnityEngine.StandIn
             if (text != null && text.enabled && !string.IsNullOrEmpty(text.text)) sb.Append(" \"").Append(text.text.Replace("\n", "\\n")).Append('"');
             var image = (UI.Image)go.GetOwnComponent(typeof(UI.Image));
             if (image != null && !image.enabled) sb.Append(" (image off)");
+            var toggle = (UI.Toggle)go.GetOwnComponent(typeof(UI.Toggle));
+            if (toggle != null) sb.Append(toggle.isOn ? " [on]" : " [off]");
             var field = (UI.InputField)go.GetOwnComponent(typeof(UI.InputField));
             if (field != null) sb.Append(" [").Append(field.text).Append(']');
             sb.AppendLine();

@@ -53,7 +53,7 @@ public class IAP_Manager
 		mediator.BuyItem(itemID);
 	}
 
-	public void RestoreTransactions()
+	public void RestorePurchases()
 	{
 		mediator.RestoreTransactions();
 	}

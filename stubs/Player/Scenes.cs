@@ -19,6 +19,8 @@ namespace StandIn.Player
             // The match and the grass subscribe to the board's events in Start, before the board fills itself in its Start.
             Runtime.SetExecutionOrder(typeof(AlphaMatch), -50);
             Runtime.SetExecutionOrder(typeof(AlphaGrass), -50);
+            // The web page's script, which the Supersonic ad SDK puts on its platform's page.
+            Application.PageScript = Supersonic.SupersonicPage.ExternalCall;
             UnityEngine.StandIn.Player.RegisterScene(0, "DefaultScene", BuildDefaultScene);
             UnityEngine.StandIn.Player.RegisterScene(1, "Menu", BuildMenuScene);
             UnityEngine.StandIn.Player.RegisterScene(-1, Boot, () => new GameObject("Boot", typeof(BootOnAwake)));
@@ -26,7 +28,9 @@ namespace StandIn.Player
 
         static void BuildDefaultScene()
         {
-            var game = new GameObject("AlphaGame", typeof(AlphaGame), typeof(InputManager), typeof(UnityEngine.EventSystems.EventSystem), typeof(VideoAdManager), typeof(SoundManager)).GetComponent<AlphaGame>();
+            var game = new GameObject("AlphaGame", typeof(AlphaGame), typeof(InputManager), typeof(UnityEngine.EventSystems.EventSystem), typeof(SoundManager)).GetComponent<AlphaGame>();
+            // The ad manager destroys its whole object when it finds itself twice, so it has one of its own.
+            new GameObject("VideoAdManager", typeof(VideoAdManager));
             new GameObject("cloth", typeof(RectTransform), typeof(UnityEngine.UI.Image)).transform.SetParent(game.curtain.transform, false);
             var loader = new GameObject("LoadingController", typeof(RectTransform)).AddComponent<LoadingController>();
             loader.internet = game.internet;

@@ -160,7 +160,13 @@ namespace UnityEngine
         /// <summary>URLs the game asked the system to open, in order.</summary>
         public static readonly List<string> OpenedURLs = new List<string>();
         public static void OpenURL(string url) { OpenedURLs.Add(url); Debug.Log("OpenURL " + url); }
-        public static void ExternalCall(string functionName, params object[] args) { Debug.Log("ExternalCall " + functionName); }
+        /// <summary>Host side: the functions of the page script that registered for the page, as
+        /// in a web player's page; it answers true for a function it has.</summary>
+        public static Func<string, object[], bool> PageScript;
+        public static void ExternalCall(string functionName, params object[] args)
+        {
+            if (PageScript == null || !PageScript(functionName, args)) Debug.Log("ExternalCall " + functionName + ": no such page function");
+        }
         public static bool QuitRequested { get; private set; }
         public static void Quit() { QuitRequested = true; }
         public static void LoadLevel(int index) { SceneManagement.SceneManager.LoadScene(index); }

@@ -61,12 +61,12 @@ namespace UnityEngine
                 if (postData != null)
                 {
                     req.Content = new ByteArrayContent(postData);
-                    string type = null;
-                    if (headers != null) headers.TryGetValue("Content-Type", out type);
+                    // Header names match in any case, as in HTTP.
+                    var type = headers?.FirstOrDefault(h => IsContentType(h.Key)).Value;
                     req.Content.Headers.TryAddWithoutValidation("Content-Type", type ?? "application/x-www-form-urlencoded");
                 }
                 if (headers != null)
-                    foreach (var h in headers.Where(h => h.Key != "Content-Type")) req.Headers.TryAddWithoutValidation(h.Key, h.Value);
+                    foreach (var h in headers.Where(h => !IsContentType(h.Key))) req.Headers.TryAddWithoutValidation(h.Key, h.Value);
                 var resp = await client.SendAsync(req).ConfigureAwait(false);
                 body = await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                 var hs = new Dictionary<string, string>();
@@ -77,6 +77,8 @@ namespace UnityEngine
             }
             catch (Exception ex) { error = ex.Message; }
         }
+
+        static bool IsContentType(string name) { return string.Equals(name, "Content-Type", StringComparison.OrdinalIgnoreCase); }
 
         /// <summary>Host side: blocks until every request in flight has its answer, so each run
         /// sees the same frames whatever the machine's speed.</summary>

@@ -122,8 +122,8 @@ namespace UnityEngine.StandIn
             var toggle = (UI.Toggle)go.GetOwnComponent(typeof(UI.Toggle));
             try
             {
-                if (button != null) { if (button.interactable) button.onClick.Invoke(); }
-                else if (toggle != null) { if (toggle.interactable) toggle.isOn = !toggle.isOn; }
+                if (button != null) { if (button.interactable && GroupsAllow(go)) button.onClick.Invoke(); }
+                else if (toggle != null) { if (toggle.interactable && GroupsAllow(go)) toggle.isOn = !toggle.isOn; }
                 else
                 {
                     go.SendMessage("OnMouseDown", SendMessageOptions.DontRequireReceiver);
@@ -132,6 +132,20 @@ namespace UnityEngine.StandIn
                 }
             }
             catch (Exception ex) { Runtime.Report(ex is TargetInvocationException t ? t.InnerException : ex); }
+            return true;
+        }
+
+        /// <summary>As a Selectable: a CanvasGroup on the object or above it that is not interactable
+        /// disables it, up to a group that ignores its parents.</summary>
+        static bool GroupsAllow(GameObject go)
+        {
+            for (var t = go.transform; t != null; t = t.parent)
+            {
+                var group = (CanvasGroup)t.gameObject.GetOwnComponent(typeof(CanvasGroup));
+                if (group == null) continue;
+                if (!group.interactable) return false;
+                if (group.ignoreParentGroups) break;
+            }
             return true;
         }
 

@@ -183,6 +183,12 @@ namespace UnityEngine.StandIn
         /// each an object of the same form).</summary>
         internal static void AddSceneContent(GameObject go, JsonElement? json)
         {
+            AddChildren(go, json);
+            AddComponents(go, json);
+        }
+
+        static void AddComponents(GameObject go, JsonElement? json)
+        {
             if (!json.HasValue || json.Value.ValueKind != JsonValueKind.Object) return;
             if (json.Value.TryGetProperty("$components", out var comps))
                 foreach (var entry in comps.EnumerateArray())
@@ -190,6 +196,11 @@ namespace UnityEngine.StandIn
                     if (entry.ValueKind == JsonValueKind.String) Runtime.AddComponent(go, FindType(entry.GetString()), true);
                     else Runtime.AddComponentWith(go, FindType(entry.GetProperty("$type").GetString()), entry);
                 }
+        }
+
+        static void AddChildren(GameObject go, JsonElement? json)
+        {
+            if (!json.HasValue || json.Value.ValueKind != JsonValueKind.Object) return;
             if (json.Value.TryGetProperty("$children", out var children))
                 foreach (var child in children.EnumerateObject())
                 {
@@ -218,8 +229,11 @@ namespace UnityEngine.StandIn
         internal static void FillWith(Component c, JsonElement? json)
         {
             var values = json ?? LoadJson(c.GetType());
+            // The named children exist before blank fields are made, so they come first in order
+            // and a field can name one of them ("$ref").
+            AddChildren(c.gameObject, values);
             Fill(c, c.gameObject, values);
-            AddSceneContent(c.gameObject, values);
+            AddComponents(c.gameObject, values);
         }
 
         static object FromJson(JsonElement j, Type t, GameObject host, string name, object current)

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 
 namespace StandIn.Server
 {
-    public sealed class GameServer : IAsyncDisposable
+    public sealed partial class GameServer : IAsyncDisposable
     {
         readonly WebApplication app;
 
@@ -45,6 +45,7 @@ namespace StandIn.Server
             app.MapGet(backend + "/ping", () => Results.Text(""));
             app.MapGet("/gamebackend.example/ping", () => Results.Text(""));
             app.MapGet(backend + "/time", () => Results.Json(new { time = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture) }));
+            MapReceiptRoutes();
         }
 
         public async ValueTask DisposeAsync()

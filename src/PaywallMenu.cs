@@ -42,6 +42,14 @@ public abstract class PaywallMenu : MonoBehaviour
 		canceled = true;
 	}
 
+	/// <summary>
+	/// The video button's call.
+	/// </summary>
+	public void WatchVideo()
+	{
+		StartCoroutine(ShowVideoAd());
+	}
+
 	public IEnumerator ShowVideoAd()
 	{
 		if (adManager == null) yield break;

@@ -53,6 +53,12 @@ namespace Game.Tests
                 Assert.True(Host.RunUntil(() => AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 600));
                 PlayOutToMenu(AlphaMatch.Instance);
             }
+            // The day's first return to the menu shows the daily bonus: continue takes it.
+            if (Host.RunUntil(() => Host.Find("AlphaMenu/dailyBonusMenu").activeInHierarchy, 60))
+            {
+                Assert.True(Host.Tap("AlphaMenu/dailyBonusMenu/continue"));
+                Assert.True(Host.RunUntil(() => AlphaMenu.Instance.modeMenu.IsVisible, 300));
+            }
         }
 
         /// <summary>A word of the dictionary spelled by letters on the board, found as a player would.</summary>

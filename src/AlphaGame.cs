@@ -140,7 +140,6 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	void OnLevelWasLoaded(int level)
 	{
 		if (level != 1) return;
-		if (BootingToMenu != null) BootingToMenu();
 		// A match left by quitting is resumed: its definition comes from the save.
 		if (persistence.IsSaveGameAvailableForCurrentMatch)
 		{
@@ -150,6 +149,11 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 		else if (!MetaGameService.Instance.IsTutorialCompleted && events.FindTutorialEvent() != null)
 		{
 			StartNewMatch(CreateMatchDefinition(events.FindTutorialEvent().Event));
+		}
+		// Else the boot goes to the menu; a match goes there by its return to the menu.
+		else if (BootingToMenu != null)
+		{
+			BootingToMenu();
 		}
 	}
 

@@ -50,7 +50,8 @@ public class DailyBonusController : MonoBehaviour
 
 	public Reward FindAnyAvailableReward()
 	{
-		TimeSpan since = DateTime.UtcNow - LastRewardTime;
+		DateTime last = LastRewardTime;
+		TimeSpan since = DateTime.UtcNow - last;
 		if (since < card.MinRewardInterval)
 		{
 			return Reward.s_invalid;

@@ -17,7 +17,7 @@ namespace Game.Tests
         const string Paywall = "AlphaMenu/needEnergyMenu";
         const string Packs = "AlphaMenu/coinStore/packs";
 
-        static bool IsActive(string path) { var go = Host.Find(path); return go != null && go.activeInHierarchy; }
+        static bool IsActive(string path) { return PreMatchTests.IsActive(path); }
         static string TextOf(string path) { return Host.Find(path).GetComponent<Text>().text; }
         static MetaGameService Meta { get { return MetaGameService.Instance; } }
         static VideoAdManager Ads { get { return UnityEngine.Object.FindObjectOfType<VideoAdManager>(); } }

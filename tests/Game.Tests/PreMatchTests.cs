@@ -10,7 +10,7 @@ namespace Game.Tests
         const string EventButton = "AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Meadow Walk";
         const string BrownBear = "AlphaMenu/bearSelectionMenu/bearGrid/Happy bears/bearContainer/Bear Brown Bear";
 
-        static bool IsActive(string path) { var go = Host.Find(path); return go != null && go.activeInHierarchy; }
+        internal static bool IsActive(string path) { var go = Host.Find(path); return go != null && go.activeInHierarchy; }
 
         /// <summary>The user's taps from boot to a chapter event's bear selection.</summary>
         internal static AlphaMatchDefinition BootToMeadowWalkBearSelection(string dataFolder = null)

@@ -49,6 +49,7 @@ namespace StandIn.Server
             app.MapGet(backend + "/ping", () => Results.Text(""));
             app.MapGet("/gamebackend.example/ping", () => Results.Text(""));
             app.MapGet(backend + "/time", () => Results.Json(new { time = Now.ToString("o", CultureInfo.InvariantCulture) }));
+            MapReceiptRoutes();
         }
 
         public async ValueTask DisposeAsync()

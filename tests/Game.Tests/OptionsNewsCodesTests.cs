@@ -13,13 +13,22 @@ namespace Game.Tests
     {
         const string Options = "AlphaMenu/optionsMenu/";
 
+        /// <summary>Boots to the menu; the notifications request that follows the day's bonus is answered no.</summary>
+        static void BootToMenu(string data)
+        {
+            MatchTests.BootToMenu(data);
+            if (Host.RunUntil(() => Host.Find("AlphaMenu/dialog/noButton").activeInHierarchy, 30)) Assert.True(Host.Tap("AlphaMenu/dialog/noButton"));
+            Host.RunFrames(2);
+        }
+
         static void BootAndOpenOptions(string data = null)
         {
-            GameHost.Boot(data);
-            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
-            AlphaMenu.Instance.ShowOptionsOrNews();
+            BootToMenu(data);
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/options"));
             Host.Step();
         }
+
+        static bool Badge() { return Host.Find("AlphaMenu/modeMenu/topMenu/options/newsBadge").GetComponent<Image>().enabled; }
 
         static string Text(string path) { return Host.Find(path).GetComponent<Text>().text; }
 
@@ -42,8 +51,7 @@ namespace Game.Tests
         /// <summary>Boots and waits for the news check of the second ping.</summary>
         static News BootAndFetchNews(string data)
         {
-            GameHost.Boot(data);
-            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            BootToMenu(data);
             var news = AlphaGame.Instance.news;
             Assert.True(Host.RunUntil(() => news.latestNewsID != 0, 2400));
             return news;
@@ -55,8 +63,7 @@ namespace Game.Tests
             var data = GameHost.NewDataFolder();
             Assert.Equal(2, BootAndFetchNews(data).latestNewsID);
             // What the first check finds is already known: no news to read.
-            AlphaMenu.Instance.ShowOptionsOrNews();
-            Assert.False(AlphaMenu.Instance.newsMenu.IsVisible);
+            Assert.False(Badge());
 
             var card = JsonNode.Parse("{\"id\": 3, \"elements\": [{\"text\": \"Honey season!\"}], \"reward\": {\"coins\": 40}}");
             GameHost.Server.News.Add(card);
@@ -65,16 +72,16 @@ namespace Game.Tests
                 int coins = MetaGameService.Instance.Currency;
                 Assert.Equal(3, BootAndFetchNews(data).latestNewsID);
                 Assert.Equal(coins + 40, MetaGameService.Instance.Currency);
-                AlphaMenu.Instance.ShowOptionsOrNews();
+                Assert.True(Badge());
+                Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/options"));
                 Host.RunFrames(2);
                 Assert.True(AlphaMenu.Instance.newsMenu.IsVisible);
                 Assert.Contains("\"Honey season!\"", Host.Dump());
-                Assert.Equal(3, MetaGameService.Instance.LatestNewsIDSeen);
+                Assert.False(Badge());
 
                 BootAndFetchNews(data);
-                AlphaMenu.Instance.ShowOptionsOrNews();
-                Host.RunFrames(2);
-                Assert.False(AlphaMenu.Instance.newsMenu.IsVisible);
+                Assert.False(Badge());
+                Assert.Equal(coins + 40, MetaGameService.Instance.Currency);
                 Assert.Equal(coins + 40, MetaGameService.Instance.Currency);
 
                 var logs = new System.Collections.Generic.List<string>();

@@ -48,6 +48,8 @@ namespace UnityEngine.StandIn
         internal class SceneEntry { public int index; public string name; public Action build; }
         static readonly List<SceneEntry> scenes = new List<SceneEntry>();
         static readonly List<(SceneEntry scene, LoadSceneMode mode, AsyncOperation op)> pending = new List<(SceneEntry, LoadSceneMode, AsyncOperation)>();
+        /// <summary>Asynchronous loads spend a frame loading, as in the player: that frame's Updates run before the scene wakes.</summary>
+        static readonly List<(SceneEntry scene, LoadSceneMode mode, AsyncOperation op)> loading = new List<(SceneEntry, LoadSceneMode, AsyncOperation)>();
         internal static Scene ActiveScene;
 
         /// <summary>Registers the builder of a scene: it creates the scene's root objects, whose
@@ -63,8 +65,7 @@ namespace UnityEngine.StandIn
 
         internal static void QueueScene(SceneEntry s, LoadSceneMode mode, AsyncOperation op)
         {
-            if (op == null) { pending.Add((s, mode, null)); return; }
-            pending.Add((s, mode, op));
+            (op == null ? pending : loading).Add((s, mode, op));
         }
 
         /// <summary>Loads a scene now, as the player does with the first scene.</summary>
@@ -88,6 +89,8 @@ namespace UnityEngine.StandIn
             WWW.WaitForRequests();
             var loads = pending.ToList();
             pending.Clear();
+            pending.AddRange(loading);
+            loading.Clear();
             foreach (var (scene, mode, op) in loads)
             {
                 Build(scene, mode);
@@ -181,6 +184,7 @@ namespace UnityEngine.StandIn
         public static void Reset()
         {
             pending.Clear();
+            loading.Clear();
             Runtime.Reset();
         }
     }

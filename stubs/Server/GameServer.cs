@@ -45,6 +45,7 @@ namespace StandIn.Server
             app.MapGet(backend + "/ping", () => Results.Text(""));
             app.MapGet("/gamebackend.example/ping", () => Results.Text(""));
             app.MapGet(backend + "/time", () => Results.Json(new { time = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture) }));
+            VersusServer.Map(app, backend);
         }
 
         public async ValueTask DisposeAsync()

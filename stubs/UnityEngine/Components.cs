@@ -54,6 +54,8 @@ namespace UnityEngine
             // A dialog's show state makes its CanvasGroup interactable and its hide state not, as its clips do.
             var group = n == "on-show" || n == "on-hide" ? GetComponent<CanvasGroup>() : null;
             if (group != null) group.interactable = n == "on-show";
+            // The reward details' announce clip calls its animation event when it ends.
+            if (n == "on-announce") StandIn.Frame.Later(() => { if (this) gameObject.SendMessage("OnDetailsShown", SendMessageOptions.DontRequireReceiver); });
         }
         public void ResetTrigger(string n) { parameters[n] = false; }
         public void SetBool(string n, bool v) { parameters[n] = v; }

@@ -179,7 +179,9 @@ namespace UnityEngine.UI
         [SerializeField] string m_Text = "";
         public SubmitEvent onEndEdit = new SubmitEvent();
         public OnChangeEvent onValueChanged = new OnChangeEvent();
-        public string text { get { return m_Text; } set { m_Text = value ?? ""; onValueChanged.Invoke(m_Text); } }
+        /// <summary>The Text that shows what is typed.</summary>
+        public Text textComponent;
+        public string text { get { return m_Text; } set { m_Text = value ?? ""; if (textComponent != null) textComponent.text = m_Text; onValueChanged.Invoke(m_Text); } }
     }
 }
 

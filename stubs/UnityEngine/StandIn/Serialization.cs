@@ -124,14 +124,16 @@ namespace UnityEngine.StandIn
 
         /// <summary>A field named for a prefab refers to an asset, kept out of the scene (inactive,
         /// so it never wakes); any other object is a child of the object that holds the field.</summary>
-        static Transform ParentFor(GameObject host, string fieldName)
+        static Transform ParentFor(GameObject host, string fieldName, JsonElement? json)
         {
-            return fieldName.EndsWith("prefab", StringComparison.OrdinalIgnoreCase) ? Placeholders.PrefabRoot : host.transform;
+            // "$scene": true in its values: a template the editor kept in the scene, whatever its name.
+            bool scene = json.HasValue && json.Value.ValueKind == JsonValueKind.Object && json.Value.TryGetProperty("$scene", out var sc) && sc.ValueKind == JsonValueKind.True;
+            return fieldName.EndsWith("prefab", StringComparison.OrdinalIgnoreCase) && !scene ? Placeholders.PrefabRoot : host.transform;
         }
 
         static Object MakeReference(Type t, GameObject host, string fieldName, JsonElement? json = null)
         {
-            if (t.IsAbstract || t.IsInterface) return null;
+            if (t.IsInterface) return null;
             if (typeof(Component).IsAssignableFrom(t))
             {
                 if (!json.HasValue)
@@ -147,20 +149,21 @@ namespace UnityEngine.StandIn
                         if (found != null) return found;
                     }
                 }
-                if (depth >= MaxDepth) return null;
+                if (depth >= MaxDepth || t.IsAbstract) return null;
                 // Blank objects get a RectTransform, which is also a Transform: UI code casts to it.
                 var child = new GameObject(fieldName, typeof(RectTransform));
                 child.placeholder = true;
-                child.transform.SetParent(ParentFor(host, fieldName), false);
+                child.transform.SetParent(ParentFor(host, fieldName, json), false);
                 SetActiveFromJson(child, json);
-                if (t == typeof(Transform) || t == typeof(RectTransform)) return child.transform;
+                if (t == typeof(Transform) || t == typeof(RectTransform)) { AddSceneContent(child, json); return child.transform; }
                 return Runtime.AddComponentWith(child, t, json);
             }
+            if (t.IsAbstract) return null;
             if (t == typeof(GameObject))
             {
                 var go = new GameObject(fieldName, typeof(RectTransform));
                 go.placeholder = true;
-                go.transform.SetParent(ParentFor(host, fieldName), false);
+                go.transform.SetParent(ParentFor(host, fieldName, json), false);
                 SetActiveFromJson(go, json);
                 AddSceneContent(go, json);
                 // An object whose components the values list is what it says: no more are added.
@@ -243,10 +246,11 @@ namespace UnityEngine.StandIn
                 var items = j.EnumerateArray().Select((e, i) => FromJson(e, elem, host, name + i, null)).ToList();
                 return MakeCollection(t, elem, items);
             }
-            if (typeof(Component).IsAssignableFrom(t) && j.ValueKind == JsonValueKind.Object && j.TryGetProperty("$ref", out var r))
+            if ((typeof(Component).IsAssignableFrom(t) || t == typeof(GameObject)) && j.ValueKind == JsonValueKind.Object && j.TryGetProperty("$ref", out var r))
             {
-                // The same component as another entry: {"$ref": "<name of a child of the holder>"}.
-                return host.transform.Find(r.GetString()).gameObject.GetOwnComponent(t);
+                // The same object or component as another entry: {"$ref": "<name of a child of the holder>"}.
+                var other = host.transform.Find(r.GetString()).gameObject;
+                return t == typeof(GameObject) ? other : other.GetOwnComponent(t);
             }
             if (typeof(Object).IsAssignableFrom(t)) return MakeReference(t, host, name, j);
             if (typeof(Events.UnityEventBase).IsAssignableFrom(t) && j.TryGetProperty("$calls", out var calls))

@@ -54,6 +54,8 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	public DailyBonusController dailyBonus;
 	public EnergyController energyController;
 	public PersistenceService persistence;
+	public MadlibsCanvas madlibsCanvas;
+	public NicknameController nicknameInput;
 
 	/// <summary>
 	/// The analytics mediator lives in the menu scene.
@@ -89,7 +91,6 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	RefCounter handbrake = new RefCounter();
 	readonly List<IMenuController> postMatchMenus = new List<IMenuController>();
 	AlphaMatch currentMatch;
-	AlphaClient client = new AlphaClient();
 
 	/// <summary>
 	/// Identifies the match being played, for analytics and shared links.
@@ -402,26 +403,17 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	}
 
 	/// <summary>
-	/// Claims a versus challenger's reward from the server and grants the tier its result earns:
-	/// gold for the top of the leaderboard, silver for beating most responders, bronze for some,
-	/// booby otherwise.
+	/// Grants a versus challenger's reward once the footer's claim has succeeded at the server: the
+	/// tier the competitive config gives the result.
 	/// </summary>
 	public void ClaimChallengerReward(string challengeID, int beatenResponders, int totalResponders, bool isInTopOfGlobalLeaderboard)
 	{
 		var config = events.CompetitiveConfig;
-		MatchRewardTier tier;
-		MatchRewardsCard card;
-		if (isInTopOfGlobalLeaderboard) { tier = MatchRewardTier.Gold; card = config.ChallengerGold; }
-		else if (totalResponders > 0 && beatenResponders * 2 > totalResponders) { tier = MatchRewardTier.Silver; card = config.ChallengerSilver; }
-		else if (beatenResponders > 0) { tier = MatchRewardTier.Bronze; card = config.ChallengerBronze; }
-		else { tier = MatchRewardTier.Booby; card = config.ChallengerBooby; }
-		var tiered = new MatchRewardsCard.TieredRewards(card, tier);
+		MatchRewardTier tier = config.CalculateChallengerRewards(beatenResponders, isInTopOfGlobalLeaderboard).Tier;
+		var tiered = new MatchRewardsCard.TieredRewards(config.GetChallengerRewardAtTier(tier), tier);
 		var reward = tiered.GetConcreteReward(new LootTableSelector(tier, challengeID, null));
-		StartCoroutine(client.TryClaimCompetitiveReward(challengeID, claimed =>
-		{
-			if (!claimed || reward == null) return;
-			MetaGameService.Instance.RecieveReward(reward, tier, 0);
-			if (ClaimedChallengerReward != null) ClaimedChallengerReward(challengeID, beatenResponders, totalResponders, reward, tier);
-		}));
+		if (reward == null) return;
+		MetaGameService.Instance.RecieveReward(reward, tier, 0);
+		if (ClaimedChallengerReward != null) ClaimedChallengerReward(challengeID, beatenResponders, totalResponders, reward, tier);
 	}
 }

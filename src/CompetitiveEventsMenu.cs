@@ -1,4 +1,4 @@
-using AlphaClient;
+using static AlphaClient;
 using System;
 using System.Collections;
 using System.Collections.Generic;

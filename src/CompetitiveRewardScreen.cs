@@ -228,8 +228,8 @@ public class CompetitiveRewardScreen : RewardScreen
 	{
 		if (madlib == null)
 		{
-			// The alsoUseCustom flag is passed through to MadLib as is.
-			madlib = new MadLib(alsoUseCustom: true);
+			// Loads the word lists and phrases on first use.
+			madlib = new MadLib(loadResources: true);
 		}
 		
 		IDictionary<MadLib.PartsOfSpeech, IList<string>> wordTypeMap = madlib.SplitWordsByType(wordList);
@@ -267,7 +267,7 @@ public class CompetitiveRewardScreen : RewardScreen
 			{
 				var startPhrase = validPhrases[index];
 				template = startPhrase.Phrase;
-				completed = madlib.FillPhrase(template, wordTypeMap, wordBegin: wordPrefix, wordEnd: wordSuffix);	
+				completed = madlib.FillPhrase(template, wordTypeMap, fillerLeft: wordPrefix, fillerRight: wordSuffix);	
 				result = new MadlibResult 
 				{
 					Template = template,

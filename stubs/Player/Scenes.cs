@@ -19,6 +19,9 @@ namespace StandIn.Player
             // The match and the grass subscribe to the board's events in Start, before the board fills itself in its Start.
             Runtime.SetExecutionOrder(typeof(AlphaMatch), -50);
             Runtime.SetExecutionOrder(typeof(AlphaGrass), -50);
+            // The versus views take their menus and subscriptions in Awake, so they wake with the menu scene, before their hiding parents.
+            foreach (var view in new[] { typeof(CompetitiveResponsesView), typeof(CompetitiveResponseDetailsView), typeof(CompetitivePreviewView), typeof(CompetitiveChallengerRewardView) })
+                Runtime.SetExecutionOrder(view, -10);
             UnityEngine.StandIn.Player.RegisterScene(0, "DefaultScene", BuildDefaultScene);
             UnityEngine.StandIn.Player.RegisterScene(1, "Menu", BuildMenuScene);
             UnityEngine.StandIn.Player.RegisterScene(-1, Boot, () => new GameObject("Boot", typeof(BootOnAwake)));

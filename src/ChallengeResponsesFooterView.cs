@@ -94,7 +94,7 @@ internal class ChallengeResponsesFooterView : MonoBehaviour {
 		// The cast drops fractional seconds.
 		string text = ((long)timeSpan.TotalSeconds).SecondsToTimeString(TimeExtensions.MaxTimeStringDetail.Hours);
 		// Any other tier yields null, which string.Format prints as empty.
-		string text2 = (reasonedReward.Tier == MatchRewardTier.Booby) ? "a Wood" : ((reasonedReward.Tier == MatchRewardTier.Bronze) ? "a Granite" : ((reasonedReward.Tier == MatchRewardTier.Silver) ? "an Emerald" : ((!(reasonedReward.Tier == MatchRewardTier.Cosmic)) ? null : "a Diamond")));
+		string text2 = (reasonedReward.Tier == MatchRewardTier.Booby) ? "a Wood" : ((reasonedReward.Tier == MatchRewardTier.Bronze) ? "a Granite" : ((reasonedReward.Tier == MatchRewardTier.Silver) ? "an Emerald" : ((!(reasonedReward.Tier == MatchRewardTier.Gold)) ? null : "a Diamond")));
 		// The leaderboard clause is added only when global performance affects the reward.
 		string text3 = (!reasonedReward.IsGlobalPerformanceRelavant || !isInTopOfGlobalLeaderboard) ? ((!reasonedReward.IsGlobalPerformanceRelavant || isInTopOfGlobalLeaderboard) ? string.Empty : " and are in the bottom half of the global leaderboard") : " and are in the top half of the global leaderboard";
 		// {0} time left, {1} egg name, {2} players beaten, {3} leaderboard clause. With 3 beaten

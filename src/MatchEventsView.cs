@@ -738,6 +738,8 @@ public class MatchEventsView : MonoBehaviour
 			// slot 1 differ but repeat all day.
 			int seed = (int)today.Ticks + i;
 
+			// The copied event shares its rules with the chapter event, which keeps its random boards.
+			instance.Event.Rules = instance.Event.Rules.CreateShallowCopy();
 			instance.Event.Rules.SeedOverride = seed;
 			int seedAbs = System.Math.Abs(seed);
 			instance.Event.BearCoverStar = bears.GetRandomCompetitiveCoverStar(seedAbs).Name;

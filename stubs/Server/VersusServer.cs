@@ -1,8 +1,8 @@
 // Stand-in for the game server's versus routes (written for this project): nicknames,
 // challenges, responses, leaderboards and the challenger's reward claim, computed from the
-// requests and the state kept. Settings: GAME_SERVER_DIR, a folder where the state outlives one
-// run (versus.json; unset, it stays in memory); GAME_CHALLENGE_SECONDS, how long a challenge
-// runs from its post (default a day). The ?sig= suffix is not checked.
+// requests and the state kept. Settings, read at each request: GAME_SERVER_DIR, a folder where
+// the state outlives one run (versus.json; unset, it stays in memory); GAME_CHALLENGE_SECONDS,
+// how long a challenge runs from its post (default a day). The ?sig= suffix is not checked.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -42,15 +42,9 @@ namespace StandIn.Server
             public List<Challenge> Challenges { get; set; } = new List<Challenge>();
         }
 
-        readonly State state;
-        readonly string file;
-
-        VersusServer()
-        {
-            var dir = Environment.GetEnvironmentVariable(StateFolderSetting);
-            file = string.IsNullOrEmpty(dir) ? null : Path.Combine(dir, "versus.json");
-            state = file != null && File.Exists(file) ? JsonSerializer.Deserialize<State>(File.ReadAllText(file)) : new State();
-        }
+        readonly State memory = new State();
+        /// <summary>The state of the request being answered: the folder's, read at each request, else the one in memory.</summary>
+        State state;
 
         static DateTime EndOf(Challenge c)
         {
@@ -72,11 +66,6 @@ namespace StandIn.Server
         object EntryJson(Entry e) { return new { responding_player_id = e.Player, nick = Nick(e.Player), score = e.Score.ToString(CultureInfo.InvariantCulture), madlib = e.Madlib, bear_skin = e.BearSkin }; }
 
         object Page(Challenge c, int offset) { return c.Entries.Skip(offset).Take(PageSize).Select(EntryJson).ToArray(); }
-
-        void Save()
-        {
-            if (file != null) File.WriteAllText(file, JsonSerializer.Serialize(state));
-        }
 
         static async Task<JsonElement> Body(HttpRequest req) { return (await JsonDocument.ParseAsync(req.Body)).RootElement.Clone(); }
 
@@ -119,10 +108,13 @@ namespace StandIn.Server
 
         IResult Locked(Func<IResult> handle)
         {
-            lock (state)
+            lock (memory)
             {
+                var dir = Environment.GetEnvironmentVariable(StateFolderSetting);
+                var file = string.IsNullOrEmpty(dir) ? null : Path.Combine(dir, "versus.json");
+                state = file == null ? memory : File.Exists(file) ? JsonSerializer.Deserialize<State>(File.ReadAllText(file)) : new State();
                 var result = handle();
-                Save();
+                if (file != null) File.WriteAllText(file, JsonSerializer.Serialize(state));
                 return result;
             }
         }

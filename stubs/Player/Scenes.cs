@@ -21,6 +21,9 @@ namespace StandIn.Player
             Runtime.SetExecutionOrder(typeof(AlphaGrass), -50);
             // The web page's script, which the Supersonic ad SDK puts on its platform's page.
             Application.PageScript = Supersonic.SupersonicPage.ExternalCall;
+            // The versus views take their menus and subscriptions in Awake, so they wake with the menu scene, before their hiding parents.
+            foreach (var view in new[] { typeof(CompetitiveResponsesView), typeof(CompetitiveResponseDetailsView), typeof(CompetitivePreviewView), typeof(CompetitiveChallengerRewardView) })
+                Runtime.SetExecutionOrder(view, -10);
             UnityEngine.StandIn.Player.RegisterScene(0, "DefaultScene", BuildDefaultScene);
             UnityEngine.StandIn.Player.RegisterScene(1, "Menu", BuildMenuScene);
             UnityEngine.StandIn.Player.RegisterScene(-1, Boot, () => new GameObject("Boot", typeof(BootOnAwake)));

@@ -49,6 +49,7 @@ namespace StandIn.Server
             app.MapGet("/gamebackend.example/ping", () => Results.Text(""));
             app.MapGet(backend + "/time", () => Results.Json(new { time = Now.ToString("o", CultureInfo.InvariantCulture) }));
             MapReceiptRoutes();
+            VersusServer.Map(app, backend);
         }
 
         public async ValueTask DisposeAsync()

@@ -58,6 +58,8 @@ namespace Game.Tests
             {
                 Assert.True(Host.Tap("AlphaMenu/dailyBonusMenu/continue"));
                 Assert.True(Host.RunUntil(() => AlphaMenu.Instance.modeMenu.IsVisible, 300));
+                // The bonus then asks once a week whether to notify: no.
+                if (Host.RunUntil(() => Host.Find("AlphaMenu/dialog/noButton").activeInHierarchy, 30)) Assert.True(Host.Tap("AlphaMenu/dialog/noButton"));
             }
         }
 

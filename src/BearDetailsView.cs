@@ -32,7 +32,7 @@ internal class BearDetailsView : MonoBehaviour
 		{
 			// The bear model is spawned once and reused, and each later call only reapplies the
 			// skin.
-			bearInstance = SingletonBehaviour<AlphaGame>.Instance.boardElements.AppearAlphaBear(0, 0, 2, 2, bearAnchor, isAnimated: false);
+			bearInstance = SingletonBehaviour<AlphaGame>.Instance.boardElements.AppearAlphaBear(0, 0, 2, 2, bearAnchor, forceNew: false);
 			bearInstance.transform.localPosition = Vector3.zero;
 			bearInstance.transform.localRotation = Quaternion.identity;
 			bearInstance.transform.localScale = Vector3.one;

@@ -123,10 +123,13 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>A field named for a prefab refers to an asset, kept out of the scene (inactive,
-        /// so it never wakes); any other object is a child of the object that holds the field.</summary>
-        static Transform ParentFor(GameObject host, string fieldName)
+        /// so it never wakes); any other object is a child of the object that holds the field.
+        /// Its values may say otherwise: "$asset": true or false.</summary>
+        static Transform ParentFor(GameObject host, string fieldName, JsonElement? json)
         {
-            return fieldName.EndsWith("prefab", StringComparison.OrdinalIgnoreCase) ? Placeholders.PrefabRoot : host.transform;
+            bool asset = json.HasValue && json.Value.ValueKind == JsonValueKind.Object && json.Value.TryGetProperty("$asset", out var a)
+                ? a.ValueKind == JsonValueKind.True : fieldName.EndsWith("prefab", StringComparison.OrdinalIgnoreCase);
+            return asset ? Placeholders.PrefabRoot : host.transform;
         }
 
         static Object MakeReference(Type t, GameObject host, string fieldName, JsonElement? json = null)
@@ -151,7 +154,7 @@ namespace UnityEngine.StandIn
                 // Blank objects get a RectTransform, which is also a Transform: UI code casts to it.
                 var child = new GameObject(fieldName, typeof(RectTransform));
                 child.placeholder = true;
-                child.transform.SetParent(ParentFor(host, fieldName), false);
+                child.transform.SetParent(ParentFor(host, fieldName, json), false);
                 SetActiveFromJson(child, json);
                 if (t == typeof(Transform) || t == typeof(RectTransform)) return child.transform;
                 return Runtime.AddComponentWith(child, t, json);
@@ -160,7 +163,7 @@ namespace UnityEngine.StandIn
             {
                 var go = new GameObject(fieldName, typeof(RectTransform));
                 go.placeholder = true;
-                go.transform.SetParent(ParentFor(host, fieldName), false);
+                go.transform.SetParent(ParentFor(host, fieldName, json), false);
                 SetActiveFromJson(go, json);
                 AddSceneContent(go, json);
                 // An object whose components the values list is what it says: no more are added.

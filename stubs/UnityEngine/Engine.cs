@@ -316,7 +316,11 @@ namespace UnityEngine.StandIn
                 });
                 result = type == typeof(GameObject) ? (Object)go : go.GetComponent(type);
             }
-            else if (typeof(ScriptableObject).IsAssignableFrom(type)) result = ScriptableObject.CreateInstance(type);
+            else if (typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                result = ScriptableObject.CreateInstance(type);
+                Serialization.FillAsset((ScriptableObject)result);
+            }
             else if (type.IsAbstract) return null;
             else { result = (Object)Activator.CreateInstance(type, true); }
             result.name = name;

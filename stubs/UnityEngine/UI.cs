@@ -17,19 +17,26 @@ namespace UnityEngine.Events
         public void RemoveAllListeners() { Clear(); }
         protected abstract void Clear();
 
-        protected void InvokePersistent(object eventArg)
+        /// <summary>Each call gets its set argument, else the event's arguments.</summary>
+        protected void InvokePersistent(params object[] eventArgs)
         {
             foreach (var (target, method, argument) in persistentCalls)
             {
                 var go = target as GameObject ?? UnityEngine.StandIn.Runtime.FindByPath((string)target);
                 if (go == null) { Debug.LogWarning("UnityEvent target missing: " + target); continue; }
+                var args = argument != null ? new[] { argument } : eventArgs;
                 foreach (var c in go.GetComponents<Component>())
                 {
                     var m = c.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                    if (m == null || m.GetParameters().Length > 1) continue;
+                    if (m == null || m.GetParameters().Length > Math.Max(1, args.Length)) continue;
                     var ps = m.GetParameters();
-                    object arg = argument ?? eventArg;
-                    m.Invoke(c, ps.Length == 0 ? null : new[] { arg == null ? null : Convert.ChangeType(arg, ps[0].ParameterType) });
+                    var values = new object[ps.Length];
+                    for (int i = 0; i < ps.Length; i++)
+                    {
+                        var arg = i < args.Length ? args[i] : null;
+                        values[i] = arg == null || ps[i].ParameterType.IsInstanceOfType(arg) ? arg : Convert.ChangeType(arg, ps[i].ParameterType);
+                    }
+                    m.Invoke(c, values);
                     break;
                 }
             }
@@ -42,7 +49,7 @@ namespace UnityEngine.Events
         readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction a) { listeners.Add(a); }
         public void RemoveListener(UnityAction a) { listeners.Remove(a); }
-        public void Invoke() { foreach (var l in listeners.ToArray()) l(); InvokePersistent(null); }
+        public void Invoke() { foreach (var l in listeners.ToArray()) l(); InvokePersistent(); }
         protected override void Clear() { listeners.Clear(); }
     }
 
@@ -62,7 +69,7 @@ namespace UnityEngine.Events
         readonly List<UnityAction<T0, T1>> listeners = new List<UnityAction<T0, T1>>();
         public void AddListener(UnityAction<T0, T1> a) { listeners.Add(a); }
         public void RemoveListener(UnityAction<T0, T1> a) { listeners.Remove(a); }
-        public void Invoke(T0 a, T1 b) { foreach (var l in listeners.ToArray()) l(a, b); }
+        public void Invoke(T0 a, T1 b) { foreach (var l in listeners.ToArray()) l(a, b); InvokePersistent(a, b); }
         protected override void Clear() { listeners.Clear(); }
     }
 }

@@ -94,7 +94,7 @@ namespace UnityEngine.StandIn
             {
                 var copy = (Events.UnityEventBase)Activator.CreateInstance(t, true);
                 foreach (var (target, method, argument) in ev.persistentCalls)
-                    copy.persistentCalls.Add((target is Object o2 && map.TryGetValue(o2, out var m2) ? m2 : target, method, argument));
+                    copy.persistentCalls.Add((CopyValue(target, map), method, CopyValue(argument, map)));
                 return copy;
             }
             if (v is Array arr)

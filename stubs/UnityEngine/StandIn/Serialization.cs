@@ -219,6 +219,12 @@ namespace UnityEngine.StandIn
                 go.SetActive(false);
         }
 
+        /// <summary>An asset loaded from Resources: its fields by the same rule.</summary>
+        internal static void FillAsset(ScriptableObject so)
+        {
+            Fill(so, Placeholders.PrefabRoot.gameObject, LoadJson(so.GetType()));
+        }
+
         internal static void FillWith(Component c, JsonElement? json)
         {
             var values = json ?? LoadJson(c.GetType());
@@ -247,10 +253,11 @@ namespace UnityEngine.StandIn
                 var items = j.EnumerateArray().Select((e, i) => FromJson(e, elem, host, name + i, null)).ToList();
                 return MakeCollection(t, elem, items);
             }
-            if (typeof(Component).IsAssignableFrom(t) && j.ValueKind == JsonValueKind.Object && j.TryGetProperty("$ref", out var r))
+            if ((typeof(Component).IsAssignableFrom(t) || t == typeof(GameObject)) && j.ValueKind == JsonValueKind.Object && j.TryGetProperty("$ref", out var r))
             {
-                // The same component as another entry: {"$ref": "<name of a child of the holder>"}.
-                return host.transform.Find(r.GetString()).gameObject.GetOwnComponent(t);
+                // The same object or component as another entry: {"$ref": "<path of a child of the holder>"}.
+                var found = host.transform.Find(r.GetString()).gameObject;
+                return t == typeof(GameObject) ? found : found.GetOwnComponent(t);
             }
             if (typeof(Object).IsAssignableFrom(t)) return MakeReference(t, host, name, j);
             if (typeof(Events.UnityEventBase).IsAssignableFrom(t) && j.TryGetProperty("$calls", out var calls))
@@ -258,7 +265,7 @@ namespace UnityEngine.StandIn
                 var ev = (Events.UnityEventBase)(current ?? Activator.CreateInstance(t, true));
                 foreach (var call in calls.EnumerateArray())
                     ev.persistentCalls.Add((Target(host, call.GetProperty("target").GetString()), call.GetProperty("method").GetString(),
-                        call.TryGetProperty("argument", out var a) ? (object)(a.ValueKind == JsonValueKind.String ? a.GetString() : a.GetRawText()) : null));
+                        call.TryGetProperty("argument", out var a) ? Argument(host, a) : null));
                 return ev;
             }
             if (t == typeof(Vector2)) return new Vector2(Num(j, "x"), Num(j, "y"));
@@ -267,6 +274,13 @@ namespace UnityEngine.StandIn
             var obj = current ?? Activator.CreateInstance(t, true);
             Fill(obj, host, j);
             return obj;
+        }
+
+        /// <summary>A call's argument: text, a number, or an object ({"$object": target}).</summary>
+        static object Argument(GameObject host, JsonElement a)
+        {
+            if (a.ValueKind == JsonValueKind.Object) return Target(host, a.GetProperty("$object").GetString());
+            return a.ValueKind == JsonValueKind.String ? a.GetString() : a.GetRawText();
         }
 
         /// <summary>"." is the object holding the event, ".." its parent; anything else a scene path.</summary>

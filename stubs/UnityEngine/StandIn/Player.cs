@@ -111,13 +111,16 @@ namespace UnityEngine.StandIn
 
         public static GameObject Find(string path) { return Runtime.FindByPath(path); }
 
-        /// <summary>The user's tap on an object: a Button's onClick, a Toggle flipped, else OnMouseDown then OnMouseUp.</summary>
+        /// <summary>The user's tap on an object: a frame with the press, then on release a Button's
+        /// onClick, a Toggle flipped, else OnMouseDown then OnMouseUp.</summary>
         public static bool Tap(string path) { return Tap(Find(path)); }
 
         public static bool Tap(GameObject go)
         {
             if (go == null || !go.activeInHierarchy) return false;
             Input.Tap(go.transform.position);
+            Step();
+            if (!go.activeInHierarchy) return false;
             var button = (UI.Button)go.GetOwnComponent(typeof(UI.Button));
             var toggle = (UI.Toggle)go.GetOwnComponent(typeof(UI.Toggle));
             try

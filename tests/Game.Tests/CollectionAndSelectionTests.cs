@@ -117,6 +117,39 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void WithTooFewCoinsAWakeOpensTheStoreAndTheBearNapsOn()
+        {
+            NappingBrownBearInSelection();
+            MetaGameService.Instance.AddCurrency(1 - MetaGameService.Instance.Currency);
+            int cost = Brown.GetWakeCost();
+            Assert.True(Host.Tap(Selection + "actionBar"));
+            Host.RunFrames(5);
+            Assert.True(Host.Find("AlphaMenu/coinStore").GetComponent<GenericDialog>().IsVisible);
+            Assert.Equal("You need " + cost + " coins to wake up this bear.", AlphaMenu.Instance.coinStoreTitle);
+            Assert.Equal(1, MetaGameService.Instance.Currency);
+            Assert.True(Brown.IsSleeping());
+            Assert.Empty(Runtime.Exceptions);
+        }
+
+        [Fact]
+        public void AnAdWakesANappingBearOnceForFreeAndPicksIt()
+        {
+            NappingBrownBearInSelection();
+            int coins = MetaGameService.Instance.Currency;
+            var paid = new System.Collections.Generic.List<int>();
+            MetaGameService.Instance.BearManuallyAwoken += (def, cost) => paid.Add(cost);
+            Assert.Equal("WATCH AN AD TO WAKE", Text(Selection + "wakeWithAd/label"));
+            Assert.True(Host.Tap(Selection + "wakeWithAd"));
+            Host.RunFrames(30);
+            Assert.Equal(new[] { 0 }, paid);
+            Assert.Equal(coins, MetaGameService.Instance.Currency);
+            Assert.False(Brown.IsSleeping());
+            Assert.Equal(new[] { "Brown Bear" }, AlphaMenu.Instance.bearSelectionMenu.SelectedBears.Select(b => b.Name));
+            Assert.False(PreMatchTests.IsActive(Selection + "wakeWithAd"));
+            Assert.Empty(Runtime.Exceptions);
+        }
+
+        [Fact]
         public void OfflineAWakeForCoinsAsksToReconnectAndKeepsTheCoins()
         {
             NappingBrownBearInSelection();

@@ -123,12 +123,13 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>A field named for a prefab refers to an asset, kept out of the scene (inactive,
-        /// so it never wakes); any other object is a child of the object that holds the field.</summary>
+        /// so it never wakes); any other object is a child of the object that holds the field.
+        /// Its values may say otherwise: "$asset": true or false.</summary>
         static Transform ParentFor(GameObject host, string fieldName, JsonElement? json)
         {
-            // "$scene": true in its values: a template the editor kept in the scene, whatever its name.
-            bool scene = json.HasValue && json.Value.ValueKind == JsonValueKind.Object && json.Value.TryGetProperty("$scene", out var sc) && sc.ValueKind == JsonValueKind.True;
-            return fieldName.EndsWith("prefab", StringComparison.OrdinalIgnoreCase) && !scene ? Placeholders.PrefabRoot : host.transform;
+            bool asset = json.HasValue && json.Value.ValueKind == JsonValueKind.Object && json.Value.TryGetProperty("$asset", out var a)
+                ? a.ValueKind == JsonValueKind.True : fieldName.EndsWith("prefab", StringComparison.OrdinalIgnoreCase);
+            return asset ? Placeholders.PrefabRoot : host.transform;
         }
 
         static Object MakeReference(Type t, GameObject host, string fieldName, JsonElement? json = null)
@@ -239,6 +240,12 @@ namespace UnityEngine.StandIn
                 go.SetActive(false);
         }
 
+        /// <summary>An asset loaded from Resources: its fields by the same rule.</summary>
+        internal static void FillAsset(ScriptableObject so)
+        {
+            Fill(so, Placeholders.PrefabRoot.gameObject, LoadJson(so.GetType()));
+        }
+
         internal static void FillWith(Component c, JsonElement? json)
         {
             var values = json ?? LoadJson(c.GetType());
@@ -274,9 +281,9 @@ namespace UnityEngine.StandIn
             }
             if ((typeof(Component).IsAssignableFrom(t) || t == typeof(GameObject)) && j.ValueKind == JsonValueKind.Object && j.TryGetProperty("$ref", out var r))
             {
-                // The same object or component as another entry: {"$ref": "<name of a child of the holder>"}.
-                var other = host.transform.Find(r.GetString()).gameObject;
-                return t == typeof(GameObject) ? other : other.GetOwnComponent(t);
+                // The same object or component as another entry: {"$ref": "<path of a child of the holder>"}.
+                var found = host.transform.Find(r.GetString()).gameObject;
+                return t == typeof(GameObject) ? found : found.GetOwnComponent(t);
             }
             if (typeof(Object).IsAssignableFrom(t)) return MakeReference(t, host, name, j);
             if (typeof(Events.UnityEventBase).IsAssignableFrom(t) && j.TryGetProperty("$calls", out var calls))
@@ -284,7 +291,7 @@ namespace UnityEngine.StandIn
                 var ev = (Events.UnityEventBase)(current ?? Activator.CreateInstance(t, true));
                 foreach (var call in calls.EnumerateArray())
                     ev.persistentCalls.Add((Target(host, call.GetProperty("target").GetString()), call.GetProperty("method").GetString(),
-                        call.TryGetProperty("argument", out var a) ? (object)(a.ValueKind == JsonValueKind.String ? a.GetString() : a.GetRawText()) : null));
+                        call.TryGetProperty("argument", out var a) ? Argument(host, a) : null));
                 return ev;
             }
             if (t == typeof(Vector2)) return new Vector2(Num(j, "x"), Num(j, "y"));
@@ -293,6 +300,13 @@ namespace UnityEngine.StandIn
             var obj = current ?? Activator.CreateInstance(t, true);
             Fill(obj, host, j);
             return obj;
+        }
+
+        /// <summary>A call's argument: text, a number, or an object ({"$object": target}).</summary>
+        static object Argument(GameObject host, JsonElement a)
+        {
+            if (a.ValueKind == JsonValueKind.Object) return Target(host, a.GetProperty("$object").GetString());
+            return a.ValueKind == JsonValueKind.String ? a.GetString() : a.GetRawText();
         }
 
         /// <summary>"." is the object holding the event, ".." its parent; anything else a scene path.</summary>

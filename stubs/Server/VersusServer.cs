@@ -1,6 +1,6 @@
-// Stand-in for the game server's versus routes (written for this project): nicknames,
-// challenges, responses, leaderboards and the challenger's reward claim, computed from the
-// requests and the state kept. Settings, read at each request: GAME_SERVER_DIR, a folder where
+// Stand-in for the game server's versus routes (written for this project): nicknames (each
+// one player's; one with a banned word refused as offensive), challenges, responses,
+// leaderboards and the challenger's reward claim, computed from the requests and the state kept. Settings, read at each request: GAME_SERVER_DIR, a folder where
 // the state outlives one run (versus.json; unset, it stays in memory); GAME_CHALLENGE_SECONDS,
 // how long a challenge runs from its post (default a day). The ?sig= suffix is not checked.
 using System;
@@ -77,7 +77,7 @@ namespace StandIn.Server
         public static void Map(WebApplication app, string root)
         {
             var v = new VersusServer();
-            app.MapPost(root + "/player", async (HttpRequest r) => { var b = await Body(r); return v.Locked(() => { v.state.Nicks[Str(b, "player_id")] = Str(b, "nick"); return Results.Text(""); }); });
+            app.MapPost(root + "/player", async (HttpRequest r) => { var b = await Body(r); return v.Locked(() => v.SetNick(Str(b, "player_id"), Str(b, "nick"))); });
             app.MapGet(root + "/challenge/active_for_player/{uid}", (string uid) => v.Locked(() => v.ActiveFor(uid)));
             app.MapGet(root + "/challenge/history/{uid}", (string uid) => v.Locked(() => Results.Json(new
             {
@@ -117,6 +117,18 @@ namespace StandIn.Server
                 if (file != null) File.WriteAllText(file, JsonSerializer.Serialize(state));
                 return result;
             }
+        }
+
+        /// <summary>Words that no nickname may hold.</summary>
+        public static readonly List<string> BannedWords = new List<string> { "idiot", "stupid", "loser" };
+
+        /// <summary>A name another player holds is refused, as is one with a banned word (the answer says offensive).</summary>
+        IResult SetNick(string player, string nick)
+        {
+            if (BannedWords.Any(w => nick.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)) return Results.Text("nick already exists (offensive)");
+            if (state.Nicks.Any(n => n.Key != player && string.Equals(n.Value, nick, StringComparison.OrdinalIgnoreCase))) return Results.Text("nick already exists");
+            state.Nicks[player] = nick;
+            return Results.Text("");
         }
 
         IResult ActiveFor(string uid)

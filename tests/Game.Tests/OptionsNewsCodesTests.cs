@@ -187,6 +187,36 @@ namespace Game.Tests
             Assert.Equal(coins + 120, MetaGameService.Instance.Currency);
         }
 
+        /// <summary>The nickname dialog (the versus reward screen's) given a name, confirmed; its error or "".</summary>
+        static string GiveNickname(string nick)
+        {
+            AlphaGame.Instance.nicknameInput.Show();
+            Host.RunFrames(3);
+            TypeAndTap("AlphaGame/nicknameInput/nicknameInput", nick, "AlphaGame/nicknameInput/submit");
+            AnswerPopUp();
+            Host.RunFrames(10);
+            var error = Host.Find("AlphaGame/nicknameInput/errorLabel");
+            return error.activeInHierarchy ? error.GetComponent<Text>().text : "";
+        }
+
+        [Fact]
+        public void ANicknameTakenByAnotherPlayerOrOffensiveIsRefused()
+        {
+            Environment.SetEnvironmentVariable(StandIn.Server.VersusServer.StateFolderSetting, GameHost.NewDataFolder());
+            try
+            {
+                BootToMenu(GameHost.NewDataFolder());
+                Assert.Equal("", GiveNickname("Honeypaw"));
+                BootToMenu(GameHost.NewDataFolder());
+                Assert.Equal("Username already taken, please choose another.", GiveNickname("HONEYPAW"));
+                Assert.Equal("Please choose another username.", GiveNickname("Stupid Bear"));
+                Assert.False(MetaGameService.Instance.HasNickname);
+                Assert.Equal("", GiveNickname("Berrypaw"));
+                Assert.Equal("Berrypaw", MetaGameService.Instance.Nickname);
+            }
+            finally { Environment.SetEnvironmentVariable(StandIn.Server.VersusServer.StateFolderSetting, null); }
+        }
+
         [Fact]
         public void AnUpsellLinkGrantsItsProgressOnce()
         {

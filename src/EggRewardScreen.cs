@@ -11,6 +11,8 @@ public class EggRewardScreen : RewardScreen
 	[SerializeField] Text rewardLabel;
 	[SerializeField] Button continueButton;
 
+	public bool IsMadlibPresent { get { return !Polaroid.PolaroidUICanvas.VerticalSpeechBubble.IsEmpty; } }
+
 	void Awake()
 	{
 		continueButton.onClick.AddListener(ExitMatch);

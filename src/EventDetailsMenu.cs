@@ -128,7 +128,7 @@ class EventDetailsMenu : MonoBehaviour
             // For multi-reward tiers, the loot table is chosen from orderings built from the tier,
             // event and cover star, for any player type.
             LootTableSelector lootGen = new LootTableSelector(tier, eventID, coverStarBear);
-            LootTableSelector.Ordering ordering = lootGen.PopulateOrderings();
+            System.Collections.Generic.List<LootOrdering> ordering = lootGen.PopulateOrderings();
 
             LootTableCard lootCard = rewardsTier.GetLootOnConditions(ordering, LootTableCard.PlayerType.Any);
 

@@ -53,7 +53,7 @@ internal class RewardDetailsAnimationMediator : MonoBehaviour
             BearDefinition bearDefinition = SingletonBehaviour<AlphaGame>.Instance.bearDB.FindBearDefinitionNamed(reward.Bear);
             // Rarity None adds nothing; any other rarity adds a space and its upper-cased enum
             // name.
-            string str = bearDefinition.Rarity == BearRarity.None ? string.Empty : " " + bearDefinition.Rarity.ToString().ToUpper();
+            string str = bearDefinition.Rarity == Rarity.None ? string.Empty : " " + bearDefinition.Rarity.ToString().ToUpper();
             // The label's current text is used as the format string, so it must contain a {0}
             // placeholder; the formatted result replaces it.
             this.rarityLabel.text = string.Format(this.rarityLabel.text, str);

@@ -451,8 +451,9 @@ public class AlphaMatch : SingletonBehaviour<AlphaMatch>
 
 		finalReward = RewardCollectionMethods.GetConcreteReward(tieredRewards, lootTable, MatchDefinition.CoverStarName);
 
-		// With no concrete reward the tier becomes AllTiersIncomplete and nothing is received.
-		tieredRewards.Tier = finalReward == null ? MatchRewardTier.AllTiersIncomplete : tieredRewards.Tier;
+		// A tier reached with no concrete reward becomes AllTiersIncomplete and nothing is received;
+		// below the first tier it stays None.
+		tieredRewards.Tier = finalReward == null && tieredRewards.IsValid ? MatchRewardTier.AllTiersIncomplete : tieredRewards.Tier;
 
 		if(finalReward != null)
 			MetaGameService.Instance.RecieveReward(finalReward, tieredRewards.Tier, amountOfRerolls);

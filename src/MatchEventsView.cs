@@ -383,9 +383,8 @@ public class MatchEventsView : MonoBehaviour
 				bool are_all_leagues_complete = i == allEvents.Leagues.Length - 1;
 				if(are_all_leagues_complete)
 				{
-					// A result of -1 makes ActiveLeague null, so Chapter mode then lists only the
-					// NoLeague events.
-					return -1; //Implicitly, the last one N.
+					// With every league complete the last one stays active.
+					return i; //Implicitly, the last one N.
 				}
 				return i + 1;
 			}

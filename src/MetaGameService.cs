@@ -353,9 +353,12 @@ public class MetaGameService
 		ForceSave();
 	}
 
+	/// <summary>
+	/// The coins that a mode introduction hands out for a first try of its event.
+	/// </summary>
 	public void ClaimTutorialEventFee(int fee)
 	{
-		PayEnergyForItem(BoughtItem.TutorialFee, fee);
+		PayForItem(BoughtItem.TutorialFee, -fee);
 	}
 
 	// ---- free plays and ads ----

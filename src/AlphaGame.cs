@@ -80,12 +80,21 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	public event Action ReturnedToMenu;
 	public event Action<int, string, int> ReachedTutorialStep;
 	public event Action<string, int, int, MatchRewardsCard.Reward, MatchRewardTier> ClaimedChallengerReward;
-	public event Action DarkConfigPreloadComplete;
+	/// <summary>
+	/// Raised once the config files can be read; a handler added later is called at once.
+	/// </summary>
+	public event Action DarkConfigPreloadComplete
+	{
+		add { darkConfigPreloadComplete += value; if (isDarkConfigLoaded) value(); }
+		remove { darkConfigPreloadComplete -= value; }
+	}
 	public event Action BootingToMenu;
 	public event Action ResolutionChanged;
 	public event Action<bool> ApplicationPaused;
 	public event Action<bool> ApplicationFocused;
 
+	Action darkConfigPreloadComplete;
+	bool isDarkConfigLoaded;
 	RefCounter handbrake = new RefCounter();
 	readonly List<IMenuController> postMatchMenus = new List<IMenuController>();
 	AlphaMatch currentMatch;
@@ -132,6 +141,9 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	void Start()
 	{
 		IAP_Managing.Init();
+		// The config files are read from Resources as they are applied: they are loaded from the start.
+		isDarkConfigLoaded = true;
+		if (darkConfigPreloadComplete != null) darkConfigPreloadComplete();
 	}
 
 	/// <summary>

@@ -3,13 +3,20 @@ using UnityEngine.UI;
 
 /// <summary>
 /// The reward screen after a chapter match: the egg of the tier reached opens on the reward (the
-/// coins or the bear won); continuing leaves the match for the menu.
+/// coins or the bear won), then the polaroid shows a madlib of the words played, which the player
+/// may regenerate; when a tier was reached the reward may be rerolled for coins. Continuing leaves
+/// the match for the menu.
 /// </summary>
 public class EggRewardScreen : RewardScreen
 {
 	[SerializeField] Text tierLabel;
-	[SerializeField] Text rewardLabel;
+	[SerializeField] Text coinsLabel;
 	[SerializeField] Button continueButton;
+	[SerializeField] RewardDetailsAnimationMediator detailsAnimMediator;
+	[SerializeField] GameObject regenMadlibButton;
+	[SerializeField] GameObject rerollButton;
+
+	MadLib madlib;
 
 	public bool IsMadlibPresent { get { return !Polaroid.PolaroidUICanvas.VerticalSpeechBubble.IsEmpty; } }
 
@@ -22,26 +29,43 @@ public class EggRewardScreen : RewardScreen
 	{
 		base.InitPresentation(rewardTier, reward);
 		tierLabel.text = rewardTier.ToString().ToUpper() + " EGG";
-		rewardLabel.text = string.Empty;
+		coinsLabel.text = reward != null && !reward.IsBearReward ? reward.Gold + " coins" : string.Empty;
+		detailsAnimMediator.SetReward(rewardTier, reward);
 		continueButton.gameObject.SetActive(false);
+		Polaroid.PrepForAppear(string.Format("I scored {0:n0}pts", AlphaMatch.Instance.CurrentScore));
 	}
 
 	public override void StartPresentation()
 	{
-		var reward = Reward;
-		if (reward == null || reward.IsEmpty)
-		{
-			rewardLabel.text = "No reward this time";
-		}
-		else if (reward.IsBearReward)
-		{
-			var def = AlphaGame.Instance.bearDB.FindBearDefinitionNamed(reward.Bear);
-			rewardLabel.text = (def != null ? def.DisplayName : reward.Bear) + (reward.Level > 1 ? " (level " + reward.Level + ")" : string.Empty);
-		}
-		else
-		{
-			rewardLabel.text = reward.Gold + " coins";
-		}
+		// The details' show clip calls back when it ends; the polaroid comes after it.
+		detailsAnimMediator.DetailsShown += OnDetailsShown;
+		detailsAnimMediator.IsDetailsShown = true;
+		detailsAnimMediator.Announce();
+	}
+
+	void OnDetailsShown()
+	{
+		detailsAnimMediator.DetailsShown -= OnDetailsShown;
+		Polaroid.PolaroidUICanvas.SetSpeechBubble(Polaroid.PolaroidUICanvas.VerticalSpeechBubble);
+		Polaroid.Appear(ShowMadlib);
 		continueButton.gameObject.SetActive(true);
+		rerollButton.SetActive(RewardTier != MatchRewardTier.None);
+	}
+
+	void ShowMadlib()
+	{
+		if (madlib == null)
+		{
+			madlib = new MadLib();
+		}
+		Polaroid.PolaroidUICanvas.VerticalSpeechBubble.Content = madlib.GenerateRandomPhrase(AlphaMatch.Instance.AllSubmittedWords);
+		regenMadlibButton.SetActive(IsMadlibPresent);
+	}
+
+	// UI Button API.
+	public void RegenerateMadlib()
+	{
+		AlphaMatch.Instance.TriggerRegeneratedMadlib();
+		ShowMadlib();
 	}
 }

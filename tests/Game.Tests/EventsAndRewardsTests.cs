@@ -1,0 +1,193 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Host = UnityEngine.StandIn.Player;
+
+namespace Game.Tests
+{
+    /// <summary>Jobs 6 and 7: chapters, events and leagues; rewards and eggs.</summary>
+    public class EventsAndRewardsTests
+    {
+        /// <summary>Meadow Walk's board is fixed by its seed: these four words score gold.</summary>
+        static readonly string[] MeadowWalkGold = {
+            "aspect 0,-1 -1,0 1,0 0,1 -1,-1 -1,1", "antenna -2,-1 1,1 2,0 1,-1 -2,0 -1,2 -2,1",
+            "decease 0,2 -3,-1 -3,0 -2,-2 0,-2 -1,-2 -3,1", "dotting 3,0 -3,2 2,-1 2,1 1,-2 -1,3 -2,2" };
+        static readonly string[] OldOakGold = {
+            "bodega -1,1 0,1 -1,-1 1,-1 -1,0 0,-1", "humanity 0,2 -2,-1 -2,0 -2,1 -1,-2 2,-1 1,-2 1,0",
+            "taffeta -2,2 0,-2 1,1 1,-3 -3,-1 2,-2 -2,-2", "dovetailed 2,0 0,3 -1,2 -3,1 2,1 -2,3 2,-3 -3,2 -3,-2 3,-2" };
+
+        static MetaGameService Meta { get { return MetaGameService.Instance; } }
+
+        static AlphaMatch WaitForPlay()
+        {
+            Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance && AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 600));
+            // The timer's intro holds input until the clock is shown.
+            Host.RunFrames(300);
+            return AlphaMatch.Instance;
+        }
+
+        /// <summary>Each entry is a word and the cells of its letters, tapped in order, then accepted.</summary>
+        static void Spell(string[] words)
+        {
+            foreach (var entry in words)
+            {
+                var parts = entry.Split(' ');
+                for (int i = 0; i < parts[0].Length; i++)
+                {
+                    Assert.True(Host.Tap("AlphaMatch/alphaBoard/Letter \"" + parts[0][i] + "\" " + parts[i + 1]), entry);
+                    Host.Step();
+                }
+                Host.Key(KeyCode.Return);
+                Host.Step();
+                Host.RunFrames(90);
+            }
+        }
+
+        /// <summary>Taps through the end of the match and the score screen to the egg screen.</summary>
+        static EggRewardScreen RunToEggScreen(AlphaMatch match)
+        {
+            Assert.True(Host.RunUntil(() => match.CurrentState != AlphaMatch.State.Playing, 6000));
+            for (int i = 0; i < 10 && match.CurrentState != AlphaMatch.State.Finished; i++) { Host.RunFrames(60); Input.Tap(Vector3.zero); }
+            Assert.True(Host.RunUntil(() => match.scoreScreen.continueButtonGroup.GetComponent<UnityEngine.UI.Button>().interactable, 900));
+            Assert.True(Host.Tap(match.scoreScreen.continueButtonGroup.gameObject));
+            EggRewardScreen screen = null;
+            Assert.True(Host.RunUntil(() => (screen = Object.FindObjectOfType<EggRewardScreen>()) != null, 600));
+            Host.RunFrames(120);
+            return screen;
+        }
+
+        static void Tap(EggRewardScreen screen, string button)
+        {
+            Assert.True(Host.Tap("AlphaMatch/scoreScreen/" + screen.name + "/" + button));
+            Host.RunFrames(60);
+        }
+
+        [Fact]
+        public void AGoldScoreRecordsTheHighScoreAndUnlocksTheNextEventAndTheScoreOutlivesARestart()
+        {
+            var data = GameHost.NewDataFolder();
+            var meadowWalk = PreMatchTests.BootToMeadowWalkBearSelection(data);
+            PreMatchTests.PickBrownBearAndPlay();
+            var match = WaitForPlay();
+            Spell(MeadowWalkGold);
+            int score = 0;
+            AlphaGame.Instance.MatchCompleted += (s, reward, tier, def) => score = s;
+            MatchTests.PlayOutToMenu(match);
+
+            var best = Meta.LocalLeaderboards.GetHighScoreForEventID(meadowWalk.ID);
+            Assert.Equal(score, best.Score);
+            Assert.Equal(MatchRewardTier.Gold, best.SavedTier);
+            Assert.True(AlphaGame.Instance.events.FindActiveEventByID("Chapter 1/$Berry Patch").IsPlayable);
+            // The tutorial and this match.
+            Assert.Equal(2, Meta.GetLifetimeGamesCompleted());
+            Assert.Contains("Best", Host.Find("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Meadow Walk/labelController/highScoreGroup/label").GetComponent<UnityEngine.UI.Text>().text);
+            Assert.Empty(Runtime.Exceptions);
+
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Assert.Equal(score, Meta.LocalLeaderboards.GetHighScoreForEventID(meadowWalk.ID).Score);
+            Assert.Empty(Runtime.Exceptions);
+        }
+
+        [Fact]
+        public void TheEggScreenGrantsTheRewardAndShowsAMadlibAndARerollCosts385CoinsOnlyWhenTheyAreThere()
+        {
+            PreMatchTests.BootToMeadowWalkBearSelection();
+            PreMatchTests.PickBrownBearAndPlay();
+            var match = WaitForPlay();
+            Spell(MeadowWalkGold);
+            var screen = RunToEggScreen(match);
+            Assert.Equal(MatchRewardTier.Gold, screen.RewardTier);
+            Assert.NotNull(Meta.FindExistingUnlockedBear(AlphaGame.Instance.bearDB.FindBearDefinitionNamed(screen.Reward.Bear)));
+            Assert.True(screen.IsMadlibPresent);
+            Assert.Contains(match.AllSubmittedWords, w => screen.Polaroid.PolaroidUICanvas.VerticalSpeechBubble.Content.Contains(w));
+
+            int coins = Meta.Currency;
+            Assert.True(coins < 385);
+            Tap(screen, "rerollButton");
+            Assert.Equal(coins, Meta.Currency);
+            Assert.Same(screen, Object.FindObjectOfType<EggRewardScreen>());
+
+            Meta.AddCurrency(400);
+            Tap(screen, "rerollButton");
+            Assert.True(Host.RunUntil(() => Object.FindObjectOfType<EggRewardScreen>() != screen && Object.FindObjectOfType<EggRewardScreen>() != null, 300));
+            Assert.Equal(coins + 400 - 385, Meta.Currency);
+            Assert.Equal(1, match.amountOfRerolls);
+            Assert.Empty(Runtime.Exceptions);
+        }
+
+        [Fact]
+        public void BelowTheFirstTierThereIsNoRewardAndAStartedMatchHasSpentItsEscrow()
+        {
+            var data = GameHost.NewDataFolder();
+            PreMatchTests.BootToMeadowWalkBearSelection(data);
+            int honey = Meta.UnescrowedEnergy, coins = Meta.Currency;
+            PreMatchTests.PickBrownBearAndPlay();
+            var match = WaitForPlay();
+            Assert.Equal(honey - 1, Meta.UnescrowedEnergy);
+            Assert.Equal(Meta.UnescrowedEnergy, Meta.Energy);
+            var tier = MatchRewardTier.Unknown;
+            MatchRewardsCard.Reward reward = null;
+            AlphaGame.Instance.MatchCompleted += (s, r, t, def) => { tier = t; reward = r; };
+            MatchTests.PlayOutToMenu(match);
+            Assert.Equal(MatchRewardTier.None, tier);
+            Assert.Null(reward);
+            Assert.Equal(coins, Meta.Currency);
+
+            // A later selection cancelled refunds its own escrow, not the played match's.
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Meadow Walk"));
+            Host.RunFrames(60);
+            Host.Key(KeyCode.Escape);
+            Host.RunFrames(60);
+            Assert.Equal(honey - 1, Meta.Energy);
+            Assert.Empty(Runtime.Exceptions);
+        }
+
+        [Fact]
+        public void ABossBeatenAtGoldMovesTheLeagueToChapterTwoWhichOpensTheSpecialEvents()
+        {
+            var data = GameHost.NewDataFolder();
+            MatchTests.BootToMenu(data);
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/special"));
+            Host.RunFrames(30);
+            Assert.Equal(MenuMode.None, AlphaGame.CurrentMenuMode);
+            Assert.Contains("Chapters Mode", Host.Find("AlphaMenu/dialog/messageLabel").GetComponent<UnityEngine.UI.Text>().text);
+
+            var events = AlphaGame.Instance.events;
+            foreach (var ev in events.GetLeagueAtIndex(0).Events.Where(e => !events.IsCurrentBoss(e)))
+                Meta.LocalLeaderboards.RecordHighScore(ev.ID, new LocalLeaderboards.Entry { Score = ev.Rewards.Last().Above, SavedTier = MatchRewardTier.Gold }, LeaderboardRewardType.NA);
+            Meta.ForceSave();
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/chapters"));
+            // The boss event's introduction waits for a tap after each line.
+            for (int i = 0; i < 8; i++) { Host.RunFrames(30); Input.Tap(Vector3.zero); }
+            Host.RunFrames(60);
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Old Oak"));
+            Host.RunFrames(60);
+            Assert.Equal(AlphaGame.Instance.events.ActiveLeague.BossTaunt, Host.Find("AlphaMenu/bossTauntScreen/tauntLabel").GetComponent<UnityEngine.UI.Text>().text);
+            Assert.True(Host.Tap("AlphaMenu/bossTauntScreen/continue"));
+            Host.RunFrames(30);
+            PreMatchTests.PickBrownBearAndPlay();
+            var match = WaitForPlay();
+            Spell(OldOakGold);
+            MatchTests.PlayOutToMenu(match);
+            Assert.True(Host.RunUntil(() => Host.Tap("AlphaMenu/leagueTransitionMenu/continue"), 300));
+            Host.RunFrames(120);
+
+            events = AlphaGame.Instance.events;
+            Assert.Equal(1, events.ActiveLeagueIndex);
+            Assert.Equal("CHAPTER 2", Host.Find("AlphaMenu/modeMenu/chaptersMenu/title/chapterLabel").GetComponent<UnityEngine.UI.Text>().text);
+            Assert.True(Host.Find("AlphaMenu/modeMenu/chaptersMenu/previousChapter").activeInHierarchy);
+
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/chaptersMenu/back"));
+            Host.RunFrames(30);
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/special"));
+            Host.RunFrames(60);
+            Assert.Equal(MenuMode.Special, AlphaGame.CurrentMenuMode);
+            Assert.NotEmpty(Host.Find("AlphaMenu/modeMenu/specialMenu/eventMenu").GetComponentsInChildren<GameModeUIController>());
+            Assert.Empty(Runtime.Exceptions);
+        }
+    }
+}

@@ -71,6 +71,9 @@ namespace Game.Tests
             PreMatchTests.PickBrownBearAndPlay();
             var match = WaitForPlay();
             Spell(MeadowWalkGold);
+            // A formed bear tapped shows its details.
+            Assert.True(Host.Tap(match.alphaBoard.AllAlphaBears[0].gameObject));
+            Host.RunFrames(30);
             int score = 0;
             AlphaGame.Instance.MatchCompleted += (s, reward, tier, def) => score = s;
             MatchTests.PlayOutToMenu(match);

@@ -32,7 +32,9 @@ public class EggRewardScreen : RewardScreen
 		coinsLabel.text = reward != null && !reward.IsBearReward ? reward.Gold + " coins" : string.Empty;
 		detailsAnimMediator.SetReward(rewardTier, reward);
 		continueButton.gameObject.SetActive(false);
-		Polaroid.PrepForAppear(string.Format("I scored {0:n0}pts", AlphaMatch.Instance.CurrentScore));
+		// The challenger's egg, claimed in the menu, has no match: no score, madlib or reroll.
+		if (AlphaMatch.HasInstance)
+			Polaroid.PrepForAppear(string.Format("I scored {0:n0}pts", AlphaMatch.Instance.CurrentScore));
 	}
 
 	public override void StartPresentation()
@@ -46,9 +48,11 @@ public class EggRewardScreen : RewardScreen
 	void OnDetailsShown()
 	{
 		detailsAnimMediator.DetailsShown -= OnDetailsShown;
+		continueButton.gameObject.SetActive(true);
+		if (!AlphaMatch.HasInstance)
+			return;
 		Polaroid.PolaroidUICanvas.SetSpeechBubble(Polaroid.PolaroidUICanvas.VerticalSpeechBubble);
 		Polaroid.Appear(ShowMadlib);
-		continueButton.gameObject.SetActive(true);
 		rerollButton.SetActive(RewardTier != MatchRewardTier.None);
 	}
 

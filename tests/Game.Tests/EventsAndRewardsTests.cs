@@ -71,9 +71,10 @@ namespace Game.Tests
             PreMatchTests.PickBrownBearAndPlay();
             var match = WaitForPlay();
             Spell(MeadowWalkGold);
-            // A formed bear tapped shows its details.
+            // A formed bear tapped shows its details until the next tap (the match does not end under them).
             Assert.True(Host.Tap(match.alphaBoard.AllAlphaBears[0].gameObject));
             Host.RunFrames(30);
+            Input.Tap(Vector3.zero);
             int score = 0;
             AlphaGame.Instance.MatchCompleted += (s, reward, tier, def) => score = s;
             MatchTests.PlayOutToMenu(match);
@@ -106,17 +107,23 @@ namespace Game.Tests
             Assert.True(screen.IsMadlibPresent);
             Assert.Contains(match.AllSubmittedWords, w => screen.Polaroid.PolaroidUICanvas.VerticalSpeechBubble.Content.Contains(w));
 
+            // The tutorial's reward and the day's bonus pay for one reroll, which draws a new egg screen.
             int coins = Meta.Currency;
-            Assert.True(coins < 385);
-            Tap(screen, "rerollButton");
-            Assert.Equal(coins, Meta.Currency);
-            Assert.Same(screen, Object.FindObjectOfType<EggRewardScreen>());
-
-            Meta.AddCurrency(400);
+            Assert.True(coins >= 385);
             Tap(screen, "rerollButton");
             Assert.True(Host.RunUntil(() => Object.FindObjectOfType<EggRewardScreen>() != screen && Object.FindObjectOfType<EggRewardScreen>() != null, 300));
-            Assert.Equal(coins + 400 - 385, Meta.Currency);
+            Assert.Equal(coins - 385, Meta.Currency);
             Assert.Equal(1, match.amountOfRerolls);
+
+            // Short of coins, a reroll charges nothing and keeps the screen; the coin store opens.
+            screen = Object.FindObjectOfType<EggRewardScreen>();
+            Host.RunFrames(120);
+            Assert.True(Meta.Currency < 385);
+            Tap(screen, "rerollButton");
+            Assert.Equal(coins - 385, Meta.Currency);
+            Assert.Equal(1, match.amountOfRerolls);
+            Assert.Same(screen, Object.FindObjectOfType<EggRewardScreen>());
+            Assert.True(Host.Find("AlphaMenu/coinStore").GetComponent<GenericDialog>().IsVisible);
             Assert.Empty(Runtime.Exceptions);
         }
 

@@ -124,6 +124,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ABearGrownOverAnOlderOneLeavesNoLetterWithoutCharacters()
+        {
+            var match = StartFirstChapterMatch();
+            // On Meadow Walk's seeded board "sap" forms a bear and "etc" beside it a bigger one over it.
+            foreach (var word in new[] { "sap -1,0 0,-1 1,0", "etc 0,1 -1,1 -1,-1" })
+            {
+                Settle();
+                var cells = word.Split(' ').Skip(1).Select(c => c.Split(',').Select(int.Parse).ToArray());
+                Spell(cells.Select(c => match.alphaBoard.GetCell(c[0], c[1]).GetComponent<AlphaLetter>()).ToArray());
+                Host.Key(KeyCode.Return);
+            }
+            Settle();
+            Assert.Equal(new[] { "sap", "etc" }, match.AllSubmittedWords);
+            // The placeholders that held the older bear's other cells are no letters, to age into rocks.
+            Assert.All(match.alphaBoard.AllAlphaLetters, l => Assert.NotNull(l.Characters));
+            Assert.Empty(Runtime.Exceptions);
+        }
+
+        [Fact]
         public void WhenTheTimerRunsOutTheMatchScoresGrantsItsRewardAndReturnsToTheMenu()
         {
             var match = StartFirstChapterMatch();

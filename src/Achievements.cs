@@ -199,7 +199,7 @@ public class Achievements : IDisposable {
 		
 		BearDefinition bd = SingletonBehaviour<AlphaGame>.Instance.bearDB.FindBearDefinitionNamed(reward.Bear);
 		// Legendary and any rarity ordered above it both qualify.
-		if (bd.Rarity >= BearRarity.Legendary) {
+		if (bd.Rarity >= Rarity.Legendary) {
 			AddAchievement(AchievementType.LegendaryBear);
 		}
 	}

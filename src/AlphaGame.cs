@@ -90,6 +90,7 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	readonly List<IMenuController> postMatchMenus = new List<IMenuController>();
 	AlphaMatch currentMatch;
 	AlphaClient client = new AlphaClient();
+	Achievements achievements;
 
 	/// <summary>
 	/// Identifies the match being played, for analytics and shared links.
@@ -116,6 +117,7 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	protected override void Awake()
 	{
 		base.Awake();
+		achievements = new Achievements();
 		DontDestroyOnLoad(gameObject);
 		Info = new InstanceInfo();
 		Raygunner = new Raygunner();
@@ -177,6 +179,7 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 
 	protected override void OnDestroy()
 	{
+		achievements.Dispose();
 		IAP_Managing.Shutdown();
 		bearDB.Shutdown();
 		MetaGameService.Unload();

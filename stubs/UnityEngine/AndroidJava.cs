@@ -14,7 +14,12 @@ namespace UnityEngine
 
         public AndroidJavaObject(string className, params object[] args) { this.className = className; }
 
-        public void CallStatic(string method, params object[] args) { Calls.Add(className + "." + method); }
+        /// <summary>A call with no answer: the device logs what it was handed (a share sheet's image and text).</summary>
+        public void CallStatic(string method, params object[] args)
+        {
+            Calls.Add(className + "." + method);
+            Debug.Log("Android " + className + "." + method + ": " + string.Join(" | ", args));
+        }
 
         public T CallStatic<T>(string method, params object[] args)
         {

@@ -82,10 +82,12 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>Runs one frame: pending scene loads, then the player loop; HTTP answers
-        /// arrive before the next frame.</summary>
+        /// arrive before the next frame. What a tap destroyed goes at the end of the tap's frame,
+        /// before the next frame loads a scene.</summary>
         public static void Step()
         {
             WWW.WaitForRequests();
+            Runtime.FlushDestroys();
             var loads = pending.ToList();
             pending.Clear();
             foreach (var (scene, mode, op) in loads)

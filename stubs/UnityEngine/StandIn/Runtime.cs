@@ -356,6 +356,14 @@ namespace UnityEngine.StandIn
             }
         }
 
-        internal static void Clear() { later.Clear(); }
+        /// <summary>Raised when the engine is cleared for a fresh start: the SDK stand-ins drop
+        /// what a new process would not hold (a signed-in user, an initialized SDK).</summary>
+        public static event Action Cleared;
+
+        internal static void Clear()
+        {
+            later.Clear();
+            Cleared?.Invoke();
+        }
     }
 }

@@ -212,12 +212,13 @@ namespace UnityEngine.StandIn
                 }
         }
 
-        static Type FindType(string name)
+        static Type FindType(string name, Type of = null)
         {
+            of = of ?? typeof(Component);
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                 foreach (var t in asm.GetTypes())
-                    if (t.Name == name && typeof(Component).IsAssignableFrom(t)) return t;
-            throw new ArgumentException("No component type " + name);
+                    if (t.Name == name && of.IsAssignableFrom(t)) return t;
+            throw new ArgumentException("No " + of.Name + " type " + name);
         }
 
         /// <summary>"$active": false in an object's values: the editor saved it inactive.</summary>
@@ -263,7 +264,12 @@ namespace UnityEngine.StandIn
                 // The same component as another entry: {"$ref": "<name of a child of the holder>"}.
                 return host.transform.Find(r.GetString()).gameObject.GetOwnComponent(t);
             }
-            if (typeof(Object).IsAssignableFrom(t)) return MakeReference(t, host, name, j);
+            if (typeof(Object).IsAssignableFrom(t))
+            {
+                // A field whose value the editor set to a subclass of its type names it: {"$type": "..."}.
+                if (j.ValueKind == JsonValueKind.Object && j.TryGetProperty("$type", out var sub)) t = FindType(sub.GetString(), t);
+                return MakeReference(t, host, name, j);
+            }
             if (typeof(Events.UnityEventBase).IsAssignableFrom(t) && j.TryGetProperty("$calls", out var calls))
             {
                 var ev = (Events.UnityEventBase)(current ?? Activator.CreateInstance(t, true));

@@ -50,6 +50,9 @@ namespace Facebook.Unity
         static Session session;
         static int posts;
 
+        // A new process starts with the SDK not initialized.
+        static FB() { Frame.Cleared += () => { session = null; IsInitialized = false; posts = 0; }; }
+
         public static bool IsInitialized { get; private set; }
         public static bool IsLoggedIn { get { return IsInitialized && session != null; } }
 
@@ -101,6 +104,7 @@ namespace Facebook.Unity
         /// <summary>Shares the link as the local user; the answer carries the post id and the link.</summary>
         public static void ShareLink(Uri contentURL = null, string contentTitle = "", string contentDescription = "", Uri photoURL = null, FacebookDelegate<IShareResult> callback = null)
         {
+            Debug.Log("FB.ShareLink " + contentURL + " \"" + contentTitle + "\" image " + photoURL);
             Later(() =>
             {
                 if (!IsInitialized) { Answer(callback, Failure("FB.Init() has not been called", 1)); return; }

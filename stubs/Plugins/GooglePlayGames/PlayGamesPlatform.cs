@@ -1,8 +1,12 @@
-// Sign-in stand-in for the Google Play Games SDK (written for this project): PlayGamesPlatform with a local user that always signs in, reports kept in memory, and saved games kept as files.
+// Sign-in stand-in for the Google Play Games SDK (written for this project): PlayGamesPlatform with a local user that always signs in, and the account's saved games, best scores and achievements kept as files in its cloud folder (StandIn.Plugins.AccountCloud).
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
 using GooglePlayGames.BasicApi;
 using GooglePlayGames.BasicApi.SavedGame;
+using StandIn.Plugins;
 using UnityEngine;
 using UnityEngine.SocialPlatforms;
 using UnityEngine.StandIn;
@@ -13,12 +17,28 @@ namespace GooglePlayGames
     {
         static PlayGamesPlatform s_instance;
 
-        /// <summary>Scores reported while signed in, in order.</summary>
-        public static readonly List<(string leaderboardID, long score)> ReportedScores = new List<(string, long)>();
-        /// <summary>Achievement progress reported while signed in, in order.</summary>
-        public static readonly List<(string achievementID, double progress)> ReportedProgress = new List<(string, double)>();
-        /// <summary>Leaderboard screens asked for, in order; null stands for the screen of all leaderboards.</summary>
-        public static readonly List<string> ShownLeaderboards = new List<string>();
+        // A new process starts signed out.
+        static PlayGamesPlatform() { Frame.Cleared += () => { if (s_instance != null) s_instance.user.authenticated = false; }; }
+
+        /// <summary>The account's best score on each leaderboard.</summary>
+        public static Dictionary<string, long> Scores { get { return Read<long>("scores.json"); } }
+        /// <summary>The account's progress (0 to 100) on each achievement.</summary>
+        public static Dictionary<string, double> Achievements { get { return Read<double>("achievements.json"); } }
+
+        static Dictionary<string, T> Read<T>(string file)
+        {
+            var path = Path.Combine(AccountCloud.Folder("playgames"), file);
+            return File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, T>>(File.ReadAllText(path)) : new Dictionary<string, T>();
+        }
+
+        /// <summary>Keeps the higher of the kept and the given value.</summary>
+        static void KeepBest<T>(string file, string id, T value) where T : IComparable<T>
+        {
+            var all = Read<T>(file);
+            if (all.TryGetValue(id, out var kept) && kept.CompareTo(value) >= 0) return;
+            all[id] = value;
+            File.WriteAllText(Path.Combine(AccountCloud.Folder("playgames"), file), JsonSerializer.Serialize(all));
+        }
 
         internal PlayGamesClientConfiguration configuration;
         readonly PlayGamesLocalUser user = new PlayGamesLocalUser();
@@ -58,24 +78,25 @@ namespace GooglePlayGames
         public void ReportProgress(string achievementID, double progress, Action<bool> callback)
         {
             bool ok = user.authenticated;
-            if (ok) ReportedProgress.Add((achievementID, progress));
+            if (ok) { KeepBest("achievements.json", achievementID, progress); Debug.Log("PlayGamesPlatform: achievement " + achievementID + " at " + progress); }
             Callbacks.Post(callback, ok);
         }
 
         public void ReportScore(long score, string board, Action<bool> callback)
         {
             bool ok = user.authenticated;
-            if (ok) ReportedScores.Add((board, score));
+            if (ok) { KeepBest("scores.json", board, score); Debug.Log("PlayGamesPlatform: score " + score + " on " + board); }
             Callbacks.Post(callback, ok);
         }
 
         public void ShowLeaderboardUI() { ShowLeaderboardUI(null); }
 
+        /// <summary>The leaderboard screen, logged: the board (all boards for null) with the account's best.</summary>
         public void ShowLeaderboardUI(string leaderboardId)
         {
             if (!user.authenticated) { Debug.LogError("PlayGamesPlatform: ShowLeaderboardUI while not signed in"); return; }
-            ShownLeaderboards.Add(leaderboardId);
-            Debug.Log("PlayGamesPlatform: ShowLeaderboardUI " + (leaderboardId ?? "(all)"));
+            var boards = Scores.Where(b => leaderboardId == null || b.Key == leaderboardId).Select(b => b.Key + ": " + b.Value + " (" + user.userName + ")");
+            Debug.Log("PlayGamesPlatform: leaderboard " + (leaderboardId ?? "(all)") + " | " + string.Join(" | ", boards));
         }
 
         sealed class PlayGamesLocalUser : ILocalUser

@@ -1,4 +1,4 @@
-// Server stand-in for the PlayFab client SDK (written for this project): a local title server keeping players and their user data as JSON files under Application.persistentDataPath/playfab, answering at the end of the frame.
+// Server stand-in for the PlayFab client SDK (written for this project): a local title server keeping players and their user data as JSON files in the account cloud's playfab folder, answering at the end of the frame.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -48,6 +48,9 @@ namespace PlayFab
     {
         static string loggedInPlayerId;
         static string loggedInTitleId;
+
+        // A new process starts logged out.
+        static PlayFabClientAPI() { Frame.Cleared += () => loggedInPlayerId = loggedInTitleId = null; }
 
         /// <summary>Logs in the player of this title keyed by the custom id, creating the player
         /// when CreateAccount is set and none exists.</summary>
@@ -205,7 +208,7 @@ namespace PlayFab
             player.DataVersion++;
         }
 
-        static string Folder { get { var d = Path.Combine(Application.persistentDataPath, "playfab"); Directory.CreateDirectory(d); return d; } }
+        static string Folder { get { return StandIn.Plugins.AccountCloud.Folder("playfab"); } }
 
         static string PlayerId(string title, string customId)
         {

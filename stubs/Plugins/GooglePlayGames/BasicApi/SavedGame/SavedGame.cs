@@ -1,4 +1,4 @@
-// Sign-in stand-in for the Google Play Games SDK (written for this project): the saved-game API, each saved game kept as one file in a folder under Application.persistentDataPath.
+// Sign-in stand-in for the Google Play Games SDK (written for this project): the saved-game API, each saved game kept as one file in the account's cloud folder.
 using System;
 using System.IO;
 using System.Linq;
@@ -60,10 +60,7 @@ namespace GooglePlayGames.BasicApi.SavedGame
 
         internal FileSavedGameClient(PlayGamesPlatform platform) { this.platform = platform; }
 
-        internal static string Folder
-        {
-            get { var dir = Path.Combine(Application.persistentDataPath, "PlayGamesSavedGames"); Directory.CreateDirectory(dir); return dir; }
-        }
+        internal static string Folder { get { return StandIn.Plugins.AccountCloud.Folder("playgames", "saved-games"); } }
 
         SavedGameRequestStatus Check()
         {

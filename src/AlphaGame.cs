@@ -385,6 +385,8 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 			remoteConfigFiles.TryRefresh();
 		}
 		curtainDown.Cancel();
+		// The match's progress goes to the signed-in player's cloud save.
+		socialCloudSaveController.SaveToCloud();
 		if (ReturnedToMenu != null) ReturnedToMenu();
 		foreach (var menu in postMatchMenus.ToArray())
 		{

@@ -150,7 +150,7 @@ public class SocialCloudSaveController : MonoBehaviour
 
 	/// <summary>
 	/// Fades the curtain and waits a frame before sending OnApplicationQuit to every object so they
-	/// can flush state, then reloads scene 0 to start from the applied save.
+	/// can flush state, then restarts the whole game from scene 0 with the applied save.
 	/// </summary>
 	private IEnumerator ResetGame()
 	{
@@ -162,7 +162,7 @@ public class SocialCloudSaveController : MonoBehaviour
 		{
 			gameObject.SendMessage("OnApplicationQuit", SendMessageOptions.DontRequireReceiver);
 		}
-		UnityVersionHelpers.LoadLevel(0);
+		AlphaGame.Instance.RebootEntireGame();
 	}
 
 	private void Start()
@@ -600,7 +600,7 @@ public class SocialCloudSaveController : MonoBehaviour
 	[Serializable]
 	private struct SaveMetadata
 	{
-		public static readonly int s_version = 2;
+		internal static readonly int s_version = 2;
 
 		public string SaveID;
 

@@ -32,6 +32,7 @@ namespace StandIn.Server
             var server = new GameServer(app);
             server.MapRoutes();
             server.MapServiceRoutes();
+            server.MapPolaroidRoutes();
             await app.StartAsync();
             server.Url = app.Urls is System.Collections.Generic.ICollection<string> urls ? System.Linq.Enumerable.First(urls) : null;
             return server;

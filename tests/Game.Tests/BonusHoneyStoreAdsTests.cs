@@ -18,7 +18,7 @@ namespace Game.Tests
         const string Packs = "AlphaMenu/coinStore/packs";
 
         static bool IsActive(string path) { return PreMatchTests.IsActive(path); }
-        static string TextOf(string path) { return Host.Find(path).GetComponent<Text>().text; }
+        internal static string TextOf(string path) { return Host.Find(path).GetComponent<Text>().text; }
         static MetaGameService Meta { get { return MetaGameService.Instance; } }
         static VideoAdManager Ads { get { return UnityEngine.Object.FindObjectOfType<VideoAdManager>(); } }
 

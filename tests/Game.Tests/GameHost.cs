@@ -48,6 +48,8 @@ namespace Game.Tests
             typeof(InternetConnectionMonitor).GetField("s_secondsAheadOfServer", statics).SetValue(null, double.MinValue);
             typeof(Phantasm).GetField("m_activeRequests", statics).SetValue(null, new System.Collections.Generic.HashSet<string>());
             ((System.Collections.IList)typeof(PopUpDialogRequest).GetField("s_pending", statics).GetValue(null)).Clear();
+            // Nor has it met Facebook yet.
+            typeof(FacebookMediator).GetField("s_instance", statics).SetValue(null, null);
             Environment.SetEnvironmentVariable(Application.DataFolderSetting, dataFolder ?? NewDataFolder());
             Environment.SetEnvironmentVariable(WWW.RedirectSetting, online ? ServerUrl : null);
             StandIn.Player.Scenes.Start();

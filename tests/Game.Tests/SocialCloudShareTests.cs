@@ -1,0 +1,148 @@
+using System;
+using System.Linq;
+using GooglePlayGames;
+using StandIn.Plugins;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Host = UnityEngine.StandIn.Player;
+
+namespace Game.Tests
+{
+    /// <summary>Jobs 13 to 15: sign-in, achievements and leaderboards; cloud save; sharing.</summary>
+    public class SocialCloudShareTests
+    {
+        const string Dialog = "AlphaMenu/dialog";
+        const string CloudCopyFound = "A cloud save with more progress has been found. Loading now!";
+
+        static string TextOf(string path) { return BonusHoneyStoreAdsTests.TextOf(path); }
+        static bool DialogSays(string text) { return PreMatchTests.IsActive(Dialog + "/messageLabel") && TextOf(Dialog + "/messageLabel") == text; }
+        static MetaGameService Meta { get { return MetaGameService.Instance; } }
+
+        /// <summary>Boots to the menu, past the tutorial and the day's bonus, and declines the notifications the bonus asks for.</summary>
+        static void BootToMenu(string data)
+        {
+            MatchTests.BootToMenu(data);
+            Assert.True(Host.RunUntil(() => PreMatchTests.IsActive(Dialog + "/noButton"), 60));
+            Assert.True(Host.Tap(Dialog + "/noButton"));
+            Host.RunFrames(30);
+        }
+
+        static void SignInFromOptions()
+        {
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/options"));
+            Assert.True(Host.Tap("AlphaMenu/optionsMenu/signIn"));
+            Assert.True(Host.RunUntil(() => Social.localUser.authenticated, 30));
+            Host.RunFrames(2);
+            Assert.Equal("SIGN OUT", TextOf("AlphaMenu/optionsMenu/signIn/buttonLabel"));
+        }
+
+        /// <summary>Runs until the signed-in player's progress is in the cloud save.</summary>
+        static void RunUntilUploaded(Action signIn = null)
+        {
+            bool uploaded = false;
+            AlphaGame.Instance.socialCloudSaveController.SaveAcknowledged += id => uploaded = true;
+            signIn?.Invoke();
+            Assert.True(Host.RunUntil(() => uploaded, 300));
+        }
+
+
+        [Fact]
+        public void SigningInFromOptionsIsKeptAtTheNextStartAndAMatchThenReportsTheBearCountAndTheModesScore()
+        {
+            var data = GameHost.NewDataFolder();
+            // The tutorial match was played signed out: nothing was reported.
+            BootToMenu(data);
+            Assert.False(Social.localUser.authenticated);
+            Assert.Empty(PlayGamesPlatform.Scores);
+            SignInFromOptions();
+
+            var match = MatchTests.StartFirstChapterMatch(data);
+            Assert.True(Social.localUser.authenticated);
+            int score = -1;
+            AlphaGame.Instance.MatchCompleted += (s, reward, tier, def) => score = s;
+            MatchTests.PlayOutToMenu(match);
+            Assert.Equal(Meta.UnlockedBears.Count, PlayGamesPlatform.Scores["LEADERBOARD_ID_BEAR_COUNT"]);
+            Assert.Equal(score, PlayGamesPlatform.Scores["LEADERBOARD_ID_MEADOW_WALK"]);
+            Assert.Empty(Runtime.Exceptions);
+        }
+
+        [Fact]
+        public void ADeviceWithLessPlaytimeGetsTheCloudCopyAfterTheDialogAndRestartsIntoOneGame()
+        {
+            Environment.SetEnvironmentVariable(AccountCloud.Setting, GameHost.NewDataFolder());
+            try
+            {
+                string a = GameHost.NewDataFolder(), b = GameHost.NewDataFolder();
+                BootToMenu(a);
+                RunUntilUploaded(SignInFromOptions);
+
+                // B, as far along, signs in: a copy within the margin is not offered, B's own goes up.
+                BootToMenu(b);
+                double playtimeB = Meta.GetCloudTotalPlaytime();
+                RunUntilUploaded(SignInFromOptions);
+                Assert.False(DialogSays(CloudCopyFound));
+
+                // A, signed in as it starts, plays on; its progress goes up back at the menu.
+                var match = MatchTests.StartFirstChapterMatch(a);
+                Host.RunFrames(1800);
+                Input.Tap(Vector3.zero); // midway, so that the player does not count as idle
+                RunUntilUploaded(() => MatchTests.PlayOutToMenu(match));
+                double playtimeA = Meta.GetCloudTotalPlaytime();
+                int coinsA = Meta.Currency;
+                Assert.True(playtimeA > playtimeB + 120);
+
+                GameHost.Boot(b);
+                Assert.True(Host.RunUntil(() => DialogSays(CloudCopyFound), 3000));
+                Assert.True(Host.Tap(Dialog + "/yesButton"));
+                Assert.True(Host.RunUntil(() => StandIn.Player.Program.IsBooted() && Meta.GetCloudTotalPlaytime() == playtimeA, 3000));
+                Host.RunFrames(60);
+                Assert.Single(UnityEngine.Object.FindObjectsOfType<AlphaGame>());
+                Assert.Equal(coinsA.ToString(), TextOf("AlphaMenu/modeMenu/topMenu/coins/label"));
+                Assert.Empty(Runtime.Exceptions);
+            }
+            finally { Environment.SetEnvironmentVariable(AccountCloud.Setting, null); }
+        }
+
+        static void LogInToFacebook()
+        {
+            bool? loggedIn = null;
+            FacebookMediator.Instance.FacebookLogin(ok => loggedIn = ok);
+            Assert.True(Host.RunUntil(() => loggedIn == true, 30));
+        }
+
+        [Fact]
+        public void PlayFabWaitsForAFacebookLoginThenUploadsAndRestoreAppliesTheCopy()
+        {
+            Environment.SetEnvironmentVariable(AccountCloud.Setting, GameHost.NewDataFolder());
+            try
+            {
+                MatchTests.BootToMenu(GameHost.NewDataFolder());
+                var cloud = AlphaGame.Instance.cloudSaveController;
+                Assert.Equal(CloudSaveController.AvailabilityState.UserActionRequired, cloud.Availability);
+                bool uploaded = false;
+                cloud.UploadCompleted += id => uploaded = true;
+                LogInToFacebook();
+                Assert.True(Host.RunUntil(() => cloud.Availability == CloudSaveController.AvailabilityState.FullyAvailable, 30));
+                // A change of progress (notifications turned on) goes up.
+                Assert.True(Host.Tap(Dialog + "/yesButton"));
+                Assert.True(Host.RunUntil(() => uploaded, 300));
+                double playtime = Meta.GetCloudTotalPlaytime();
+
+                // Another device, in its first match, logs in: its player restores the copy and restarts with it.
+                GameHost.Boot(GameHost.NewDataFolder());
+                Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance, 3000));
+                LogInToFacebook();
+                Assert.True(Host.RunUntil(() => PreMatchTests.IsActive(Dialog + "/yesLabel") && TextOf(Dialog + "/yesLabel") == "RESTORE MY CLOUD SAVE", 300));
+                Assert.True(Host.Tap(Dialog + "/yesButton"));
+                Assert.True(Host.RunUntil(() => DialogSays(CloudCopyFound), 300));
+                Assert.True(Host.Tap(Dialog + "/yesButton"));
+                Assert.True(Host.RunUntil(() => StandIn.Player.Program.IsBooted() && Meta.GetCloudTotalPlaytime() == playtime, 3000));
+                Host.RunFrames(60);
+                Assert.False(AlphaMatch.HasInstance);
+                Assert.Empty(Runtime.Exceptions);
+            }
+            finally { Environment.SetEnvironmentVariable(AccountCloud.Setting, null); }
+        }
+    }
+}

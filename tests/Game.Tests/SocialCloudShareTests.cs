@@ -19,15 +19,6 @@ namespace Game.Tests
         static bool DialogSays(string text) { return PreMatchTests.IsActive(Dialog + "/messageLabel") && TextOf(Dialog + "/messageLabel") == text; }
         static MetaGameService Meta { get { return MetaGameService.Instance; } }
 
-        /// <summary>Boots to the menu, past the tutorial and the day's bonus, and declines the notifications the bonus asks for.</summary>
-        static void BootToMenu(string data)
-        {
-            MatchTests.BootToMenu(data);
-            Assert.True(Host.RunUntil(() => PreMatchTests.IsActive(Dialog + "/noButton"), 60));
-            Assert.True(Host.Tap(Dialog + "/noButton"));
-            Host.RunFrames(30);
-        }
-
         static void SignInFromOptions()
         {
             Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/options"));
@@ -52,7 +43,7 @@ namespace Game.Tests
         {
             var data = GameHost.NewDataFolder();
             // The tutorial match was played signed out: nothing was reported.
-            BootToMenu(data);
+            MatchTests.BootToMenu(data);
             Assert.False(Social.localUser.authenticated);
             Assert.Empty(PlayGamesPlatform.Scores);
             SignInFromOptions();
@@ -74,11 +65,11 @@ namespace Game.Tests
             try
             {
                 string a = GameHost.NewDataFolder(), b = GameHost.NewDataFolder();
-                BootToMenu(a);
+                MatchTests.BootToMenu(a);
                 RunUntilUploaded(SignInFromOptions);
 
                 // B, as far along, signs in: a copy within the margin is not offered, B's own goes up.
-                BootToMenu(b);
+                MatchTests.BootToMenu(b);
                 double playtimeB = Meta.GetCloudTotalPlaytime();
                 RunUntilUploaded(SignInFromOptions);
                 Assert.False(DialogSays(CloudCopyFound));
@@ -124,8 +115,9 @@ namespace Game.Tests
                 cloud.UploadCompleted += id => uploaded = true;
                 LogInToFacebook();
                 Assert.True(Host.RunUntil(() => cloud.Availability == CloudSaveController.AvailabilityState.FullyAvailable, 30));
-                // A change of progress (notifications turned on) goes up.
-                Assert.True(Host.Tap(Dialog + "/yesButton"));
+                // A change of progress (coins exchanged for honey) goes up.
+                Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/honey"));
+                Assert.True(Host.RunUntil(() => Host.Tap("AlphaMenu/needEnergyMenu/exchange"), 60));
                 Assert.True(Host.RunUntil(() => uploaded, 300));
                 double playtime = Meta.GetCloudTotalPlaytime();
 

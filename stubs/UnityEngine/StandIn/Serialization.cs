@@ -123,15 +123,18 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>A field named for a prefab refers to an asset, kept out of the scene (inactive,
-        /// so it never wakes); any other object is a child of the object that holds the field.</summary>
-        static Transform ParentFor(GameObject host, string fieldName)
+        /// so it never wakes); any other object is a child of the object that holds the field.
+        /// Its values may say otherwise: "$asset": true or false.</summary>
+        static Transform ParentFor(GameObject host, string fieldName, JsonElement? json)
         {
-            return fieldName.EndsWith("prefab", StringComparison.OrdinalIgnoreCase) ? Placeholders.PrefabRoot : host.transform;
+            bool asset = json.HasValue && json.Value.ValueKind == JsonValueKind.Object && json.Value.TryGetProperty("$asset", out var a)
+                ? a.ValueKind == JsonValueKind.True : fieldName.EndsWith("prefab", StringComparison.OrdinalIgnoreCase);
+            return asset ? Placeholders.PrefabRoot : host.transform;
         }
 
         static Object MakeReference(Type t, GameObject host, string fieldName, JsonElement? json = null)
         {
-            if (t.IsAbstract || t.IsInterface) return null;
+            if (t.IsInterface) return null;
             if (typeof(Component).IsAssignableFrom(t))
             {
                 if (!json.HasValue)
@@ -147,20 +150,21 @@ namespace UnityEngine.StandIn
                         if (found != null) return found;
                     }
                 }
-                if (depth >= MaxDepth) return null;
+                if (depth >= MaxDepth || t.IsAbstract) return null;
                 // Blank objects get a RectTransform, which is also a Transform: UI code casts to it.
                 var child = new GameObject(fieldName, typeof(RectTransform));
                 child.placeholder = true;
-                child.transform.SetParent(ParentFor(host, fieldName), false);
+                child.transform.SetParent(ParentFor(host, fieldName, json), false);
                 SetActiveFromJson(child, json);
-                if (t == typeof(Transform) || t == typeof(RectTransform)) return child.transform;
+                if (t == typeof(Transform) || t == typeof(RectTransform)) { AddSceneContent(child, json); return child.transform; }
                 return Runtime.AddComponentWith(child, t, json);
             }
+            if (t.IsAbstract) return null;
             if (t == typeof(GameObject))
             {
                 var go = new GameObject(fieldName, typeof(RectTransform));
                 go.placeholder = true;
-                go.transform.SetParent(ParentFor(host, fieldName), false);
+                go.transform.SetParent(ParentFor(host, fieldName, json), false);
                 SetActiveFromJson(go, json);
                 AddSceneContent(go, json);
                 // An object whose components the values list is what it says: no more are added.
@@ -183,8 +187,9 @@ namespace UnityEngine.StandIn
         /// each an object of the same form).</summary>
         internal static void AddSceneContent(GameObject go, JsonElement? json)
         {
-            AddChildren(go, json);
+            var children = AddChildren(go, json);
             AddComponents(go, json);
+            FillChildren(children);
         }
 
         static void AddComponents(GameObject go, JsonElement? json)
@@ -199,17 +204,25 @@ namespace UnityEngine.StandIn
                 }
         }
 
-        static void AddChildren(GameObject go, JsonElement? json)
+        /// <summary>The named children, made in order; their content comes with FillChildren.</summary>
+        static List<(GameObject, JsonElement)> AddChildren(GameObject go, JsonElement? json)
         {
-            if (!json.HasValue || json.Value.ValueKind != JsonValueKind.Object) return;
+            var made = new List<(GameObject, JsonElement)>();
+            if (!json.HasValue || json.Value.ValueKind != JsonValueKind.Object) return made;
             if (json.Value.TryGetProperty("$children", out var children))
                 foreach (var child in children.EnumerateObject())
                 {
                     var c = new GameObject(child.Name, typeof(RectTransform));
                     c.transform.SetParent(go.transform, false);
                     SetActiveFromJson(c, child.Value);
-                    AddSceneContent(c, child.Value);
+                    made.Add((c, child.Value));
                 }
+            return made;
+        }
+
+        static void FillChildren(List<(GameObject, JsonElement)> children)
+        {
+            foreach (var (c, json) in children) AddSceneContent(c, json);
         }
 
         static Type FindType(string name, Type of = null)
@@ -228,14 +241,22 @@ namespace UnityEngine.StandIn
                 go.SetActive(false);
         }
 
+        /// <summary>An asset loaded from Resources: its fields by the same rule.</summary>
+        internal static void FillAsset(ScriptableObject so)
+        {
+            Fill(so, Placeholders.PrefabRoot.gameObject, LoadJson(so.GetType()));
+        }
+
         internal static void FillWith(Component c, JsonElement? json)
         {
             var values = json ?? LoadJson(c.GetType());
             // The named children exist before blank fields are made, so they come first in order
-            // and a field can name one of them ("$ref").
-            AddChildren(c.gameObject, values);
-            Fill(c, c.gameObject, values);
+            // and a field can name one of them ("$ref"); the listed components come before the
+            // children's content, whose fields may look up the parent chain for them.
+            var children = AddChildren(c.gameObject, values);
             AddComponents(c.gameObject, values);
+            FillChildren(children);
+            Fill(c, c.gameObject, values);
         }
 
         static object FromJson(JsonElement j, Type t, GameObject host, string name, object current)
@@ -259,10 +280,11 @@ namespace UnityEngine.StandIn
                 var items = j.EnumerateArray().Select((e, i) => FromJson(e, elem, host, name + i, null)).ToList();
                 return MakeCollection(t, elem, items);
             }
-            if (typeof(Component).IsAssignableFrom(t) && j.ValueKind == JsonValueKind.Object && j.TryGetProperty("$ref", out var r))
+            if ((typeof(Component).IsAssignableFrom(t) || t == typeof(GameObject)) && j.ValueKind == JsonValueKind.Object && j.TryGetProperty("$ref", out var r))
             {
-                // The same component as another entry: {"$ref": "<name of a child of the holder>"}.
-                return host.transform.Find(r.GetString()).gameObject.GetOwnComponent(t);
+                // The same object or component as another entry: {"$ref": "<path of a child of the holder>"}.
+                var found = host.transform.Find(r.GetString()).gameObject;
+                return t == typeof(GameObject) ? found : found.GetOwnComponent(t);
             }
             if (typeof(Object).IsAssignableFrom(t))
             {
@@ -275,7 +297,7 @@ namespace UnityEngine.StandIn
                 var ev = (Events.UnityEventBase)(current ?? Activator.CreateInstance(t, true));
                 foreach (var call in calls.EnumerateArray())
                     ev.persistentCalls.Add((Target(host, call.GetProperty("target").GetString()), call.GetProperty("method").GetString(),
-                        call.TryGetProperty("argument", out var a) ? (object)(a.ValueKind == JsonValueKind.String ? a.GetString() : a.GetRawText()) : null));
+                        call.TryGetProperty("argument", out var a) ? Argument(host, a) : null));
                 return ev;
             }
             if (t == typeof(Vector2)) return new Vector2(Num(j, "x"), Num(j, "y"));
@@ -284,6 +306,13 @@ namespace UnityEngine.StandIn
             var obj = current ?? Activator.CreateInstance(t, true);
             Fill(obj, host, j);
             return obj;
+        }
+
+        /// <summary>A call's argument: text, a number, or an object ({"$object": target}).</summary>
+        static object Argument(GameObject host, JsonElement a)
+        {
+            if (a.ValueKind == JsonValueKind.Object) return Target(host, a.GetProperty("$object").GetString());
+            return a.ValueKind == JsonValueKind.String ? a.GetString() : a.GetRawText();
         }
 
         /// <summary>"." is the object holding the event, ".." its parent; anything else a scene path.</summary>

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using GooglePlayGames;
 using StandIn.Plugins;
 using UnityEngine;
@@ -135,6 +137,69 @@ namespace Game.Tests
                 Assert.Empty(Runtime.Exceptions);
             }
             finally { Environment.SetEnvironmentVariable(AccountCloud.Setting, null); }
+        }
+
+        [Fact]
+        public void AChallengeSharesTheReturnedLinkWithThePolaroidAndARefusedUploadStillSharesTheLink()
+        {
+            const string Screen = "AlphaMatch/scoreScreen/competitiveRewardScreenPrefab(Clone)";
+            VersusTests.NewServerState();
+            VersusTests.OpenVersus(GameHost.NewDataFolder());
+            Assert.True(Host.Tap(Host.Find("AlphaMenu/modeMenu/challengeMenu/eventsMenu/events").GetComponentsInChildren<GameModeUIController>().First(e => e.eventInstance.Event.Rules.IsTimed).gameObject));
+            var (match, _) = VersusTests.PlayWithRivalBear(true);
+            bool completed = false;
+            AlphaGame.Instance.MatchCompleted += (score, reward, tier, def) => completed = true;
+            for (int i = 0; i < 200 && !completed; i++) { Host.RunFrames(60); Input.Tap(Vector3.zero); }
+            Assert.True(Host.RunUntil(() => match.scoreScreen.continueButtonGroup.GetComponent<UnityEngine.UI.Button>().interactable, 900));
+            Assert.True(Host.Tap(match.scoreScreen.continueButtonGroup.gameObject));
+            Assert.True(Host.RunUntil(() => PreMatchTests.IsActive(Screen + "/continueButton") && AlphaGame.Instance.nicknameInput.GetComponent<GenericDialog>().IsVisible, 900));
+            VersusTests.GiveNickname("Alice");
+            Assert.True(Host.RunUntil(() => !string.IsNullOrEmpty(match.NewCompetitiveChallengeID), 300));
+
+            // What the device was handed: the share sheet's image and text, or Facebook's link.
+            var logs = new List<string>();
+            Application.LogCallback log = (message, stack, type) => logs.Add(message);
+            Application.logMessageReceived += log;
+            string Share(string choice, string handedTo)
+            {
+                logs.Clear();
+                Assert.True(Host.Tap(Screen + "/share"));
+                Assert.True(Host.RunUntil(() => AlphaGame.Instance.sharingDialog.GetComponent<GenericDialog>().IsVisible, 30));
+                Assert.True(Host.Tap("AlphaGame/sharingDialog/" + choice));
+                Assert.True(Host.RunUntil(() => logs.Any(l => l.StartsWith(handedTo)), 300));
+                return logs.First(l => l.StartsWith(handedTo));
+            }
+            string LinkIn(string text) { return Regex.Match(text, Regex.Escape(Branch.LinkPrefix) + @"\w+").Value; }
+            try
+            {
+                var sheet = Share("linkAndImage", "Android com.veldenia.AndroidUtilPlugin.ShareImageAndText");
+                Assert.Contains(" " + LinkIn(sheet) + " #alphabear", sheet);
+
+                var facebook = Share("facebook", "FB.ShareLink");
+                string link = LinkIn(facebook), polaroid = facebook.Substring(facebook.LastIndexOf(" image ") + 7);
+                Assert.StartsWith("FB.ShareLink " + link + " ", facebook);
+                Assert.Equal(AlphaGame.Instance.Info.UserID, GameHost.Server.Polaroids[polaroid.Substring(polaroid.LastIndexOf('/') + 1)].user);
+
+                int kept = GameHost.Server.Polaroids.Count;
+                GameHost.Server.MaxPolaroidBytes = 1;
+                sheet = Share("linkAndImage", "Android com.veldenia.AndroidUtilPlugin.ShareImageAndText");
+                Assert.Contains(" " + LinkIn(sheet) + " #alphabear", sheet);
+                Assert.Equal(kept, GameHost.Server.Polaroids.Count);
+                Assert.Empty(Runtime.Exceptions);
+
+                // The link the service returned carries the challenge and the polaroid as its image.
+                IDictionary<string, object> opened = null;
+                AlphaGame.Instance.branch.ClickedWithParams += p => opened = p;
+                Branch.OpenLink(link);
+                Assert.True(Host.RunUntil(() => opened != null && link.Equals(opened["~referring_link"]), 10));
+                Assert.Equal(polaroid, opened["$og_image_url"]);
+                Assert.Equal(match.NewCompetitiveChallengeID, opened["challenge_id"]);
+            }
+            finally
+            {
+                Application.logMessageReceived -= log;
+                GameHost.Server.MaxPolaroidBytes = 5000000;
+            }
         }
     }
 }

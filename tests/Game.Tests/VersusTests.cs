@@ -17,14 +17,14 @@ namespace Game.Tests
         static string Label(string path) { return Host.Find(path).GetComponent<Text>().text; }
 
         /// <summary>A versus state of the test's own on the server, challenges running the given seconds (unset, a day).</summary>
-        static void NewServerState(string seconds = null)
+        internal static void NewServerState(string seconds = null)
         {
             Environment.SetEnvironmentVariable(VersusServer.StateFolderSetting, GameHost.NewDataFolder());
             Environment.SetEnvironmentVariable(VersusServer.ChallengeSecondsSetting, seconds);
         }
 
         /// <summary>Boots past the tutorial, opens Versus and taps through its introduction.</summary>
-        static void OpenVersus(string data)
+        internal static void OpenVersus(string data)
         {
             MatchTests.BootToMenu(data);
             Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/versus"));
@@ -33,7 +33,7 @@ namespace Game.Tests
         }
 
         /// <summary>Picks the versus bear and plays; a word is spelled when asked. Returns the match and its board.</summary>
-        static (AlphaMatch, string) PlayWithRivalBear(bool spell)
+        internal static (AlphaMatch, string) PlayWithRivalBear(bool spell)
         {
             Host.RunFrames(60);
             Assert.True(Host.Tap(RivalBear));
@@ -76,7 +76,7 @@ namespace Game.Tests
         }
 
         /// <summary>The name the reward screen asked for, typed and confirmed.</summary>
-        static void GiveNickname(string nick)
+        internal static void GiveNickname(string nick)
         {
             Assert.True(AlphaGame.Instance.nicknameInput.GetComponent<GenericDialog>().IsVisible);
             Assert.True(Host.Type("AlphaGame/nicknameInput/nicknameInput", nick));

@@ -100,6 +100,7 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	RefCounter handbrake = new RefCounter();
 	readonly List<IMenuController> postMatchMenus = new List<IMenuController>();
 	AlphaMatch currentMatch;
+	Achievements achievements;
 
 	/// <summary>
 	/// Identifies the match being played, for analytics and shared links.
@@ -126,6 +127,7 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	protected override void Awake()
 	{
 		base.Awake();
+		achievements = new Achievements();
 		DontDestroyOnLoad(gameObject);
 		Info = new InstanceInfo();
 		Raygunner = new Raygunner();
@@ -190,6 +192,7 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 
 	protected override void OnDestroy()
 	{
+		achievements.Dispose();
 		IAP_Managing.Shutdown();
 		bearDB.Shutdown();
 		MetaGameService.Unload();
@@ -395,6 +398,8 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 			remoteConfigFiles.TryRefresh();
 		}
 		curtainDown.Cancel();
+		// The match's progress goes to the signed-in player's cloud save.
+		socialCloudSaveController.SaveToCloud();
 		if (ReturnedToMenu != null) ReturnedToMenu();
 		foreach (var menu in postMatchMenus.ToArray())
 		{

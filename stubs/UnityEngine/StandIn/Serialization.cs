@@ -225,12 +225,13 @@ namespace UnityEngine.StandIn
             foreach (var (c, json) in children) AddSceneContent(c, json);
         }
 
-        static Type FindType(string name)
+        static Type FindType(string name, Type of = null)
         {
+            of = of ?? typeof(Component);
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                 foreach (var t in asm.GetTypes())
-                    if (t.Name == name && typeof(Component).IsAssignableFrom(t)) return t;
-            throw new ArgumentException("No component type " + name);
+                    if (t.Name == name && of.IsAssignableFrom(t)) return t;
+            throw new ArgumentException("No " + of.Name + " type " + name);
         }
 
         /// <summary>"$active": false in an object's values: the editor saved it inactive.</summary>
@@ -285,7 +286,12 @@ namespace UnityEngine.StandIn
                 var found = host.transform.Find(r.GetString()).gameObject;
                 return t == typeof(GameObject) ? found : found.GetOwnComponent(t);
             }
-            if (typeof(Object).IsAssignableFrom(t)) return MakeReference(t, host, name, j);
+            if (typeof(Object).IsAssignableFrom(t))
+            {
+                // A field whose value the editor set to a subclass of its type names it: {"$type": "..."}.
+                if (j.ValueKind == JsonValueKind.Object && j.TryGetProperty("$type", out var sub)) t = FindType(sub.GetString(), t);
+                return MakeReference(t, host, name, j);
+            }
             if (typeof(Events.UnityEventBase).IsAssignableFrom(t) && j.TryGetProperty("$calls", out var calls))
             {
                 var ev = (Events.UnityEventBase)(current ?? Activator.CreateInstance(t, true));

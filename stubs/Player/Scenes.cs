@@ -37,7 +37,6 @@ namespace StandIn.Player
             new GameObject("cloth", typeof(RectTransform), typeof(UnityEngine.UI.Image)).transform.SetParent(game.curtain.transform, false);
             var loader = new GameObject("LoadingController", typeof(RectTransform)).AddComponent<LoadingController>();
             loader.internet = game.internet;
-            new GameObject("Phantasm", typeof(Phantasm));
             new GameObject("forceUpdate", typeof(RectTransform), typeof(ForceUpdate));
             new GameObject("alwaysOnline", typeof(RectTransform), typeof(AlwaysOnline));
         }
@@ -47,6 +46,8 @@ namespace StandIn.Player
             var menu = new GameObject("AlphaMenu", typeof(RectTransform), typeof(Canvas), typeof(AlphaMenu)).GetComponent<AlphaMenu>();
             // The game's news reader is the one on the menu's news dialog, which it fills.
             AlphaGame.Instance.news = menu.newsMenu.GetComponent<News>();
+            // The analytics SDK's component wakes before the mediator that initialises it.
+            new GameObject("Phantasm", typeof(Phantasm));
             new GameObject("AlphaPhantasmMediator", typeof(AlphaPhantasmMediator));
             new GameObject("CheatMenu", typeof(RectTransform), typeof(CheatMenu));
         }

@@ -31,9 +31,8 @@ namespace StandIn.Server
             ["BEARHUG"] = (JsonObject)JsonNode.Parse("{\"coins\": 200, \"bears\": {\"Star Bear\": 2}, \"chapter\": 1}"),
         };
 
-        /// <summary>The newsletter sign-ups ({email, source}) and the upsell mails ({to, progress}) received.</summary>
+        /// <summary>The newsletter sign-ups received ({email, source}).</summary>
         public ConcurrentQueue<JsonElement> NewsletterSignups { get; } = new ConcurrentQueue<JsonElement>();
-        public ConcurrentQueue<JsonElement> UpsellMails { get; } = new ConcurrentQueue<JsonElement>();
 
         void MapOptionsRoutes()
         {
@@ -58,10 +57,8 @@ namespace StandIn.Server
             });
             app.MapPost(backend + "/upsell", async (HttpContext ctx) =>
             {
-                var mail = (await JsonDocument.ParseAsync(ctx.Request.Body)).RootElement.Clone();
-                if (!mail.TryGetProperty("to", out _) || !mail.TryGetProperty("progress", out _)) return Results.BadRequest();
-                UpsellMails.Enqueue(mail);
-                return Results.Text("");
+                var mail = (await JsonDocument.ParseAsync(ctx.Request.Body)).RootElement;
+                return mail.TryGetProperty("to", out _) && mail.TryGetProperty("progress", out _) ? Results.Text("") : Results.BadRequest();
             });
         }
     }

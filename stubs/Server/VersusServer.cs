@@ -120,7 +120,7 @@ namespace StandIn.Server
         }
 
         /// <summary>Words that no nickname may hold.</summary>
-        public static readonly List<string> BannedWords = new List<string> { "idiot", "stupid", "loser" };
+        static readonly List<string> BannedWords = new List<string> { "idiot", "stupid", "loser" };
 
         /// <summary>A name another player holds is refused, as is one with a banned word (the answer says offensive).</summary>
         IResult SetNick(string player, string nick)

@@ -18,7 +18,6 @@ namespace Game.Tests
         const string Packs = "AlphaMenu/coinStore/packs";
 
         static bool IsActive(string path) { return PreMatchTests.IsActive(path); }
-        internal static string TextOf(string path) { return Host.Find(path).GetComponent<Text>().text; }
         static MetaGameService Meta { get { return MetaGameService.Instance; } }
         static VideoAdManager Ads { get { return UnityEngine.Object.FindObjectOfType<VideoAdManager>(); } }
 
@@ -49,9 +48,9 @@ namespace Game.Tests
             MatchTests.PlayOutToMenu(AlphaMatch.Instance);
             Assert.True(Host.RunUntil(() => IsActive(Bonus), 120));
             int coins = Meta.Currency;
-            Assert.Equal("1 day since your last bonus", TextOf(Bonus + "/timeSinceLabel"));
-            Assert.Equal(coins.ToString(), TextOf(Bonus + "/previousCurrencyLabel"));
-            Assert.Equal((coins + 100).ToString(), TextOf(Bonus + "/nextCurrencyLabel"));
+            Assert.Equal("1 day since your last bonus", GameHost.TextOf(Bonus + "/timeSinceLabel"));
+            Assert.Equal(coins.ToString(), GameHost.TextOf(Bonus + "/previousCurrencyLabel"));
+            Assert.Equal((coins + 100).ToString(), GameHost.TextOf(Bonus + "/nextCurrencyLabel"));
             Assert.True(Host.Tap(Bonus + "/egg"));
             Assert.True(Host.RunUntil(() => IsActive(Bonus + "/energyLabel"), 30));
             Assert.True(Host.Tap(Bonus + "/continue"));
@@ -91,7 +90,7 @@ namespace Game.Tests
             Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/honey"));
             Assert.True(Host.RunUntil(() => IsActive(Paywall), 60));
             int coins = Meta.Currency, honey = Meta.Energy;
-            Assert.Equal("100 coins for 5 honey", TextOf(Paywall + "/CurrencyExchangeLabel"));
+            Assert.Equal("100 coins for 5 honey", GameHost.TextOf(Paywall + "/CurrencyExchangeLabel"));
             Assert.True(Host.Tap(Paywall + "/exchange"));
             Assert.Equal(coins - 100, Meta.Currency);
             Assert.Equal(honey + 5, Meta.Energy);
@@ -104,7 +103,7 @@ namespace Game.Tests
             while (Meta.Currency >= 100) Assert.True(Host.Tap(Paywall + "/exchange"));
             Assert.True(Host.Tap(Paywall + "/exchange"));
             Assert.True(Host.RunUntil(() => Host.Find("AlphaMenu/coinStore").GetComponent<GenericDialog>().IsVisible, 60));
-            Assert.Equal("You need 100 coins to exchange for honey.", TextOf(Packs + "/title"));
+            Assert.Equal("You need 100 coins to exchange for honey.", GameHost.TextOf(Packs + "/title"));
             Assert.Empty(Runtime.Exceptions);
         }
 
@@ -118,7 +117,7 @@ namespace Game.Tests
             Host.RunFrames(60);
             Assert.True(Host.Tap("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Meadow Walk"));
             Assert.True(Host.RunUntil(() => IsActive(Paywall), 300));
-            Assert.Equal("1", TextOf(Paywall + "/eventCostLabel"));
+            Assert.Equal("1", GameHost.TextOf(Paywall + "/eventCostLabel"));
             Host.RunFrames(10);
 
             // Ten minutes a honey: 35 minutes give 3, five hours fill it to its max of 10.
@@ -136,7 +135,7 @@ namespace Game.Tests
             MatchTests.BootToMenu();
             OpenStore();
             Assert.Equal(new[] { "500 $0.99", "1500 $2.99", "3000 $4.99", "7000 $9.99" },
-                new[] { 500, 1500, 3000, 7000 }.Select(q => TextOf(Packs + "/Store " + q + "/quantityLabel") + " " + TextOf(Packs + "/Store " + q + "/valueLabel")));
+                new[] { 500, 1500, 3000, 7000 }.Select(q => GameHost.TextOf(Packs + "/Store " + q + "/quantityLabel") + " " + GameHost.TextOf(Packs + "/Store " + q + "/valueLabel")));
             int coins = Meta.Currency;
             var cancelled = new List<string>();
             AlphaGame.Instance.IAP_Managing.PurchaseCancelled += cancelled.Add;
@@ -156,7 +155,7 @@ namespace Game.Tests
             AlphaMenu.Instance.ShowOptionsOrNews();
             Assert.True(Host.Tap("AlphaMenu/optionsMenu/restore"));
             Host.RunFrames(30);
-            Assert.Equal("No purchases found", TextOf("AlphaMenu/optionsMenu/restore/optionalErrorBox"));
+            Assert.Equal("No purchases found", GameHost.TextOf("AlphaMenu/optionsMenu/restore/optionalErrorBox"));
             Assert.Equal(coins, Meta.Currency);
         }
 

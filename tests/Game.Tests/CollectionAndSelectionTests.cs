@@ -13,14 +13,12 @@ namespace Game.Tests
         const string Selection = "AlphaMenu/bearSelectionMenu/";
         const string BrownBear = Selection + "bearGrid/Happy bears/bearContainer/Bear Brown Bear";
 
-        static string Text(string path) { return Host.Find(path).GetComponent<Text>().text; }
-
         static UnlockedBear Brown { get { return MetaGameService.Instance.FindExistingUnlockedBear(AlphaGame.Instance.bearDB.FindBearDefinitionNamed("Brown Bear")); } }
 
         /// <summary>The question the day's bonus asks after it, answered no.</summary>
         static void DeclineNotifications()
         {
-            if (Host.Find("AlphaMenu/dialog/messageLabel").activeSelf && Text("AlphaMenu/dialog/messageLabel").StartsWith("Would you like a notification"))
+            if (Host.Find("AlphaMenu/dialog/messageLabel").activeSelf && GameHost.TextOf("AlphaMenu/dialog/messageLabel").StartsWith("Would you like a notification"))
                 Assert.True(Host.Tap("AlphaMenu/dialog/noButton"));
             Host.RunFrames(5);
         }
@@ -48,19 +46,19 @@ namespace Game.Tests
             Assert.True(Host.Tap("AlphaMenu/collectionScreen/bearGrid/Happy bears/bearContainer/Bear Brown Bear"));
             Host.RunFrames(10);
             const string details = "AlphaMenu/collectionScreen/bearDescription/";
-            Assert.Equal("BROWN BEAR", Text(details + "bearName"));
-            Assert.Equal("COMMON", Text(details + "rarity"));
-            Assert.Equal("Level 1/" + Brown.Definition.MaxLevel, Text(details + "levelDesc"));
-            Assert.Equal(Brown.Line1, Text(details + "desc"));
-            Assert.Equal("HAPPY", Text(details + "affinityLabel/label"));
-            Assert.Equal(MetaGameService.Instance.UnlockedBears.Count.ToString(), Text("AlphaMenu/collectionScreen/quota/unlockedLabel"));
-            Assert.Equal("/" + AlphaGame.Instance.bearDB.CalculateVisibleBearCount(), Text("AlphaMenu/collectionScreen/quota/totalLabel"));
+            Assert.Equal("BROWN BEAR", GameHost.TextOf(details + "bearName"));
+            Assert.Equal("COMMON", GameHost.TextOf(details + "rarity"));
+            Assert.Equal("Level 1/" + Brown.Definition.MaxLevel, GameHost.TextOf(details + "levelDesc"));
+            Assert.Equal(Brown.Line1, GameHost.TextOf(details + "desc"));
+            Assert.Equal("HAPPY", GameHost.TextOf(details + "affinityLabel/label"));
+            Assert.Equal(MetaGameService.Instance.UnlockedBears.Count.ToString(), GameHost.TextOf("AlphaMenu/collectionScreen/quota/unlockedLabel"));
+            Assert.Equal("/" + AlphaGame.Instance.bearDB.CalculateVisibleBearCount(), GameHost.TextOf("AlphaMenu/collectionScreen/quota/totalLabel"));
 
             var unowned = Object.FindObjectsOfType<BearButton>().First(b => b.UnlockedBear == null);
             Assert.True(Host.Tap(unowned.gameObject));
             Host.RunFrames(10);
-            Assert.Equal(unowned.BearDefinition.DisplayName.ToUpper(), Text(details + "bearName"));
-            Assert.Equal("(Undiscovered)", Text(details + "levelDesc"));
+            Assert.Equal(unowned.BearDefinition.DisplayName.ToUpper(), GameHost.TextOf(details + "bearName"));
+            Assert.Equal("(Undiscovered)", GameHost.TextOf(details + "levelDesc"));
             Assert.NotEmpty(Object.FindObjectsOfType<AlphaBear>());
 
             Host.Key(KeyCode.Escape);
@@ -101,16 +99,16 @@ namespace Game.Tests
         public void WakingANappingBearWithCoinsCostsItsWakeCostAndPicksIt()
         {
             NappingBrownBearInSelection();
-            Assert.StartsWith("Napping for ", Text(Selection + "cooldownText"));
+            Assert.StartsWith("Napping for ", GameHost.TextOf(Selection + "cooldownText"));
             int coins = MetaGameService.Instance.Currency, paid = -1;
             MetaGameService.Instance.BearManuallyAwoken += (def, cost) => paid = cost;
-            Assert.Equal(Brown.GetWakeCost().ToString(), Text(Selection + "actionBar/suffixLabel"));
+            Assert.Equal(Brown.GetWakeCost().ToString(), GameHost.TextOf(Selection + "actionBar/suffixLabel"));
             Assert.True(Host.Tap(Selection + "actionBar"));
             Host.RunFrames(5);
 
             Assert.True(paid > 0);
             Assert.Equal(coins - paid, MetaGameService.Instance.Currency);
-            Assert.Equal((coins - paid).ToString(), Text(Selection + "coins/label"));
+            Assert.Equal((coins - paid).ToString(), GameHost.TextOf(Selection + "coins/label"));
             Assert.False(Brown.IsSleeping());
             Assert.Equal(new[] { "Brown Bear" }, AlphaMenu.Instance.bearSelectionMenu.SelectedBears.Select(b => b.Name));
             Assert.Equal("Brown Bear", Host.Find(Selection + "selectionList/prefab").GetComponent<BearSelectionItem>().BearDef.Name);
@@ -139,7 +137,7 @@ namespace Game.Tests
             int coins = MetaGameService.Instance.Currency;
             var paid = new System.Collections.Generic.List<int>();
             MetaGameService.Instance.BearManuallyAwoken += (def, cost) => paid.Add(cost);
-            Assert.Equal("WATCH AN AD TO WAKE", Text(Selection + "wakeWithAd/label"));
+            Assert.Equal("WATCH AN AD TO WAKE", GameHost.TextOf(Selection + "wakeWithAd/label"));
             Assert.True(Host.Tap(Selection + "wakeWithAd"));
             Host.RunFrames(30);
             Assert.Equal(new[] { 0 }, paid);
@@ -161,7 +159,7 @@ namespace Game.Tests
             Assert.False(message.activeSelf);
             Assert.True(Host.Tap(Selection + "actionBar"));
             Assert.True(Host.RunUntil(() => message.activeSelf, 300));
-            Assert.StartsWith("Restoring internet connection", Text("AlphaMenu/dialog/messageLabel"));
+            Assert.StartsWith("Restoring internet connection", GameHost.TextOf("AlphaMenu/dialog/messageLabel"));
             Assert.Equal(coins, MetaGameService.Instance.Currency);
             Assert.True(Brown.IsSleeping());
             Assert.Empty(AlphaMenu.Instance.bearSelectionMenu.SelectedBears);
@@ -176,7 +174,7 @@ namespace Game.Tests
             AlphaGame.Instance.StartingMatch += d => started = true;
             Assert.True(Host.Tap(Selection + "play"));
             Host.RunFrames(30);
-            Assert.Equal("Select at least one bear to take into the event!", Text("AlphaMenu/dialog/messageLabel"));
+            Assert.Equal("Select at least one bear to take into the event!", GameHost.TextOf("AlphaMenu/dialog/messageLabel"));
             Host.RunFrames(120);
             Assert.False(started);
             Assert.True(Host.Tap("AlphaMenu/dialog/noButton"));

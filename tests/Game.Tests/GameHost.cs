@@ -32,6 +32,9 @@ namespace Game.Tests
 
         public static string ServerUrl { get { return Server.Url; } }
 
+        /// <summary>The text of the Text at the path, as a dump shows it.</summary>
+        public static string TextOf(string path) { return Host.Find(path).GetComponent<UnityEngine.UI.Text>().text; }
+
         public static string NewDataFolder()
         {
             var dir = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));

@@ -13,29 +13,19 @@ namespace Game.Tests
     {
         const string Options = "AlphaMenu/optionsMenu/";
 
-        /// <summary>Boots to the menu; the notifications request that follows the day's bonus is answered no.</summary>
-        static void BootToMenu(string data)
-        {
-            MatchTests.BootToMenu(data);
-            if (Host.RunUntil(() => Host.Find("AlphaMenu/dialog/noButton").activeInHierarchy, 30)) Assert.True(Host.Tap("AlphaMenu/dialog/noButton"));
-            Host.RunFrames(2);
-        }
-
         static void BootAndOpenOptions(string data = null)
         {
-            BootToMenu(data);
+            MatchTests.BootToMenu(data);
             Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/options"));
             Host.Step();
         }
 
         static bool Badge() { return Host.Find("AlphaMenu/modeMenu/topMenu/options/newsBadge").GetComponent<Image>().enabled; }
 
-        static string Text(string path) { return Host.Find(path).GetComponent<Text>().text; }
-
         /// <summary>Answers the pop-up's yes (or its only) button and lets it close.</summary>
         static string AnswerPopUp()
         {
-            var message = Text("AlphaMenu/dialog/messageLabel");
+            var message = GameHost.TextOf("AlphaMenu/dialog/messageLabel");
             Assert.True(Host.Tap("AlphaMenu/dialog/yesButton"));
             Host.RunFrames(2);
             return message;
@@ -51,7 +41,7 @@ namespace Game.Tests
         /// <summary>Boots and waits for the news check of the second ping.</summary>
         static News BootAndFetchNews(string data)
         {
-            BootToMenu(data);
+            MatchTests.BootToMenu(data);
             var news = AlphaGame.Instance.news;
             Assert.True(Host.RunUntil(() => news.latestNewsID != 0, 2400));
             return news;
@@ -105,7 +95,7 @@ namespace Game.Tests
         {
             var data = GameHost.NewDataFolder();
             BootAndOpenOptions(data);
-            Assert.Equal(AlphaGame.Instance.Info.UserID, Text(Options + "userID"));
+            Assert.Equal(AlphaGame.Instance.Info.UserID, GameHost.TextOf(Options + "userID"));
             Assert.True(Host.Tap(Options + "soundToggle"));
             Assert.Equal(0f, AudioListener.volume);
             Assert.True(Host.Tap(Options + "rate"));
@@ -133,7 +123,7 @@ namespace Game.Tests
             Assert.True(Host.Tap(Options + "newsletter"));
             Host.RunFrames(3);
             TypeAndTap("AlphaMenu/newsletterDialog/emailLabel", "not an address", "AlphaMenu/newsletterDialog/send");
-            Assert.Equal("Invalid email address, please try again.", Text("AlphaMenu/newsletterDialog/errorLabel"));
+            Assert.Equal("Invalid email address, please try again.", GameHost.TextOf("AlphaMenu/newsletterDialog/errorLabel"));
             TypeAndTap("AlphaMenu/newsletterDialog/emailLabel", "bear@mail.example", "AlphaMenu/newsletterDialog/send");
             Assert.StartsWith("Thanks for subscribing!", AnswerPopUp());
             Host.RunFrames(10);
@@ -163,11 +153,11 @@ namespace Game.Tests
             Assert.True(Host.Tap(Options + "giftCode"));
             Host.RunFrames(3);
             TypeAndTap(dialog + "codeInput", "", dialog + "submit");
-            Assert.Equal("Please enter a code", Text(dialog + "errorLabel"));
+            Assert.Equal("Please enter a code", GameHost.TextOf(dialog + "errorLabel"));
             TypeAndTap(dialog + "codeInput", "NOSUCHCODE", dialog + "submit");
             AnswerPopUp();
             Host.RunFrames(5);
-            Assert.Equal("An unknown error occurred. Try again soon.", Text(dialog + "errorLabel"));
+            Assert.Equal("An unknown error occurred. Try again soon.", GameHost.TextOf(dialog + "errorLabel"));
 
             int coins = MetaGameService.Instance.Currency;
             TypeAndTap(dialog + "codeInput", "TESTGIFT", dialog + "submit");
@@ -183,7 +173,7 @@ namespace Game.Tests
             TypeAndTap(dialog + "codeInput", "TESTGIFT", dialog + "submit");
             AnswerPopUp();
             Host.RunFrames(5);
-            Assert.Equal("An unknown error occurred. Try again soon.", Text(dialog + "errorLabel"));
+            Assert.Equal("An unknown error occurred. Try again soon.", GameHost.TextOf(dialog + "errorLabel"));
             Assert.Equal(coins + 120, MetaGameService.Instance.Currency);
         }
 
@@ -205,9 +195,9 @@ namespace Game.Tests
             Environment.SetEnvironmentVariable(StandIn.Server.VersusServer.StateFolderSetting, GameHost.NewDataFolder());
             try
             {
-                BootToMenu(GameHost.NewDataFolder());
+                MatchTests.BootToMenu(GameHost.NewDataFolder());
                 Assert.Equal("", GiveNickname("Honeypaw"));
-                BootToMenu(GameHost.NewDataFolder());
+                MatchTests.BootToMenu(GameHost.NewDataFolder());
                 Assert.Equal("Username already taken, please choose another.", GiveNickname("HONEYPAW"));
                 Assert.Equal("Please choose another username.", GiveNickname("Stupid Bear"));
                 Assert.False(MetaGameService.Instance.HasNickname);

@@ -17,8 +17,7 @@ namespace Game.Tests
         const string Dialog = "AlphaMenu/dialog";
         const string CloudCopyFound = "A cloud save with more progress has been found. Loading now!";
 
-        static string TextOf(string path) { return BonusHoneyStoreAdsTests.TextOf(path); }
-        static bool DialogSays(string text) { return PreMatchTests.IsActive(Dialog + "/messageLabel") && TextOf(Dialog + "/messageLabel") == text; }
+        static bool DialogSays(string text) { return PreMatchTests.IsActive(Dialog + "/messageLabel") && GameHost.TextOf(Dialog + "/messageLabel") == text; }
         static MetaGameService Meta { get { return MetaGameService.Instance; } }
 
         static void SignInFromOptions()
@@ -27,7 +26,7 @@ namespace Game.Tests
             Assert.True(Host.Tap("AlphaMenu/optionsMenu/signIn"));
             Assert.True(Host.RunUntil(() => Social.localUser.authenticated, 30));
             Host.RunFrames(2);
-            Assert.Equal("SIGN OUT", TextOf("AlphaMenu/optionsMenu/signIn/buttonLabel"));
+            Assert.Equal("SIGN OUT", GameHost.TextOf("AlphaMenu/optionsMenu/signIn/buttonLabel"));
         }
 
         /// <summary>Runs until the signed-in player's progress is in the cloud save.</summary>
@@ -91,7 +90,7 @@ namespace Game.Tests
                 Assert.True(Host.RunUntil(() => StandIn.Player.Program.IsBooted() && Meta.GetCloudTotalPlaytime() == playtimeA, 3000));
                 Host.RunFrames(60);
                 Assert.Single(UnityEngine.Object.FindObjectsOfType<AlphaGame>());
-                Assert.Equal(coinsA.ToString(), TextOf("AlphaMenu/modeMenu/topMenu/coins/label"));
+                Assert.Equal(coinsA.ToString(), GameHost.TextOf("AlphaMenu/modeMenu/topMenu/coins/label"));
                 Assert.Empty(Runtime.Exceptions);
             }
             finally { Environment.SetEnvironmentVariable(AccountCloud.Setting, null); }
@@ -127,7 +126,7 @@ namespace Game.Tests
                 GameHost.Boot(GameHost.NewDataFolder());
                 Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance, 3000));
                 LogInToFacebook();
-                Assert.True(Host.RunUntil(() => PreMatchTests.IsActive(Dialog + "/yesLabel") && TextOf(Dialog + "/yesLabel") == "RESTORE MY CLOUD SAVE", 300));
+                Assert.True(Host.RunUntil(() => PreMatchTests.IsActive(Dialog + "/yesLabel") && GameHost.TextOf(Dialog + "/yesLabel") == "RESTORE MY CLOUD SAVE", 300));
                 Assert.True(Host.Tap(Dialog + "/yesButton"));
                 Assert.True(Host.RunUntil(() => DialogSays(CloudCopyFound), 300));
                 Assert.True(Host.Tap(Dialog + "/yesButton"));

@@ -14,8 +14,6 @@ namespace Game.Tests
         const string Menu = "AlphaMenu/modeMenu/challengeMenu";
         const string RivalBear = "AlphaMenu/bearSelectionMenu/bearGrid/Angry bears/bearContainer/Bear Rival Bear";
 
-        static string Label(string path) { return Host.Find(path).GetComponent<Text>().text; }
-
         /// <summary>A versus state of the test's own on the server, challenges running the given seconds (unset, a day).</summary>
         internal static void NewServerState(string seconds = null)
         {
@@ -109,13 +107,13 @@ namespace Game.Tests
             var cache = AlphaGame.Instance.competModeCache;
             Assert.True(Host.RunUntil(() => cache.HasActiveChallenge && !cache.IsPlaceholderChallenge, 300));
             string id = cache.ActiveChallenge.ChallengeID;
-            Assert.Equal("YOUR ACTIVE CHALLENGE", Label(Menu + "/eventsMenu/events/eventInstancePrefab(Clone)/title"));
+            Assert.Equal("YOUR ACTIVE CHALLENGE", GameHost.TextOf(Menu + "/eventsMenu/events/eventInstancePrefab(Clone)/title"));
 
             OpenVersus(b);
             Assert.True(Host.Tap(Menu + "/eventsMenu/events/findRandomChallengeRoot"));
             Host.RunFrames(100);
-            Assert.Equal("Alice CHALLENGES YOU", Label(Menu + "/previewMenu/titleLabel"));
-            Assert.Equal("Beat " + score.ToString("n0") + "pts in a Timed match", Label(Menu + "/previewMenu/descriptionLabel"));
+            Assert.Equal("Alice CHALLENGES YOU", GameHost.TextOf(Menu + "/previewMenu/titleLabel"));
+            Assert.Equal("Beat " + score.ToString("n0") + "pts in a Timed match", GameHost.TextOf(Menu + "/previewMenu/descriptionLabel"));
             Assert.True(Host.Tap(Menu + "/previewMenu/accept"));
             var (response, responseBoard) = PlayWithRivalBear(false);
             Assert.Equal(board, responseBoard);
@@ -123,14 +121,14 @@ namespace Game.Tests
             GiveNickname("Bob");
 
             OpenVersus(a);
-            Assert.Equal("RANK 1st OF 2", Label(Menu + "/eventsMenu/events/eventInstancePrefab(Clone)/detailsLabel"));
+            Assert.Equal("RANK 1st OF 2", GameHost.TextOf(Menu + "/eventsMenu/events/eventInstancePrefab(Clone)/detailsLabel"));
             Assert.True(Host.Tap(Menu + "/eventsMenu/events/eventInstancePrefab(Clone)"));
             Host.RunFrames(100);
-            Assert.Equal("Bob", Label(Menu + "/challengeResponsesMenu/responsesContainer/responseViewPrefab(Clone)/nameLabel"));
+            Assert.Equal("Bob", GameHost.TextOf(Menu + "/challengeResponsesMenu/responsesContainer/responseViewPrefab(Clone)/nameLabel"));
             Assert.True(Host.Tap(Menu + "/challengeResponsesMenu/isResponsesToggle"));
             Host.RunFrames(100);
-            Assert.Equal("2 players", Label(Menu + "/challengeResponsesMenu/leaderboardTotal"));
-            Assert.Equal("YOU", Label(Menu + "/challengeResponsesMenu/leaderboardEntries0/nameLabel"));
+            Assert.Equal("2 players", GameHost.TextOf(Menu + "/challengeResponsesMenu/leaderboardTotal"));
+            Assert.Equal("YOU", GameHost.TextOf(Menu + "/challengeResponsesMenu/leaderboardEntries0/nameLabel"));
             Assert.False(Claim(id));
 
             // Once the challenge has ended, the footer collects the tier of one beaten responder, once.
@@ -138,11 +136,11 @@ namespace Game.Tests
             OpenVersus(a);
             Assert.True(Host.Tap(Menu + "/eventsMenu/events/eventInstancePrefab(Clone)"));
             Host.RunFrames(100);
-            Assert.Equal("COLLECT REWARDS", Label(Menu + "/challengeResponsesMenu/footer/rewardsButtonLabel"));
+            Assert.Equal("COLLECT REWARDS", GameHost.TextOf(Menu + "/challengeResponsesMenu/footer/rewardsButtonLabel"));
             int coins = MetaGameService.Instance.Currency;
             Assert.True(Host.Tap(Menu + "/challengeResponsesMenu/footer/rewardsButton"));
             Host.RunFrames(100);
-            Assert.Equal("BRONZE EGG", Label(Menu + "/challengerRewardMenu/rewarder/tierLabel"));
+            Assert.Equal("BRONZE EGG", GameHost.TextOf(Menu + "/challengerRewardMenu/rewarder/tierLabel"));
             Assert.Equal(coins + 20, MetaGameService.Instance.Currency);
             Assert.False(Claim(id));
             Assert.Empty(Runtime.Exceptions);
@@ -160,7 +158,7 @@ namespace Game.Tests
             const string noneOffered = "Sorry, random challenges aren't available right now. Please try again later.";
             Assert.True(Host.Tap(Menu + "/eventsMenu/events/findRandomChallengeRoot"));
             Host.RunFrames(30);
-            Assert.Equal(noneOffered, Label("AlphaMenu/dialog/messageLabel"));
+            Assert.Equal(noneOffered, GameHost.TextOf("AlphaMenu/dialog/messageLabel"));
             Assert.True(Host.Tap("AlphaMenu/dialog/yesButton"));
 
             string id = null;
@@ -168,7 +166,7 @@ namespace Game.Tests
             Assert.True(Host.RunUntil(() => id != null, 100));
             Assert.True(Host.Tap(Menu + "/eventsMenu/events/findRandomChallengeRoot"));
             Host.RunFrames(30);
-            Assert.Equal(noneOffered, Label("AlphaMenu/dialog/messageLabel"));
+            Assert.Equal(noneOffered, GameHost.TextOf("AlphaMenu/dialog/messageLabel"));
             Assert.True(Host.Tap("AlphaMenu/dialog/yesButton"));
 
             // Five beaten responders earn the challenger the gold tier's egg.
@@ -181,7 +179,7 @@ namespace Game.Tests
             Host.RunFrames(100);
             Assert.True(Host.Tap(Menu + "/challengeResponsesMenu/footer/rewardsButton"));
             Host.RunFrames(30);
-            Assert.StartsWith("You've beaten 5 players. You will earn a Diamond Egg", Label("AlphaMenu/dialog/messageLabel"));
+            Assert.StartsWith("You've beaten 5 players. You will earn a Diamond Egg", GameHost.TextOf("AlphaMenu/dialog/messageLabel"));
             Assert.True(Host.Tap("AlphaMenu/dialog/noButton"));
 
             string report = null;

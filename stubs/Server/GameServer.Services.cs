@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
@@ -66,13 +65,6 @@ namespace StandIn.Server
                 var id = Guid.NewGuid().ToString("N");
                 Gists[id] = gist;
                 return Results.Json(new { id, html_url = "https://gist.github.com/" + id }, statusCode: 201);
-            });
-            app.MapGet("/gist.github.com/{id}", (string id) =>
-            {
-                if (!Gists.TryGetValue(id, out var gist)) return Results.NotFound();
-                var text = new StringBuilder();
-                foreach (var f in gist.GetProperty("files").EnumerateObject()) text.Append(f.Value.GetProperty("content").GetString());
-                return Results.Text(text.ToString());
             });
         }
     }

@@ -1,7 +1,6 @@
 // Stand-in for the game server's polaroid store (written for this project): POST
 // /gamebackend.example/ab-server/polaroids/upload, a multipart form with the image ("polaroid"), its
-// extension ("ext") and the player ("user"), keeps the image and answers its URL as text; a GET of
-// that URL serves it. An image larger than MaxPolaroidBytes (setting GAME_SERVER_POLAROID_MAX_BYTES,
+// extension ("ext") and the player ("user"), keeps the image and answers its URL as text. An image larger than MaxPolaroidBytes (setting GAME_SERVER_POLAROID_MAX_BYTES,
 // default 5 MB) is refused (413), a form lacking a part 400. The request's ?sig= is not checked.
 using System;
 using System.Collections.Concurrent;
@@ -36,8 +35,6 @@ namespace StandIn.Server
                 Polaroids[name] = (user, image.ToArray());
                 return Results.Text("https://gamebackend.example/ab-server/polaroids/" + name);
             });
-            app.MapGet(polaroids + "{name}", (string name) =>
-                Polaroids.TryGetValue(name, out var p) ? Results.Bytes(p.image, name.EndsWith(".png") ? "image/png" : "image/jpeg") : Results.NotFound());
         }
     }
 }

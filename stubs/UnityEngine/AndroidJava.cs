@@ -1,15 +1,12 @@
 // Device stand-in for Unity's Java bridge (AndroidJavaClass/AndroidJavaObject), written for this
-// project: there is no Android device, so static calls are recorded, a string answer is a stable
+// project: there is no Android device, so a call with no answer is logged, a string answer is a stable
 // per-device value named after the call, and an object answer is a blank Java object.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public class AndroidJavaObject : IDisposable
     {
-        /// <summary>Every static call made on a Java class, as "Class.method".</summary>
-        public static readonly List<string> Calls = new List<string>();
         protected readonly string className;
 
         public AndroidJavaObject(string className, params object[] args) { this.className = className; }
@@ -17,13 +14,11 @@ namespace UnityEngine
         /// <summary>A call with no answer: the device logs what it was handed (a share sheet's image and text).</summary>
         public void CallStatic(string method, params object[] args)
         {
-            Calls.Add(className + "." + method);
             Debug.Log("Android " + className + "." + method + ": " + string.Join(" | ", args));
         }
 
         public T CallStatic<T>(string method, params object[] args)
         {
-            Calls.Add(className + "." + method);
             return Answer<T>(method);
         }
 

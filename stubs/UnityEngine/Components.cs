@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         public bool enabled = true;
         public int sortingOrder;
-        public string sortingLayerName = "Default";
         /// <summary>Visible while enabled and active: nothing is culled by a camera here.</summary>
         public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
         public Bounds bounds { get { return new Bounds(transform.position, Vector3.one); } }
@@ -22,7 +21,6 @@ namespace UnityEngine
     {
         public Sprite sprite;
         public Color color = Color.white;
-        public bool flipX, flipY;
     }
 
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
@@ -67,10 +65,8 @@ namespace UnityEngine
         public void SetFloat(string n, float v) { parameters[n] = v; }
         public float GetFloat(string n) { return parameters.TryGetValue(n, out var v) && v is float f ? f : 0f; }
         public void SetInteger(string n, int v) { parameters[n] = v; }
-        public int GetInteger(string n) { return parameters.TryGetValue(n, out var v) && v is int i ? i : 0; }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) { return new AnimatorStateInfo { atRest = Time.frameCount > lastTriggerFrame }; }
         public void Play(string state) { }
-        public void Rebind() { }
     }
 
     public class AnimationClip : Object { public float length; }
@@ -97,8 +93,6 @@ namespace UnityEngine
     {
         public AudioClip clip;
         public float volume = 1f;
-        public float pitch = 1f;
-        public bool loop, mute, playOnAwake;
         public bool isPlaying { get; private set; }
         /// <summary>Every clip played, in order.</summary>
         public readonly List<AudioClip> Played = new List<AudioClip>();
@@ -139,10 +133,8 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float orthographicSize = 5f;
-        public Color backgroundColor;
         public static Camera main { get { return Object.FindObjectOfType<Camera>(); } }
         public Vector3 ScreenToWorldPoint(Vector3 p) { return p; }
-        public Vector3 WorldToScreenPoint(Vector3 p) { return p; }
         public Ray ScreenPointToRay(Vector3 p) { return new Ray(p, Vector3.forward); }
     }
 
@@ -182,8 +174,6 @@ namespace UnityEngine
         public void SetPixels(Color[] c) { pixels = (Color[])c.Clone(); }
         public void SetPixels(int x, int y, int w, int h, Color[] c) { for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, c[j * w + i]); }
         public void Apply() { }
-        public bool Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
-        public bool LoadImage(byte[] data) { return data != null && data.Length > 0; }
         /// <summary>Uncompressed PNG (stored deflate blocks) of the pixels.</summary>
         public byte[] EncodeToPNG() { return ImageEncoding.Png(width, height, pixels); }
         /// <summary>Encoded the same lossless way; the stand-in has no JPEG codec.</summary>
@@ -281,12 +271,10 @@ namespace UnityEngine.UI
     public class LayoutElement : UnityEngine.EventSystems.UIBehaviour
     {
         public float minWidth = -1, minHeight = -1, preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1;
-        public bool ignoreLayout;
     }
     public class LayoutGroup : UnityEngine.EventSystems.UIBehaviour { }
     public class GridLayoutGroup : LayoutGroup
     {
-        public Vector2 cellSize = new Vector2(100, 100);
         public Vector2 spacing;
         public int constraintCount = 2;
     }
@@ -295,7 +283,6 @@ namespace UnityEngine.UI
         public RectTransform content;
         public bool horizontal = true, vertical = true;
         public float verticalNormalizedPosition = 1f, horizontalNormalizedPosition;
-        public Vector2 normalizedPosition { get { return new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition); } set { horizontalNormalizedPosition = value.x; verticalNormalizedPosition = value.y; } }
     }
 }
 

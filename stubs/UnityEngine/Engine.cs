@@ -20,9 +20,7 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get { return unscaledTime; } }
-        public static float timeSinceLevelLoad { get { return time; } }
         public static float fixedDeltaTime = 0.02f;
-        public static float smoothDeltaTime { get { return deltaTime; } }
         public static int frameCount { get; private set; }
 
         internal static void Advance()
@@ -58,16 +56,12 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> downNow = new HashSet<KeyCode>();
         static bool mouseDownNext, mouseDownNow, mouseUpNow;
         public static Vector3 mousePosition { get; internal set; }
-        public static bool multiTouchEnabled { get; set; }
         public static int touchCount { get { return 0; } }
         public static Touch GetTouch(int i) { return new Touch { position = mousePosition, phase = TouchPhase.Ended }; }
         public static bool GetKeyDown(KeyCode k) { return downNow.Contains(k); }
-        public static bool GetKeyUp(KeyCode k) { return downNow.Contains(k); }
-        public static bool GetKey(KeyCode k) { return downNow.Contains(k); }
         public static bool GetMouseButtonDown(int b) { return b == 0 && mouseDownNow; }
         public static bool GetMouseButtonUp(int b) { return b == 0 && mouseUpNow; }
         public static bool GetMouseButton(int b) { return b == 0 && mouseDownNow; }
-        public static bool anyKeyDown { get { return downNow.Count > 0 || mouseDownNow; } }
 
         /// <summary>Host side: the key is down during the next frame.</summary>
         public static void PressKey(KeyCode k) { downNext.Add(k); }
@@ -85,16 +79,10 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild { get { return false; } }
         public static void Log(object message) { Write(LogType.Log, message, null); }
-        public static void Log(object message, Object context) { Write(LogType.Log, message, null); }
-        public static void LogFormat(string format, params object[] args) { Write(LogType.Log, string.Format(format, args), null); }
         public static void LogWarning(object message) { Write(LogType.Warning, message, null); }
-        public static void LogWarning(object message, Object context) { Write(LogType.Warning, message, null); }
-        public static void LogWarningFormat(string format, params object[] args) { Write(LogType.Warning, string.Format(format, args), null); }
         public static void LogError(object message) { Write(LogType.Error, message, null); }
         public static void LogError(object message, Object context) { Write(LogType.Error, message, null); }
-        public static void LogErrorFormat(string format, params object[] args) { Write(LogType.Error, string.Format(format, args), null); }
         public static void LogException(Exception ex) { Write(LogType.Exception, ex.GetType().Name + ": " + ex.Message, ex.StackTrace); }
         public static void LogException(Exception ex, Object context) { LogException(ex); }
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
@@ -116,7 +104,6 @@ namespace UnityEngine
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, WebGLPlayer = 17 }
     public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
     public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
-    public enum SystemLanguage { English = 10, Unknown = 42 }
 
     public static class Application
     {
@@ -137,10 +124,6 @@ namespace UnityEngine
         public static string version { get { return "1.0"; } }
         public static string identifier { get { return "com.example.wordgame"; } }
         public static string bundleIdentifier { get { return identifier; } }
-        public static string unityVersion { get { return "5.6.0f3"; } }
-        public static SystemLanguage systemLanguage { get { return SystemLanguage.English; } }
-        public static int targetFrameRate { get; set; }
-        public static bool runInBackground { get; set; }
         public static ThreadPriority backgroundLoadingPriority { get; set; }
         public static NetworkReachability internetReachability { get { return NetworkReachability.ReachableViaLocalAreaNetwork; } }
         public static string persistentDataPath
@@ -154,8 +137,6 @@ namespace UnityEngine
             }
         }
         public static string temporaryCachePath { get { var d = Path.Combine(persistentDataPath, "cache"); Directory.CreateDirectory(d); return d; } }
-        public static string dataPath { get { return AppContext.BaseDirectory; } }
-        public static string streamingAssetsPath { get { return Path.Combine(AppContext.BaseDirectory, "StreamingAssets"); } }
 
         /// <summary>URLs the game asked the system to open, in order.</summary>
         public static readonly List<string> OpenedURLs = new List<string>();
@@ -180,9 +161,6 @@ namespace UnityEngine
         public static int height = 1920;
         public static float dpi = 420f;
         public static ScreenOrientation orientation = ScreenOrientation.Portrait;
-        public static bool fullScreen = true;
-        public static int sleepTimeout;
-        public static bool autorotateToLandscapeLeft, autorotateToLandscapeRight, autorotateToPortrait, autorotateToPortraitUpsideDown;
     }
 
     public enum DeviceType { Unknown, Handheld, Console, Desktop }
@@ -235,7 +213,6 @@ namespace UnityEngine
         public static string GetString(string key, string def) { return Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : def; }
         public static bool HasKey(string key) { return Values.ContainsKey(key); }
         public static void DeleteKey(string key) { if (Values.Remove(key)) Save(); }
-        public static void DeleteAll() { Values.Clear(); Save(); }
         public static void Save() { File.WriteAllText(FilePath, JsonSerializer.Serialize(Values)); }
         internal static void Reload() { values = null; }
     }
@@ -269,9 +246,6 @@ namespace UnityEngine
             }
             return Placeholders.Create(type, Path.GetFileName(path));
         }
-        public static T[] LoadAll<T>(string path) where T : Object { var one = Load<T>(path); return one == null ? new T[0] : new[] { one }; }
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object { return new ResourceRequest(Load<T>(path)); }
-        public static void UnloadUnusedAssets() { }
 
         static string FindFile(string path)
         {
@@ -288,13 +262,7 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; }
         public float progress { get { return isDone ? 1f : 0f; } }
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
-    }
-    public class ResourceRequest : AsyncOperation
-    {
-        public Object asset { get; private set; }
-        internal ResourceRequest(Object a) { asset = a; isDone = true; }
     }
 }
 

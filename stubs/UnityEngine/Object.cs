@@ -19,7 +19,6 @@ namespace UnityEngine
 
         public virtual string name { get { return objName; } set { objName = value; } }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() { return instanceId; }
         public override string ToString() { return name + " (" + GetType().Name + ")"; }
 
         static bool IsNull(Object o) { return ReferenceEquals(o, null) || o.destroyed; }
@@ -41,7 +40,6 @@ namespace UnityEngine
             if (delay > 0f) Runtime.DestroyAfter(obj, delay);
             else Runtime.QueueDestroy(obj);
         }
-        public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) Runtime.DestroyNow(obj); }
         public static void DontDestroyOnLoad(Object obj)
         {
             var go = obj as GameObject ?? (obj as Component)?.gameObject;
@@ -198,7 +196,6 @@ namespace UnityEngine
         public bool CompareTag(string t) { return tag == t; }
         public static GameObject Find(string path) { return Runtime.FindByPath(path); }
         public static GameObject[] FindGameObjectsWithTag(string t) { return Runtime.AllGameObjects().Where(g => g.activeInHierarchy && g.tag == t).ToArray(); }
-        public static GameObject FindWithTag(string t) { return FindGameObjectsWithTag(t).FirstOrDefault(); }
     }
 
     public class Component : Object
@@ -263,13 +260,11 @@ namespace UnityEngine
         public void StopCoroutine(string methodName) { Coroutines.StopNamed(this, methodName); }
         public void StopAllCoroutines() { Coroutines.StopAll(this); }
 
-        public void Invoke(string methodName, float time) { Runtime.AddInvoke(this, methodName, time, -1f); }
-        public void InvokeRepeating(string methodName, float time, float repeatRate) { Runtime.AddInvoke(this, methodName, time, repeatRate); }
+        public void Invoke(string methodName, float time) { Runtime.AddInvoke(this, methodName, time); }
         public void CancelInvoke() { Runtime.CancelInvoke(this, null); }
         public void CancelInvoke(string methodName) { Runtime.CancelInvoke(this, methodName); }
         public bool IsInvoking(string methodName) { return Runtime.IsInvoking(this, methodName); }
 
-        public static void print(object message) { Debug.Log(message); }
     }
 
     public class ScriptableObject : Object

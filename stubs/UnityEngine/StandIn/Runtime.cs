@@ -22,7 +22,7 @@ namespace UnityEngine.StandIn
         /// <summary>Exceptions thrown by game code during callbacks, as Unity logs them.</summary>
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
-        class Invocation { public MonoBehaviour target; public string method; public float at, repeat; }
+        class Invocation { public MonoBehaviour target; public string method; public float at; }
 
         internal static void Register(GameObject go) { roots.Add(go); }
         internal static void AddRoot(GameObject go) { if (!roots.Contains(go)) roots.Add(go); }
@@ -300,9 +300,9 @@ namespace UnityEngine.StandIn
 
         // ---- Invoke ----
 
-        internal static void AddInvoke(MonoBehaviour mb, string method, float delay, float repeat)
+        internal static void AddInvoke(MonoBehaviour mb, string method, float delay)
         {
-            invokes.Add(new Invocation { target = mb, method = method, at = Time.time + delay, repeat = repeat });
+            invokes.Add(new Invocation { target = mb, method = method, at = Time.time + delay });
         }
         internal static void CancelInvoke(MonoBehaviour mb, string method)
         {
@@ -315,8 +315,8 @@ namespace UnityEngine.StandIn
             {
                 if (inv.at > Time.time || !invokes.Contains(inv)) continue;
                 if (inv.target.destroyed) { invokes.Remove(inv); continue; }
-                if (inv.repeat > 0) inv.at += inv.repeat; else invokes.Remove(inv);
-                if (inv.target.isActiveAndEnabled || inv.repeat <= 0) Call(inv.target, inv.method);
+                invokes.Remove(inv);
+                Call(inv.target, inv.method);
             }
         }
 

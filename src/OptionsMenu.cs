@@ -3,8 +3,8 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// The options screen: sound on/off (kept in the player's progress), credits, and support by
-/// mail.
+/// The options screen: sound on/off (kept in the player's progress), credits, the newsletter
+/// sign-up until it is complete, and support by mail.
 /// </summary>
 public class OptionsMenu : MonoBehaviour
 {
@@ -19,6 +19,7 @@ public class OptionsMenu : MonoBehaviour
 	[SerializeField] Toggle soundToggle;
 	[SerializeField] Button supportButton;
 	[SerializeField] string supportAddress = "support@example.com";
+	[SerializeField] GameObject newsletterButton;
 
 	ScreenStacker stacker = new ScreenStacker(ScreenStack.Type.ChildMenu);
 
@@ -31,6 +32,7 @@ public class OptionsMenu : MonoBehaviour
 	public void Show()
 	{
 		soundToggle.isOn = !MetaGameService.Instance.GetMuted();
+		newsletterButton.SetActive(!MetaGameService.Instance.NewsletterController.IsComplete);
 		gameObject.SetActive(true);
 		stacker.OnShow(gameObject);
 	}

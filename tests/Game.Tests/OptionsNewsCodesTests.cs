@@ -138,10 +138,11 @@ namespace Game.Tests
             Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
             int coins = MetaGameService.Instance.Currency;
             Assert.Contains(MetaGameService.Instance.SessionPurchaseHistory, p => p.Item == MetaGameService.BoughtItem.NewsletterBribe && p.Cost == -300);
-            GameHost.Boot(data);
-            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            BootAndOpenOptions(data);
             Assert.Equal(coins, MetaGameService.Instance.Currency);
             Assert.Empty(MetaGameService.Instance.SessionPurchaseHistory);
+            // Signed up, the options no longer offer the sign-up (and its bribe).
+            Assert.False(Host.Find(Options + "newsletter").activeSelf);
         }
 
         [Fact]

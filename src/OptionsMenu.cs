@@ -18,7 +18,7 @@ public class OptionsMenu : MonoBehaviour
 
 	[SerializeField] Toggle soundToggle;
 	[SerializeField] Button supportButton;
-	[SerializeField] string supportAddress = "support@example.com";
+	[SerializeField] string supportAddress = "support@studio.example";
 	[SerializeField] GameObject newsletterButton;
 
 	ScreenStacker stacker = new ScreenStacker(ScreenStack.Type.ChildMenu);

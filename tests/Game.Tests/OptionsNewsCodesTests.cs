@@ -101,7 +101,10 @@ namespace Game.Tests
             Assert.True(Host.Tap(Options + "rate"));
             Assert.Equal("market://details?id=com.veldenia.alphabear", Application.OpenedURLs.Last());
             Assert.True(Host.Tap(Options + "feedback"));
-            Assert.StartsWith("mailto:", Application.OpenedURLs.Last());
+            var address = Application.OpenedURLs.Last().Split('?')[0];
+            Assert.StartsWith("mailto:", address);
+            Assert.True(Host.Tap(Options + "supportButton"));
+            Assert.True(Host.RunUntil(() => Application.OpenedURLs.Last().StartsWith(address + "?subject=Support"), 300));
             Assert.True(Host.Tap(Options + "credits"));
             Assert.Contains("YamlDotNet", Host.Dump());
             Assert.True(Host.Tap(Options + "back"));

@@ -334,7 +334,7 @@ public class AlphaClient
 
 	public IEnumerator RequestRedeemCode(string code, AlphaClient.GiftHandler giftCallback)
 	{
-		string reqParams = "{ \"code\": \"" + code + "\" }";
+		string reqParams = "{ \"code\": \"" + code + "\", \"player_id\": \"" + AlphaGame.Instance.Info.UserID + "\" }";
 		string url = this.RootURL + "/gifting/claim" + this.GetMessageSignatureSuffix(reqParams);
 		WWW claimRequest = new WWW(url, Encoding.UTF8.GetBytes(reqParams), AlphaClient.s_jsonHeaders);
 		yield return claimRequest;

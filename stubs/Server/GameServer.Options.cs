@@ -25,7 +25,7 @@ namespace StandIn.Server
         /// <summary>The checksum of the news text, as the game computes it; the host sets it.</summary>
         public Func<string, string> NewsCode { get; set; }
 
-        /// <summary>The gift codes not yet claimed, each {coins, bears: {name: level}, chapter}.</summary>
+        /// <summary>The gift codes held, each {coins, bears: {name: level}, chapter}; VersusServer answers their claim.</summary>
         public ConcurrentDictionary<string, JsonObject> GiftCodes { get; } = new ConcurrentDictionary<string, JsonObject>
         {
             ["BEARHUG"] = (JsonObject)JsonNode.Parse("{\"coins\": 200, \"bears\": {\"Star Bear\": 2}, \"chapter\": 1}"),
@@ -50,11 +50,6 @@ namespace StandIn.Server
                 return Results.Text("");
             });
             const string backend = "/gamebackend.example/ab-server";
-            app.MapPost(backend + "/gifting/claim", async (HttpContext ctx) =>
-            {
-                var code = (await JsonDocument.ParseAsync(ctx.Request.Body)).RootElement.GetProperty("code").GetString();
-                return GiftCodes.TryRemove(code, out var gifts) ? Results.Json(gifts) : Results.Text("unknown code", statusCode: 404);
-            });
             app.MapPost(backend + "/upsell", async (HttpContext ctx) =>
             {
                 var mail = (await JsonDocument.ParseAsync(ctx.Request.Body)).RootElement;

@@ -51,7 +51,7 @@ namespace StandIn.Server
             app.MapGet("/gamebackend.example/ping", () => Results.Text(""));
             app.MapGet(backend + "/time", () => Results.Json(new { time = Now.ToString("o", CultureInfo.InvariantCulture) }));
             MapReceiptRoutes();
-            VersusServer.Map(app, backend);
+            VersusServer.Map(app, backend, GiftCodes);
         }
 
         public async ValueTask DisposeAsync()

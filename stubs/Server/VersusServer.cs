@@ -1,6 +1,7 @@
 // Stand-in for the game server's versus routes (written for this project): nicknames (each
 // one player's; one with a banned word refused as offensive), challenges, responses,
-// leaderboards and the challenger's reward claim, computed from the requests and the state kept. Settings, read at each request: GAME_SERVER_DIR, a folder where
+// leaderboards and the challenger's reward claim, and the gift code claim (a held code once for
+// each player), computed from the requests and the state kept. Settings, read at each request: GAME_SERVER_DIR, a folder where
 // the state outlives one run (versus.json; unset, it stays in memory); GAME_CHALLENGE_SECONDS,
 // how long a challenge runs from its post (default a day). The ?sig= suffix is not checked.
 using System;
@@ -9,6 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -40,6 +42,8 @@ namespace StandIn.Server
         {
             public Dictionary<string, string> Nicks { get; set; } = new Dictionary<string, string>();
             public List<Challenge> Challenges { get; set; } = new List<Challenge>();
+            /// <summary>The gift codes each player has redeemed.</summary>
+            public Dictionary<string, List<string>> Redeemed { get; set; } = new Dictionary<string, List<string>>();
         }
 
         readonly State memory = new State();
@@ -73,8 +77,8 @@ namespace StandIn.Server
 
         static int Int(JsonElement j, string name) { return j.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : 0; }
 
-        /// <summary>Maps the versus routes under the game server's root.</summary>
-        public static void Map(WebApplication app, string root)
+        /// <summary>Maps the versus routes and the claim of the gift codes held under the game server's root.</summary>
+        public static void Map(WebApplication app, string root, IDictionary<string, JsonObject> giftCodes)
         {
             var v = new VersusServer();
             app.MapPost(root + "/player", async (HttpRequest r) => { var b = await Body(r); return v.Locked(() => v.SetNick(Str(b, "player_id"), Str(b, "nick"))); });
@@ -104,6 +108,7 @@ namespace StandIn.Server
             app.MapPost(root + "/challenge/response", async (HttpRequest r) => { var b = await Body(r); return v.Locked(() => v.Respond(b)); });
             app.MapPost(root + "/challenge/leaderboard", async (HttpRequest r) => { var b = await Body(r); return v.Locked(() => v.Leaderboard(b)); });
             app.MapPost(root + "/challenge/claim_rewards", async (HttpRequest r) => { var b = await Body(r); return v.Locked(() => v.Claim(b)); });
+            app.MapPost(root + "/gifting/claim", async (HttpRequest r) => { var b = await Body(r); return v.Locked(() => v.Redeem(giftCodes, Str(b, "code"), Str(b, "player_id"))); });
         }
 
         IResult Locked(Func<IResult> handle)
@@ -263,6 +268,16 @@ namespace StandIn.Server
             if (c.IsRewarded) return Results.BadRequest("already claimed");
             c.IsRewarded = true;
             return Results.Text("");
+        }
+
+        /// <summary>A held code's gifts ({coins, bears: {name: level}, chapter}), once for each player.</summary>
+        IResult Redeem(IDictionary<string, JsonObject> codes, string code, string player)
+        {
+            if (!codes.TryGetValue(code, out var gifts)) return Results.Text("unknown code", statusCode: 404);
+            var redeemed = state.Redeemed.TryGetValue(player, out var r) ? r : state.Redeemed[player] = new List<string>();
+            if (redeemed.Contains(code)) return Results.Text("already redeemed", statusCode: 409);
+            redeemed.Add(code);
+            return Results.Json(gifts);
         }
     }
 }

@@ -149,10 +149,11 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AGiftCodeIsRefusedEmptyOrUnknownAndGrantsItsCoinsBearAndChapterOnce()
+        public void AGiftCodeIsRefusedEmptyOrUnknownAndGrantsItsCoinsBearAndChapterOnceToEachPlayer()
         {
             GameHost.Server.GiftCodes["TESTGIFT"] = (JsonObject)JsonNode.Parse("{\"coins\": 120, \"bears\": {\"Clock Bear\": 1}, \"chapter\": 1}");
-            BootAndOpenOptions();
+            var data = GameHost.NewDataFolder();
+            BootAndOpenOptions(data);
             const string dialog = Options + "codeDialog/";
             Assert.True(Host.Tap(Options + "giftCode"));
             Host.RunFrames(3);
@@ -172,12 +173,18 @@ namespace Game.Tests
             Assert.NotNull(MetaGameService.Instance.FindExistingUnlockedBear(AlphaGame.Instance.bearDB.FindBearDefinitionNamed("Clock Bear")));
             Assert.Equal(1, AlphaGame.Instance.events.MaxUnlockedLeagueIndex);
 
-            Assert.True(Host.Tap(Options + "giftCode"));
-            Host.RunFrames(3);
-            TypeAndTap(dialog + "codeInput", "TESTGIFT", dialog + "submit");
-            AnswerPopUp();
-            Host.RunFrames(5);
-            Assert.Equal("An unknown error occurred. Try again soon.", GameHost.TextOf(dialog + "errorLabel"));
+            // At a later start the player is refused; another player is granted it.
+            foreach (var player in new[] { data, GameHost.NewDataFolder() })
+            {
+                BootAndOpenOptions(player);
+                Assert.True(Host.Tap(Options + "giftCode"));
+                Host.RunFrames(3);
+                TypeAndTap(dialog + "codeInput", "TESTGIFT", dialog + "submit");
+                AnswerPopUp();
+                Host.RunFrames(5);
+            }
+            Assert.StartsWith("You've received the following:", AnswerPopUp());
+            BootAndOpenOptions(data);
             Assert.Equal(coins + 120, MetaGameService.Instance.Currency);
         }
 

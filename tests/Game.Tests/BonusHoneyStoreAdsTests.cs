@@ -180,6 +180,9 @@ namespace Game.Tests
             Assert.Equal(VideoAdAvailability.None, Ads.GetAdAvailability());
             Reboot(data);
             Assert.Equal(VideoAdAvailability.None, Ads.GetAdAvailability());
+            // The paywall offers no video then.
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/honey"));
+            Assert.True(Host.RunUntil(() => IsActive(Paywall) && !IsActive(Paywall + "/video"), 60));
 
             var dummy = new GameObject("ad", typeof(DummyVideoAdProvider)).GetComponent<DummyVideoAdProvider>();
             typeof(DummyVideoAdProvider).GetField("isAborted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(dummy, true);

@@ -395,7 +395,7 @@ public class ShareDialog : MonoBehaviour
 		this.preLinkSocialShareText = string.Format(format, score);
 		this.fbImageShare = new FBShareParameters
 		{
-			LinkName = text,
+			LinkName = string.Format(text, score),
 			LinkCaption = "Alphabear Word Puzzle Game, iOS/Android",
 			Image = polaroid,
 			LinkDescription = "Alphabear Verses Mode"

@@ -177,6 +177,8 @@ namespace Game.Tests
                 var facebook = Share("facebook", "FB.ShareLink");
                 string link = LinkIn(facebook), polaroid = facebook.Substring(facebook.LastIndexOf(" image ") + 7);
                 Assert.StartsWith("FB.ShareLink " + link + " ", facebook);
+                // Its title is a tease with the score put in.
+                Assert.DoesNotContain("{0}", facebook);
                 Assert.Equal(AlphaGame.Instance.Info.UserID, GameHost.Server.Polaroids[polaroid.Substring(polaroid.LastIndexOf('/') + 1)].user);
 
                 int kept = GameHost.Server.Polaroids.Count;

@@ -128,7 +128,7 @@ namespace Game.Tests
             Assert.True(Host.Tap(Menu + "/challengeResponsesMenu/isResponsesToggle"));
             Host.RunFrames(100);
             Assert.Equal("2 players", GameHost.TextOf(Menu + "/challengeResponsesMenu/leaderboardTotal"));
-            Assert.Equal("YOU", GameHost.TextOf(Menu + "/challengeResponsesMenu/leaderboardEntries0/nameLabel"));
+            Assert.Equal("YOU", GameHost.TextOf(Menu + "/challengeResponsesMenu/leaderboardsRoot/leaderboardEntries0/nameLabel"));
             Assert.False(Claim(id));
 
             // Once the challenge has ended, the footer collects the tier of one beaten responder, once.
@@ -136,7 +136,7 @@ namespace Game.Tests
             OpenVersus(a);
             Assert.True(Host.Tap(Menu + "/eventsMenu/events/eventInstancePrefab(Clone)"));
             Host.RunFrames(100);
-            Assert.Equal("COLLECT REWARDS", GameHost.TextOf(Menu + "/challengeResponsesMenu/footer/rewardsButtonLabel"));
+            Assert.Equal("COLLECT REWARDS", GameHost.TextOf(Menu + "/challengeResponsesMenu/footer/rewardsButton/rewardsButtonLabel"));
             int coins = MetaGameService.Instance.Currency;
             Assert.True(Host.Tap(Menu + "/challengeResponsesMenu/footer/rewardsButton"));
             Host.RunFrames(100);

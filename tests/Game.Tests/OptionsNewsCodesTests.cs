@@ -101,7 +101,10 @@ namespace Game.Tests
             Assert.True(Host.Tap(Options + "rate"));
             Assert.Equal("market://details?id=com.veldenia.alphabear", Application.OpenedURLs.Last());
             Assert.True(Host.Tap(Options + "feedback"));
-            Assert.StartsWith("mailto:", Application.OpenedURLs.Last());
+            var address = Application.OpenedURLs.Last().Split('?')[0];
+            Assert.StartsWith("mailto:", address);
+            Assert.True(Host.Tap(Options + "supportButton"));
+            Assert.True(Host.RunUntil(() => Application.OpenedURLs.Last().StartsWith(address + "?subject=Support"), 300));
             Assert.True(Host.Tap(Options + "credits"));
             Assert.Contains("YamlDotNet", Host.Dump());
             Assert.True(Host.Tap(Options + "back"));
@@ -138,17 +141,19 @@ namespace Game.Tests
             Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
             int coins = MetaGameService.Instance.Currency;
             Assert.Contains(MetaGameService.Instance.SessionPurchaseHistory, p => p.Item == MetaGameService.BoughtItem.NewsletterBribe && p.Cost == -300);
-            GameHost.Boot(data);
-            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            BootAndOpenOptions(data);
             Assert.Equal(coins, MetaGameService.Instance.Currency);
             Assert.Empty(MetaGameService.Instance.SessionPurchaseHistory);
+            // Signed up, the options no longer offer the sign-up (and its bribe).
+            Assert.False(Host.Find(Options + "newsletter").activeSelf);
         }
 
         [Fact]
-        public void AGiftCodeIsRefusedEmptyOrUnknownAndGrantsItsCoinsBearAndChapterOnce()
+        public void AGiftCodeIsRefusedEmptyOrUnknownAndGrantsItsCoinsBearAndChapterOnceToEachPlayer()
         {
             GameHost.Server.GiftCodes["TESTGIFT"] = (JsonObject)JsonNode.Parse("{\"coins\": 120, \"bears\": {\"Clock Bear\": 1}, \"chapter\": 1}");
-            BootAndOpenOptions();
+            var data = GameHost.NewDataFolder();
+            BootAndOpenOptions(data);
             const string dialog = Options + "codeDialog/";
             Assert.True(Host.Tap(Options + "giftCode"));
             Host.RunFrames(3);
@@ -168,12 +173,18 @@ namespace Game.Tests
             Assert.NotNull(MetaGameService.Instance.FindExistingUnlockedBear(AlphaGame.Instance.bearDB.FindBearDefinitionNamed("Clock Bear")));
             Assert.Equal(1, AlphaGame.Instance.events.MaxUnlockedLeagueIndex);
 
-            Assert.True(Host.Tap(Options + "giftCode"));
-            Host.RunFrames(3);
-            TypeAndTap(dialog + "codeInput", "TESTGIFT", dialog + "submit");
-            AnswerPopUp();
-            Host.RunFrames(5);
-            Assert.Equal("An unknown error occurred. Try again soon.", GameHost.TextOf(dialog + "errorLabel"));
+            // At a later start the player is refused; another player is granted it.
+            foreach (var player in new[] { data, GameHost.NewDataFolder() })
+            {
+                BootAndOpenOptions(player);
+                Assert.True(Host.Tap(Options + "giftCode"));
+                Host.RunFrames(3);
+                TypeAndTap(dialog + "codeInput", "TESTGIFT", dialog + "submit");
+                AnswerPopUp();
+                Host.RunFrames(5);
+            }
+            Assert.StartsWith("You've received the following:", AnswerPopUp());
+            BootAndOpenOptions(data);
             Assert.Equal(coins + 120, MetaGameService.Instance.Currency);
         }
 

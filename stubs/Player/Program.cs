@@ -2,6 +2,7 @@
 // starts the server stand-in in the same process and points the game's URLs at it, boots the
 // game and runs the commands given, each after the frames before it:
 //   "frames N" | "tap PATH" | "key KEYCODE" | "type PATH TEXT" | "dump" | "dump all" (one argument each)
+//   | "link URL" (the system opens the app through the link, as a tap on it does: first, it starts the app)
 // Options: --offline (no redirect: requests fail as offline), --no-server (keep GAME_URL_REDIRECT).
 using System;
 using System.Collections.Generic;
@@ -55,6 +56,7 @@ namespace StandIn.Player
                 typeof(News).GetField("www", own).SetValue(news, WWW.Downloaded(null, text));
                 return (string)typeof(News).GetMethod("FormatNews", own).Invoke(news, null);
             };
+            server.UpsellLink = data => Branch.Link(data, "email", "upsell");
         }
 
         /// <summary>Booted: the loader is gone, so the menu scene is up and the curtain lifted.</summary>
@@ -79,6 +81,7 @@ namespace StandIn.Player
                     case "tap": if (!Host.Tap(c[1])) Console.Error.WriteLine("tap: no active object " + c[1]); Host.Step(); break;
                     case "key": Host.Key((KeyCode)Enum.Parse(typeof(KeyCode), c[1])); Host.Step(); break;
                     case "type": if (!Host.Type(c[1], c.Length > 2 ? c[2] : "")) Console.Error.WriteLine("type: no input field " + c[1]); Host.Step(); break;
+                    case "link": Branch.OpenLink(c[1]); break;
                     case "dump": Console.WriteLine(Host.Dump(c.Length > 1 && c[1] == "all")); break;
                 }
             }

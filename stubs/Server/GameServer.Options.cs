@@ -1,10 +1,12 @@
 // Stand-in for the news host, the newsletter list and the game server's gift codes and upsell
-// mail (written for this project). The news file is YAML: "code:", the checksum of the text from
+// mail (written for this project). An upsell mail is logged (stderr, unless GAME_QUIET is set) with
+// the link that the link service made for it (UpsellLink, which the host sets). The news file is YAML: "code:", the checksum of the text from
 // "news:" on, which the host works out with the game's own reader (NewsCode), then "news:", the
 // cards held, newest first. Setting (environment variable, read at start): GAME_SERVER_NEWS, a
 // JSON list of more news cards. The "?sig=" of the game server's requests is not checked.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -34,6 +36,12 @@ namespace StandIn.Server
         /// <summary>The newsletter sign-ups received ({email, source}).</summary>
         public ConcurrentQueue<JsonElement> NewsletterSignups { get; } = new ConcurrentQueue<JsonElement>();
 
+        /// <summary>The link service's link for an upsell link's data; the host sets it.</summary>
+        public Func<Dictionary<string, object>, string> UpsellLink { get; set; }
+
+        /// <summary>The upsell mails sent (to, text).</summary>
+        public ConcurrentQueue<(string to, string text)> UpsellMails { get; } = new ConcurrentQueue<(string, string)>();
+
         void MapOptionsRoutes()
         {
             app.MapGet("/news.example/{game}/news_version2.bytes", () =>
@@ -58,7 +66,12 @@ namespace StandIn.Server
             app.MapPost(backend + "/upsell", async (HttpContext ctx) =>
             {
                 var mail = (await JsonDocument.ParseAsync(ctx.Request.Body)).RootElement;
-                return mail.TryGetProperty("to", out _) && mail.TryGetProperty("progress", out _) ? Results.Text("") : Results.BadRequest();
+                if (!mail.TryGetProperty("to", out var to) || !mail.TryGetProperty("progress", out var progress)) return Results.BadRequest();
+                var link = UpsellLink(new Dictionary<string, object> { ["progress"] = progress.GetString(), ["email"] = to.GetString(), ["$one_time_use"] = "true" });
+                var text = "Your bears are waiting! Open this link on your phone or tablet to get the full game with your progress: " + link;
+                UpsellMails.Enqueue((to.GetString(), text));
+                if (Setting("GAME_QUIET") == null) Console.Error.WriteLine("[Server] mail to " + to.GetString() + ": " + text);
+                return Results.Text("");
             });
         }
     }

@@ -1,4 +1,4 @@
-// Link stand-in for the Branch deep-link SDK (written for this project): short links made locally (https://links.example/ + a hash of what they carry) and kept under Application.persistentDataPath/branch, a session that opens with no link, and a host-side OpenLink that opens the app through one of the links (a "$one_time_use" link carries its data once).
+// Link stand-in for the Branch deep-link SDK (written for this project): short links made locally (https://links.example/ + a hash of what they carry) and kept in the link service's folder, which every device reaches (the setting GAME_LINK_DIR; unset, a folder in the data folder), a session that opens with no link, and a host-side OpenLink that opens the app through one of the links (a "$one_time_use" link carries its data once).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,6 +31,7 @@ public class BranchData : ScriptableObject
 public static class Branch
 {
     public const string LinkPrefix = "https://links.example/";
+    public const string FolderSetting = "GAME_LINK_DIR";
 
     public delegate void BranchCallbackWithUrl(string url, string error);
     public delegate void BranchCallbackWithParams(Dictionary<string, object> parameters, string error);
@@ -71,17 +72,25 @@ public static class Branch
     /// the same inputs give the same link.</summary>
     public static void getShortURL(Dictionary<string, object> parameters, string channel, string feature, BranchCallbackWithUrl callback)
     {
+        var url = Link(parameters, channel, feature, identity);
+        Later(() => callback?.Invoke(url, null));
+    }
+
+    /// <summary>Host side: the link for these parameters, channel, feature and creator, as another
+    /// service (the game server) has the link service make it.</summary>
+    public static string Link(Dictionary<string, object> parameters, string channel, string feature, string creator = null)
+    {
         var data = new Dictionary<string, object>(parameters ?? new Dictionary<string, object>())
         {
             ["~channel"] = channel ?? "",
             ["~feature"] = feature ?? "",
-            ["~creation_identity"] = identity ?? "",
+            ["~creation_identity"] = creator ?? "",
         };
         string json = JsonSerializer.Serialize(data.OrderBy(kv => kv.Key, StringComparer.Ordinal).ToDictionary(kv => kv.Key, kv => kv.Value));
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(json));
         var url = LinkPrefix + Convert.ToHexString(hash, 0, 6).ToLowerInvariant();
         File.WriteAllText(Path.Combine(Folder, LinkFile(url)), json);
-        Later(() => callback?.Invoke(url, null));
+        return url;
     }
 
     /// <summary>Host side: the app is opened through this link (as a tap on it would). Before
@@ -128,8 +137,18 @@ public static class Branch
     }
 
     static string LinkFile(string url) { return "link-" + url.Substring(LinkPrefix.Length).Replace("/", "_") + ".json"; }
-    static string Folder { get { var d = Path.Combine(Application.persistentDataPath, "branch"); Directory.CreateDirectory(d); return d; } }
-    static string InstallMarker { get { return Path.Combine(Folder, "installed"); } }
+    static string Folder
+    {
+        get
+        {
+            var d = Environment.GetEnvironmentVariable(FolderSetting);
+            if (string.IsNullOrEmpty(d)) d = Path.Combine(Application.persistentDataPath, "branch");
+            Directory.CreateDirectory(d);
+            return d;
+        }
+    }
+    /// <summary>The device's own: its first session is the first open on it.</summary>
+    static string InstallMarker { get { var d = Path.Combine(Application.persistentDataPath, "branch"); Directory.CreateDirectory(d); return Path.Combine(d, "installed"); } }
 
     static void Later(Action answer) { Frame.Later(answer); }
 

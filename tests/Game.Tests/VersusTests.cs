@@ -14,10 +14,11 @@ namespace Game.Tests
         const string Menu = "AlphaMenu/modeMenu/challengeMenu";
         const string RivalBear = "AlphaMenu/bearSelectionMenu/bearGrid/Angry bears/bearContainer/Bear Rival Bear";
 
-        /// <summary>A versus state of the test's own on the server, challenges running the given seconds (unset, a day).</summary>
+        /// <summary>A versus state and links of the test's own, challenges running the given seconds (unset, a day).</summary>
         internal static void NewServerState(string seconds = null)
         {
             Environment.SetEnvironmentVariable(VersusServer.StateFolderSetting, GameHost.NewDataFolder());
+            Environment.SetEnvironmentVariable(Branch.FolderSetting, GameHost.NewDataFolder());
             Environment.SetEnvironmentVariable(VersusServer.ChallengeSecondsSetting, seconds);
         }
 
@@ -94,7 +95,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AVersusChallengeIsTakenAtRandomAnsweredOnTheSameBoardListedWithTheLeaderboardAndItsRewardClaimedOnceAfterTheEnd()
+        public void AVersusChallengesLinkOpensItsPreviewOnAnotherDeviceItIsTakenAtRandomAnsweredOnTheSameBoardListedWithTheLeaderboardAndItsRewardClaimedOnceAfterTheEnd()
         {
             NewServerState();
             string a = GameHost.NewDataFolder(), b = GameHost.NewDataFolder();
@@ -109,7 +110,17 @@ namespace Game.Tests
             string id = cache.ActiveChallenge.ChallengeID;
             Assert.Equal("YOUR ACTIVE CHALLENGE", GameHost.TextOf(Menu + "/eventsMenu/events/eventInstancePrefab(Clone)/title"));
 
+            string link = null;
+            AlphaGame.Instance.branch.CreateChallengeShareID(id, null, "", url => link = url);
+            Assert.True(Host.RunUntil(() => link != null, 10));
+
+            // On another device the shared link loads the challenge's preview; declined, the random one finds it too.
             OpenVersus(b);
+            Branch.OpenLink(link);
+            Host.RunFrames(100);
+            Assert.Equal("Alice CHALLENGES YOU", GameHost.TextOf(Menu + "/previewMenu/titleLabel"));
+            Assert.True(Host.Tap(Menu + "/previewMenu/decline"));
+            Host.RunFrames(150);
             Assert.True(Host.Tap(Menu + "/eventsMenu/events/findRandomChallengeRoot"));
             Host.RunFrames(100);
             Assert.Equal("Alice CHALLENGES YOU", GameHost.TextOf(Menu + "/previewMenu/titleLabel"));
@@ -147,7 +158,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ARandomChallengeIsNoneWithoutAnotherPlayersLiveOneFiveBeatenEarnTheDiamondEggAndAFailedPostIsReported()
+        public void ARandomChallengeIsNoneWithoutAnotherPlayersLiveOneFiveBeatenEarnTheDiamondEggAFailedPostIsReportedAndALinkBeforeTheTutorialIsRefusedAndKept()
         {
             NewServerState();
             OpenVersus(GameHost.NewDataFolder());
@@ -164,6 +175,9 @@ namespace Game.Tests
             string id = null;
             game.competModeCache.RegisterNewChallenge(100, events[0].ID, 7, posted => id = posted);
             Assert.True(Host.RunUntil(() => id != null, 100));
+            string link = null, posted = id;
+            game.branch.CreateChallengeShareID(id, null, "", url => link = url);
+            Assert.True(Host.RunUntil(() => link != null, 10));
             Assert.True(Host.Tap(Menu + "/eventsMenu/events/findRandomChallengeRoot"));
             Host.RunFrames(30);
             Assert.Equal(noneOffered, GameHost.TextOf("AlphaMenu/dialog/messageLabel"));
@@ -192,6 +206,13 @@ namespace Game.Tests
             Assert.Null(id);
             Assert.Equal("error registering verses challenge", report);
 
+            // The link opened by a player still in the tutorial is refused and kept for later.
+            GameHost.Boot();
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Branch.OpenLink(link);
+            Host.RunFrames(30);
+            Assert.StartsWith("You tried to load a Verses challenge, but you need to play just a little bit", GameHost.TextOf("AlphaMenu/dialog/messageLabel"));
+            Assert.Equal(posted, AlphaGame.Instance.competModeBooter.SavedChallenge);
             Assert.Empty(Runtime.Exceptions);
         }
     }

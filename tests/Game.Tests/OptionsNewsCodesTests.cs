@@ -208,18 +208,31 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AnUpsellLinkGrantsItsProgressOnce()
+        public void TheUpsellDialogsEmailRefusesABadAddressAndMailsALinkThatGrantsItsProgressOnceOnAnotherDevice()
         {
+            Environment.SetEnvironmentVariable(Branch.FolderSetting, GameHost.NewDataFolder());
+            MatchTests.BootToMenu();
+            // The player has picked a first bear (the bear selection's first step), so the progress is past the tutorial.
+            MetaGameService.Instance.SetSelectedFirstBear();
+            AlphaGame.Instance.upselling.Upsell();
+            Host.Step();
+            const string U = "AlphaGame/upselling/";
+            TypeAndTap(U + "inputEmail", "bear at mail", U + "emailMe");
+            Assert.Equal("This doesn't appear to be a valid email address!", AnswerPopUp());
+            TypeAndTap(U + "inputEmail", "upsell@mail.example", U + "emailMe");
+            Assert.True(Host.RunUntil(() => Host.Find("AlphaMenu/dialog/yesButton").activeInHierarchy, 60));
+            Assert.StartsWith("Email sent!", AnswerPopUp());
+            var mail = GameHost.Server.UpsellMails.Last(m => m.to == "upsell@mail.example");
+            string link = System.Text.RegularExpressions.Regex.Match(mail.text, System.Text.RegularExpressions.Regex.Escape(Branch.LinkPrefix) + @"\w+").Value;
+
             GameHost.Boot();
             Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
-            string link = null;
-            AlphaGame.Instance.branch.CreateUpsellLink("post-tutorial", url => link = url);
-            Assert.True(Host.RunUntil(() => link != null, 10));
             int installs = 0;
             AlphaGame.Instance.upselling.UpsellInstalled += () => installs++;
             Branch.OpenLink(link);
             Host.RunFrames(30);
             Assert.Equal(1, installs);
+            Assert.True(MetaGameService.Instance.IsTutorialCompleted);
             Assert.True(MetaGameService.Instance.SelectedFistBear());
             Assert.Equal(3, MetaGameService.Instance.GetLifetimeGamesCompleted());
             Assert.True(AlphaGame.Instance.events.GetLeagueAtIndex(0).Events[1].IsCompleted());

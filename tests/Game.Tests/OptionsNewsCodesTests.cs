@@ -101,7 +101,10 @@ namespace Game.Tests
             Assert.True(Host.Tap(Options + "rate"));
             Assert.Equal("market://details?id=com.veldenia.alphabear", Application.OpenedURLs.Last());
             Assert.True(Host.Tap(Options + "feedback"));
-            Assert.StartsWith("mailto:", Application.OpenedURLs.Last());
+            var address = Application.OpenedURLs.Last().Split('?')[0];
+            Assert.StartsWith("mailto:", address);
+            Assert.True(Host.Tap(Options + "supportButton"));
+            Assert.True(Host.RunUntil(() => Application.OpenedURLs.Last().StartsWith(address + "?subject=Support"), 300));
             Assert.True(Host.Tap(Options + "credits"));
             Assert.Contains("YamlDotNet", Host.Dump());
             Assert.True(Host.Tap(Options + "back"));
@@ -138,17 +141,19 @@ namespace Game.Tests
             Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
             int coins = MetaGameService.Instance.Currency;
             Assert.Contains(MetaGameService.Instance.SessionPurchaseHistory, p => p.Item == MetaGameService.BoughtItem.NewsletterBribe && p.Cost == -300);
-            GameHost.Boot(data);
-            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            BootAndOpenOptions(data);
             Assert.Equal(coins, MetaGameService.Instance.Currency);
             Assert.Empty(MetaGameService.Instance.SessionPurchaseHistory);
+            // Signed up, the options no longer offer the sign-up (and its bribe).
+            Assert.False(Host.Find(Options + "newsletter").activeSelf);
         }
 
         [Fact]
-        public void AGiftCodeIsRefusedEmptyOrUnknownAndGrantsItsCoinsBearAndChapterOnce()
+        public void AGiftCodeIsRefusedEmptyOrUnknownAndGrantsItsCoinsBearAndChapterOnceToEachPlayer()
         {
             GameHost.Server.GiftCodes["TESTGIFT"] = (JsonObject)JsonNode.Parse("{\"coins\": 120, \"bears\": {\"Clock Bear\": 1}, \"chapter\": 1}");
-            BootAndOpenOptions();
+            var data = GameHost.NewDataFolder();
+            BootAndOpenOptions(data);
             const string dialog = Options + "codeDialog/";
             Assert.True(Host.Tap(Options + "giftCode"));
             Host.RunFrames(3);
@@ -168,12 +173,18 @@ namespace Game.Tests
             Assert.NotNull(MetaGameService.Instance.FindExistingUnlockedBear(AlphaGame.Instance.bearDB.FindBearDefinitionNamed("Clock Bear")));
             Assert.Equal(1, AlphaGame.Instance.events.MaxUnlockedLeagueIndex);
 
-            Assert.True(Host.Tap(Options + "giftCode"));
-            Host.RunFrames(3);
-            TypeAndTap(dialog + "codeInput", "TESTGIFT", dialog + "submit");
-            AnswerPopUp();
-            Host.RunFrames(5);
-            Assert.Equal("An unknown error occurred. Try again soon.", GameHost.TextOf(dialog + "errorLabel"));
+            // At a later start the player is refused; another player is granted it.
+            foreach (var player in new[] { data, GameHost.NewDataFolder() })
+            {
+                BootAndOpenOptions(player);
+                Assert.True(Host.Tap(Options + "giftCode"));
+                Host.RunFrames(3);
+                TypeAndTap(dialog + "codeInput", "TESTGIFT", dialog + "submit");
+                AnswerPopUp();
+                Host.RunFrames(5);
+            }
+            Assert.StartsWith("You've received the following:", AnswerPopUp());
+            BootAndOpenOptions(data);
             Assert.Equal(coins + 120, MetaGameService.Instance.Currency);
         }
 
@@ -208,18 +219,31 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AnUpsellLinkGrantsItsProgressOnce()
+        public void TheUpsellDialogsEmailRefusesABadAddressAndMailsALinkThatGrantsItsProgressOnceOnAnotherDevice()
         {
+            Environment.SetEnvironmentVariable(Branch.FolderSetting, GameHost.NewDataFolder());
+            MatchTests.BootToMenu();
+            // The player has picked a first bear (the bear selection's first step), so the progress is past the tutorial.
+            MetaGameService.Instance.SetSelectedFirstBear();
+            AlphaGame.Instance.upselling.Upsell();
+            Host.Step();
+            const string U = "AlphaGame/upselling/";
+            TypeAndTap(U + "inputEmail", "bear at mail", U + "emailMe");
+            Assert.Equal("This doesn't appear to be a valid email address!", AnswerPopUp());
+            TypeAndTap(U + "inputEmail", "upsell@mail.example", U + "emailMe");
+            Assert.True(Host.RunUntil(() => Host.Find("AlphaMenu/dialog/yesButton").activeInHierarchy, 60));
+            Assert.StartsWith("Email sent!", AnswerPopUp());
+            var mail = GameHost.Server.UpsellMails.Last(m => m.to == "upsell@mail.example");
+            string link = System.Text.RegularExpressions.Regex.Match(mail.text, System.Text.RegularExpressions.Regex.Escape(Branch.LinkPrefix) + @"\w+").Value;
+
             GameHost.Boot();
             Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
-            string link = null;
-            AlphaGame.Instance.branch.CreateUpsellLink("post-tutorial", url => link = url);
-            Assert.True(Host.RunUntil(() => link != null, 10));
             int installs = 0;
             AlphaGame.Instance.upselling.UpsellInstalled += () => installs++;
             Branch.OpenLink(link);
             Host.RunFrames(30);
             Assert.Equal(1, installs);
+            Assert.True(MetaGameService.Instance.IsTutorialCompleted);
             Assert.True(MetaGameService.Instance.SelectedFistBear());
             Assert.Equal(3, MetaGameService.Instance.GetLifetimeGamesCompleted());
             Assert.True(AlphaGame.Instance.events.GetLeagueAtIndex(0).Events[1].IsCompleted());

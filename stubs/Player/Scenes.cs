@@ -19,8 +19,8 @@ namespace StandIn.Player
             // The match and the grass subscribe to the board's events in Start, before the board fills itself in its Start.
             Runtime.SetExecutionOrder(typeof(AlphaMatch), -50);
             Runtime.SetExecutionOrder(typeof(AlphaGrass), -50);
-            // The web page's scripts: the one the Supersonic ad SDK puts on its platform's page, and the page's own.
-            Application.PageScript = (function, args) => Supersonic.SupersonicPage.ExternalCall(function, args) || UpsellPage.ExternalCall(function, args);
+            // The web page's own script.
+            Application.PageScript = UpsellPage.ExternalCall;
             // The versus views take their menus and subscriptions in Awake, so they wake with the menu scene, before their hiding parents.
             foreach (var view in new[] { typeof(CompetitiveResponsesView), typeof(CompetitiveResponseDetailsView), typeof(CompetitivePreviewView), typeof(CompetitiveChallengerRewardView) })
                 Runtime.SetExecutionOrder(view, -10);

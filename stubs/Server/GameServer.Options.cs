@@ -57,8 +57,7 @@ namespace StandIn.Server
                 NewsletterSignups.Enqueue(entry);
                 return Results.Text("");
             });
-            const string backend = "/gamebackend.example/ab-server";
-            app.MapPost(backend + "/upsell", async (HttpContext ctx) =>
+            app.MapPost(Backend + "/upsell", async (HttpContext ctx) =>
             {
                 var mail = (await JsonDocument.ParseAsync(ctx.Request.Body)).RootElement;
                 if (!mail.TryGetProperty("to", out var to) || !mail.TryGetProperty("progress", out var progress)) return Results.BadRequest();

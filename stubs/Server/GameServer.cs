@@ -42,16 +42,18 @@ namespace StandIn.Server
         /// <summary>The remote config release published on the config host; none (-1) until one is.</summary>
         public int PublishedConfigVersion { get; set; } = -1;
 
+        /// <summary>The game backend's root path, under which the routes of the game server are.</summary>
+        const string Backend = "/gamebackend.example/ab-server";
+
         void MapRoutes()
         {
             app.MapGet("/config.example/wordgame/header.json", () => Results.Json(new { release_version = PublishedConfigVersion, debug_version = PublishedConfigVersion }));
-            const string backend = "/gamebackend.example/ab-server";
             // The connectivity check: an empty answer means online; the Date header carries the time.
-            app.MapGet(backend + "/ping", () => Results.Text(""));
+            app.MapGet(Backend + "/ping", () => Results.Text(""));
             app.MapGet("/gamebackend.example/ping", () => Results.Text(""));
-            app.MapGet(backend + "/time", () => Results.Json(new { time = Now.ToString("o", CultureInfo.InvariantCulture) }));
+            app.MapGet(Backend + "/time", () => Results.Json(new { time = Now.ToString("o", CultureInfo.InvariantCulture) }));
             MapReceiptRoutes();
-            VersusServer.Map(app, backend, GiftCodes);
+            VersusServer.Map(app, Backend, GiftCodes);
         }
 
         public async ValueTask DisposeAsync()

@@ -20,8 +20,7 @@ namespace StandIn.Server
 
         void MapPolaroidRoutes()
         {
-            const string polaroids = "/gamebackend.example/ab-server/polaroids/";
-            app.MapPost(polaroids + "upload", async (HttpRequest request) =>
+            app.MapPost(Backend + "/polaroids/upload", async (HttpRequest request) =>
             {
                 if (!request.HasFormContentType) return Results.BadRequest();
                 var form = await request.ReadFormAsync();
@@ -33,7 +32,7 @@ namespace StandIn.Server
                 await file.CopyToAsync(image);
                 var name = Guid.NewGuid().ToString("N") + "." + ext;
                 Polaroids[name] = (user, image.ToArray());
-                return Results.Text("https://gamebackend.example/ab-server/polaroids/" + name);
+                return Results.Text("https:/" + Backend + "/polaroids/" + name);
             });
         }
     }

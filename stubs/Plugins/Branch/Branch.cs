@@ -106,10 +106,7 @@ public static class Branch
     {
         var file = url == null || !url.StartsWith(LinkPrefix) ? null : Path.Combine(Folder, LinkFile(url));
         if (file == null || !File.Exists(file)) return null;
-        var result = new Dictionary<string, object>();
-        using (var doc = JsonDocument.Parse(File.ReadAllText(file)))
-            foreach (var p in doc.RootElement.EnumerateObject())
-                result[p.Name] = Value(p.Value);
+        var result = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(file));
         // A one-time link carries its data on its first open only.
         if (result.TryGetValue("$one_time_use", out var once) && Convert.ToBoolean(once))
         {
@@ -120,20 +117,6 @@ public static class Branch
         result["+is_first_session"] = false;
         result["~referring_link"] = url;
         return result;
-    }
-
-    static object Value(JsonElement j)
-    {
-        switch (j.ValueKind)
-        {
-            case JsonValueKind.String: return j.GetString();
-            case JsonValueKind.True: return true;
-            case JsonValueKind.False: return false;
-            case JsonValueKind.Null: return null;
-            case JsonValueKind.Number: return j.TryGetInt64(out var l) ? (object)l : j.GetDouble();
-            case JsonValueKind.Array: return j.EnumerateArray().Select(Value).ToList();
-            default: return j.EnumerateObject().ToDictionary(p => p.Name, p => Value(p.Value));
-        }
     }
 
     static string LinkFile(string url) { return "link-" + url.Substring(LinkPrefix.Length).Replace("/", "_") + ".json"; }

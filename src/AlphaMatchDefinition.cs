@@ -49,7 +49,7 @@ public class AlphaMatchDefinition
         /// Built with Modifiers left null, so IsValid is false; the find methods return this when
         /// nothing matches.
         /// </summary>
-        public static LevelledModifier s_invalid = new LevelledModifier { Modifiers = null };
+        internal static LevelledModifier s_invalid = new LevelledModifier { Modifiers = null };
 
         public string BearName
         {

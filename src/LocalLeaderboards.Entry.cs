@@ -70,7 +70,7 @@ public partial class LocalLeaderboards
 		/// Keys are full event IDs; only these events get the legacy Gold and Silver overrides in
 		/// GetTier.
 		/// </summary>
-		public static Dictionary<string, int> s_oldGoldThresholds = new Dictionary<string, int>() {
+		internal static Dictionary<string, int> s_oldGoldThresholds = new Dictionary<string, int>() {
 			{ "Leisure/$Vacation Boss",			2000 },
 			{ "Nerd Monsters/$Zombie Boss",		8000 },
 			{ "Scary Time/$Octo Boss",			6200 },

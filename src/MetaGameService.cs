@@ -233,8 +233,9 @@ public class MetaGameService
 			var m = JsonMapper.ToObject<Model>(contents);
 			return m != null && !string.IsNullOrEmpty(m.saveID);
 		}
-		catch (Exception)
+		catch (Exception e)
 		{
+			Debug.LogError("META cannot read the progress: " + e);
 			return false;
 		}
 	}

@@ -72,7 +72,7 @@ public class RewardCacheService
             ConfigVersion = int.MinValue + 1;
         }
 
-        public static readonly int s_currentVersion = 1;
+        internal static readonly int s_currentVersion = 1;
         public int CacheVersion;
         public int ConfigVersion;
         public int[] RewardThresholds;

@@ -177,6 +177,15 @@ namespace Game.Tests
             Assert.True(Host.Tap("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Old Oak"));
             Host.RunFrames(60);
             Assert.Equal(AlphaGame.Instance.events.ActiveLeague.BossTaunt, Host.Find("AlphaMenu/bossTauntScreen/tauntLabel").GetComponent<UnityEngine.UI.Text>().text);
+            // Opening the boss saves its rewards; the next start keeps the progress.
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Assert.False(AlphaMatch.HasInstance);
+            Assert.True(Meta.LocalLeaderboards.GetHighScoreForEventID("Chapter 1/$Berry Patch").IsValid);
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/chapters"));
+            Host.RunFrames(60);
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Old Oak"));
+            Host.RunFrames(60);
             Assert.True(Host.Tap("AlphaMenu/bossTauntScreen/continue"));
             Host.RunFrames(30);
             PreMatchTests.PickBrownBearAndPlay();
@@ -197,6 +206,10 @@ namespace Game.Tests
             Host.RunFrames(60);
             Assert.Equal(MenuMode.Special, AlphaGame.CurrentMenuMode);
             Assert.NotEmpty(Host.Find("AlphaMenu/modeMenu/specialMenu/eventMenu").GetComponentsInChildren<GameModeUIController>());
+            // The next start is in chapter 2.
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Assert.Equal(1, AlphaGame.Instance.events.ActiveLeagueIndex);
             Assert.Empty(Runtime.Exceptions);
         }
     }

@@ -4,8 +4,7 @@ namespace VeldeNia.Common
 {
     /// <summary>
     /// An inclusive rectangle of grid cells from Min to Max. The public fields and the implicit
-    /// parameterless construction let JsonMapper load it; Point registers the exporter that writes
-    /// it.
+    /// parameterless construction let JsonMapper load it.
     /// </summary>
     public struct IntBounds : IEquatable<IntBounds>
     {

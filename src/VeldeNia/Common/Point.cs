@@ -1,13 +1,11 @@
 using System;
-using System.Runtime.CompilerServices;
-using LitJson;
 
 namespace VeldeNia.Common
 {
     /// <summary>
     /// A cell position or size on an integer grid. The public fields and the implicit parameterless
-    /// construction let JsonMapper load it; JsonMapper would also write the static members, so
-    /// Point and IntBounds get exporters that write only their fields.
+    /// construction let JsonMapper load it; the static members are internal, as JsonMapper would
+    /// also write and read public ones.
     /// </summary>
     public struct Point : IEquatable<Point>
     {
@@ -20,13 +18,13 @@ namespace VeldeNia.Common
             this.y = y;
         }
 
-        public static Point zero { get { return new Point(0, 0); } }
-        public static Point one { get { return new Point(1, 1); } }
+        internal static Point zero { get { return new Point(0, 0); } }
+        internal static Point one { get { return new Point(1, 1); } }
 
         /// <summary>
         /// The offsets to the four edge-sharing neighbours: right, up, left, down.
         /// </summary>
-        public static readonly Point[] Neighbors4 = new Point[] { new Point(1, 0), new Point(0, 1), new Point(-1, 0), new Point(0, -1) };
+        internal static readonly Point[] Neighbors4 = new Point[] { new Point(1, 0), new Point(0, 1), new Point(-1, 0), new Point(0, -1) };
 
         public static Point operator +(Point a, Point b)
         {
@@ -66,30 +64,6 @@ namespace VeldeNia.Common
         public override string ToString()
         {
             return string.Format("({0}, {1})", x, y);
-        }
-
-        [ModuleInitializer]
-        internal static void RegisterJsonExporters()
-        {
-            JsonMapper.RegisterExporter<Point>(WriteJson);
-            JsonMapper.RegisterExporter<IntBounds>((bounds, writer) => {
-                writer.WriteObjectStart();
-                writer.WritePropertyName("Min");
-                WriteJson(bounds.Min, writer);
-                writer.WritePropertyName("Max");
-                WriteJson(bounds.Max, writer);
-                writer.WriteObjectEnd();
-            });
-        }
-
-        static void WriteJson(Point point, JsonWriter writer)
-        {
-            writer.WriteObjectStart();
-            writer.WritePropertyName("x");
-            writer.Write(point.x);
-            writer.WritePropertyName("y");
-            writer.Write(point.y);
-            writer.WriteObjectEnd();
         }
     }
 }

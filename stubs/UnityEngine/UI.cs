@@ -17,7 +17,8 @@ namespace UnityEngine.Events
         public void RemoveAllListeners() { Clear(); }
         protected abstract void Clear();
 
-        /// <summary>Each call gets its set argument, else the event's arguments.</summary>
+        /// <summary>Each call gets its set argument, else the event's arguments; its method is a
+        /// component's, else the GameObject's own (SetActive).</summary>
         protected void InvokePersistent(params object[] eventArgs)
         {
             foreach (var (target, method, argument) in persistentCalls)
@@ -25,7 +26,7 @@ namespace UnityEngine.Events
                 var go = target as GameObject ?? UnityEngine.StandIn.Runtime.FindByPath((string)target);
                 if (go == null) { Debug.LogWarning("UnityEvent target missing: " + target); continue; }
                 var args = argument != null ? new[] { argument } : eventArgs;
-                foreach (var c in go.GetComponents<Component>())
+                foreach (object c in new List<object>(go.GetComponents<Component>()) { go })
                 {
                     var m = c.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
                     if (m == null || m.GetParameters().Length > Math.Max(1, args.Length)) continue;

@@ -190,6 +190,40 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheBackKeyOpensTheMatchMenuWhichPausesTheTimerPlaysOnAndQuitsWithNoReward()
+        {
+            var data = GameHost.NewDataFolder();
+            var match = StartFirstChapterMatch(data);
+            Settle();
+            int honey = MetaGameService.Instance.Energy, coins = MetaGameService.Instance.Currency;
+            bool completed = false;
+            AlphaGame.Instance.MatchCompleted += (score, reward, tier, def) => completed = true;
+            Host.Key(KeyCode.Escape);
+            Host.RunFrames(5);
+            Assert.True(match.menu.gameObject.activeInHierarchy);
+            float secondsLeft = match.secondsLeft;
+            Host.RunFrames(300);
+            Assert.Equal(secondsLeft, match.secondsLeft);
+            Assert.True(Host.Tap("AlphaMatch/menu/resume"));
+            Host.RunFrames(300);
+            Assert.False(match.menu.gameObject.activeInHierarchy);
+            Assert.True(match.secondsLeft < secondsLeft - 9f);
+
+            Host.Key(KeyCode.Escape);
+            Host.RunFrames(5);
+            Assert.True(Host.Tap("AlphaMatch/menu/quit"));
+            Assert.True(Host.RunUntil(() => !AlphaMatch.HasInstance && AlphaMenu.Instance.modeMenu.IsVisible, 600));
+            Assert.False(completed);
+            Assert.Equal(honey, MetaGameService.Instance.UnescrowedEnergy);
+            Assert.Equal(coins, MetaGameService.Instance.Currency);
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Host.RunFrames(60);
+            Assert.False(AlphaMatch.HasInstance);
+            Assert.Empty(Runtime.Exceptions);
+        }
+
+        [Fact]
         public void AFirstStartPlaysTheTutorialBoardOnceStepByStep()
         {
             var data = GameHost.NewDataFolder();

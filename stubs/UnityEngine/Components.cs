@@ -54,15 +54,19 @@ namespace UnityEngine
             // A dialog's show state makes its CanvasGroup interactable and its hide state not, as its clips do.
             var group = n == "on-show" || n == "on-hide" ? GetComponent<CanvasGroup>() : null;
             if (group != null) group.interactable = n == "on-show";
-            // The clip the trigger plays calls its events on the object when it ends, at the end of this frame.
+            PlayClipEvents(n);
+        }
+        /// <summary>The clip that a trigger, or a bool set true, plays calls its events on the object when it ends, at the end of this frame.</summary>
+        void PlayClipEvents(string n)
+        {
             foreach (var e in clipEvents)
                 if (e.trigger == n) StandIn.Frame.Later(() => { if (gameObject != null && gameObject.activeInHierarchy) gameObject.SendMessage(e.function); });
         }
-        /// <summary>The events of the clips that triggers play, as the editor set them: a method called on the object.</summary>
+        /// <summary>The events of the clips that triggers and bools play, as the editor set them: a method called on the object.</summary>
         [Serializable] public class ClipEvent { public string trigger; public string function; }
         public List<ClipEvent> clipEvents = new List<ClipEvent>();
         public void ResetTrigger(string n) { parameters[n] = false; }
-        public void SetBool(string n, bool v) { parameters[n] = v; }
+        public void SetBool(string n, bool v) { parameters[n] = v; if (v) PlayClipEvents(n); }
         public bool GetBool(string n) { return parameters.TryGetValue(n, out var v) && v is bool b && b; }
         public void SetFloat(string n, float v) { parameters[n] = v; }
         public float GetFloat(string n) { return parameters.TryGetValue(n, out var v) && v is float f ? f : 0f; }

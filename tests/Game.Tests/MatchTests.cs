@@ -124,7 +124,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ABearGrownOverAnOlderOneLeavesNoLetterWithoutCharacters()
+        public void ABearGrownOverAnOlderOneLeavesNoLetterWithoutCharactersAndUsedPiecesLeaveTheBoard()
         {
             var match = StartFirstChapterMatch();
             // On Meadow Walk's seeded board "sap" forms a bear and "etc" beside it a bigger one over it.
@@ -139,6 +139,14 @@ namespace Game.Tests
             Assert.Equal(new[] { "sap", "etc" }, match.AllSubmittedWords);
             // The placeholders that held the older bear's other cells are no letters, to age into rocks.
             Assert.All(match.alphaBoard.AllAlphaLetters, l => Assert.NotNull(l.Characters));
+            for (int n = 0; n < 8 && match.alphaBoard.AllAlphaRocks.Count == 0; n++) { Spell(FindWordOnBoard(match, 3)); Host.Key(KeyCode.Return); Settle(); }
+            Assert.NotEmpty(match.alphaBoard.AllAlphaRocks);
+            Host.RunFrames(60);
+            // Used letters floated away, the older bear merged into the bigger one, a letter aged into a rock:
+            // none of them stays on the board.
+            var board = match.alphaBoard.transform;
+            Assert.Equal(match.alphaBoard.AllAlphaLetters.OrderBy(l => l.name), Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(board)).OrderBy(l => l.name));
+            Assert.Equal(match.alphaBoard.AllAlphaBears.OrderBy(b => b.name), Object.FindObjectsOfType<AlphaBear>().Where(b => b.transform.IsChildOf(board)).OrderBy(b => b.name));
             Assert.Empty(Runtime.Exceptions);
         }
 

@@ -400,12 +400,12 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 		curtainDown.Cancel();
 		// The match's progress goes to the signed-in player's cloud save.
 		socialCloudSaveController.SaveToCloud();
-		if (ReturnedToMenu != null) ReturnedToMenu();
 		foreach (var menu in postMatchMenus.ToArray())
 		{
 			yield return StartCoroutine(menu.Execute());
 			menu.Hide();
 		}
+		if (ReturnedToMenu != null) ReturnedToMenu();
 	}
 
 	/// <summary>

@@ -10,7 +10,7 @@ namespace Game.Tests
     public class EventsAndRewardsTests
     {
         /// <summary>Meadow Walk's board is fixed by its seed: these four words score gold.</summary>
-        static readonly string[] MeadowWalkGold = {
+        internal static readonly string[] MeadowWalkGold = {
             "aspect 0,-1 -1,0 1,0 0,1 -1,-1 -1,1", "antenna -2,-1 1,1 2,0 1,-1 -2,0 -1,2 -2,1",
             "decease 0,2 -3,-1 -3,0 -2,-2 0,-2 -1,-2 -3,1", "dotting 3,0 -3,2 2,-1 2,1 1,-2 -1,3 -2,2" };
         static readonly string[] OldOakGold = {
@@ -19,7 +19,7 @@ namespace Game.Tests
 
         static MetaGameService Meta { get { return MetaGameService.Instance; } }
 
-        static AlphaMatch WaitForPlay()
+        internal static AlphaMatch WaitForPlay()
         {
             Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance && AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 600));
             // The timer's intro holds input until the clock is shown.
@@ -28,7 +28,7 @@ namespace Game.Tests
         }
 
         /// <summary>Each entry is a word and the cells of its letters, tapped in order, then accepted.</summary>
-        static void Spell(string[] words)
+        internal static void Spell(string[] words)
         {
             foreach (var entry in words)
             {

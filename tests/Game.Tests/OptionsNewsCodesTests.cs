@@ -116,6 +116,26 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheFifthMatchSinceTheLastAskGivingABearAsksWhetherThePlayerEnjoysTheGameThenToRateItInTheStore()
+        {
+            PreMatchTests.BootToMeadowWalkBearSelection();
+            // The tutorial was the first match since the last ask; these stand for three more.
+            for (int i = 0; i < 3; i++) Assert.False(MetaGameService.Instance.PleaseRater.IsNewsletterDueGivenIsBearReward(false));
+            PreMatchTests.PickBrownBearAndPlay();
+            var match = EventsAndRewardsTests.WaitForPlay();
+            EventsAndRewardsTests.Spell(EventsAndRewardsTests.MeadowWalkGold);
+            MatchTests.PlayOutToMenu(match);
+            Assert.True(Host.RunUntil(() => Host.Find("AlphaMenu/dialog/yesButton").activeInHierarchy, 300));
+            Assert.StartsWith("Are you enjoying", AnswerPopUp());
+            Assert.True(Host.RunUntil(() => GameHost.TextOf("AlphaMenu/dialog/messageLabel").Contains("rating"), 300));
+            Host.RunFrames(10);
+            Assert.StartsWith("Great! How about rating the game", AnswerPopUp());
+            Assert.Equal(AlphaGame.Instance.appStore.StoreDeviceURL, Application.OpenedURLs.Last());
+            Host.RunFrames(60);
+            Assert.True(AlphaMenu.Instance.modeMenu.IsVisible);
+        }
+
+        [Fact]
         public void ANewsletterSignupRefusesABadAddressPostsAGoodOneAndPaysTheBribeOnceAtTheNextStarts()
         {
             var data = GameHost.NewDataFolder();

@@ -37,8 +37,10 @@ public class PersistenceService : SingletonBehaviour<PersistenceService>
 
 	void Save()
 	{
-		// Only a match in play is saved: its listeners are subscribed while it exists.
+		// Only a match in play is saved: its listeners are subscribed while it exists. So is the
+		// playtime it has added to the progress.
 		if (SaveGame == null || !AlphaMatch.HasInstance) return;
+		MetaGameService.Instance.EnsureSavedNoCloud();
 		var store = new WriteStore();
 		SaveGame(store);
 		File.WriteAllText(FilePath, store.WriteToString());

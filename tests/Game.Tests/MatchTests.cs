@@ -180,12 +180,15 @@ namespace Game.Tests
             var words = match.AllSubmittedWords.ToList();
             var board = string.Join(",", Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(match.transform) && l.IsSelectable).Select(l => l.Tile.x + ":" + l.Tile.y + l.Characters).OrderBy(x => x));
             float secondsLeft = match.secondsLeft;
+            double playtime = MetaGameService.Instance.GetTotalPlaytime();
             Host.Quit();
 
             GameHost.Boot(data);
             Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance && AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 3000),
                 string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
             var resumed = AlphaMatch.Instance;
+            // The playtime the match added is kept with the progress.
+            Assert.InRange(MetaGameService.Instance.GetTotalPlaytime(), playtime, playtime + 1);
             Assert.Equal(score, resumed.CurrentScore);
             Assert.Equal(words, resumed.AllSubmittedWords.ToList());
             var resumedBoard = string.Join(",", Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(resumed.transform) && l.IsSelectable).Select(l => l.Tile.x + ":" + l.Tile.y + l.Characters).OrderBy(x => x));

@@ -10,7 +10,7 @@ namespace Game.Tests
     public class EventsAndRewardsTests
     {
         /// <summary>Meadow Walk's board is fixed by its seed: these four words score gold.</summary>
-        static readonly string[] MeadowWalkGold = {
+        internal static readonly string[] MeadowWalkGold = {
             "aspect 0,-1 -1,0 1,0 0,1 -1,-1 -1,1", "antenna -2,-1 1,1 2,0 1,-1 -2,0 -1,2 -2,1",
             "decease 0,2 -3,-1 -3,0 -2,-2 0,-2 -1,-2 -3,1", "dotting 3,0 -3,2 2,-1 2,1 1,-2 -1,3 -2,2" };
         static readonly string[] OldOakGold = {
@@ -19,7 +19,7 @@ namespace Game.Tests
 
         static MetaGameService Meta { get { return MetaGameService.Instance; } }
 
-        static AlphaMatch WaitForPlay()
+        internal static AlphaMatch WaitForPlay()
         {
             Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance && AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 600));
             // The timer's intro holds input until the clock is shown.
@@ -28,7 +28,7 @@ namespace Game.Tests
         }
 
         /// <summary>Each entry is a word and the cells of its letters, tapped in order, then accepted.</summary>
-        static void Spell(string[] words)
+        internal static void Spell(string[] words)
         {
             foreach (var entry in words)
             {
@@ -177,6 +177,15 @@ namespace Game.Tests
             Assert.True(Host.Tap("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Old Oak"));
             Host.RunFrames(60);
             Assert.Equal(AlphaGame.Instance.events.ActiveLeague.BossTaunt, Host.Find("AlphaMenu/bossTauntScreen/tauntLabel").GetComponent<UnityEngine.UI.Text>().text);
+            // Opening the boss saves its rewards; the next start keeps the progress.
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Assert.False(AlphaMatch.HasInstance);
+            Assert.True(Meta.LocalLeaderboards.GetHighScoreForEventID("Chapter 1/$Berry Patch").IsValid);
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/chapters"));
+            Host.RunFrames(60);
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Old Oak"));
+            Host.RunFrames(60);
             Assert.True(Host.Tap("AlphaMenu/bossTauntScreen/continue"));
             Host.RunFrames(30);
             PreMatchTests.PickBrownBearAndPlay();
@@ -197,6 +206,10 @@ namespace Game.Tests
             Host.RunFrames(60);
             Assert.Equal(MenuMode.Special, AlphaGame.CurrentMenuMode);
             Assert.NotEmpty(Host.Find("AlphaMenu/modeMenu/specialMenu/eventMenu").GetComponentsInChildren<GameModeUIController>());
+            // The next start is in chapter 2.
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Assert.Equal(1, AlphaGame.Instance.events.ActiveLeagueIndex);
             Assert.Empty(Runtime.Exceptions);
         }
     }

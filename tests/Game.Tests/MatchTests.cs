@@ -124,7 +124,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ABearGrownOverAnOlderOneLeavesNoLetterWithoutCharacters()
+        public void ABearGrownOverAnOlderOneLeavesNoLetterWithoutCharactersAndUsedPiecesLeaveTheBoard()
         {
             var match = StartFirstChapterMatch();
             // On Meadow Walk's seeded board "sap" forms a bear and "etc" beside it a bigger one over it.
@@ -139,6 +139,14 @@ namespace Game.Tests
             Assert.Equal(new[] { "sap", "etc" }, match.AllSubmittedWords);
             // The placeholders that held the older bear's other cells are no letters, to age into rocks.
             Assert.All(match.alphaBoard.AllAlphaLetters, l => Assert.NotNull(l.Characters));
+            for (int n = 0; n < 8 && match.alphaBoard.AllAlphaRocks.Count == 0; n++) { Spell(FindWordOnBoard(match, 3)); Host.Key(KeyCode.Return); Settle(); }
+            Assert.NotEmpty(match.alphaBoard.AllAlphaRocks);
+            Host.RunFrames(60);
+            // Used letters floated away, the older bear merged into the bigger one, a letter aged into a rock:
+            // none of them stays on the board.
+            var board = match.alphaBoard.transform;
+            Assert.Equal(match.alphaBoard.AllAlphaLetters.OrderBy(l => l.name), Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(board)).OrderBy(l => l.name));
+            Assert.Equal(match.alphaBoard.AllAlphaBears.OrderBy(b => b.name), Object.FindObjectsOfType<AlphaBear>().Where(b => b.transform.IsChildOf(board)).OrderBy(b => b.name));
             Assert.Empty(Runtime.Exceptions);
         }
 
@@ -172,12 +180,15 @@ namespace Game.Tests
             var words = match.AllSubmittedWords.ToList();
             var board = string.Join(",", Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(match.transform) && l.IsSelectable).Select(l => l.Tile.x + ":" + l.Tile.y + l.Characters).OrderBy(x => x));
             float secondsLeft = match.secondsLeft;
+            double playtime = MetaGameService.Instance.GetTotalPlaytime();
             Host.Quit();
 
             GameHost.Boot(data);
             Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance && AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 3000),
                 string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
             var resumed = AlphaMatch.Instance;
+            // The playtime the match added is kept with the progress.
+            Assert.InRange(MetaGameService.Instance.GetTotalPlaytime(), playtime, playtime + 1);
             Assert.Equal(score, resumed.CurrentScore);
             Assert.Equal(words, resumed.AllSubmittedWords.ToList());
             var resumedBoard = string.Join(",", Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(resumed.transform) && l.IsSelectable).Select(l => l.Tile.x + ":" + l.Tile.y + l.Characters).OrderBy(x => x));
@@ -186,6 +197,40 @@ namespace Game.Tests
             Assert.Subset(board.Split(',').ToHashSet(), resumedBoard.Split(',').ToHashSet());
             Assert.True(resumedBoard.Split(',').Length >= board.Split(',').Length - 3);
             Assert.InRange(resumed.secondsLeft, secondsLeft - 6f, secondsLeft - 4f);
+            Assert.Empty(Runtime.Exceptions);
+        }
+
+        [Fact]
+        public void TheBackKeyOpensTheMatchMenuWhichPausesTheTimerPlaysOnAndQuitsWithNoReward()
+        {
+            var data = GameHost.NewDataFolder();
+            var match = StartFirstChapterMatch(data);
+            Settle();
+            int honey = MetaGameService.Instance.Energy, coins = MetaGameService.Instance.Currency;
+            bool completed = false;
+            AlphaGame.Instance.MatchCompleted += (score, reward, tier, def) => completed = true;
+            Host.Key(KeyCode.Escape);
+            Host.RunFrames(5);
+            Assert.True(match.menu.gameObject.activeInHierarchy);
+            float secondsLeft = match.secondsLeft;
+            Host.RunFrames(300);
+            Assert.Equal(secondsLeft, match.secondsLeft);
+            Assert.True(Host.Tap("AlphaMatch/menu/resume"));
+            Host.RunFrames(300);
+            Assert.False(match.menu.gameObject.activeInHierarchy);
+            Assert.True(match.secondsLeft < secondsLeft - 9f);
+
+            Host.Key(KeyCode.Escape);
+            Host.RunFrames(5);
+            Assert.True(Host.Tap("AlphaMatch/menu/quit"));
+            Assert.True(Host.RunUntil(() => !AlphaMatch.HasInstance && AlphaMenu.Instance.modeMenu.IsVisible, 600));
+            Assert.False(completed);
+            Assert.Equal(honey, MetaGameService.Instance.UnescrowedEnergy);
+            Assert.Equal(coins, MetaGameService.Instance.Currency);
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Host.RunFrames(60);
+            Assert.False(AlphaMatch.HasInstance);
             Assert.Empty(Runtime.Exceptions);
         }
 

@@ -39,7 +39,7 @@ namespace Game.Tests
                 Assert.True(AlphaGame.Instance.IsHandbrakeEnabled);
                 Assert.True(Host.Find("forceUpdate").GetComponent<GenericDialog>().IsVisible);
                 Assert.True(Host.Tap("forceUpdate/button"));
-                Assert.Equal("market://details?id=com.veldenia.alphabear", Application.OpenedURLs.Last());
+                Assert.Equal(AlphaGame.Instance.appStore.StoreDeviceURL, Application.OpenedURLs.Last());
             }
             finally { GameHost.Server.MinVersion = "1.0.0"; }
 
@@ -75,7 +75,9 @@ namespace Game.Tests
             var data = GameHost.NewDataFolder();
             GameHost.Boot(data, online: false);
             Host.RunFrames(600);
-            Assert.True(Object.FindObjectOfType<LoadingController>().noInternet.activeSelf);
+            var loader = Object.FindObjectOfType<LoadingController>();
+            Assert.True(loader.noInternet.activeSelf);
+            Assert.Equal("Please connect to the internet\nError code: " + (int)NetConnStatus.WWWFailure, loader.errorLabel.text);
 
             MatchTests.BootToMenu(data);
             GameHost.Boot(data, online: false);

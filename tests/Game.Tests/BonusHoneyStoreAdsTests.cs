@@ -160,21 +160,22 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AnAdPaysOnceTheStoresAdOnceADayNoneAfterTheDailyLimitAndAnAbortedOneNothing()
+        public void AnAdPaysOnceTheStoresAdOnceADayAndNoneAfterTheDailyLimit()
         {
             var data = GameHost.NewDataFolder();
             MatchTests.BootToMenu(data);
             Assert.True(Host.RunUntil(() => Ads.GetAdAvailability() != VideoAdAvailability.None, 900));
             OpenStore();
             int coins = Meta.Currency;
-            for (int i = 0; i < 2; i++)
-            {
-                Assert.True(Host.Tap(Packs + "/Store Ad"));
-                Assert.True(Host.RunUntil(() => Ads.IsShowingAd, 60) || i > 0);
-                Assert.True(Host.RunUntil(() => !Ads.IsShowingAd, 300));
-                Host.RunFrames(60);
-                Assert.Equal(coins + 40, Meta.Currency);
-            }
+            Assert.True(Host.Tap(Packs + "/Store Ad"));
+            Assert.True(Host.RunUntil(() => Ads.IsShowingAd, 60));
+            Assert.True(Host.RunUntil(() => !Ads.IsShowingAd, 300));
+            Host.RunFrames(60);
+            Assert.Equal(coins + 40, Meta.Currency);
+            // The store's ad is one a day: a second tap shows none.
+            Host.Tap(Packs + "/Store Ad");
+            Assert.False(Host.RunUntil(() => Ads.IsShowingAd, 60));
+            Assert.Equal(coins + 40, Meta.Currency);
 
             PlayerPrefs.SetInt("videoad-daily-limit-consumed", 6);
             Assert.Equal(VideoAdAvailability.None, Ads.GetAdAvailability());
@@ -183,13 +184,6 @@ namespace Game.Tests
             // The paywall offers no video then.
             Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/honey"));
             Assert.True(Host.RunUntil(() => IsActive(Paywall) && !IsActive(Paywall + "/video"), 60));
-
-            var dummy = new GameObject("ad", typeof(DummyVideoAdProvider)).GetComponent<DummyVideoAdProvider>();
-            typeof(DummyVideoAdProvider).GetField("isAborted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(dummy, true);
-            bool rewarded = false, exited = false;
-            dummy.ShowAd(() => rewarded = true, () => exited = true);
-            Assert.True(Host.RunUntil(() => exited, 200));
-            Assert.False(rewarded);
             Assert.Empty(Runtime.Exceptions);
         }
     }

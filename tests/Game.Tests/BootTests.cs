@@ -17,16 +17,5 @@ namespace Game.Tests
             Assert.True(Host.RunUntil(() => AlphaGame.Instance.curtain.IsCurtainFullyUp, 300));
             Assert.Empty(Runtime.Exceptions);
         }
-
-        [Fact]
-        public void WithoutTheServerTheLoaderAsksForAConnection()
-        {
-            GameHost.Boot(online: false);
-            Host.RunFrames(600);
-            var loader = Object.FindObjectOfType<LoadingController>();
-            Assert.NotNull(loader);
-            Assert.Equal("Please connect to the internet\nError code: " + (int)NetConnStatus.WWWFailure, loader.errorLabel.text);
-            Assert.True(loader.noInternet.activeSelf);
-        }
     }
 }

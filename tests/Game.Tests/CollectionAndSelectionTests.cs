@@ -15,14 +15,6 @@ namespace Game.Tests
 
         static UnlockedBear Brown { get { return MetaGameService.Instance.FindExistingUnlockedBear(AlphaGame.Instance.bearDB.FindBearDefinitionNamed("Brown Bear")); } }
 
-        /// <summary>The question the day's bonus asks after it, answered no.</summary>
-        static void DeclineNotifications()
-        {
-            if (Host.Find("AlphaMenu/dialog/messageLabel").activeSelf && GameHost.TextOf("AlphaMenu/dialog/messageLabel").StartsWith("Would you like a notification"))
-                Assert.True(Host.Tap("AlphaMenu/dialog/noButton"));
-            Host.RunFrames(5);
-        }
-
         /// <summary>Brown Bear napping after a match it played, then the event's bear selection with it tapped.</summary>
         static void NappingBrownBearInSelection()
         {
@@ -32,7 +24,7 @@ namespace Game.Tests
             Assert.True(Host.RunUntil(() => Host.Find(BrownBear) is GameObject b && b.activeInHierarchy, 300));
             Host.RunFrames(10);
             Assert.True(Host.Tap(BrownBear));
-            DeclineNotifications();
+            MatchTests.DeclineNotifications();
         }
 
         [Fact]
@@ -169,7 +161,7 @@ namespace Game.Tests
         public void PlayWithNoBearPickedIsRefusedWhileABearIsAwake()
         {
             PreMatchTests.BootToMeadowWalkBearSelection();
-            DeclineNotifications();
+            MatchTests.DeclineNotifications();
             bool started = false;
             AlphaGame.Instance.StartingMatch += d => started = true;
             Assert.True(Host.Tap(Selection + "play"));

@@ -47,9 +47,7 @@ namespace Game.Tests
         /// <summary>Taps through the end of the match and the score screen to the egg screen.</summary>
         static EggRewardScreen RunToEggScreen(AlphaMatch match)
         {
-            Assert.True(Host.RunUntil(() => match.CurrentState != AlphaMatch.State.Playing, 6000));
-            for (int i = 0; i < 10 && match.CurrentState != AlphaMatch.State.Finished; i++) { Host.RunFrames(60); Input.Tap(Vector3.zero); }
-            Assert.True(Host.RunUntil(() => match.scoreScreen.continueButtonGroup.GetComponent<UnityEngine.UI.Button>().interactable, 900));
+            MatchTests.PlayOut(match);
             Assert.True(Host.Tap(match.scoreScreen.continueButtonGroup.gameObject));
             EggRewardScreen screen = null;
             Assert.True(Host.RunUntil(() => (screen = Object.FindObjectOfType<EggRewardScreen>()) != null, 600));
@@ -64,7 +62,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AGoldScoreRecordsTheHighScoreAndUnlocksTheNextEventAndTheScoreOutlivesARestart()
+        public void AGoldScoreGrantsAnEggWithAMadlibARerollCosts385CoinsOnlyWhenTheyAreThereAndTheHighScoreAndUnlockOutliveARestart()
         {
             var data = GameHost.NewDataFolder();
             var meadowWalk = PreMatchTests.BootToMeadowWalkBearSelection(data);
@@ -77,30 +75,6 @@ namespace Game.Tests
             Input.Tap(Vector3.zero);
             int score = 0;
             AlphaGame.Instance.MatchCompleted += (s, reward, tier, def) => score = s;
-            MatchTests.PlayOutToMenu(match);
-
-            var best = Meta.LocalLeaderboards.GetHighScoreForEventID(meadowWalk.ID);
-            Assert.Equal(score, best.Score);
-            Assert.Equal(MatchRewardTier.Gold, best.SavedTier);
-            Assert.True(AlphaGame.Instance.events.FindActiveEventByID("Chapter 1/$Berry Patch").IsPlayable);
-            // The tutorial and this match.
-            Assert.Equal(2, Meta.GetLifetimeGamesCompleted());
-            Assert.Contains("Best", Host.Find("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Meadow Walk/labelController/highScoreGroup/label").GetComponent<UnityEngine.UI.Text>().text);
-            Assert.Empty(Runtime.Exceptions);
-
-            GameHost.Boot(data);
-            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
-            Assert.Equal(score, Meta.LocalLeaderboards.GetHighScoreForEventID(meadowWalk.ID).Score);
-            Assert.Empty(Runtime.Exceptions);
-        }
-
-        [Fact]
-        public void TheEggScreenGrantsTheRewardAndShowsAMadlibAndARerollCosts385CoinsOnlyWhenTheyAreThere()
-        {
-            PreMatchTests.BootToMeadowWalkBearSelection();
-            PreMatchTests.PickBrownBearAndPlay();
-            var match = WaitForPlay();
-            Spell(MeadowWalkGold);
             var screen = RunToEggScreen(match);
             Assert.Equal(MatchRewardTier.Gold, screen.RewardTier);
             Assert.NotNull(Meta.FindExistingUnlockedBear(AlphaGame.Instance.bearDB.FindBearDefinitionNamed(screen.Reward.Bear)));
@@ -124,6 +98,24 @@ namespace Game.Tests
             Assert.Equal(1, match.amountOfRerolls);
             Assert.Same(screen, Object.FindObjectOfType<EggRewardScreen>());
             Assert.True(Host.Find("AlphaMenu/coinStore").GetComponent<GenericDialog>().IsVisible);
+            Host.Key(KeyCode.Escape);
+            Host.RunFrames(60);
+            Tap(screen, "continueButton");
+            Assert.True(Host.RunUntil(() => !AlphaMatch.HasInstance, 600));
+            Host.RunFrames(60);
+
+            var best = Meta.LocalLeaderboards.GetHighScoreForEventID(meadowWalk.ID);
+            Assert.Equal(score, best.Score);
+            Assert.Equal(MatchRewardTier.Gold, best.SavedTier);
+            Assert.True(AlphaGame.Instance.events.FindActiveEventByID("Chapter 1/$Berry Patch").IsPlayable);
+            // The tutorial and this match.
+            Assert.Equal(2, Meta.GetLifetimeGamesCompleted());
+            Assert.Contains("Best", Host.Find("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Meadow Walk/labelController/highScoreGroup/label").GetComponent<UnityEngine.UI.Text>().text);
+            Assert.Empty(Runtime.Exceptions);
+
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Assert.Equal(score, Meta.LocalLeaderboards.GetHighScoreForEventID(meadowWalk.ID).Score);
             Assert.Empty(Runtime.Exceptions);
         }
 

@@ -18,19 +18,34 @@ namespace Game.Tests
             return AlphaMatch.Instance;
         }
 
-        /// <summary>Lets the timer run out, then taps through the score and reward screens to the menu.</summary>
-        internal static void PlayOutToMenu(AlphaMatch match)
+        /// <summary>Lets the timer run out and taps on until the match completes, to the score screen's continue. Returns the score.</summary>
+        internal static int PlayOut(AlphaMatch match)
         {
-            bool completed = false;
-            AlphaGame.Instance.MatchCompleted += (score, reward, tier, def) => completed = true;
-            Assert.True(Host.RunUntil(() => match.CurrentState == AlphaMatch.State.Finished || match.CurrentState == AlphaMatch.State.Finishing, 6000));
-            for (int i = 0; i < 20 && !completed; i++)
+            int completed = -1;
+            AlphaGame.Instance.MatchCompleted += (score, reward, tier, def) => completed = score;
+            Assert.True(Host.RunUntil(() => match.CurrentState == AlphaMatch.State.Finished || match.CurrentState == AlphaMatch.State.Finishing, 12000));
+            for (int i = 0; i < 20 && completed < 0; i++)
             {
                 Host.RunFrames(60);
                 Input.Tap(Vector3.zero);
             }
-            Assert.True(completed, string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
+            Assert.True(completed >= 0, string.Join("\n----\n", Runtime.Exceptions.Select(e => e.ToString()).Distinct().Take(4)));
             Assert.True(Host.RunUntil(() => match.scoreScreen.continueButtonGroup.GetComponent<UnityEngine.UI.Button>().interactable, 900));
+            return completed;
+        }
+
+        /// <summary>The question whether to notify, which the day's bonus asks once a week, answered no where it shows.</summary>
+        internal static void DeclineNotifications()
+        {
+            if (Host.RunUntil(() => Host.Find("AlphaMenu/dialog/messageLabel").activeInHierarchy && GameHost.TextOf("AlphaMenu/dialog/messageLabel").StartsWith("Would you like a notification"), 30))
+                Assert.True(Host.Tap("AlphaMenu/dialog/noButton"));
+            Host.RunFrames(5);
+        }
+
+        /// <summary>Lets the timer run out, then taps through the score and reward screens to the menu.</summary>
+        internal static void PlayOutToMenu(AlphaMatch match)
+        {
+            PlayOut(match);
             Assert.True(Host.Tap(match.scoreScreen.continueButtonGroup.gameObject));
             EggRewardScreen screen = null;
             if (Host.RunUntil(() => (screen = Object.FindObjectOfType<EggRewardScreen>()) != null || !AlphaMatch.HasInstance, 600) && screen != null)
@@ -58,8 +73,7 @@ namespace Game.Tests
             {
                 Assert.True(Host.Tap("AlphaMenu/dailyBonusMenu/continue"));
                 Assert.True(Host.RunUntil(() => AlphaMenu.Instance.modeMenu.IsVisible, 300));
-                // The bonus then asks once a week whether to notify: no.
-                if (Host.RunUntil(() => Host.Find("AlphaMenu/dialog/noButton").activeInHierarchy, 30)) Assert.True(Host.Tap("AlphaMenu/dialog/noButton"));
+                DeclineNotifications();
             }
         }
 

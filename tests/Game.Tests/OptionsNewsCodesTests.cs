@@ -72,7 +72,6 @@ namespace Game.Tests
                 BootAndFetchNews(data);
                 Assert.False(Badge());
                 Assert.Equal(coins + 40, MetaGameService.Instance.Currency);
-                Assert.Equal(coins + 40, MetaGameService.Instance.Currency);
 
                 var logs = new System.Collections.Generic.List<string>();
                 Application.LogCallback log = (message, stack, type) => logs.Add(message);
@@ -99,7 +98,7 @@ namespace Game.Tests
             Assert.True(Host.Tap(Options + "soundToggle"));
             Assert.Equal(0f, AudioListener.volume);
             Assert.True(Host.Tap(Options + "rate"));
-            Assert.Equal("market://details?id=com.veldenia.alphabear", Application.OpenedURLs.Last());
+            Assert.Equal(AlphaGame.Instance.appStore.StoreDeviceURL, Application.OpenedURLs.Last());
             Assert.True(Host.Tap(Options + "feedback"));
             var address = Application.OpenedURLs.Last().Split('?')[0];
             Assert.StartsWith("mailto:", address);

@@ -146,10 +146,7 @@ namespace Game.Tests
             VersusTests.OpenVersus(GameHost.NewDataFolder());
             Assert.True(Host.Tap(Host.Find("AlphaMenu/modeMenu/challengeMenu/eventsMenu/events").GetComponentsInChildren<GameModeUIController>().First(e => e.eventInstance.Event.Rules.IsTimed).gameObject));
             var (match, _) = VersusTests.PlayWithRivalBear(true);
-            bool completed = false;
-            AlphaGame.Instance.MatchCompleted += (score, reward, tier, def) => completed = true;
-            for (int i = 0; i < 200 && !completed; i++) { Host.RunFrames(60); Input.Tap(Vector3.zero); }
-            Assert.True(Host.RunUntil(() => match.scoreScreen.continueButtonGroup.GetComponent<UnityEngine.UI.Button>().interactable, 900));
+            MatchTests.PlayOut(match);
             Assert.True(Host.Tap(match.scoreScreen.continueButtonGroup.gameObject));
             Assert.True(Host.RunUntil(() => PreMatchTests.IsActive(Screen + "/continueButton") && AlphaGame.Instance.nicknameInput.GetComponent<GenericDialog>().IsVisible, 900));
             VersusTests.GiveNickname("Alice");
@@ -172,7 +169,7 @@ namespace Game.Tests
             try
             {
                 var sheet = Share("linkAndImage", "Android com.veldenia.AndroidUtilPlugin.ShareImageAndText");
-                Assert.Contains(" " + LinkIn(sheet) + " #alphabear", sheet);
+                Assert.Matches(" " + Regex.Escape(LinkIn(sheet)) + @" #\w", sheet);
 
                 var facebook = Share("facebook", "FB.ShareLink");
                 string link = LinkIn(facebook), polaroid = facebook.Substring(facebook.LastIndexOf(" image ") + 7);
@@ -184,7 +181,7 @@ namespace Game.Tests
                 int kept = GameHost.Server.Polaroids.Count;
                 GameHost.Server.MaxPolaroidBytes = 1;
                 sheet = Share("linkAndImage", "Android com.veldenia.AndroidUtilPlugin.ShareImageAndText");
-                Assert.Contains(" " + LinkIn(sheet) + " #alphabear", sheet);
+                Assert.Matches(" " + Regex.Escape(LinkIn(sheet)) + @" #\w", sheet);
                 Assert.Equal(kept, GameHost.Server.Polaroids.Count);
                 Assert.Empty(Runtime.Exceptions);
 

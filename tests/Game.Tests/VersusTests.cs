@@ -3,7 +3,6 @@ using System.Linq;
 using StandIn.Server;
 using UnityEngine;
 using UnityEngine.StandIn;
-using UnityEngine.UI;
 using Xunit;
 using Host = UnityEngine.StandIn.Player;
 
@@ -56,10 +55,7 @@ namespace Game.Tests
         /// <summary>The timer runs out; the user taps through the score screen and each reward screen to the menu. Returns the score.</summary>
         static int PlayOutToMenu(AlphaMatch match)
         {
-            int completed = -1;
-            AlphaGame.Instance.MatchCompleted += (score, reward, tier, def) => completed = score;
-            for (int i = 0; i < 200 && completed < 0; i++) { Host.RunFrames(60); Input.Tap(Vector3.zero); }
-            Assert.True(Host.RunUntil(() => match.scoreScreen.continueButtonGroup.GetComponent<Button>().interactable, 900));
+            int completed = MatchTests.PlayOut(match);
             Assert.True(Host.Tap(match.scoreScreen.continueButtonGroup.gameObject));
             GameObject tapped = null;
             for (int i = 0; i < 20 && AlphaMatch.HasInstance; i++)

@@ -14,7 +14,6 @@ namespace UnityEngine
         public int sortingOrder;
         /// <summary>Visible while enabled and active: nothing is culled by a camera here.</summary>
         public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
-        public Bounds bounds { get { return new Bounds(transform.position, Vector3.one); } }
     }
 
     public class SpriteRenderer : Renderer
@@ -23,7 +22,7 @@ namespace UnityEngine
         public Color color = Color.white;
     }
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms }
     public class RuntimeAnimatorController : Object { }
 
     /// <summary>Animations play out at once: the frame a trigger is set the animator is in
@@ -31,7 +30,6 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         internal bool atRest;
-        public float normalizedTime { get { return atRest ? 1f : 0f; } }
         public int fullPathHash { get { return atRest ? 0 : 1; } }
         public bool IsName(string n) { return atRest; }
     }
@@ -42,7 +40,6 @@ namespace UnityEngine
         readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
         public AnimatorCullingMode cullingMode;
         public RuntimeAnimatorController runtimeAnimatorController;
-        public float speed = 1f;
         /// <summary>Triggers set and not reset, in order: what the game asked the animation to do.</summary>
         public readonly List<string> Triggers = new List<string>();
         int lastTriggerFrame = -1;
@@ -66,19 +63,14 @@ namespace UnityEngine
         public void ResetTrigger(string n) { parameters[n] = false; }
         public void SetBool(string n, bool v) { parameters[n] = v; if (v) PlayClipEvents(n); }
         public bool GetBool(string n) { return parameters.TryGetValue(n, out var v) && v is bool b && b; }
-        public void SetFloat(string n, float v) { parameters[n] = v; }
-        public float GetFloat(string n) { return parameters.TryGetValue(n, out var v) && v is float f ? f : 0f; }
         public void SetInteger(string n, int v) { parameters[n] = v; }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) { return new AnimatorStateInfo { atRest = Time.frameCount > lastTriggerFrame }; }
-        public void Play(string state) { }
     }
 
-    public class AnimationClip : Object { public float length; }
+    public class AnimationClip : Object { }
     public class AnimationState
     {
         public float normalizedTime;
-        public float speed = 1f;
-        public string name = "";
     }
     public class Animation : Behaviour, IEnumerable
     {
@@ -86,13 +78,11 @@ namespace UnityEngine
         public AnimationClip clip;
         public bool isPlaying { get { return false; } }
         public bool Play() { return true; }
-        public bool Play(string n) { return true; }
         public void Rewind() { foreach (var s in states) s.normalizedTime = 0; }
-        public void Stop() { }
         public IEnumerator GetEnumerator() { return states.GetEnumerator(); }
     }
 
-    public class AudioClip : Object { public float length; }
+    public class AudioClip : Object { }
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
@@ -102,26 +92,22 @@ namespace UnityEngine
         public readonly List<AudioClip> Played = new List<AudioClip>();
         public void Play() { isPlaying = true; Played.Add(clip); }
         public void Stop() { isPlaying = false; }
-        public void PlayOneShot(AudioClip c) { Played.Add(c); }
         public void PlayOneShot(AudioClip c, float v) { Played.Add(c); }
     }
     public class AudioListener : Behaviour
     {
         public static float volume = 1f;
-        public static bool pause;
     }
 
     public class Collider2D : Behaviour { }
     public class BoxCollider2D : Collider2D
     {
         public Vector2 size = Vector2.one;
-        public Vector2 offset;
     }
     public struct RaycastHit2D
     {
         public Collider2D collider;
         public Transform transform { get { return collider == null ? null : collider.transform; } }
-        public static implicit operator bool(RaycastHit2D h) { return h.collider != null; }
     }
     public static class Physics2D
     {
@@ -147,11 +133,9 @@ namespace UnityEngine
         public int maxParticles = 1000;
         public int particleCount { get; private set; }
         public void Emit(int count) { particleCount += count; }
-        public void Play() { }
-        public void Stop() { }
     }
 
-    public enum TextureFormat { ARGB32 = 5, RGB24 = 3, RGBA32 = 4 }
+    public enum TextureFormat { RGBA32 = 4 }
     public class Texture : Object
     {
         public virtual int width { get; protected set; }
@@ -182,7 +166,6 @@ namespace UnityEngine
         public byte[] EncodeToPNG() { return ImageEncoding.Png(width, height, pixels); }
         /// <summary>Encoded the same lossless way; the stand-in has no JPEG codec.</summary>
         public byte[] EncodeToJPG() { return EncodeToPNG(); }
-        public byte[] EncodeToJPG(int quality) { return EncodeToPNG(); }
     }
 
     static class ImageEncoding
@@ -232,7 +215,7 @@ namespace UnityEngine
         }
     }
 
-    public enum FullScreenMovieControlMode { Full, Minimal, CancelOnInput, Hidden }
+    public enum FullScreenMovieControlMode { Hidden = 3 }
     public static class Handheld
     {
         public static bool PlayFullScreenMovie(string path, Color bg, FullScreenMovieControlMode mode) { Debug.Log("movie " + path); return true; }
@@ -247,7 +230,7 @@ namespace UnityEngine
         public static void Label(Rect r, string text) { }
     }
 
-    public enum DrivenTransformProperties { None = 0, AnchoredPositionX = 2, AnchoredPositionY = 4, SizeDelta = 12288 }
+    public enum DrivenTransformProperties { AnchoredPositionX = 2, AnchoredPositionY = 4, SizeDelta = 12288 }
     public struct DrivenRectTransformTracker
     {
         public void Add(Object driver, RectTransform rt, DrivenTransformProperties p) { }
@@ -263,13 +246,11 @@ namespace UnityEngine.EventSystems
     }
     public interface IEventSystemHandler { }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
 }
 
 namespace UnityEngine.UI
 {
-    public interface ILayoutController { void SetLayoutHorizontal(); void SetLayoutVertical(); }
+    public interface ILayoutController { }
     public interface ILayoutSelfController : ILayoutController { }
     public static class LayoutRebuilder { public static void MarkLayoutForRebuild(RectTransform rt) { } }
     public class LayoutElement : UnityEngine.EventSystems.UIBehaviour
@@ -285,7 +266,6 @@ namespace UnityEngine.UI
     public class ScrollRect : UnityEngine.EventSystems.UIBehaviour
     {
         public RectTransform content;
-        public bool horizontal = true, vertical = true;
         public float verticalNormalizedPosition = 1f, horizontalNormalizedPosition;
     }
 }
@@ -293,5 +273,5 @@ namespace UnityEngine.UI
 namespace UnityEngine.Serialization
 {
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public sealed class FormerlySerializedAsAttribute : Attribute { public FormerlySerializedAsAttribute(string oldName) { } }
+    public sealed class FormerlySerializedAsAttribute : Attribute { }
 }

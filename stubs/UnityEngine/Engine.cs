@@ -41,12 +41,10 @@ namespace UnityEngine
         KeypadEnter = 271, UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
         Mouse0 = 323, Mouse1 = 324,
     }
-    public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
+    public enum TouchPhase { Began, Moved, Ended = 3, Canceled }
     public struct Touch
     {
-        public int fingerId;
         public Vector2 position;
-        public Vector2 deltaPosition;
         public TouchPhase phase;
     }
 
@@ -75,7 +73,7 @@ namespace UnityEngine
         internal static void Reset() { downNext.Clear(); downNow.Clear(); mouseDownNext = mouseDownNow = mouseUpNow = false; }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning = 2, Log, Exception }
 
     public static class Debug
     {
@@ -84,12 +82,7 @@ namespace UnityEngine
         public static void LogError(object message) { Write(LogType.Error, message, null); }
         public static void LogError(object message, Object context) { Write(LogType.Error, message, null); }
         public static void LogException(Exception ex) { Write(LogType.Exception, ex.GetType().Name + ": " + ex.Message, ex.StackTrace); }
-        public static void LogException(Exception ex, Object context) { LogException(ex); }
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message, null); }
         public static void Break() { }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c) { }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d) { }
 
         static void Write(LogType type, object message, string stack)
         {
@@ -101,9 +94,9 @@ namespace UnityEngine
         }
     }
 
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, WebGLPlayer = 17 }
-    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
-    public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
+    public enum RuntimePlatform { IPhonePlayer = 8, Android = 11, WebGLPlayer = 17 }
+    public enum NetworkReachability { NotReachable, ReachableViaLocalAreaNetwork = 2 }
+    public enum ThreadPriority { High = 4 }
 
     public static class Application
     {
@@ -121,9 +114,6 @@ namespace UnityEngine
         public static bool isMobilePlatform { get { return true; } }
         public static bool genuine { get { return true; } }
         public static bool genuineCheckAvailable { get { return false; } }
-        public static string version { get { return "1.0"; } }
-        public static string identifier { get { return "com.example.wordgame"; } }
-        public static string bundleIdentifier { get { return identifier; } }
         public static ThreadPriority backgroundLoadingPriority { get; set; }
         public static NetworkReachability internetReachability { get { return NetworkReachability.ReachableViaLocalAreaNetwork; } }
         public static string persistentDataPath
@@ -150,11 +140,9 @@ namespace UnityEngine
         }
         public static bool QuitRequested { get; private set; }
         public static void Quit() { QuitRequested = true; }
-        public static void LoadLevel(int index) { SceneManagement.SceneManager.LoadScene(index); }
-        public static void LoadLevel(string name) { SceneManagement.SceneManager.LoadScene(name); }
     }
 
-    public enum ScreenOrientation { Unknown, Portrait, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation, Landscape = 3 }
+    public enum ScreenOrientation { Portrait = 1, LandscapeRight = 4 }
     public static class Screen
     {
         public static int width = 1080;
@@ -163,7 +151,7 @@ namespace UnityEngine
         public static ScreenOrientation orientation = ScreenOrientation.Portrait;
     }
 
-    public enum DeviceType { Unknown, Handheld, Console, Desktop }
+    public enum DeviceType { Handheld = 1 }
     public static class SystemInfo
     {
         public static string deviceUniqueIdentifier { get { return "standin-device"; } }
@@ -203,12 +191,9 @@ namespace UnityEngine
         }
         static void Set(string key, object v) { Values[key] = JsonSerializer.SerializeToElement(v); Save(); }
         public static void SetInt(string key, int v) { Set(key, v); }
-        public static void SetFloat(string key, float v) { Set(key, v); }
         public static void SetString(string key, string v) { Set(key, v ?? ""); }
         public static int GetInt(string key) { return GetInt(key, 0); }
         public static int GetInt(string key, int def) { return Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.Number ? (int)v.GetDouble() : def; }
-        public static float GetFloat(string key) { return GetFloat(key, 0f); }
-        public static float GetFloat(string key, float def) { return Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetSingle() : def; }
         public static string GetString(string key) { return GetString(key, ""); }
         public static string GetString(string key, string def) { return Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : def; }
         public static bool HasKey(string key) { return Values.ContainsKey(key); }
@@ -220,12 +205,10 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         readonly string content;
-        readonly byte[] data;
         public TextAsset() : this("") { }
-        public TextAsset(string text) { content = text; data = System.Text.Encoding.UTF8.GetBytes(text); }
-        internal TextAsset(byte[] bytes) { data = bytes; content = System.Text.Encoding.UTF8.GetString(bytes); }
+        public TextAsset(string text) { content = text; }
+        internal TextAsset(byte[] bytes) { content = System.Text.Encoding.UTF8.GetString(bytes); }
         public string text { get { return content; } }
-        public byte[] bytes { get { return data; } }
     }
 
     public static class Resources
@@ -261,8 +244,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        public float progress { get { return isDone ? 1f : 0f; } }
-        public int priority { get; set; }
     }
 }
 
@@ -318,7 +299,6 @@ namespace UnityEngine
 {
     public class UnityException : System.Exception
     {
-        public UnityException() { }
         public UnityException(string message) : base(message) { }
     }
 }

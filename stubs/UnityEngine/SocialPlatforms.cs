@@ -44,7 +44,7 @@ namespace UnityEngine.SocialPlatforms
         void LoadFriends(Action<bool> callback);
     }
 
-    public enum UserState { Online, OnlineAndAway, OnlineAndBusy, Offline, Playing }
+    public enum UserState { }
 
     public interface IAchievement { }
     public interface IAchievementDescription { }

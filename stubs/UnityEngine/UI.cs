@@ -68,8 +68,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0, T1> : UnityEventBase
     {
         readonly List<UnityAction<T0, T1>> listeners = new List<UnityAction<T0, T1>>();
-        public void AddListener(UnityAction<T0, T1> a) { listeners.Add(a); }
-        public void RemoveListener(UnityAction<T0, T1> a) { listeners.Remove(a); }
         public void Invoke(T0 a, T1 b) { foreach (var l in listeners.ToArray()) l(a, b); InvokePersistent(a, b); }
         protected override void Clear() { listeners.Clear(); }
     }
@@ -79,11 +77,8 @@ namespace UnityEngine.EventSystems
 {
     public class UIBehaviour : MonoBehaviour
     {
-        protected virtual void Awake() { }
         protected virtual void OnEnable() { }
-        protected virtual void Start() { }
         protected virtual void OnDisable() { }
-        protected virtual void OnDestroy() { }
         protected virtual void OnRectTransformDimensionsChange() { }
         protected virtual void OnTransformParentChanged() { }
         public virtual bool IsActive() { return isActiveAndEnabled; }
@@ -91,7 +86,6 @@ namespace UnityEngine.EventSystems
 
     public class EventSystem : UIBehaviour
     {
-        public static EventSystem current { get; set; }
     }
 }
 
@@ -114,7 +108,6 @@ namespace UnityEngine
     public class Canvas : Behaviour
     {
         public float scaleFactor = 1f;
-        public int sortingOrder;
         public static void ForceUpdateCanvases() { }
     }
 }
@@ -128,7 +121,6 @@ namespace UnityEngine.UI
     {
         [SerializeField] Color m_Color = Color.white;
         public virtual Color color { get { return m_Color; } set { m_Color = value; } }
-        public RectTransform rectTransform { get { return transform as RectTransform; } }
     }
 
     public class MaskableGraphic : Graphic { }
@@ -138,15 +130,12 @@ namespace UnityEngine.UI
         [SerializeField] string m_Text = "";
         public virtual string text { get { return m_Text; } set { m_Text = value ?? ""; } }
         public int resizeTextMaxSize = 40;
-        public TextAnchor alignment;
     }
 
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite;
-        public Type type;
         public float fillAmount = 1f;
     }
 
@@ -195,5 +184,5 @@ namespace UnityEngine.UI
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperRight = 2 }
 }

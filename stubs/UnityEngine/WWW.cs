@@ -25,14 +25,11 @@ namespace UnityEngine
         readonly int createdFrame = Time.frameCount;
         /// <summary>As in the player, an answer arrives at the earliest on the next frame.</summary>
         public bool isDone { get { return task.IsCompleted && Time.frameCount > createdFrame; } }
-        public float progress { get { return isDone ? 1f : 0f; } }
         public string text { get { return isDone ? Encoding.UTF8.GetString(body) : ""; } }
-        public byte[] bytes { get { return isDone ? body : new byte[0]; } }
         public override bool keepWaiting { get { return !isDone; } }
 
         public WWW(string url) : this(url, null, null) { }
         public WWW(string url, WWWForm form) : this(url, form.data, form.headers) { }
-        public WWW(string url, byte[] postData) : this(url, postData, null) { }
         public WWW(string url, byte[] postData, Dictionary<string, string> headers)
         {
             this.url = url;
@@ -112,7 +109,6 @@ namespace UnityEngine
         bool multipart;
 
         public void AddField(string name, string value) { fields.Add((name, Encoding.UTF8.GetBytes(value ?? ""), null, null)); }
-        public void AddField(string name, int value) { AddField(name, value.ToString()); }
         public void AddBinaryData(string name, byte[] data) { AddBinaryData(name, data, name + ".dat", "application/octet-stream"); }
         public void AddBinaryData(string name, byte[] data, string fileName) { AddBinaryData(name, data, fileName, "application/octet-stream"); }
         public void AddBinaryData(string name, byte[] data, string fileName, string mimeType) { multipart = true; fields.Add((name, data, fileName, mimeType)); }

@@ -12,7 +12,7 @@ using UnityEngine.StandIn;
 
 namespace Facebook.Unity
 {
-    public enum HttpMethod { GET, POST, DELETE }
+    public enum HttpMethod { GET, POST }
 
     public delegate void InitDelegate();
     public delegate void HideUnityDelegate(bool isUnityShown);

@@ -22,8 +22,6 @@ namespace GooglePlayGames
 
         /// <summary>The account's best score on each leaderboard.</summary>
         public static Dictionary<string, long> Scores { get { return Read<long>("scores.json"); } }
-        /// <summary>The account's progress (0 to 100) on each achievement.</summary>
-        public static Dictionary<string, double> Achievements { get { return Read<double>("achievements.json"); } }
 
         static Dictionary<string, T> Read<T>(string file)
         {

@@ -23,8 +23,6 @@ namespace Holoville.HOTween
 
     public interface IHOTweenComponent
     {
-        void Play();
-        void Kill();
     }
 
     /// <summary>Fluent description of a tween: properties, ease, delay, callbacks, time source.</summary>

@@ -22,7 +22,6 @@ namespace PlayFab
 
     public enum PlayFabErrorCode
     {
-        Unknown = 1,
         InvalidParams = 1000,
         AccountNotFound = 1001,
         InvalidTitleId = 1004,

@@ -11,7 +11,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal string methodName;
         internal IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object waitingOn;
@@ -54,10 +53,10 @@ namespace UnityEngine.StandIn
     {
         static readonly List<Coroutine> running = new List<Coroutine>();
 
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string name = null)
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
             if (routine == null) return null;
-            var co = new Coroutine { owner = owner, root = routine, methodName = name };
+            var co = new Coroutine { owner = owner, root = routine };
             co.stack.Push(routine);
             if (!owner.gameObject.activeInHierarchy)
             {
@@ -73,11 +72,6 @@ namespace UnityEngine.StandIn
         internal static void Stop(MonoBehaviour owner, IEnumerator routine)
         {
             foreach (var co in running.Where(c => c.owner == (object)owner && (c.root == routine || c.stack.Contains(routine))).ToList()) Finish(co);
-        }
-        internal static void Stop(MonoBehaviour owner, Coroutine co) { if (co != null) Finish(co); }
-        internal static void StopNamed(MonoBehaviour owner, string name)
-        {
-            foreach (var co in running.Where(c => c.owner == (object)owner && c.methodName == name).ToList()) Finish(co);
         }
         internal static void StopAll(MonoBehaviour owner)
         {

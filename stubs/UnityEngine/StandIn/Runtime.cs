@@ -308,7 +308,6 @@ namespace UnityEngine.StandIn
         {
             invokes.RemoveAll(i => i.target == (object)mb && (method == null || i.method == method));
         }
-        internal static bool IsInvoking(MonoBehaviour mb, string method) { return invokes.Any(i => i.target == (object)mb && i.method == method); }
         static void RunInvokes()
         {
             foreach (var inv in invokes.ToList())

@@ -1,9 +1,10 @@
-// Stand-in for the news host, the newsletter list and the game server's gift codes and upsell
-// mail (written for this project). An upsell mail is logged (stderr, unless GAME_QUIET is set) with
-// the link that the link service made for it (UpsellLink, which the host sets). The news file is YAML: "code:", the checksum of the text from
-// "news:" on, which the host works out with the game's own reader (NewsCode), then "news:", the
-// cards held, newest first. Setting (environment variable, read at start): GAME_SERVER_NEWS, a
-// JSON list of more news cards. The "?sig=" of the game server's requests is not checked.
+// Stand-in for the news host, the newsletter list and the game server's gift codes and upsell mail
+// (written for this project). An upsell mail is logged (stderr, unless GAME_QUIET is set) with the
+// link that the link service made for it (UpsellLink, which the host sets). The news file is YAML:
+// "code:", the checksum of the text from "news:" on, which the host works out with the game's own
+// reader (NewsCode), then "news:", the cards held, newest first. Setting (environment variable,
+// read at start): GAME_SERVER_NEWS, a JSON list of more news cards. The "?sig=" of the game
+// server's requests is not checked.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

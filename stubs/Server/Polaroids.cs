@@ -1,7 +1,8 @@
 // Stand-in for the game server's polaroid store (written for this project): POST
-// /gamebackend.example/ab-server/polaroids/upload, a multipart form with the image ("polaroid"), its
-// extension ("ext") and the player ("user"), keeps the image and answers its URL as text. An image larger than MaxPolaroidBytes (setting GAME_SERVER_POLAROID_MAX_BYTES,
-// default 5 MB) is refused (413), a form lacking a part 400. The request's ?sig= is not checked.
+// /gamebackend.example/ab-server/polaroids/upload, a multipart form with the image ("polaroid"),
+// its extension ("ext") and the player ("user"), keeps the image and answers its URL as text. An
+// image larger than MaxPolaroidBytes (setting GAME_SERVER_POLAROID_MAX_BYTES, default 5 MB) is
+// refused (413), a form lacking a part 400. The request's ?sig= is not checked.
 using System;
 using System.Collections.Concurrent;
 using System.IO;

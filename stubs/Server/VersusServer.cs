@@ -1,9 +1,10 @@
-// Stand-in for the game server's versus routes (written for this project): nicknames (each
-// one player's; one with a banned word refused as offensive), challenges, responses,
-// leaderboards and the challenger's reward claim, and the gift code claim (a held code once for
-// each player), computed from the requests and the state kept. Settings, read at each request: GAME_SERVER_DIR, a folder where
-// the state outlives one run (versus.json; unset, it stays in memory); GAME_CHALLENGE_SECONDS,
-// how long a challenge runs from its post (default a day). The ?sig= suffix is not checked.
+// Stand-in for the game server's versus routes (written for this project): nicknames (each one
+// player's; one with a banned word refused as offensive), challenges, responses, leaderboards and
+// the challenger's reward claim, and the gift code claim (a held code once for each player),
+// computed from the requests and the state kept. Settings, read at each request: GAME_SERVER_DIR, a
+// folder where the state outlives one run (versus.json; unset, it stays in memory);
+// GAME_CHALLENGE_SECONDS, how long a challenge runs from its post (default a day). The ?sig= suffix
+// is not checked.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

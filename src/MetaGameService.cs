@@ -455,21 +455,26 @@ public class MetaGameService
 	}
 
 	/// <summary>
-	/// Unlocks the bear, or adds a copy to one already owned (levelling it).
+	/// Unlocks the bear, or adds a copy to one already owned (levelling it). The copies come one at
+	/// a time, each raising NewBearUnlocked: its listeners tell a new bear by its first copy.
 	/// </summary>
 	public UnlockedBear AddUnlockedBear(BearDefinition def, int count = 1)
 	{
-		var existing = FindExistingUnlockedBear(def);
-		if (existing != null)
+		var bear = FindExistingUnlockedBear(def);
+		for (int i = 0; i < count; i++)
 		{
-			existing.AddCopies(count);
+			if (bear == null)
+			{
+				bear = new UnlockedBear(def, 1);
+				unlockedBears.Add(bear);
+			}
+			else
+			{
+				bear.AddCopies(1);
+			}
 			ForceSave();
-			return existing;
+			if (NewBearUnlocked != null) NewBearUnlocked(bear);
 		}
-		var bear = new UnlockedBear(def, count);
-		unlockedBears.Add(bear);
-		ForceSave();
-		if (NewBearUnlocked != null) NewBearUnlocked(bear);
 		return bear;
 	}
 

@@ -202,6 +202,17 @@ namespace Game.Tests
             GameHost.Boot(data);
             Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
             Assert.Equal(1, AlphaGame.Instance.events.ActiveLeagueIndex);
+            // Its chapter select opens a chapter's events; a locked chapter says what unlocks it.
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/chapters"));
+            Host.RunFrames(60);
+            const string select = "AlphaMenu/modeMenu/chaptersMenu/chapterSelectMenu/Button Chapter ";
+            Assert.True(Host.Tap(select + "1/tapper"));
+            Assert.True(Host.RunUntil(() => Host.Find("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Meadow Walk")?.activeInHierarchy == true, 120));
+            Host.Key(KeyCode.Escape);
+            Host.RunFrames(60);
+            Assert.True(Host.Tap(select + "3/tapper"));
+            Host.RunFrames(30);
+            Assert.Equal("To play Chapter 3, you must unlock and defeat Chapter 2's Boss!", GameHost.TextOf("AlphaMenu/dialog/messageLabel"));
             Assert.Empty(Runtime.Exceptions);
         }
     }

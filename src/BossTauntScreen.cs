@@ -73,9 +73,9 @@ public class BossTauntScreen : MonoBehaviour
         SingletonBehaviour<SoundManager>.Instance.StopMusic(null);
         SingletonBehaviour<SoundManager>.Instance.BossTaunt.Play();
 
-        // The skin loaded by SetForBoss is used once, so SetForBoss must run before every showing.
+        // The skin loaded by SetForBoss serves every showing for that event, also after the bear
+        // selection steps back to this screen.
         notificationBear.ApplySkin(nextBossSkin);
-        nextBossSkin = null;
     }
 
     private void OnHiding()

@@ -180,6 +180,11 @@ namespace Game.Tests
             Host.RunFrames(60);
             Assert.True(Host.Tap("AlphaMenu/bossTauntScreen/continue"));
             Host.RunFrames(30);
+            // Back from the bear selection, the taunt shows again with its bear.
+            Host.Key(KeyCode.Escape);
+            Host.RunFrames(60);
+            Assert.True(Host.Tap("AlphaMenu/bossTauntScreen/continue"));
+            Host.RunFrames(60);
             PreMatchTests.PickBrownBearAndPlay();
             var match = WaitForPlay();
             Spell(OldOakGold);

@@ -37,9 +37,9 @@ public class PersistenceService : SingletonBehaviour<PersistenceService>
 
 	void Save()
 	{
-		// Only a match in play is saved: its listeners are subscribed while it exists. So is the
-		// playtime it has added to the progress.
-		if (SaveGame == null || !AlphaMatch.HasInstance) return;
+		// Only a match in play is saved: its listeners are subscribed while it exists, and one
+		// that has finished was cleared by its completion. So is the playtime it has added.
+		if (SaveGame == null || !AlphaMatch.HasInstance || AlphaMatch.Instance.CurrentState != AlphaMatch.State.Playing) return;
 		MetaGameService.Instance.EnsureSavedNoCloud();
 		var store = new WriteStore();
 		SaveGame(store);

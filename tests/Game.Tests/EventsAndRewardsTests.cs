@@ -100,22 +100,25 @@ namespace Game.Tests
             Assert.True(Host.Find("AlphaMenu/coinStore").GetComponent<GenericDialog>().IsVisible);
             Host.Key(KeyCode.Escape);
             Host.RunFrames(60);
-            Tap(screen, "continueButton");
-            Assert.True(Host.RunUntil(() => !AlphaMatch.HasInstance, 600));
-            Host.RunFrames(60);
 
+            // Quit at the egg screen: the next start resumes no match and pays no reward again.
+            var bear = Meta.FindExistingUnlockedBear(AlphaGame.Instance.bearDB.FindBearDefinitionNamed(screen.Reward.Bear));
+            int copies = bear.Count;
+            Host.Quit();
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
+            Host.RunFrames(60);
+            Assert.False(AlphaMatch.HasInstance);
+            Assert.Equal(copies, Meta.FindExistingUnlockedBear(bear.Definition).Count);
             var best = Meta.LocalLeaderboards.GetHighScoreForEventID(meadowWalk.ID);
             Assert.Equal(score, best.Score);
             Assert.Equal(MatchRewardTier.Gold, best.SavedTier);
-            Assert.True(AlphaGame.Instance.events.FindActiveEventByID("Chapter 1/$Berry Patch").IsPlayable);
             // The tutorial and this match.
             Assert.Equal(2, Meta.GetLifetimeGamesCompleted());
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/chapters"));
+            Host.RunFrames(60);
+            Assert.True(AlphaGame.Instance.events.FindActiveEventByID("Chapter 1/$Berry Patch").IsPlayable);
             Assert.Contains("Best", Host.Find("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Meadow Walk/labelController/highScoreGroup/label").GetComponent<UnityEngine.UI.Text>().text);
-            Assert.Empty(Runtime.Exceptions);
-
-            GameHost.Boot(data);
-            Assert.True(Host.RunUntil(StandIn.Player.Program.IsBooted, 3000));
-            Assert.Equal(score, Meta.LocalLeaderboards.GetHighScoreForEventID(meadowWalk.ID).Score);
             Assert.Empty(Runtime.Exceptions);
         }
 

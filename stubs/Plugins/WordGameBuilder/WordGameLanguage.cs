@@ -1,4 +1,4 @@
-// Stand-in for Thinksquirrel WordGameBuilder (written for this project): a language whose word set is Debian's wamerican list (/usr/share/dict/american-english), lower-case a-z words only.
+// Stand-in for Thinksquirrel WordGameBuilder (written for this project): a language whose word set is Debian's wamerican list (/usr/share/dict/american-english), lower-case a-z words of two letters or more: the words the game can play.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,7 +49,7 @@ namespace Thinksquirrel.WordGameBuilder
             foreach (var line in File.ReadLines(WordListPath))
             {
                 var word = line.Trim();
-                if (word.Length == 0 || !IsLowerAz(word) || !set.Add(word)) continue;
+                if (word.Length < 2 || !IsLowerAz(word) || !set.Add(word)) continue;
                 var key = SortedLetters(word);
                 if (!index.TryGetValue(key, out var list)) index[key] = list = new List<string>();
                 list.Add(word);

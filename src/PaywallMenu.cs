@@ -3,8 +3,8 @@ using System.Collections;
 using UnityEngine;
 
 /// <summary>
-/// A menu that stands between the player and a match until its condition is met: a rewarded
-/// video or the remove-ads purchase can meet it, and the player may cancel.
+/// A menu that stands between the player and a match until its condition is met, whichever way
+/// (a rewarded video, the remove-ads purchase, an exchange), and the player may cancel.
 /// </summary>
 public abstract class PaywallMenu : MonoBehaviour
 {
@@ -23,6 +23,11 @@ public abstract class PaywallMenu : MonoBehaviour
 	protected virtual void Awake()
 	{
 		adManager = FindObjectOfType<VideoAdManager>();
+	}
+
+	void Update()
+	{
+		if (!finished) finished = IsCompleted();
 	}
 
 	protected abstract void OnRewardGiven();

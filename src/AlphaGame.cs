@@ -358,7 +358,7 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 	{
 		switch (mode)
 		{
-			case MenuMode.Competitive: case MenuMode.NewCompetitive: return MetaGameService.StatsMode.Competitive;
+			case MenuMode.Competitive: return MetaGameService.StatsMode.Competitive;
 			case MenuMode.Special: return MetaGameService.StatsMode.Special;
 			case MenuMode.Treasure: return MetaGameService.StatsMode.Treasure;
 			default: return MetaGameService.StatsMode.Chapter;

@@ -1,15 +1,15 @@
 /// <summary>
-/// The menu mode the game is in. Saved as an int ("game-mode") and indexed 0..N-1 by
-/// MenuModeUtils, so values keep this order and none is an alias of another.
+/// The menu mode the game is in. Saved as an int ("game-mode"). NewCompetitive and Chapters are
+/// other names of Competitive and Chapter, with their values.
 /// </summary>
 public enum MenuMode
 {
     None,
     Offline,
     Competitive,
-    NewCompetitive,
+    NewCompetitive = Competitive,
     Special,
     Treasure,
     Chapter,
-    Chapters,
+    Chapters = Chapter,
 }

@@ -3,7 +3,7 @@ using System;
 public static class MenuModeUtils
 {
     /// <summary>
-    /// Count and FromString assume MenuMode values run 0..N-1 in declaration order.
+    /// Count counts the names, a second name of a mode included; FromString gives a name's value.
     /// </summary>
     public static readonly int Count = Enum.GetValues(typeof(MenuMode)).Length;
     static readonly string[] menuModeNames = Enum.GetNames(typeof(MenuMode));
@@ -12,7 +12,7 @@ public static class MenuModeUtils
     {
         for (int i = 0; i < menuModeNames.Length; ++i)
             if (String.Equals(menuModeNames[i], name, StringComparison.OrdinalIgnoreCase))
-                return (MenuMode)i;
+                return (MenuMode)Enum.Parse(typeof(MenuMode), menuModeNames[i]);
 
         // Null, empty or unknown names all map to None.
         return MenuMode.None;

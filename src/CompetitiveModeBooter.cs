@@ -302,8 +302,8 @@ public class CompetitiveModeBooter : MonoBehaviour
             // The two messages are chosen by connection state: when connected, the only way to get
             // here is offline menu mode.
             string isConnectedText = SingletonBehaviour<AlphaGame>.Instance.internet.IsConnected ?
-                "you don't seem to be online. Please try again later." :
-                    "you are in offline mode. Re-enter online mode and try again.";
+                "you are in offline mode. Re-enter online mode and try again." :
+                    "you don't seem to be online. Please try again later.";
             string offlineMesg = "You tried to load a Verses challenge, but " +
                 isConnectedText +
                     "\n\nNetwork Error: " +

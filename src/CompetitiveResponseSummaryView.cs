@@ -22,9 +22,9 @@ class CompetitiveResponseSummaryView : MonoBehaviour
         var ourScore = challenge.Score;
         var response = challenge.ResponseList.Responses[responseIndex];
 
-        // The icon is from the responder's side: a strictly higher responder score shows the win
-        // sprite, and a tie shows a loss.
-        var isChallengerLoser = response.Score > ourScore;
+        // The icon is from the responder's side: a responder score at or above ours shows the win
+        // sprite, as a tie is the responder's win.
+        var isChallengerLoser = response.Score >= ourScore;
         victoryIcon.sprite = isChallengerLoser ? winSprite : lossSprite;
 
         var isUs = response.RespondingPlayerID == AlphaGame.Instance.Info.UserID;

@@ -179,14 +179,16 @@ namespace Game.Tests
             Assert.Equal(noneOffered, GameHost.TextOf("AlphaMenu/dialog/messageLabel"));
             Assert.True(Host.Tap("AlphaMenu/dialog/yesButton"));
 
-            // Five beaten responders earn the challenger the gold tier's egg.
+            // Five beaten responders earn the challenger the gold tier's egg; a sixth ties, which is the responder's win.
             using (var http = new System.Net.Http.HttpClient())
-                for (int i = 1; i <= 5; i++)
+                for (int i = 1; i <= 6; i++)
                     http.PostAsync(GameHost.ServerUrl + "/gamebackend.example/ab-server/challenge/response",
-                        new System.Net.Http.StringContent("{\"responding_player_id\": \"r" + i + "\", \"score\": " + i + ", \"challenge_id\": \"" + id + "\"}")).Result.EnsureSuccessStatusCode();
+                        new System.Net.Http.StringContent("{\"responding_player_id\": \"r" + i + "\", \"score\": " + (i < 6 ? i : 100) + ", \"challenge_id\": \"" + id + "\"}")).Result.EnsureSuccessStatusCode();
             Host.RunFrames(30);
             Assert.True(Host.Tap(Menu + "/eventsMenu/events/eventInstancePrefab(Clone)"));
             Host.RunFrames(100);
+            string Icon(int row) { return Host.Find(Menu + "/challengeResponsesMenu/responsesContainer/responseViewPrefab(Clone)#" + row + "/victoryIcon").GetComponent<UnityEngine.UI.Image>().sprite.name; }
+            Assert.Equal(new[] { "lossSprite", "winSprite" }, new[] { Icon(5), Icon(6) });
             Assert.True(Host.Tap(Menu + "/challengeResponsesMenu/footer/rewardsButton"));
             Host.RunFrames(30);
             Assert.StartsWith("You've beaten 5 players. You will earn a Diamond Egg", GameHost.TextOf("AlphaMenu/dialog/messageLabel"));

@@ -431,10 +431,10 @@ public class AlphaClient
 			urlCallback(null);
 			yield break;
 		}
-		// The ratio is height over width. Example: 1000x1800 gives 1.8, and 1.8/1.91 ≈ 0.94 >
-		// 0.85, so the image is cropped to height floor(1000/1.91) = 523. 1000x1000 gives 1.0 and
+		// The ratio is width over height. Example: 1800x1000 gives 1.8, and 1.8/1.91 ≈ 0.94 >
+		// 0.85, so the image is cropped to height floor(1800/1.91) = 942. 1000x1000 gives 1.0 and
 		// 0.52, so it is padded to width floor(1000*1.91) = 1910.
-		float originalPolaroidRatio = (float)polaroid.height / (float)polaroid.width;
+		float originalPolaroidRatio = (float)polaroid.width / (float)polaroid.height;
 		bool isTooTall = originalPolaroidRatio < 1.91f;
 		if (isTooTall)
 		{
@@ -443,8 +443,8 @@ public class AlphaClient
 			{
 				int targetHeight = Mathf.FloorToInt((float)polaroid.width / 1.91f);
 				// Texture rows start at the bottom in Unity, so this keeps the bottom rows and
-				// drops the top. The crop branch is only reached when height exceeds about 1.62
-				// times the width, so targetHeight (about 0.52 times the width) always fits.
+				// drops the top. The crop branch is only reached when width is between about 1.62
+				// and 1.91 times the height, so targetHeight (width / 1.91) always fits.
 				Color[] bottomPixels = polaroid.GetPixels(0, 0, polaroid.width, targetHeight);
 				polaroid = new Texture2D(polaroid.width, targetHeight);
 				polaroid.SetPixels(bottomPixels);

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -177,6 +178,12 @@ namespace Game.Tests
                 // Its title is a tease with the score put in.
                 Assert.DoesNotContain("{0}", facebook);
                 Assert.Equal(AlphaGame.Instance.Info.UserID, GameHost.Server.Polaroids[polaroid.Substring(polaroid.LastIndexOf('/') + 1)].user);
+                // A tall picture goes up padded to 1.91:1, width over height (a PNG holds them at bytes 16 and 20).
+                string tall = null;
+                AlphaGame.Instance.StartCoroutine(new AlphaClient().UploadPolaroid(new Texture2D(600, 1000), url => tall = url));
+                Assert.True(Host.RunUntil(() => tall != null, 30));
+                var png = GameHost.Server.Polaroids[tall.Substring(tall.LastIndexOf('/') + 1)].image;
+                Assert.Equal((1910, 1000), (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20))));
 
                 int kept = GameHost.Server.Polaroids.Count;
                 GameHost.Server.MaxPolaroidBytes = 1;

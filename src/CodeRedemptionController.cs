@@ -43,13 +43,6 @@ public class CodeRedemptionController : MonoBehaviour
 	void OnEnable()
 	{
 		HideError();
-
-		if(Social.localUser.authenticated)
-		{
-			Debug.Log("detected nickname: " + Social.localUser.userName);
-			// An authenticated player's user name is put into the code field in advance.
-			codeInput.text = Social.localUser.userName;
-		}
 	}
 
 	void HideError()

@@ -295,7 +295,7 @@ public class UpsellDialog : GenericDialog
                 if (bearDef.GetLeagueIndex() != 0)
                     continue;
 
-                int bearLevel = bearDef.Rarity >= Rarity.Rare ? 1 : (bearDef.Rarity == Rarity.Rare ? 3 : 5);
+                int bearLevel = bearDef.Rarity > Rarity.Rare ? 1 : (bearDef.Rarity == Rarity.Rare ? 3 : 5);
                 AddBear(bearDef, bearLevel);
             }
         }

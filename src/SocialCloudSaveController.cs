@@ -260,6 +260,7 @@ public class SocialCloudSaveController : MonoBehaviour
 
 	private void OnSavedGameOpened(SavedGameRequestStatus status, ISavedGameMetadata game)
 	{
+		this.loadingFromCloud = false;
 		if (this.destroyed)
 		{
 			return;
@@ -272,9 +273,6 @@ public class SocialCloudSaveController : MonoBehaviour
 		{
 			this.DownloadProgressed(SocialCloudSaveController.DownloadStep.HeaderRecieved);
 		}
-		// Cleared only after the destroyed and handbrake checks; if either returns early the flag
-		// stays set and later checks are skipped.
-		this.loadingFromCloud = false;
 		if (status == SavedGameRequestStatus.Success)
 		{
             SocialCloudSaveController.Log("CLOUD OpenWithAutomaticConflictResolution for download success");

@@ -69,6 +69,10 @@ namespace Game.Tests
                 string a = GameHost.NewDataFolder(), b = GameHost.NewDataFolder();
                 MatchTests.BootToMenu(a);
                 RunUntilUploaded(SignInFromOptions);
+                // A check answered with the handbrake on (the app left and came back as it asked) does not stop the next, a minute on.
+                int checks = 0;
+                AlphaGame.Instance.socialCloudSaveController.DownloadProgressed += step => { if (step == SocialCloudSaveController.DownloadStep.HeaderRequested && checks++ == 0) { Host.Pause(true); Host.Pause(false); } };
+                Assert.True(Host.RunUntil(() => checks == 2, 3700));
 
                 // B, as far along, signs in: a copy within the margin is not offered, B's own goes up.
                 MatchTests.BootToMenu(b);

@@ -46,7 +46,8 @@ namespace StandIn.Player
         }
 
         /// <summary>Joins the server stand-in to the game: the news file's code is what the game's
-        /// own reader (News.FormatNews) computes over the text served.</summary>
+        /// own reader (News.FormatNews) computes over the text served, and an upsell mail's link is
+        /// one the link service makes (channel email, feature upsell).</summary>
         public static void JoinServer(GameServer server)
         {
             const BindingFlags own = BindingFlags.Instance | BindingFlags.NonPublic;

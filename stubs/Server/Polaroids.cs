@@ -33,7 +33,7 @@ namespace StandIn.Server
                 await file.CopyToAsync(image);
                 var name = Guid.NewGuid().ToString("N") + "." + ext;
                 Polaroids[name] = (user, image.ToArray());
-                return Results.Text("https:/" + Backend + "/polaroids/" + name);
+                return Results.Text("https://gamebackend.example/ab-server/polaroids/" + name);
             });
         }
     }

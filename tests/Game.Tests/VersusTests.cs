@@ -136,6 +136,11 @@ namespace Game.Tests
             Host.RunFrames(100);
             Assert.Equal("2 players", GameHost.TextOf(Menu + "/challengeResponsesMenu/leaderboardTotal"));
             Assert.Equal("YOU", GameHost.TextOf(Menu + "/challengeResponsesMenu/leaderboardsRoot/leaderboardEntries0/nameLabel"));
+            // Back on the responses tab, the leaderboard's rows are hidden.
+            Assert.True(PreMatchTests.IsActive(Menu + "/challengeResponsesMenu/leaderboardsRoot/leaderboardEntries0"));
+            Assert.True(Host.Tap(Menu + "/challengeResponsesMenu/isResponsesToggle"));
+            Host.RunFrames(10);
+            Assert.False(PreMatchTests.IsActive(Menu + "/challengeResponsesMenu/leaderboardsRoot/leaderboardEntries0"));
             Assert.False(Claim(id));
 
             // Once the challenge has ended, the footer collects the tier of one beaten responder, once.

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -68,6 +69,10 @@ namespace Game.Tests
                 string a = GameHost.NewDataFolder(), b = GameHost.NewDataFolder();
                 MatchTests.BootToMenu(a);
                 RunUntilUploaded(SignInFromOptions);
+                // A check answered with the handbrake on (the app left and came back as it asked) does not stop the next, a minute on.
+                int checks = 0;
+                AlphaGame.Instance.socialCloudSaveController.DownloadProgressed += step => { if (step == SocialCloudSaveController.DownloadStep.HeaderRequested && checks++ == 0) { Host.Pause(true); Host.Pause(false); } };
+                Assert.True(Host.RunUntil(() => checks == 2, 3700));
 
                 // B, as far along, signs in: a copy within the margin is not offered, B's own goes up.
                 MatchTests.BootToMenu(b);
@@ -177,6 +182,12 @@ namespace Game.Tests
                 // Its title is a tease with the score put in.
                 Assert.DoesNotContain("{0}", facebook);
                 Assert.Equal(AlphaGame.Instance.Info.UserID, GameHost.Server.Polaroids[polaroid.Substring(polaroid.LastIndexOf('/') + 1)].user);
+                // A tall picture goes up padded to 1.91:1, width over height (a PNG holds them at bytes 16 and 20).
+                string tall = null;
+                AlphaGame.Instance.StartCoroutine(new AlphaClient().UploadPolaroid(new Texture2D(600, 1000), url => tall = url));
+                Assert.True(Host.RunUntil(() => tall != null, 30));
+                var png = GameHost.Server.Polaroids[tall.Substring(tall.LastIndexOf('/') + 1)].image;
+                Assert.Equal((1910, 1000), (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20))));
 
                 int kept = GameHost.Server.Polaroids.Count;
                 GameHost.Server.MaxPolaroidBytes = 1;

@@ -65,7 +65,6 @@ public abstract class PaywallMenu : MonoBehaviour
 		{
 			OnRewardGiven();
 		}
-		finished = IsCompleted();
 	}
 
 	public IEnumerator PurchaseIAPRemoveAds()
@@ -83,6 +82,5 @@ public abstract class PaywallMenu : MonoBehaviour
 		iap.PurchaseSuccessful -= onSuccess;
 		iap.PurchaseCancelled -= onCancel;
 		iap.PurchaseError -= onError;
-		finished = IsCompleted();
 	}
 }

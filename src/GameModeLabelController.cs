@@ -68,7 +68,7 @@ public class GameModeLabelController : MonoBehaviour
         var ev = instance.Event;
 
         var visibility = instance.Visibility;
-        if (visibility == MatchEventInstance.VisibilityState.Locked)
+        if (visibility == MatchEventInstance.VisibilityState.Previous)
         {
             eventDescLabel.text = "This event ended";
         }

@@ -154,6 +154,13 @@ namespace Game.Tests
         {
             var data = GameHost.NewDataFolder();
             MatchTests.BootToMenu(data);
+            // A locked event shows what unlocks it, as its pop-up does.
+            const string berryLabel = "AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Berry Patch/labelController/eventDescLabel";
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/chapters"));
+            Host.RunFrames(60);
+            Assert.Equal("To Unlock:\nBeat \"Meadow Walk\"", GameHost.TextOf(berryLabel));
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/chaptersMenu/back"));
+            Host.RunFrames(30);
             Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/special"));
             Host.RunFrames(30);
             Assert.Equal(MenuMode.None, AlphaGame.CurrentMenuMode);
@@ -169,6 +176,7 @@ namespace Game.Tests
             // The boss event's introduction waits for a tap after each line.
             for (int i = 0; i < 8; i++) { Host.RunFrames(30); Input.Tap(Vector3.zero); }
             Host.RunFrames(60);
+            Assert.Equal("Pick the berries before time runs out", GameHost.TextOf(berryLabel));
             Assert.True(Host.Tap("AlphaMenu/modeMenu/chaptersMenu/eventMenu/Button Old Oak"));
             Host.RunFrames(60);
             Assert.Equal(AlphaGame.Instance.events.ActiveLeague.BossTaunt, Host.Find("AlphaMenu/bossTauntScreen/tauntLabel").GetComponent<UnityEngine.UI.Text>().text);

@@ -14,6 +14,8 @@ namespace StandIn.Player
         {
             // The project's script execution order: input is ready before anything wakes.
             Runtime.SetExecutionOrder(typeof(InputManager), -100);
+            // The loader clears an earlier visit's offline mode before the game's views listen to mode changes.
+            Runtime.SetExecutionOrder(typeof(LoadingController), -20);
             // The remote file cache hands out its files in its Awake, so it wakes after the views that listen to it.
             Runtime.SetExecutionOrder(typeof(RemoteFileCacher), 100);
             // The match and the grass subscribe to the board's events in Start, before the board fills itself in its Start.

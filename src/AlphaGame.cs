@@ -281,7 +281,7 @@ public class AlphaGame : SingletonBehaviour<AlphaGame>
 
 	public bool IsCompetitiveModeAvailable()
 	{
-		return internet.IsConnected && !IsHandbrakeEnabled && MetaGameService.Instance.IsTutorialCompleted;
+		return !IsHandbrakeEnabled && MetaGameService.Instance.IsTutorialCompleted;
 	}
 
 	/// <summary>

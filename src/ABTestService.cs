@@ -46,6 +46,7 @@ public class ABTestService : MonoBehaviour
         add
         {
             testsUpdatedCallbacks += value;
+            EnsureInit();
             // Adding a listener fires every registered listener at once with the current groups,
             // so the new listener doesn't wait for the next manifest change.
             GenerateNewTestsCallback();
@@ -98,7 +99,7 @@ public class ABTestService : MonoBehaviour
     {
         get
         {
-            return androidManifestUrl;
+            return Application.platform == RuntimePlatform.IPhonePlayer ? iOSManifestUrl : androidManifestUrl;
         }
     }
 

@@ -51,7 +51,7 @@ public class AScrollRect : MonoBehaviour {
 			float xPos = Mathf.Lerp(hpos.Min, hpos.Max, value);
 
 			var localPos = transform.InverseTransformPoint(content.position);
-			var endPos = xPos + hpos.Value - localPos.x;
+			var endPos = xPos + localPos.x - hpos.Value;
 
 			localPos.x = endPos;
 			content.position = transform.TransformPoint(localPos);
@@ -151,7 +151,7 @@ public class AScrollRect : MonoBehaviour {
 	void ClampWithElasticity(float e) {	
 		var rect = GetContentCorners();
 
-		Vector3 endPos = transform.InverseTransformPoint(content.anchoredPosition);
+		Vector3 endPos = transform.InverseTransformPoint(content.position);
 
 		// Content narrower than the rect is centred, not pinned to an edge. The vertical axis
 		// follows the same rule below.
@@ -182,7 +182,7 @@ public class AScrollRect : MonoBehaviour {
 			}
 		}
 
-		content.anchoredPosition = transform.TransformPoint(endPos);
+		content.position = transform.TransformPoint(endPos);
 	}
 
 	bool IsContentNarrower(Rect contentCorners) {

@@ -156,7 +156,7 @@ public class AlphaBearStoreAssets : MonoBehaviour, IStoreAssets
 
         float multiplier;
         // No group or text that won't parse leaves quantities unchanged at 1.
-        if (possibleMultiplierString != null && float.TryParse(possibleMultiplierString, out multiplier))
+        if (possibleMultiplierString != null && float.TryParse(possibleMultiplierString, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out multiplier))
         {
             return multiplier;
         }

@@ -99,6 +99,10 @@ public class BearAnimationMediator : MonoBehaviour {
         animator = GetComponent<Animator>();
         StartCoroutine(AnimateIdleAnims());
 
+        if (selector != null) {
+            selector.CurrentNotchIndexChanged += OnScrolledTo;
+        }
+
         // Panic is only driven when a match is among the parents, despite the variable's name.
         var mightBeMenu = GetComponentInParent<AlphaMatch>() != null;
         if (mightBeMenu ) {

@@ -29,9 +29,10 @@ public class BearCollectionView : MonoBehaviour
         }
 
         AlphaMenu.Instance.modeMenu.IsVisible = !isActive;
-        // When closing, deactivating this object stops this coroutine, so the anchor refresh below
-        // runs only when opening.
+        // When closing, this coroutine ends here, so the anchor refresh below runs only when
+        // opening.
         gameObject.SetActive(isActive);
+        if (!isActive) yield break;
 
         // Waits one frame so anchors recompute against the newly activated layout.
         yield return null;
@@ -64,8 +65,8 @@ public class BearCollectionView : MonoBehaviour
     /// </summary>
     public void Close()
     {
-        // This object is active while closing, so the coroutine can run on it.
-        StartCoroutine(WhiteThenSetIsActive(false));
+        // Run on AlphaMenu because this object may still be inactive during the opening fade.
+        AlphaMenu.Instance.StartCoroutine(WhiteThenSetIsActive(false));
 
         InputManager.instance.RemoveCancelAction(Close);
         AlphaGame.CurrentMenuModeChanging -= OnModeChange;

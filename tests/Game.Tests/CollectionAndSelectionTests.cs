@@ -32,6 +32,13 @@ namespace Game.Tests
         {
             MatchTests.BootToMenu();
             int menuBears = Object.FindObjectsOfType<AlphaBear>().Length;
+            // Escape during the opening fade closes it again.
+            Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/collection"));
+            Host.RunFrames(2);
+            Host.Key(KeyCode.Escape);
+            Host.RunFrames(60);
+            Assert.True(AlphaMenu.Instance.modeMenu.IsVisible);
+            Assert.False(Host.Find("AlphaMenu/collectionScreen").activeSelf);
             Assert.True(Host.Tap("AlphaMenu/modeMenu/topMenu/collection"));
             Host.RunFrames(60);
             Assert.False(AlphaMenu.Instance.modeMenu.IsVisible);

@@ -193,7 +193,9 @@ public class BearDatabase
             var offeredOrDerivedBear = FindBearDefinitionNamed(prevReward.Bear);
             if(offeredOrDerivedBear == null) {
                 var replacementInstance = FindReplacementBear(prevReward.Bear);
-                return prevReward.CreateConcreteRewardWithBear(replacementInstance.Name);
+                if(replacementInstance != null) {
+                    return prevReward.CreateConcreteRewardWithBear(replacementInstance.Name);
+                }
             }
         }
         return prevReward;
@@ -231,7 +233,7 @@ public class BearDatabase
         var workingIndex = bearIndexToGet;
         for(int i=0;i<bears.Count;i++) {
             var bear = bears[i];
-            if(bear.FindOwningMode() != owningMode || !isInterestingRarity(bear.Rarity)) {
+            if(bear.IsInvisibleUntilOwned || bear.FindOwningMode() != owningMode || !isInterestingRarity(bear.Rarity)) {
                 continue;
             }
             if(workingIndex == 0) {

@@ -100,7 +100,10 @@ public class BearDescription : MonoBehaviour
 		{
 			levelDesc.text = string.Empty;
 		}
-		// Unlike the optional labels, affinityRoot is not null-checked here.
-		affinityRoot.SetActive(value: false);
+		// Like the optional labels, affinityRoot is null-checked here.
+		if (affinityRoot != null)
+		{
+			affinityRoot.SetActive(value: false);
+		}
 	}
 }

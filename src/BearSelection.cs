@@ -553,6 +553,17 @@ public class BearSelection : MonoBehaviour {
 				otherButton.Jump();
 			}
 
+			if (CurrentBearDefinition != def) {
+				if (CurrentBearDefinition != null) {
+					var previousButton = bearGrid.FindButtonFor(CurrentBearDefinition);
+					previousButton.OnSelected(false);
+					previousButton.BearAwakes -= OnSelectedBearWakes;
+				}
+
+				var newButton = bearGrid.FindButtonFor(def);
+				newButton.OnSelected(true);
+				newButton.BearAwakes += OnSelectedBearWakes;
+			}
 			this.CurrentBearDefinition = def;
 
 			if (!firstOfKind) {

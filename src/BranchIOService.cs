@@ -10,6 +10,7 @@ public class BranchIOService : MonoBehaviour {
 
     enum LandingPage { Default, Challenge, Upsell }
 
+    static BranchIOService instance;
     IDictionary<string, object> lastParams;
     System.Action<IDictionary<string, object>> clickedCallback;
 
@@ -231,10 +232,11 @@ public class BranchIOService : MonoBehaviour {
     /// Only the first service survives scene loads. Any later copy destroys its own GameObject.
     /// </summary>
     void Awake() {
-        var service = FindObjectOfType<BranchIOService>();
+        var service = instance;
         if( service != this && service != null ) {
             Destroy(gameObject);
         } else {
+            instance = this;
             DontDestroyOnLoad(gameObject);
         }
     }

@@ -38,6 +38,7 @@ class ChapterListView : MonoBehaviour {
     void OnAppeared() {
         SingletonBehaviour<AlphaGame>.Instance.events.EventsUpdated += OnEventsUpdate;
         SingletonBehaviour<AlphaGame>.Instance.ResolutionChanged += SetupSpacer;
+        RefreshList();
         SetupSpacer();
     }
 

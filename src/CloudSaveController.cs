@@ -365,6 +365,7 @@ public class CloudSaveController : MonoBehaviour
 
 		pendingDownloadContent = null;
 		pendingDownloadID = null;
+		isPromptingToUseDownload = false;
 		downloadPromptOpen.Cancel();
 	}
 

@@ -30,6 +30,8 @@ class CompetitiveEventsMenu : MonoBehaviour
     /// </summary>
     float nextUpdateTime;
     
+    bool isTutorialRunning;
+    
     void Awake()
     {
         parentMenu = GetComponentInParent<AGenericMenu>();
@@ -87,6 +89,8 @@ class CompetitiveEventsMenu : MonoBehaviour
     
     void OnDisable()
     {
+        // Coroutines stop when disabled, so the tutorial may start again once enabled.
+        isTutorialRunning = false;
         if (SingletonBehaviour<AlphaGame>.HasInstance) {
             CompetitiveModeCache cache = AlphaGame.Instance.competModeCache;
             cache.ActiveChallengeUpdated -= OnNewActiveChallenge;
@@ -172,7 +176,8 @@ class CompetitiveEventsMenu : MonoBehaviour
         // Move the spacer to the bottom.
         finalSpacer.SetAsLastSibling();
 
-        if(!MetaGameService.Instance.IsTutorialShownCompetitive) {
+        if(!MetaGameService.Instance.IsTutorialShownCompetitive && !isTutorialRunning) {
+            isTutorialRunning = true;
             StartCoroutine(TriggerCompetitiveTutorial());
         }
             
@@ -231,6 +236,7 @@ class CompetitiveEventsMenu : MonoBehaviour
             .WithModifiers(PopUpDialog.Modifiers.ShowBear)
             .Commit();
         }
+        isTutorialRunning = false;
     }
 
     void IsSavedChallengeLoaded(bool isLoaded)

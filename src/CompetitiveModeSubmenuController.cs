@@ -147,6 +147,7 @@ class CompetitiveModeSubmenuController : MonoBehaviour
     void OnHide()
     {
         InputManager.instance.RemoveCancelAction(TransitionBack);
+        pendingPushes.Clear();
         
         // pop the entire stack back off
         while (openMenus.Count > 0)
@@ -178,6 +179,12 @@ class CompetitiveModeSubmenuController : MonoBehaviour
         IEnumerator curtainLowerer = SingletonBehaviour<AlphaGame>.Instance.LowerCurtain(Curtain.Drop.Fade,
                                                                      whileCurtain, true);
         yield return StartCoroutine(curtainLowerer);
+
+        if (pendingPushes.Count == 0)
+        {
+            whileCurtain.Cancel();
+            yield break;
+        }
 
         // Only the current top is hidden; menus lower in the stack are already hidden.
         if (openMenus.Count > 0)

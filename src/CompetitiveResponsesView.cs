@@ -125,6 +125,9 @@ class CompetitiveResponsesView : MonoBehaviour
 
         Menu.Appeared -= OnAppeared;
         Menu.Hiding -= OnHide;
+
+        if (AlphaGame.HasInstance)
+            AlphaGame.Instance.internet.StartPing -= AttemptChallengeDataRefresh;
     }
 
     bool IsResponsesVisible { get { return isResponsesToggle.isOn; } }

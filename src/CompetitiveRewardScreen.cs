@@ -120,6 +120,7 @@ public class CompetitiveRewardScreen : RewardScreen
 		
 		// Subscribing before Announce makes sure the callback is in place by the time Announce
 		// calls back.
+		detailsAnimMediator.DetailsShown -= StartPolaroid;
 		detailsAnimMediator.DetailsShown += StartPolaroid;
 		// Continue stays hidden until OnSelfieSnap has produced a phrase.
 		continueButton.SetActive(false);

@@ -48,15 +48,14 @@ public abstract class EventsListCard {
 	}
 
 	/// <summary>
-	/// If "/$" is absent, IndexOf returns -1 and idStart is 1, so the whole ID except its first
-	/// character is returned.
+	/// If "/$" is absent, the whole ID is returned.
 	/// </summary>
 	public static string SplitEventIDFromNamespace( string namespacedID ) {
 		const string delim = "/$";
 
 		int index = namespacedID.IndexOf( delim );
 
-		int idStart = index + delim.Length;
+		int idStart = index < 0 ? 0 : index + delim.Length;
 
 		return namespacedID.Substring( idStart );
 	}

@@ -46,6 +46,8 @@ public class ForceUpdate : MonoBehaviour
     void OnDestroy()
     {
         dialog.Showing -= OnShow;
+        if (SingletonBehaviour<AlphaGame>.HasInstance)
+            SingletonBehaviour<AlphaGame>.Instance.internet.StartPing -= StartPing;
     }
 
     void OnShow()

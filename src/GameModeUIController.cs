@@ -383,6 +383,10 @@ public class GameModeUIController : MonoBehaviour
         {
             case Rarity.Treasure:
                 return treasurePedestral;
+            case Rarity.Rare:
+                return rarePedestal;
+            case Rarity.Uncommon:
+                return uncommonPedestal;
             case Rarity.Challenge:
                 return SingletonBehaviour<AlphaGame>.Instance.events.IsCurrentBoss(ev) ? bossPedestal : challengePedestral;
             default:

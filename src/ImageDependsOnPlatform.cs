@@ -16,7 +16,14 @@ internal class ImageDependsOnPlatform : MonoBehaviour
     private void Awake()
     {
         var imageComp = GetComponent<Image>();
-        Sprite imageToUse = androidImage != null ? androidImage : imageComp.sprite;
+#if UNITY_IOS
+        Sprite platformImage = iOSImage;
+#elif UNITY_WEBGL
+        Sprite platformImage = webImage;
+#else
+        Sprite platformImage = androidImage;
+#endif
+        Sprite imageToUse = platformImage != null ? platformImage : imageComp.sprite;
 
         imageComp.sprite = imageToUse;
     }

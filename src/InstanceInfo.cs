@@ -25,9 +25,9 @@ public class InstanceInfo
         {
             userIDOverwrittenCallbacks += value;
             bool hasPreviousID = !string.IsNullOrEmpty(previousUserID);
-            if (hasPreviousID && userIDOverwrittenCallbacks != null)
+            if (hasPreviousID && value != null)
             {
-                userIDOverwrittenCallbacks(previousUserID, UserID);
+                value(previousUserID, UserID);
             }
         }
         remove

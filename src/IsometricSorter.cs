@@ -137,7 +137,9 @@ class IsometricSorter : MonoBehaviour {
             IsometricOffset offsetRef = this.offsets[i];
             int offset = (offsetRef == null) ? 0 : offsetRef.Offset;
             int newOrder = (tileOffset + offset + this.siblingOffsets[i]);
-            this.renderers[i].sortingOrder = newOrder;
+            if(this.renderers[i] != null) {
+                this.renderers[i].sortingOrder = newOrder;
+            }
         }
     }
 

@@ -68,7 +68,7 @@ public class LevellingCurveCard {
         else if (doc.Type == DocNodeType.List) {
             double slope = Double.Parse(doc[1].StringValue);
             return new LevellingCurveCard {
-                Start = Int32.Parse(doc[0].StringValue),
+                Start = Double.Parse(doc[0].StringValue),
                 Curve = new CurveStepCard[] { new CurveStepCard { Step = slope } }
             };
         }

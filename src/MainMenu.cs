@@ -20,7 +20,7 @@ public class MainMenu : MonoBehaviour {
     // are undone here, but onFinish is never called, so that tutorial runs again on the next
     // enable.
     if (token != null) {
-      StopCoroutine("DoModeIntroduction");
+      StopAllCoroutines();
       SingletonBehaviour<AlphaMenu>.Instance.notificationBear.HideBear(false);
       SingletonBehaviour<AlphaMenu>.Instance.notificationBear.HideText();
       ShowElements();

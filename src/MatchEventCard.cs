@@ -263,9 +263,10 @@ public class MatchEventCard {
 				return start;
 			}
 		case MatchEventRepeatType.Year: {
-				// A February 29 start throws in years that are not leap years, because that date
-				// is built directly.
-				DateTime start = new DateTime( eventEpoch.Year, StartDate.Month, StartDate.Day ) + StartDate.TimeOfDay;
+				// The day is clamped to the month's length, so a February 29 start falls on
+				// February 28 in years that are not leap years.
+				int yearDay = Mathf.Min( DateTime.DaysInMonth( eventEpoch.Year, StartDate.Month ), StartDate.Day );
+				DateTime start = new DateTime( eventEpoch.Year, StartDate.Month, yearDay ) + StartDate.TimeOfDay;
 				bool isCurrentlyActive = start + Duration < eventEpoch;
 				if ( isCurrentlyActive ) {
 					return start.AddYears( 1 );

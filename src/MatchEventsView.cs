@@ -421,8 +421,8 @@ public class MatchEventsView : MonoBehaviour
 	private void ForceRefreshLeague()
 	{
 		//Eg, boss has just been completed, league has thus expanded.
-		this.MaxUnlockedLeagueIndex = -1;
-		this.ActiveLeagueIndex = -1;
+		this.MaxUnlockedLeagueIndex = -2;
+		this.ActiveLeagueIndex = -2;
 		RefreshLeague();
 	}
 

@@ -76,7 +76,7 @@ class WriteStore : IPersistentStore
 	
 	public void Convert<T> (string key, ref T data )
 	{
-		store[ key ] = JsonMapper.ToJson(data).Replace("\"", "'");
+		store[ key ] = JsonMapper.ToJson(data).Replace("'", "\\u0027").Replace("\"", "'");
 	}
 	
 	public void Convert ( string key, ref int value )

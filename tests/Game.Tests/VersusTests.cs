@@ -159,6 +159,35 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AnAnswerLeftByQuittingResumesWithAChallengerNameThatHasAnApostrophe()
+        {
+            NewServerState();
+            string a = GameHost.NewDataFolder(), b = GameHost.NewDataFolder();
+            OpenVersus(a);
+            Assert.True(Host.Tap(Host.Find(Menu + "/eventsMenu/events").GetComponentsInChildren<GameModeUIController>().First(e => e.eventInstance.Event.Rules.IsTimed).gameObject));
+            PlayOutToMenu(PlayWithRivalBear(true).Item1);
+            GiveNickname("O'Neil");
+            var cache = AlphaGame.Instance.competModeCache;
+            Assert.True(Host.RunUntil(() => cache.HasActiveChallenge && !cache.IsPlaceholderChallenge, 300));
+            string link = null;
+            AlphaGame.Instance.branch.CreateChallengeShareID(cache.ActiveChallenge.ChallengeID, null, "", url => link = url);
+            Assert.True(Host.RunUntil(() => link != null, 10));
+
+            OpenVersus(b);
+            Branch.OpenLink(link);
+            Host.RunFrames(100);
+            Assert.True(Host.Tap(Menu + "/previewMenu/accept"));
+            int score = PlayWithRivalBear(true).Item1.CurrentScore;
+            Host.Quit();
+
+            GameHost.Boot(b);
+            Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance && AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 3000));
+            Assert.Equal("O'Neil", AlphaMatch.Instance.MatchDefinition.CompetitiveParams.ChallengerNickname);
+            Assert.Equal(score, AlphaMatch.Instance.CurrentScore);
+            Assert.Empty(Runtime.Exceptions);
+        }
+
+        [Fact]
         public void ARandomChallengeIsNoneWithoutAnotherPlayersLiveOneFiveBeatenEarnTheDiamondEggAFailedPostIsReportedAndALinkBeforeTheTutorialIsRefusedAndKept()
         {
             NewServerState();

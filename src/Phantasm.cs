@@ -100,6 +100,7 @@ public class Phantasm : MonoBehaviour {
   static ushort m_clockSeq = CreateInitialClockSeq();
   static string m_fileQueuePath;
   static bool m_isShutdown = false;
+  static Coroutine m_heartbeatCoroutine;
 
   // Phantasm.Init can be called whenever -- if you call it multiple times, it
   // just reinitialized the sdk to the new parameters.
@@ -164,7 +165,10 @@ public class Phantasm : MonoBehaviour {
 
       // Reloaded events go out before the first heartbeat, which is HeartbeatPeriod seconds away.
       FlushQueuedEvents();
-      m_component.StartCoroutine(HeartbeatCoroutine());
+      if (m_heartbeatCoroutine != null) {
+        m_component.StopCoroutine(m_heartbeatCoroutine);
+      }
+      m_heartbeatCoroutine = m_component.StartCoroutine(HeartbeatCoroutine());
     } catch (Exception) {
       // Totally eat all exceptions. Much defensive. Very hard-coded.
     }
@@ -187,7 +191,10 @@ public class Phantasm : MonoBehaviour {
         // Such events stay held.
         if (evt.IsComplete()) {
           LogTrace("Moving event from incomplete queue to complete queue " + evt);
-          m_queuedEvents.Add(evt.ToJson64());
+          if (SendCallback != null) {
+            SendCallback(evt);
+          }
+          QueueSerialized(evt.ToJson64());
           m_incompleteEvents.RemoveAt(i);
           // Steps back so the entry shifted into slot i after the removal is not skipped.
           i--;

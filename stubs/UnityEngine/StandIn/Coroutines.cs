@@ -73,6 +73,10 @@ namespace UnityEngine.StandIn
         {
             foreach (var co in running.Where(c => c.owner == (object)owner && (c.root == routine || c.stack.Contains(routine))).ToList()) Finish(co);
         }
+        internal static void Stop(MonoBehaviour owner, Coroutine co)
+        {
+            if (co != null && co.owner == (object)owner) Finish(co);
+        }
         internal static void StopAll(MonoBehaviour owner)
         {
             foreach (var co in running.Where(c => c.owner == (object)owner).ToList()) Finish(co);

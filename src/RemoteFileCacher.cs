@@ -37,7 +37,7 @@ public class RemoteFileCacher : MonoBehaviour
 		{
 			validator(GetFallback(fileID), PublicVersion);
 		}
-		else if (candidateVersion == PublicVersion)
+		else if (candidateVersion == PublicVersion && candidateCaches.Count > 0)
 		{
 			// Throws if the file ID was not part of the downloaded candidate set.
 			validator (candidateCaches[fileID], PublicVersion);

@@ -38,6 +38,7 @@ class ResetAnimBeforeDisappear : MonoBehaviour
         {
             if (Log.LogSpawns)
                 Debug.Log("...immediately disappearing");
+            isClean = true;
             CallDisappear();
         }
         else
@@ -55,7 +56,7 @@ class ResetAnimBeforeDisappear : MonoBehaviour
 
     void OnDespawned ()
     {
-        // Despawning is only allowed after Execute finished a reset; isClean is set there and
+        // Despawning is only allowed after a reset finished; isClean is set then and
         // cleared on spawn.
         if (!isClean)
             throw new UnityException("despawning bear " + gameObject.name + " without resetting");

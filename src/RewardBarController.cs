@@ -87,6 +87,7 @@ public class RewardBarController : MonoBehaviour
             goldMarker.gameObject.SetActive(false);
         } else {
             RecordMarker(goldMarker, goldCard.Above);
+            goldMarker.gameObject.SetActive(true);
         }
     }
 

@@ -115,7 +115,7 @@ class RewardTeaseMenu : MonoBehaviour
             MatchRewardsCard.Reward option = options[i];
             // Skips non-character rewards and the cover character so it is not shown twice. If the
             // loot offers more legends or rares than anchors, indexing runs past the array.
-            if (option.IsBearReward && !topLegend.BearDef.Equals(option.Bear))
+            if (option.IsBearReward && !string.Equals(ev.Event.BearCoverStar, option.Bear, System.StringComparison.OrdinalIgnoreCase))
             {
                 var bearDef = bearDB.FindBearDefinitionNamed(option.Bear);
                 // Rarity.Great and above counts as legendary; anything below Rare is not shown.

@@ -320,6 +320,10 @@ public class ShareDialog : MonoBehaviour
 	private IEnumerator WaitForLinkThen(Action shareAction)
 	{
 		yield return base.StartCoroutine(this.WaitForLinks());
+		if (this.linkToShare == ShareDialog.s_urlError)
+		{
+			yield break;
+		}
 		shareAction();
 		this.MakeShareCallback();
 		this.dialog.Next();
@@ -329,6 +333,10 @@ public class ShareDialog : MonoBehaviour
 	private IEnumerator WaitForLinkThenShareToFB()
 	{
 		yield return base.StartCoroutine(this.WaitForLinks());
+		if (this.linkToShare == ShareDialog.s_urlError)
+		{
+			yield break;
+		}
 		if (this.polaroidURL != null && this.polaroidURL != ShareDialog.s_urlError)
 		{
 			// An uploaded image replaces the random banner in both parameter sets.

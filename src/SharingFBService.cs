@@ -67,7 +67,7 @@ internal class SharingFBService
 
         Debug.Log("FB last photo pref: " + this.PhotoPreference);
 
-        // Maybe is both the stored default and the "NEVER POST PHOTOS" answer. In either case only
+        // Maybe is the "NEVER POST PHOTOS" answer. In that case only
         // text is shared.
         if (this.PhotoPreference == PopUpDialog.Choice.Maybe)
         {
@@ -169,12 +169,12 @@ internal class SharingFBService
     }
 
     /// <summary>
-    /// Stored as an int in PlayerPrefs. A missing key reads as Maybe.
+    /// Stored as an int in PlayerPrefs. A missing key reads as No.
     /// </summary>
     private PopUpDialog.Choice PhotoPreference
     {
         set { PlayerPrefs.SetInt(s_photoPrefKey, (int)value); }
-        get { return (PopUpDialog.Choice)PlayerPrefs.GetInt(s_photoPrefKey, (int)PopUpDialog.Choice.Maybe); }
+        get { return (PopUpDialog.Choice)PlayerPrefs.GetInt(s_photoPrefKey, (int)PopUpDialog.Choice.No); }
     }
 
     /// <summary>

@@ -9,7 +9,11 @@ public class SingletonBehaviour<T> : MonoBehaviour where T : SingletonBehaviour<
     /// base.
     /// </summary>
     protected virtual void Awake() => s_instance = (T)this;
-    protected virtual void OnDestroy() => s_instance = null;
+    protected virtual void OnDestroy()
+    {
+        if (s_instance == this)
+            s_instance = null;
+    }
     
     public static T Instance => s_instance;
     public static bool HasInstance => s_instance != null;

@@ -63,7 +63,11 @@ public class SocialController : MonoBehaviour
 
 	public void AttemptSignout()
 	{
-		((PlayGamesPlatform)Social.Active).SignOut();
+		PlayGamesPlatform playGamesPlatform = Social.Active as PlayGamesPlatform;
+		if (playGamesPlatform != null)
+		{
+			playGamesPlatform.SignOut();
+		}
 		// 2 is SignedOut, so automatic post-match sign-in is not tried again.
 		PlayerPrefs.SetInt(SocialController.s_authenticationHistoryPref, 2);
 		if (this.authenticationChanged != null)

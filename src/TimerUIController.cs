@@ -53,6 +53,8 @@ class TimerUIController : MonoBehaviour {
 
         if (!newMatch.MatchDefinition.IsTimed) {
             timerVisuals.SetActive(false);
+        } else {
+            timerVisuals.SetActive(true);
         }
 
         if (newMatch.MatchDefinition.IsTutorial) {
@@ -85,6 +87,7 @@ class TimerUIController : MonoBehaviour {
         // Offline matches never show the rewards preview.
         bool hasRewards = match.CurrentMatchMode != MenuMode.Offline && match.MatchDefinition.Rewards.Length > 0;
         if (hasRewards) {
+            rewardsGroup.gameObject.SetActive(true);
             s.Insert(waiting, HOTween.To(rewardsGroup, 0, "alpha", 1f));
             s.Insert(waiting, HOTween.To(introBanner, 0.5f, "alpha", 1f));
             // With rewards the timer appears at 4 s (0.5 fade plus 3 s preview); without them at 1

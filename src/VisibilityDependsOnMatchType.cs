@@ -25,9 +25,8 @@ class VisibilityDependsOnMatchType : MonoBehaviour
         bool isShouldBeOff = (isTimedMatch && objectVisibility == Visibility.HiddenIfTimed) ||
             (!isTimedMatch && objectVisibility == Visibility.ShownIfTimed);
 
-        // This only ever deactivates the object. Nothing here re-enables it if the match type
-        // changes later.
-        if (isShouldBeOff)
-            gameObject.SetActive(false);
+        // This deactivates or re-enables the object whenever the match type
+        // changes.
+        gameObject.SetActive(!isShouldBeOff);
     }
 }

@@ -23,6 +23,9 @@ public class WebTouchesToMouse : MonoBehaviour {
 					lastMoveObject.SendMessage("OnMouseExit");
 				}
 				lastMoveObject = null;
+				if (Input.GetTouch(i).phase == TouchPhase.Ended) {
+					lastHitObject = null;
+				}
 			} else {
 				GameObject hitObject = _2dHit.transform.gameObject;
 				switch (Input.GetTouch(i).phase) {

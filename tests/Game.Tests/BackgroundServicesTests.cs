@@ -11,7 +11,7 @@ using Host = UnityEngine.StandIn.Player;
 
 namespace Game.Tests
 {
-    /// <summary>Jobs 20-25: force update, the clock check, A/B tests, config refresh, analytics, error reports.</summary>
+    /// <summary>Force update, the clock check, A/B tests, config refresh, analytics, error reports.</summary>
     public class BackgroundServicesTests
     {
         static void Boot(string data = null)

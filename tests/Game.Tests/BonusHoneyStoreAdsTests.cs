@@ -10,7 +10,7 @@ using Host = UnityEngine.StandIn.Player;
 
 namespace Game.Tests
 {
-    /// <summary>Jobs 8 to 11: the daily bonus, honey and its paywall, the coin store, video ads.</summary>
+    /// <summary>The daily bonus, honey and its paywall, the coin store, video ads.</summary>
     public class BonusHoneyStoreAdsTests
     {
         const string Bonus = "AlphaMenu/dailyBonusMenu";

@@ -7,7 +7,7 @@ using Host = UnityEngine.StandIn.Player;
 
 namespace Game.Tests
 {
-    /// <summary>Jobs 4 and 5: the bear collection; picking bears, their nap and waking them.</summary>
+    /// <summary>The bear collection; picking bears, their nap and waking them.</summary>
     public class CollectionAndSelectionTests
     {
         const string Selection = "AlphaMenu/bearSelectionMenu/";

@@ -6,7 +6,7 @@ using Host = UnityEngine.StandIn.Player;
 
 namespace Game.Tests
 {
-    /// <summary>Jobs 6 and 7: chapters, events and leagues; rewards and eggs.</summary>
+    /// <summary>Chapters, events and leagues; rewards and eggs.</summary>
     public class EventsAndRewardsTests
     {
         /// <summary>Meadow Walk's board is fixed by its seed: these four words score gold.</summary>

@@ -8,7 +8,7 @@ using Host = UnityEngine.StandIn.Player;
 
 namespace Game.Tests
 {
-    /// <summary>Jobs 16-19, 26 and 27: news, newsletter, gift codes, nickname, upsell, settings and help.</summary>
+    /// <summary>News, newsletter, gift codes, nickname, upsell, settings and help.</summary>
     public class OptionsNewsCodesTests
     {
         const string Options = "AlphaMenu/optionsMenu/";

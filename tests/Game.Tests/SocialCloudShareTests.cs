@@ -12,7 +12,7 @@ using Host = UnityEngine.StandIn.Player;
 
 namespace Game.Tests
 {
-    /// <summary>Jobs 13 to 15: sign-in, achievements and leaderboards; cloud save; sharing.</summary>
+    /// <summary>Sign-in, achievements and leaderboards; cloud save; sharing.</summary>
     public class SocialCloudShareTests
     {
         const string Dialog = "AlphaMenu/dialog";

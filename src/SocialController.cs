@@ -68,8 +68,8 @@ public class SocialController : MonoBehaviour
 		{
 			playGamesPlatform.SignOut();
 		}
-		// 2 is SignedOut, so automatic post-match sign-in is not tried again.
-		PlayerPrefs.SetInt(SocialController.s_authenticationHistoryPref, 2);
+		// Recorded as SignedOut, so automatic post-match sign-in is not tried again.
+		PlayerPrefs.SetInt(SocialController.s_authenticationHistoryPref, (int)SocialController.AuthenticationHistory.SignedOut);
 		if (this.authenticationChanged != null)
 		{
 			this.authenticationChanged(false);
@@ -112,11 +112,11 @@ public class SocialController : MonoBehaviour
 		}
 		if (PlatformSpecifics.SignInWantsPrompt())
 		{
-			AlphaGame.Instance.ReturningToMenu += new Action(this.AttemptPostMatchSignInWithPrompt);
+			AlphaGame.Instance.ReturningToMenu += this.AttemptPostMatchSignInWithPrompt;
 		}
 		else
 		{
-			AlphaGame.Instance.ReturningToMenu += new Action(this.AttemptPostMatchSignIn);
+			AlphaGame.Instance.ReturningToMenu += this.AttemptPostMatchSignIn;
 		}
 	}
 
@@ -124,8 +124,8 @@ public class SocialController : MonoBehaviour
 	{
 		if (AlphaGame.HasInstance)
 		{
-			AlphaGame.Instance.ReturningToMenu -= new Action(this.AttemptPostMatchSignIn);
-			AlphaGame.Instance.ReturningToMenu -= new Action(this.AttemptPostMatchSignInWithPrompt);
+			AlphaGame.Instance.ReturningToMenu -= this.AttemptPostMatchSignIn;
+			AlphaGame.Instance.ReturningToMenu -= this.AttemptPostMatchSignInWithPrompt;
 		}
 	}
 
@@ -167,10 +167,10 @@ public class SocialController : MonoBehaviour
 		}
 		else
 		{
-			bool flag = Social.localUser != null && Social.localUser.authenticated;
-			if (flag != this.prePauseState && this.authenticationChanged != null)
+			bool isSignedIn = Social.localUser != null && Social.localUser.authenticated;
+			if (isSignedIn != this.prePauseState && this.authenticationChanged != null)
 			{
-				this.authenticationChanged(flag);
+				this.authenticationChanged(isSignedIn);
 			}
 		}
 	}
@@ -210,16 +210,16 @@ public class SocialController : MonoBehaviour
 	{
 		// A running token means the player started this sign-in, so only then is a failure shown
 		// and recorded as SignedOut; a silent failure stays Unknown so it may be retried.
-		bool flag = !this.activeSignIn.IsCancelled;
-		if (flag)
+		bool isPlayerStarted = !this.activeSignIn.IsCancelled;
+		if (isPlayerStarted)
 		{
 			this.activeSignIn.Cancel();
 		}
-		if (flag && !isSuccess)
+		if (isPlayerStarted && !isSuccess)
 		{
 			new PopUpDialogRequest("signin-error", "You could not be signed in.\n If this is an error, please try again later.", PopUpPriority.Info).WithNoLabel("CONTINUE", PopUpIcon.Cross).WithModifiers(PopUpDialog.Modifiers.ShowUserID).Commit();
 		}
-		SocialController.AuthenticationHistory authHistory = (!isSuccess) ? ((!flag) ? SocialController.AuthenticationHistory.Unknown : SocialController.AuthenticationHistory.SignedOut) : SocialController.AuthenticationHistory.SignedIn;
+		SocialController.AuthenticationHistory authHistory = (!isSuccess) ? ((!isPlayerStarted) ? SocialController.AuthenticationHistory.Unknown : SocialController.AuthenticationHistory.SignedOut) : SocialController.AuthenticationHistory.SignedIn;
 		PlayerPrefs.SetInt(SocialController.s_authenticationHistoryPref, (int)authHistory);
 		PlayerPrefs.Save();
 		if (this.authenticationChanged != null)

@@ -125,13 +125,13 @@ public class ShareDialog : MonoBehaviour
 		}
 		else if (nickname == responderName)
 		{
-			string format2 = (!isChallengerWinner) ? "I beat {0} in {{0}}!" : "I lost to {0} in {{0}}!";
-			this.fbImageShare.LinkName = string.Format(format2, challengerName);
+			string format = (!isChallengerWinner) ? "I beat {0} in {{0}}!" : "I lost to {0} in {{0}}!";
+			this.fbImageShare.LinkName = string.Format(format, challengerName);
 		}
 		else
 		{
-			string format3 = (!isChallengerWinner) ? "{1} beat {0} in {{0}}!" : "{0} beat {1} in {{0}}!";
-			this.fbImageShare.LinkName = string.Format(format3, challengerName, responderName);
+			string format = (!isChallengerWinner) ? "{1} beat {0} in {{0}}!" : "{0} beat {1} in {{0}}!";
+			this.fbImageShare.LinkName = string.Format(format, challengerName, responderName);
 		}
 		// This must run before the next line overwrites LinkName, because both read the same "{0}"
 		// placeholder.
@@ -166,10 +166,10 @@ public class ShareDialog : MonoBehaviour
 		// The "{0}" is filled with linkToShare when the share is sent.
 		this.preLinkSocialShareText = "#alphabear {0}";
 		BearDefinition bearDefinition = SingletonBehaviour<AlphaGame>.Instance.bearDB.FindBearDefinitionNamed(bearID);
-		string text = (!(bearDefinition == null)) ? bearDefinition.DisplayName : "a bear";
+		string bearName = (!(bearDefinition == null)) ? bearDefinition.DisplayName : "a bear";
 		this.fbImageShare = new FBShareParameters
 		{
-			LinkName = string.Format("I just won {0} in Alphabear!", text),
+			LinkName = string.Format("I just won {0} in Alphabear!", bearName),
 			LinkCaption = "Alphabear Word Puzzle Game, iOS/Android",
 			Image = image
 		};
@@ -177,8 +177,8 @@ public class ShareDialog : MonoBehaviour
 		this.fbNoImageShareFallback.Image = null;
 		this.fbNoImageShareFallback.ImageLink = this.chosenBannerURL;
 		// Strips markup tags, so "<b>hi</b>" becomes "hi". A null madlib gives an empty quote.
-		string text2 = (madlib != null) ? this.madlibCleaner.Replace(madlib, string.Empty) : string.Empty;
-		this.fbNoImageShareFallback.LinkDescription = "My bear said: \"" + text2 + "\"";
+		string cleanMadlib = (madlib != null) ? this.madlibCleaner.Replace(madlib, string.Empty) : string.Empty;
+		this.fbNoImageShareFallback.LinkDescription = "My bear said: \"" + cleanMadlib + "\"";
 		this.bearID = bearID;
 		this.madlib = madlib;
 		this.madlibTemplate = madlibTemplate;
@@ -201,12 +201,12 @@ public class ShareDialog : MonoBehaviour
 
 	public void ChooseShareLinkOnlyToSocial()
 	{
-		base.StartCoroutine(this.WaitForLinkThen(new Action(this.ShareLinkOnlyToSocial)));
+		base.StartCoroutine(this.WaitForLinkThen(this.ShareLinkOnlyToSocial));
 	}
 
 	public void ChooseShareLinkAndImageToSocial()
 	{
-		base.StartCoroutine(this.WaitForLinkThen(new Action(this.ShareLinkAndImageToSocial)));
+		base.StartCoroutine(this.WaitForLinkThen(this.ShareLinkAndImageToSocial));
 	}
 
 	private void Awake()
@@ -293,7 +293,7 @@ public class ShareDialog : MonoBehaviour
 			CancellationToken waiting = this.CreateWaitingToken("waiting for branch challenge link");
 			// The marker is passed on as null so it is never used as an image URL.
 			string branchPolaroidURL = (!(this.polaroidURL == ShareDialog.s_urlError)) ? this.polaroidURL : null;
-			SingletonBehaviour<AlphaGame>.Instance.branch.CreateChallengeShareID(this.currentChallengeID, branchPolaroidURL, this.fbImageShare.LinkName, new Action<string>(this.OnBranchLinkGenerated));
+			SingletonBehaviour<AlphaGame>.Instance.branch.CreateChallengeShareID(this.currentChallengeID, branchPolaroidURL, this.fbImageShare.LinkName, this.OnBranchLinkGenerated);
 			// OnBranchLinkGenerated always leaves this non-null, either the link or the marker,
 			// which ends the loop.
 			while (this.linkToShare == null)
@@ -370,7 +370,7 @@ public class ShareDialog : MonoBehaviour
 		if (polaroid != null)
 		{
 			AlphaClient alphaClient = new AlphaClient();
-			this.polaroidUploader = alphaClient.UploadPolaroid(polaroid, new Action<string>(this.OnPolaroidURL));
+			this.polaroidUploader = alphaClient.UploadPolaroid(polaroid, this.OnPolaroidURL);
 			base.StartCoroutine(this.polaroidUploader);
 		}
 		else
@@ -381,9 +381,9 @@ public class ShareDialog : MonoBehaviour
 
 	private void OnPolaroidURL(string newImageURL)
 	{
-		bool flag = string.IsNullOrEmpty(newImageURL);
+		bool isUploadFailed = string.IsNullOrEmpty(newImageURL);
 		// An empty URL is treated as a failed upload.
-		this.polaroidURL = ((!flag) ? newImageURL : ShareDialog.s_urlError);
+		this.polaroidURL = ((!isUploadFailed) ? newImageURL : ShareDialog.s_urlError);
 		UnityEngine.Debug.Log("polaroid returned: " + this.polaroidURL);
 		this.polaroidUploader = null;
 	}
@@ -396,14 +396,14 @@ public class ShareDialog : MonoBehaviour
 		this.chosenTeaseTemplateIndex = this.GetRandomTeaseTemplateIndex();
 		this.chosenBannerURL = this.GetRandomBannerChoice();
 		this.currentChallengeID = challengeID;
-		string text = this.teaseTemplates[this.chosenTeaseTemplateIndex];
-		string format = text + " {{0}} #alphabear";
+		string teaseTemplate = this.teaseTemplates[this.chosenTeaseTemplateIndex];
+		string format = teaseTemplate + " {{0}} #alphabear";
 		// The score fills {0} now, while "{{0}}" becomes "{0}" for the link later. For example,
 		// "Beat my {0}!" with 120 gives "Beat my 120! {0} #alphabear".
 		this.preLinkSocialShareText = string.Format(format, score);
 		this.fbImageShare = new FBShareParameters
 		{
-			LinkName = string.Format(text, score),
+			LinkName = string.Format(teaseTemplate, score),
 			LinkCaption = "Alphabear Word Puzzle Game, iOS/Android",
 			Image = polaroid,
 			LinkDescription = "Alphabear Verses Mode"
@@ -411,8 +411,8 @@ public class ShareDialog : MonoBehaviour
 		this.fbNoImageShareFallback = this.fbImageShare;
 		this.fbNoImageShareFallback.Image = null;
 		this.fbNoImageShareFallback.ImageLink = this.chosenBannerURL;
-		string text2 = (madlibText != null) ? this.madlibCleaner.Replace(madlibText, string.Empty) : string.Empty;
-		this.fbNoImageShareFallback.LinkDescription = string.Format("My bear said \"{0}\"", text2);
+		string cleanMadlib = (madlibText != null) ? this.madlibCleaner.Replace(madlibText, string.Empty) : string.Empty;
+		this.fbNoImageShareFallback.LinkDescription = string.Format("My bear said \"{0}\"", cleanMadlib);
 		this.madlib = madlibText;
 		this.bearID = bearID;
 		this.madlibTemplate = madlibTemplate;

@@ -103,15 +103,15 @@ public class BearAnimationMediator : MonoBehaviour {
             selector.CurrentNotchIndexChanged += OnScrolledTo;
         }
 
-        // Panic is only driven when a match is among the parents, despite the variable's name.
-        var mightBeMenu = GetComponentInParent<AlphaMatch>() != null;
-        if (mightBeMenu ) {
+        // Panic is only driven when a match is among the parents.
+        var isInMatch = GetComponentInParent<AlphaMatch>() != null;
+        if (isInMatch ) {
             StartCoroutine(PanicAnims());
         }
 
-        var temp = GetComponent<ResetAnimBeforeDisappear>();
-        if(temp != null)
-            temp.ResetStarted += OnReset;
+        var resetter = GetComponent<ResetAnimBeforeDisappear>();
+        if(resetter != null)
+            resetter.ResetStarted += OnReset;
     }
 
     private void Start()

@@ -101,8 +101,6 @@ class WriteStore : IPersistentStore
 
 	public string WriteToString ()
 	{
-		string str = JsonMapper.ToJson(store);
-
-		return str;
+		return JsonMapper.ToJson(store);
 	}
 }

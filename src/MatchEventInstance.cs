@@ -223,14 +223,14 @@ public class MatchEventInstance
     }
     private int NumRareBears()
     {
-        int num = 0;
+        int rareBears = 0;
         foreach (var bear in MetaGameService.Instance.UnlockedBears)
         {
             // Every rarity other than Common counts as rare.
             if (bear.Definition.Rarity != Rarity.Common)
-                ++num;
+                ++rareBears;
         }
-        return num;
+        return rareBears;
     }
     private bool IsMinimumRareBearsUnlocked()
     {

@@ -68,12 +68,12 @@ public class BackgroundCanvasController : MonoBehaviour {
                 return cachedPedestalTheme;
             }
 
-			var instance = SingletonBehaviour<AlphaGame>.Instance.events.ActiveLeague;
+			var activeLeague = SingletonBehaviour<AlphaGame>.Instance.events.ActiveLeague;
 
-			if (instance == null) {
+			if (activeLeague == null) {
 				cachedPedestalTheme = themes.GetDefault().Pedestal;
 			} else {
-				cachedPedestalTheme = themes.FindThemeNamed(instance.UITheme).Pedestal;
+				cachedPedestalTheme = themes.FindThemeNamed(activeLeague.UITheme).Pedestal;
 			}
 
 			return cachedPedestalTheme;
@@ -116,8 +116,8 @@ public class BackgroundCanvasController : MonoBehaviour {
 		// reapplies the league theme.
 		if (isPostMatchThemeQueued) {
 			// we deferred league changing until we returned to the menu (assumption)
-			var instance = SingletonBehaviour<AlphaGame>.Instance.events.ActiveLeague;
-			ApplyThemeForLeague(instance);
+			var activeLeague = SingletonBehaviour<AlphaGame>.Instance.events.ActiveLeague;
+			ApplyThemeForLeague(activeLeague);
 			isPostMatchThemeQueued = true; // avoid sync issue
 		}
 

@@ -113,8 +113,8 @@ public class VideoAdManager : MonoBehaviour
     {
       get
       {
-          var providerZero = CurrentProvider;
-          return providerZero == null ? "NONE" : providerZero.GetType().ToString();
+          var provider = CurrentProvider;
+          return provider == null ? "NONE" : provider.GetType().ToString();
       }
     }
     /// <summary>

@@ -295,14 +295,14 @@ public class Phantasm : MonoBehaviour {
       m_incompleteEvents.Add(evt);
     }
   }
-  static void QueueSerialized(string str) {
+  static void QueueSerialized(string payload) {
     // At the cap the oldest entry goes. With MaxQueuedEvents 1000, event 1001 pushes out event 1.
     if (m_queuedEvents.Count < MaxQueuedEvents) {
-      m_queuedEvents.Add(str);
+      m_queuedEvents.Add(payload);
     } else {
       LogWarning(String.Format("Dropping oldest event because MaxQueuedEvents exceeded: {0}", MaxQueuedEvents));
         m_queuedEvents.RemoveAt(0);
-        m_queuedEvents.Add(str);
+        m_queuedEvents.Add(payload);
     }
   }
   // This sends actual HTTP requests
@@ -314,9 +314,9 @@ public class Phantasm : MonoBehaviour {
       SendSerialized(base64);
     }
   }
-  static void SendSerialized(string str) {
+  static void SendSerialized(string payload) {
     // Ignore if in progress
-    if (m_activeRequests.Contains(str)) {
+    if (m_activeRequests.Contains(payload)) {
       return;
     }
 
@@ -327,38 +327,38 @@ public class Phantasm : MonoBehaviour {
     string body;
     string url = SplitApiUrl;
     // Request form is SplitApiUrl/app_id?payload.
-    body = url + "/" + m_sessionProperties["app_id"] + "?" + str;
+    body = url + "/" + m_sessionProperties["app_id"] + "?" + payload;
 
     var www = new WWW(body);
     LogTrace("Phantasm: Requesting ", www.url);
     // Marked before the coroutine starts, so a flush in the meantime does not send it twice.
-    m_activeRequests.Add(str);
-    m_component.StartCoroutine(WaitForSendURL(www, str));
+    m_activeRequests.Add(payload);
+    m_component.StartCoroutine(WaitForSendURL(www, payload));
   }
 
   // Called by SendSerialized to wait for, check, and handle the response
-  static IEnumerator WaitForSendURL(WWW www, string str) {
+  static IEnumerator WaitForSendURL(WWW www, string payload) {
     yield return www;
 
     // A payload missing from the active set is removed from the queue whatever the response was.
-    if (!m_activeRequests.Contains(str)) {
+    if (!m_activeRequests.Contains(payload)) {
       if (www.error != null) {
         LogWarning("Phantasm: Request " + www.url + " was cancelled and now has error: " + www.error);
       } else {
         LogWarning("Phantasm: Request " + www.url + " was cancelled but completed successfully -- possibly duplicating telemetry");
       }
-      m_queuedEvents.Remove(str);
+      m_queuedEvents.Remove(payload);
       SaveQueuedEvents();
       FlushQueuedEvents();
     } else {
-      m_activeRequests.Remove(str);
+      m_activeRequests.Remove(payload);
       if (www.error != null) {
         // Leave it in the queue
         LogWarning("Phantasm: Error sending to " + www.url + ": " + www.error + "; queueing for later");
       } else {
         LogTrace("Phantasm: Finished " + www.url);
         // remove from retry list
-        m_queuedEvents.Remove(str);
+        m_queuedEvents.Remove(payload);
         SaveQueuedEvents();
         FlushQueuedEvents();
       }

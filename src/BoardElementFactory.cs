@@ -171,7 +171,7 @@ public class BoardElementFactory : MonoBehaviour
         {
             // Forced-new tiles skip the pool and the tracking list, so DisappearAll never clears
             // them.
-            instance = ((Transform) Instantiate(prefab)).gameObject;
+            instance = Instantiate(prefab).gameObject;
         }
         else
         {

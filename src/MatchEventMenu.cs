@@ -248,7 +248,7 @@ public class MatchEventMenu : MonoBehaviour
             }
             else
             {
-                var instance = (GameObject)Instantiate(menuPrefab);
+                var instance = Instantiate(menuPrefab);
                 instance.name = "Button " + inst.DisplayName;
                 instance.transform.SetParent(transform, true);
                 instance.transform.localScale = Vector3.one;

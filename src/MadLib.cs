@@ -277,16 +277,16 @@ public class MadLib {
 		return ReplaceCategories(randomPhrase);
 	}
 	
-	private string ReplaceCategories(string str) {
+	private string ReplaceCategories(string phrase) {
 		string usedCategoryWords = "";
 		while (true) {
 			// Any bracket left after the part-of-speech slots is a category; an unmatched "["
 			// stops replacement.
-			var start = str.IndexOf("[");
+			var start = phrase.IndexOf("[");
 			if (start == -1) break;
-			var end = str.IndexOf("]", start+1);
+			var end = phrase.IndexOf("]", start+1);
 			if (end == -1) break;
-			var category = str.Substring(start+1, end - start - 1);
+			var category = phrase.Substring(start+1, end - start - 1);
 			
 			string replacementWord = "-----";
 			string lowerCased = category.ToLower();
@@ -326,9 +326,9 @@ public class MadLib {
             else {
                 Debug.LogError("Madlibs category '" + category + "' not in the config file");
             }
-            str = str.Substring(0,start) + replacementWord + str.Substring(end + 1);
+            phrase = phrase.Substring(0,start) + replacementWord + phrase.Substring(end + 1);
 		}	// while (true)
-		return str;
+		return phrase;
 	}
 	
 	/// <summary>

@@ -91,7 +91,7 @@ public class SocialCloudSaveController : MonoBehaviour
 		else if (!this.saveOngoing)
 		{
             SocialCloudSaveController.Log("CLOUD OpenWithAutomaticConflictResolution for upload");
-            savedGame.OpenWithAutomaticConflictResolution(SocialCloudSaveController.FileName, DataSource.ReadCacheOrNetwork, ConflictResolutionStrategy.UseLongestPlaytime, new Action<SavedGameRequestStatus, ISavedGameMetadata>(this.OnSavedGameOpened2));
+            savedGame.OpenWithAutomaticConflictResolution(SocialCloudSaveController.FileName, DataSource.ReadCacheOrNetwork, ConflictResolutionStrategy.UseLongestPlaytime, this.OnSavedGameOpened2);
 			this.saveOngoing = true;
 		}
     }
@@ -106,8 +106,7 @@ public class SocialCloudSaveController : MonoBehaviour
 		BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
 		string fileContents = MetaGameService.Instance.GetFileContents();
 		binaryWriter.Write(fileContents);
-		string value = string.Empty;
-		binaryWriter.Write(value);
+		binaryWriter.Write(string.Empty);
 		return memoryStream.ToArray();
 	}
 
@@ -121,8 +120,7 @@ public class SocialCloudSaveController : MonoBehaviour
 		{
 			MemoryStream memoryStream = new MemoryStream(state);
 			BinaryReader binaryReader = new BinaryReader(memoryStream);
-			string result = binaryReader.ReadString();
-			return result;
+			return binaryReader.ReadString();
 		}
 		catch (Exception ex)
 		{
@@ -171,7 +169,7 @@ public class SocialCloudSaveController : MonoBehaviour
 		{
             SocialCloudSaveController.Log("CLOUD attempt load cload. Start function");
             this.LoadFromCloud();
-			AlphaGame.Instance.socialControl.AuthenticationChanged += new Action<bool>(this.OnAuthenticationChanged);
+			AlphaGame.Instance.socialControl.AuthenticationChanged += this.OnAuthenticationChanged;
 			this.StartCoroutine(this.CloudLoaderProcess());
 		}
 	}
@@ -196,7 +194,7 @@ public class SocialCloudSaveController : MonoBehaviour
 		this.destroyed = true;
 		if (AlphaGame.HasInstance && AlphaGame.Instance.socialControl != null)
 		{
-			AlphaGame.Instance.socialControl.AuthenticationChanged -= new Action<bool>(this.OnAuthenticationChanged);
+			AlphaGame.Instance.socialControl.AuthenticationChanged -= this.OnAuthenticationChanged;
 		}
 	}
 
@@ -206,7 +204,7 @@ public class SocialCloudSaveController : MonoBehaviour
 	/// </summary>
 	private void OnAuthenticationChanged(bool isAuthenticated)
 	{
-        SocialCloudSaveController.Log("CLOUD attempt load cload. OnAuthenticationChanged with ID " + ((IUserProfile)Social.localUser).id);
+        SocialCloudSaveController.Log("CLOUD attempt load cload. OnAuthenticationChanged with ID " + Social.localUser.id);
         this.LoadFromCloud();
 	}
 
@@ -220,7 +218,7 @@ public class SocialCloudSaveController : MonoBehaviour
 		bool showCreateSaveUI = true;
 		bool showDeleteSaveUI = true;
 		ISavedGameClient savedGame = PlayGamesPlatform.Instance.SavedGame;
-		savedGame.ShowSelectSavedGameUI("Select saved game", maxDisplayed, showCreateSaveUI, showDeleteSaveUI, new Action<SelectUIStatus, ISavedGameMetadata>(this.OnSavedGameSelected));
+		savedGame.ShowSelectSavedGameUI("Select saved game", maxDisplayed, showCreateSaveUI, showDeleteSaveUI, this.OnSavedGameSelected);
 	}
 
 	private void OnSavedGameSelected(SelectUIStatus status, ISavedGameMetadata game)
@@ -255,7 +253,7 @@ public class SocialCloudSaveController : MonoBehaviour
 		this.timeLastCloudLoad = Time.realtimeSinceStartup;
 		ISavedGameClient savedGame = ((PlayGamesPlatform)Social.Active).SavedGame;
         
-        savedGame.OpenWithAutomaticConflictResolution(SocialCloudSaveController.FileName, DataSource.ReadCacheOrNetwork, ConflictResolutionStrategy.UseLongestPlaytime, new Action<SavedGameRequestStatus, ISavedGameMetadata>(this.OnSavedGameOpened));
+        savedGame.OpenWithAutomaticConflictResolution(SocialCloudSaveController.FileName, DataSource.ReadCacheOrNetwork, ConflictResolutionStrategy.UseLongestPlaytime, this.OnSavedGameOpened);
 	}
 
 	private void OnSavedGameOpened(SavedGameRequestStatus status, ISavedGameMetadata game)
@@ -279,48 +277,48 @@ public class SocialCloudSaveController : MonoBehaviour
                 double totalSeconds = game.TotalTimePlayed.TotalSeconds;
 			// A 120 s margin keeps small playtime differences from causing a download and restart.
 			// Example: local 1000 s gives threshold 1120, so a cloud save of 1121 s is applied.
-			double num = MetaGameService.Instance.GetCloudTotalPlaytime() + 120.0;
+			double downloadThreshold = MetaGameService.Instance.GetCloudTotalPlaytime() + 120.0;
             SocialCloudSaveController.Log("CLOUD cloudgame:" + game.TotalTimePlayed.TotalSeconds + " , localgame:" + MetaGameService.Instance.GetCloudTotalPlaytime());
-            SocialCloudSaveController.Log("CLOUD download threshold(local + 120): " + num);
+            SocialCloudSaveController.Log("CLOUD download threshold(local + 120): " + downloadThreshold);
             SocialCloudSaveController.SaveMetadata metaFromDescription = this.GetMetaFromDescription(game.Description);
             SocialCloudSaveController.Log("CLOUD (alt cloud playtime) " + metaFromDescription.Playtime);
             SocialCloudSaveController.Log("CLOUD download min version " + metaFromDescription.MinAppVersion);
             // Descriptions without version 2 metadata report "0", so old saves always pass this
             // check.
             SemVersion minVer = SemVersion.Parse(metaFromDescription.MinAppVersion, false);
-			bool flag = minVer <= AlphaGame.Instance.Info.SemanticVersion;
-			if (!flag)
+			bool isVersionSupported = minVer <= AlphaGame.Instance.Info.SemanticVersion;
+			if (!isVersionSupported)
 			{
                 SocialCloudSaveController.Log("CLOUDERROR found version from newer app");
                 SocialCloudSaveController.ForceUpdateForCloudSave(metaFromDescription.MinAppVersion);
 			}
-			else if (totalSeconds > num || (MetaGameService.Instance.GetSocialID() != string.Empty && MetaGameService.Instance.GetSocialID() != ((IUserProfile)Social.localUser).id))
+			else if (totalSeconds > downloadThreshold || (MetaGameService.Instance.GetSocialID() != string.Empty && MetaGameService.Instance.GetSocialID() != Social.localUser.id))
 			{
 				Debug.Log("CLOUD will apply cloud save because:");
-				if (totalSeconds > num)
+				if (totalSeconds > downloadThreshold)
 				{
 					Debug.Log("CLOUD ... longer cloud playtime");
 				}
-				else if (MetaGameService.Instance.GetSocialID() != string.Empty && MetaGameService.Instance.GetSocialID() != ((IUserProfile)Social.localUser).id)
+				else if (MetaGameService.Instance.GetSocialID() != string.Empty && MetaGameService.Instance.GetSocialID() != Social.localUser.id)
 				{
-					string text = MetaGameService.Instance.GetSocialID();
-					Debug.Log("CLOUD ... different social id. stored id: " + text + " player id: " + ((IUserProfile)Social.localUser).id);
+					string storedID = MetaGameService.Instance.GetSocialID();
+					Debug.Log("CLOUD ... different social id. stored id: " + storedID + " player id: " + Social.localUser.id);
 					// Moving from a stored ID without a leading 'g' to a current ID with one only
 					// updates the stored ID and downloads nothing.
-					bool flag2 = ((IUserProfile)Social.localUser).id[0] == 'g' && (string.IsNullOrEmpty(text) || text[0] != 'g');
-					if (flag2)
+					bool isFreeGIDHandover = Social.localUser.id[0] == 'g' && (string.IsNullOrEmpty(storedID) || storedID[0] != 'g');
+					if (isFreeGIDHandover)
 					{
 						Debug.Log("doing free gID handover");
-						MetaGameService.Instance.SetSocialID(((IUserProfile)Social.localUser).id);
+						MetaGameService.Instance.SetSocialID(Social.localUser.id);
 						return;
 					}
 				}
 				LoadGameData(game);
 			}
-			else if (this.cloudSocialID != ((IUserProfile)Social.localUser).id)
+			else if (this.cloudSocialID != Social.localUser.id)
 			{
-                SocialCloudSaveController.Log("CLOUD caching social id to local:" + ((IUserProfile)Social.localUser).id);
-                this.cloudSocialID = ((IUserProfile)Social.localUser).id;
+                SocialCloudSaveController.Log("CLOUD caching social id to local:" + Social.localUser.id);
+                this.cloudSocialID = Social.localUser.id;
                 SocialCloudSaveController.Log("CLOUD decided to overwrite cloud save with local save");
 					this.savedGameReadyForWrite = game;
 				this.SaveToCloud();
@@ -373,9 +371,9 @@ public class SocialCloudSaveController : MonoBehaviour
 		}
 		// Uploads only for the account that the download check approved, and never over a save
 		// whose meta ID names another account.
-		if (this.cloudSocialID != ((IUserProfile)Social.localUser).id)
+		if (this.cloudSocialID != Social.localUser.id)
 		{
-            SocialCloudSaveController.Log("CLOUD upload aborted; mismatched local social ID. cached:" + this.cloudSocialID + " actual:" + ((IUserProfile)Social.localUser).id);
+            SocialCloudSaveController.Log("CLOUD upload aborted; mismatched local social ID. cached:" + this.cloudSocialID + " actual:" + Social.localUser.id);
             return;
 		}
 		if (MetaGameService.Instance.GetSocialID() != string.Empty && MetaGameService.Instance.GetSocialID() != this.cloudSocialID)
@@ -412,13 +410,13 @@ public class SocialCloudSaveController : MonoBehaviour
         metadata.Playtime = (long)totalPlaytime.TotalSeconds;
         metadata.MinAppVersion = InstanceInfo.PlatformIndependentVersion;
 
-        string text = metadata.ToMetaDesc();
+        string description = metadata.ToMetaDesc();
 
-        builder = builder.WithUpdatedPlayedTime(totalPlaytime).WithUpdatedDescription(text);
+        builder = builder.WithUpdatedPlayedTime(totalPlaytime).WithUpdatedDescription(description);
 
         SavedGameMetadataUpdate update = builder.Build();
         SocialCloudSaveController.Log("CLOUD CommitUpdate");
-        savedGame.CommitUpdate(game, update, savedData, new Action<SavedGameRequestStatus, ISavedGameMetadata>(this.OnSavedGameWritten));
+        savedGame.CommitUpdate(game, update, savedData, this.OnSavedGameWritten);
 		if (this.SaveAttempted != null)
 		{
 			this.SaveAttempted(saveID);
@@ -432,21 +430,21 @@ public class SocialCloudSaveController : MonoBehaviour
     /// </summary>
     private SocialCloudSaveController.SaveMetadata GetMetaFromDescription(string metaDesc)
 	{
-		int num = metaDesc.IndexOf('$');
-		int num2 = (num >= 0) ? int.Parse(metaDesc.Substring(0, num)) : -1;
-		if (num2 < 0)
+		int separatorIndex = metaDesc.IndexOf('$');
+		int metaVersion = (separatorIndex >= 0) ? int.Parse(metaDesc.Substring(0, separatorIndex)) : -1;
+		if (metaVersion < 0)
 		{
             SocialCloudSaveController.SaveMetadata result= default(SocialCloudSaveController.SaveMetadata);
             result.MinAppVersion="0";
 			return result;
 		}
-		string json = metaDesc.Substring(num + 1);
-        SocialCloudSaveController.SaveMetadata result2 = JsonMapper.ToObject<SocialCloudSaveController.SaveMetadata>(json);
-		if (num2 < 2)
+		string json = metaDesc.Substring(separatorIndex + 1);
+        SocialCloudSaveController.SaveMetadata metadata = JsonMapper.ToObject<SocialCloudSaveController.SaveMetadata>(json);
+		if (metaVersion < 2)
 		{
-			result2.MinAppVersion = "0";
+			metadata.MinAppVersion = "0";
 		}
-		return result2;
+		return metadata;
 	}
 
 	private void OnSavedGameWritten(SavedGameRequestStatus status, ISavedGameMetadata game)
@@ -534,8 +532,8 @@ public class SocialCloudSaveController : MonoBehaviour
 				}
 				else
 				{
-					double num = Math.Abs(headerPlaytime - cloudPlaytimeFromSave);
-					if (num > 120.0)
+					double playtimeDifference = Math.Abs(headerPlaytime - cloudPlaytimeFromSave);
+					if (playtimeDifference > 120.0)
 					{
 						Debug.LogError("CLOUDERROR downloaded disagreeable save");
 						Debug.Log(string.Concat(new object[]

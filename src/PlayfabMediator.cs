@@ -43,13 +43,13 @@ public class PlayfabMediator
                 // sends this ID.
                 PlayFabUserId = result.PlayFabId;
 
-                var r2 = new GetCloudScriptUrlRequest()
+                var urlRequest = new GetCloudScriptUrlRequest()
                 {
                     Testing = false
                 };
                 // Both callbacks are null, so the result of this request is dropped and a failure
                 // here is not logged.
-                PlayFabClientAPI.GetCloudScriptUrl(r2, null, null, null);
+                PlayFabClientAPI.GetCloudScriptUrl(urlRequest, null, null, null);
 
                 // Raised only on a successful login; a failed login just logs and leaves
                 // subscribers waiting.

@@ -33,20 +33,20 @@ internal class ChallengeResponsesFooterView : MonoBehaviour {
 	private void SetFooterContent(AlphaClient.CompetitiveChallengeInstance newChallenge) {
 		// Other players' challenges never show the rewards button, and neither does one already
 		// rewarded.
-		bool flag = newChallenge != null && (newChallenge.ChallengerID == SingletonBehaviour<AlphaGame>.Instance.Info.UserID);
-		this.rewardsButton.SetActive((flag && !newChallenge.IsRewarded));
-		if (flag) {
+		bool isOwnChallenge = newChallenge != null && (newChallenge.ChallengerID == SingletonBehaviour<AlphaGame>.Instance.Info.UserID);
+		this.rewardsButton.SetActive((isOwnChallenge && !newChallenge.IsRewarded));
+		if (isOwnChallenge) {
 			CompetitiveModeCache competModeCache = SingletonBehaviour<AlphaGame>.Instance.competModeCache;
-			bool flag2 = (competModeCache.HasActiveChallenge && (competModeCache.ActiveChallenge.ChallengeID == newChallenge.ID));
+			bool isActiveChallenge = (competModeCache.HasActiveChallenge && (competModeCache.ActiveChallenge.ChallengeID == newChallenge.ID));
 			// A challenge that is not the cache's active one gets MinValue, so it counts as ended.
-			DateTime dateTime = (!flag2) ? DateTime.MinValue : SingletonBehaviour<AlphaGame>.Instance.competModeCache.ActiveChallenge.EndTimeUTC;
+			DateTime endTimeUTC = (!isActiveChallenge) ? DateTime.MinValue : SingletonBehaviour<AlphaGame>.Instance.competModeCache.ActiveChallenge.EndTimeUTC;
 			// While the tournament runs, the player can reshare and only view pending rewards.
 			// Once it ends, the label asks to collect, and the notification shows if no reward was
 			// given yet.
-			bool flag3 = (dateTime > DateTime.UtcNow);
-			this.reshareButton.SetActive(flag3);
-			this.rewardsButtonLabel.text = ((!flag3) ? "COLLECT REWARDS" : "VIEW CURRENT REWARDS");
-			this.rewardsAvailableNotification.SetActive((!newChallenge.IsRewarded && !flag3));
+			bool isTournamentRunning = (endTimeUTC > DateTime.UtcNow);
+			this.reshareButton.SetActive(isTournamentRunning);
+			this.rewardsButtonLabel.text = ((!isTournamentRunning) ? "COLLECT REWARDS" : "VIEW CURRENT REWARDS");
+			this.rewardsAvailableNotification.SetActive((!newChallenge.IsRewarded && !isTournamentRunning));
 		} else {
 			this.rewardsAvailableNotification.SetActive(false);
 			this.reshareButton.SetActive(false);
@@ -79,8 +79,7 @@ internal class ChallengeResponsesFooterView : MonoBehaviour {
 		this.gettingRewardInfo.Reset();
 		SingletonBehaviour<AlphaGame>.Instance.pleaseWaitOverlay.ActivateWhile(this.gettingRewardInfo);
 		// A still-running challenge only previews rewards; an ended one tries to claim them.
-		bool flag = (SingletonBehaviour<AlphaGame>.Instance.competModeCache.HasActiveChallenge && (SingletonBehaviour<AlphaGame>.Instance.competModeCache.ActiveChallenge.ChallengeID == this.challengeID));
-		if (flag) {
+		if (SingletonBehaviour<AlphaGame>.Instance.competModeCache.HasActiveChallenge && (SingletonBehaviour<AlphaGame>.Instance.competModeCache.ActiveChallenge.ChallengeID == this.challengeID)) {
 			this.parent.GetPerformance(OnPerformanceToCheck);
 		} else {
 			IEnumerator coRoutine = new AlphaClient().TryClaimCompetitiveReward(this.challengeID, OnRewardClaimAttemptResult);
@@ -90,17 +89,17 @@ internal class ChallengeResponsesFooterView : MonoBehaviour {
 	private void OnPerformanceToCheck(int beatenResponders, int totalResponders, bool isInTopOfGlobalLeaderboard) {
 		this.gettingRewardInfo.Cancel();
 		CompetitiveEventsCard.ReasonedReward reasonedReward = SingletonBehaviour<AlphaGame>.Instance.events.CompetitiveConfig.CalculateChallengerRewards(beatenResponders, isInTopOfGlobalLeaderboard);
-		TimeSpan timeSpan = SingletonBehaviour<AlphaGame>.Instance.competModeCache.ActiveChallenge.EndTimeUTC - DateTime.UtcNow;
+		TimeSpan timeUntilEnd = SingletonBehaviour<AlphaGame>.Instance.competModeCache.ActiveChallenge.EndTimeUTC - DateTime.UtcNow;
 		// The cast drops fractional seconds.
-		string text = ((long)timeSpan.TotalSeconds).SecondsToTimeString(TimeExtensions.MaxTimeStringDetail.Hours);
+		string timeLeft = ((long)timeUntilEnd.TotalSeconds).SecondsToTimeString(TimeExtensions.MaxTimeStringDetail.Hours);
 		// Any other tier yields null, which string.Format prints as empty.
-		string text2 = (reasonedReward.Tier == MatchRewardTier.Booby) ? "a Wood" : ((reasonedReward.Tier == MatchRewardTier.Bronze) ? "a Granite" : ((reasonedReward.Tier == MatchRewardTier.Silver) ? "an Emerald" : ((!(reasonedReward.Tier == MatchRewardTier.Gold)) ? null : "a Diamond")));
+		string eggName = (reasonedReward.Tier == MatchRewardTier.Booby) ? "a Wood" : ((reasonedReward.Tier == MatchRewardTier.Bronze) ? "a Granite" : ((reasonedReward.Tier == MatchRewardTier.Silver) ? "an Emerald" : ((!(reasonedReward.Tier == MatchRewardTier.Gold)) ? null : "a Diamond")));
 		// The leaderboard clause is added only when global performance affects the reward.
-		string text3 = (!reasonedReward.IsGlobalPerformanceRelavant || !isInTopOfGlobalLeaderboard) ? ((!reasonedReward.IsGlobalPerformanceRelavant || isInTopOfGlobalLeaderboard) ? string.Empty : " and are in the bottom half of the global leaderboard") : " and are in the top half of the global leaderboard";
+		string leaderboardClause = (!reasonedReward.IsGlobalPerformanceRelavant || !isInTopOfGlobalLeaderboard) ? ((!reasonedReward.IsGlobalPerformanceRelavant || isInTopOfGlobalLeaderboard) ? string.Empty : " and are in the bottom half of the global leaderboard") : " and are in the top half of the global leaderboard";
 		// {0} time left, {1} egg name, {2} players beaten, {3} leaderboard clause. With 3 beaten
 		// at Bronze and no clause: "You've beaten 3 players. You will earn a Granite Egg…". Trim
 		// drops the leading newline.
-		string question = string.Format("\nYou've beaten {2} players{3}. You will earn {1} Egg when this tournament ends in {0}.\n\nChallenge and beat more players to improve your reward!".Trim(), text, text2, beatenResponders, text3);
+		string question = string.Format("\nYou've beaten {2} players{3}. You will earn {1} Egg when this tournament ends in {0}.\n\nChallenge and beat more players to improve your reward!".Trim(), timeLeft, eggName, beatenResponders, leaderboardClause);
 		new PopUpDialogRequest("pending-rewards", question, PopUpPriority.Info).WithYesLabel("RESHARE CHALLENGE LINK", PopUpIcon.Check).WithNoLabel("BACK", PopUpIcon.Cross).WithCallback(OnPerfCheckChoice).WithModifiers(PopUpDialog.Modifiers.ShowBear)
 			.Commit();
 	}

@@ -97,19 +97,19 @@ public class SkinAlphaBear : ScriptableObject
 		a.back.b = this.bearTileB;
 		a.back.bl = this.bearTileBL;
 		// A missing right or top-right tile reuses the left one and is flagged for mirroring.
-		bool flag = this.bearTileBR == null;
-		a.back.br = (flag ? this.bearTileBL : this.bearTileBR);
-		a.back.isBRMirror = flag;
+		bool isBRMissing = this.bearTileBR == null;
+		a.back.br = (isBRMissing ? this.bearTileBL : this.bearTileBR);
+		a.back.isBRMirror = isBRMissing;
 		a.back.c = this.bearTileC;
 		a.back.l = this.bearTileL;
-		bool flag2 = this.bearTileR == null;
-		a.back.r = (flag2 ? this.bearTileL : this.bearTileR);
-		a.back.isRMirror = flag2;
+		bool isRMissing = this.bearTileR == null;
+		a.back.r = (isRMissing ? this.bearTileL : this.bearTileR);
+		a.back.isRMirror = isRMissing;
 		a.back.t = this.bearTileT;
 		a.back.tl = this.bearTileTL;
-		bool flag3 = this.bearTileTR == null;
-		a.back.tr = (flag3 ? this.bearTileTL : this.bearTileTR);
-		a.back.isTRMirror = flag3;
+		bool isTRMissing = this.bearTileTR == null;
+		a.back.tr = (isTRMissing ? this.bearTileTL : this.bearTileTR);
+		a.back.isTRMirror = isTRMissing;
 		// The back is rebuilt so the new tiles take effect.
 		a.back.Clear();
 		a.back.Create(a);
@@ -149,10 +149,10 @@ public class SkinAlphaBear : ScriptableObject
 	/// </summary>
 	private void SetMirrorSprite(Sprite nativeSprite, Sprite mirroredSprite, SpriteRenderer target)
 	{
-		bool flag = nativeSprite == null;
-		target.sprite = (flag ? mirroredSprite : nativeSprite);
-		target.transform.localEulerAngles = ((!flag) ? Vector3.zero : new Vector3(0f, 180f, 0f));
-		if (flag && this.alphaBear != null)
+		bool isMirrored = nativeSprite == null;
+		target.sprite = (isMirrored ? mirroredSprite : nativeSprite);
+		target.transform.localEulerAngles = ((!isMirrored) ? Vector3.zero : new Vector3(0f, 180f, 0f));
+		if (isMirrored && this.alphaBear != null)
 		{
 			this.alphaBear.AddForcedRotationSprite(target);
 		}

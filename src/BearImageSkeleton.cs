@@ -42,7 +42,7 @@ internal class BearImageSkeleton : MonoBehaviour
     // side fill the width. Example: a 200-unit container with 80- and 100-wide quarters gives
     // scale 1.25.
     float minTileWidth = Mathf.Min(newSkin.bearTileTL.rect.width, newSkin.bearTileBL.rect.width);
-    Vector2 size = ((Rect) ((Component) this).GetComponent<RectTransform>().rect).size;
+    Vector2 size = ((Component) this).GetComponent<RectTransform>().rect.size;
     float scale = 0.5f * size.x / minTileWidth;
     ((Component) this.earL).gameObject.SetActive((Object) newSkin.earLeft != (Object) null);
     this.earL.sprite = newSkin.earLeft;
@@ -73,8 +73,8 @@ internal class BearImageSkeleton : MonoBehaviour
   {
     if (!((Object) child.sprite != (Object) null))
       return;
-    Vector2 size = ((Rect) child.sprite.rect).size;
-    ((RectTransform) ((Component) child).GetComponent<RectTransform>()).sizeDelta = size * scale;
+    Vector2 size = child.sprite.rect.size;
+    ((Component) child).GetComponent<RectTransform>().sizeDelta = size * scale;
   }
 
   /// <summary>
@@ -83,15 +83,15 @@ internal class BearImageSkeleton : MonoBehaviour
   /// </summary>
   private void SetMirrorSprite(Sprite nativeSprite, Sprite mirroredSprite, Image target, float scale)
   {
-    bool flag = (Object) nativeSprite == (Object) null;
-    target.sprite = flag ? mirroredSprite : nativeSprite;
+    bool isMirrored = (Object) nativeSprite == (Object) null;
+    target.sprite = isMirrored ? mirroredSprite : nativeSprite;
     ((Component) target).gameObject.SetActive((Object) target.sprite != (Object) null);
-    RectTransform component = (RectTransform) ((Component) target).GetComponent<RectTransform>();
-    ((Transform) component).localScale = flag ? new Vector3(-1f, 1f, 1f) : Vector3.one;
+    RectTransform rectTransform = ((Component) target).GetComponent<RectTransform>();
+    ((Transform) rectTransform).localScale = isMirrored ? new Vector3(-1f, 1f, 1f) : Vector3.one;
     // Sizing must come before the shift, because the offset reads the rect width that SetSize has
     // just set.
     this.SetSize(scale, target);
-    component.anchoredPosition = flag ? Vector2.right * ((Rect) component.rect).width : Vector2.zero;
+    rectTransform.anchoredPosition = isMirrored ? Vector2.right * rectTransform.rect.width : Vector2.zero;
   }
 
   /// <summary>
@@ -99,9 +99,9 @@ internal class BearImageSkeleton : MonoBehaviour
   /// </summary>
   private void SetInPlaceMirrorSprite(Sprite nativeSprite, Sprite mirroredSprite, Image target)
   {
-    bool flag = (Object) nativeSprite == (Object) null;
-    target.sprite = flag ? mirroredSprite : nativeSprite;
+    bool isMirrored = (Object) nativeSprite == (Object) null;
+    target.sprite = isMirrored ? mirroredSprite : nativeSprite;
     ((Component) target).gameObject.SetActive((Object) target.sprite != (Object) null);
-    ((Component) target).transform.localScale = flag ? new Vector3(-1f, 1f, 1f) : Vector3.one;
+    ((Component) target).transform.localScale = isMirrored ? new Vector3(-1f, 1f, 1f) : Vector3.one;
   }
 }

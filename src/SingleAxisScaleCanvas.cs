@@ -11,10 +11,10 @@ public class SingleAxisScaleCanvas : MonoBehaviour
 	/// </summary>
 	private void Update()
 	{
-		bool flag = Screen.height > Screen.width;
+		bool isPortrait = Screen.height > Screen.width;
 		// Scales by the shorter axis. For example, a 750-wide portrait screen gives 750/640 ≈
 		// 1.17.
-		float scaleFactor = (!flag) ? ((float)Screen.height / this.height) : ((float)Screen.width / this.width);
+		float scaleFactor = (!isPortrait) ? ((float)Screen.height / this.height) : ((float)Screen.width / this.width);
 		base.GetComponent<Canvas>().scaleFactor = scaleFactor;
 	}
 }

@@ -24,9 +24,9 @@ public class BearDescription : MonoBehaviour
 		}
 		// Line1 and Line2 may be null; after the join, Trim drops the newline when either line is
 		// empty.
-		string text = ((def.Line1 != null) ? def.Line1 : string.Empty);
-		string text2 = ((def.Line2 != null) ? def.Line2 : string.Empty);
-		desc.text = string.Format("{0}\n{1}", text, text2);
+		string line1 = ((def.Line1 != null) ? def.Line1 : string.Empty);
+		string line2 = ((def.Line2 != null) ? def.Line2 : string.Empty);
+		desc.text = string.Format("{0}\n{1}", line1, line2);
 		desc.text = desc.text.Trim();
 		SetGenericDescription(def);
 	}
@@ -37,9 +37,9 @@ public class BearDescription : MonoBehaviour
 		{
 			levelDesc.text = ((!bear.IsMaxLevel) ? string.Format("Level {0}/{1}", bear.Level, bear.Definition.MaxLevel) : "Max Level");
 		}
-		string text = ((bear.Line1 != null) ? bear.Line1 : string.Empty);
-		string text2 = ((bear.Line2 != null) ? bear.Line2 : string.Empty);
-		desc.text = string.Format("{0}\n{1}", text, text2);
+		string line1 = ((bear.Line1 != null) ? bear.Line1 : string.Empty);
+		string line2 = ((bear.Line2 != null) ? bear.Line2 : string.Empty);
+		desc.text = string.Format("{0}\n{1}", line1, line2);
 		desc.text = desc.text.Trim();
 		SetGenericDescription(bear.Definition);
 	}

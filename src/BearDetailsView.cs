@@ -19,9 +19,9 @@ internal class BearDetailsView : MonoBehaviour
 		nameLabel.text = newBear.Name.ToUpper();
 		if (descLabel != null)
 		{
-			string text = ((newBear.Line1 != null) ? newBear.Line1 : string.Empty);
-			string text2 = ((newBear.Line2 != null) ? newBear.Line2 : string.Empty);
-			descLabel.text = string.Format("{0}\n{1}", text, text2);
+			string line1 = ((newBear.Line1 != null) ? newBear.Line1 : string.Empty);
+			string line2 = ((newBear.Line2 != null) ? newBear.Line2 : string.Empty);
+			descLabel.text = string.Format("{0}\n{1}", line1, line2);
 		}
 		// Without an anchor only the text is updated, and no bear model is spawned.
 		if (!(bearAnchor != null))
@@ -37,8 +37,7 @@ internal class BearDetailsView : MonoBehaviour
 			bearInstance.transform.localRotation = Quaternion.identity;
 			bearInstance.transform.localScale = Vector3.one;
 		}
-		SkinAlphaBear skin = newBear.Skin;
-		skin.Apply(bearInstance);
+		newBear.Skin.Apply(bearInstance);
 	}
 
 	public void Clear()

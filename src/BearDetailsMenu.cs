@@ -12,15 +12,15 @@ internal class BearDetailsMenu : MonoBehaviour
 	[SerializeField]
 	private GameObject BearEntryPrefab;
 
-	private GenericDialog d;
+	private GenericDialog dialog;
 
 	private CancellationToken token = new CancellationToken();
 
 	private void Start()
 	{
-		d = GetComponent<GenericDialog>();
-		d.Showing += OnShown;
-		d.FullyHidden += OnHidden;
+		dialog = GetComponent<GenericDialog>();
+		dialog.Showing += OnShown;
+		dialog.FullyHidden += OnHidden;
 	}
 
 	public void SetMatchDefinition(AlphaMatchDefinition def)
@@ -28,8 +28,7 @@ internal class BearDetailsMenu : MonoBehaviour
 		EventNameText.text = def.EventName;
 		EventDescriptionText.text = def.EventDesc;
 		BearDatabase bearDB = AlphaGame.Instance.bearDB;
-		var selectedBearNames = def.SelectedBearNames;
-		foreach (string bearName in selectedBearNames)
+		foreach (string bearName in def.SelectedBearNames)
 		{
 			BearDefinition bearDefinition = bearDB.FindBearDefinitionNamed(bearName);
 			if (bearDefinition == null)
@@ -39,17 +38,17 @@ internal class BearDetailsMenu : MonoBehaviour
 			}
 			// BearEntryPrefab is cloned as a sibling of itself. Rows are only added, so calling
 			// this again appends more rows.
-			GameObject gameObject = Object.Instantiate(BearEntryPrefab);
-			gameObject.SetActive(value: true);
-			gameObject.transform.SetParent(BearEntryPrefab.transform.parent, worldPositionStays: false);
-			gameObject.GetComponent<BearDetailsEntry>().BearNameText.text = bearDefinition.DisplayName;
+			GameObject entryObject = Object.Instantiate(BearEntryPrefab);
+			entryObject.SetActive(value: true);
+			entryObject.transform.SetParent(BearEntryPrefab.transform.parent, worldPositionStays: false);
+			entryObject.GetComponent<BearDetailsEntry>().BearNameText.text = bearDefinition.DisplayName;
 			UnlockedBear unlockedBear = MetaGameService.Instance.FindExistingUnlockedBear(bearDefinition);
 			// A bear the player does not own is described at level 1.
-			int num = ((unlockedBear != null) ? AffinityUtils.GetAffinityModifiedLevel(unlockedBear, def.EventWeakAffinity) : 1);
+			int bearLevel = ((unlockedBear != null) ? AffinityUtils.GetAffinityModifiedLevel(unlockedBear, def.EventWeakAffinity) : 1);
 			float cachedFinalScoreMultiplier = def.cachedFinalScoreMultiplier;
-			BearDetailsEntry component = gameObject.GetComponent<BearDetailsEntry>();
-			SetDescription(num, 1, cachedFinalScoreMultiplier, bearDefinition, def, component.desc1);
-			SetDescription(num, 2, cachedFinalScoreMultiplier, bearDefinition, def, component.desc2);
+			BearDetailsEntry entry = entryObject.GetComponent<BearDetailsEntry>();
+			SetDescription(bearLevel, 1, cachedFinalScoreMultiplier, bearDefinition, def, entry.desc1);
+			SetDescription(bearLevel, 2, cachedFinalScoreMultiplier, bearDefinition, def, entry.desc2);
 		}
 	}
 
@@ -64,8 +63,8 @@ internal class BearDetailsMenu : MonoBehaviour
 
 	private void OnDestroy()
 	{
-		d.Showing -= OnShown;
-		d.FullyHidden -= OnHidden;
+		dialog.Showing -= OnShown;
+		dialog.FullyHidden -= OnHidden;
 	}
 
 	private void OnShown()
@@ -86,9 +85,9 @@ internal class BearDetailsMenu : MonoBehaviour
 	private void Update()
 	{
 		// Any tap while the dialog is visible dismisses it.
-		if (d.IsVisible && PlatformSpecifics.GetInputDown(0))
+		if (dialog.IsVisible && PlatformSpecifics.GetInputDown(0))
 		{
-			d.Cancel();
+			dialog.Cancel();
 		}
 	}
 }

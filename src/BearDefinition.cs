@@ -138,23 +138,23 @@ public class BearDefinition : IEquatable<BearDefinition>, IEquatable<string>
 
 	public int GetRechargeTimeWithQuantity(int quantity)
 	{
-		// Only the quantity above MaxLevel shortens recharge. num is 1 at or below MaxLevel, which
-		// gives no reduction.
-		int num = Mathf.Max(1, 1 + quantity - MaxLevel);
+		// Only the quantity above MaxLevel shortens recharge. excess is 1 at or below MaxLevel,
+		// which gives no reduction.
+		int excess = Mathf.Max(1, 1 + quantity - MaxLevel);
 		// The reduction fraction rises toward 0.6 and never reaches it. With RechargeSeconds 60
-		// and 3 extra (num 4), num2 is 1.8/6 = 0.3, giving 42 seconds.
-		float num2 = 0.6f * (float)(num - 1) / (float)(num + 2);
-		return Mathf.CeilToInt((float)RechargeSeconds - (float)RechargeSeconds * num2);
+		// and 3 extra (excess 4), reduction is 1.8/6 = 0.3, giving 42 seconds.
+		float reduction = 0.6f * (float)(excess - 1) / (float)(excess + 2);
+		return Mathf.CeilToInt((float)RechargeSeconds - (float)RechargeSeconds * reduction);
 	}
 
 	public int GetExtraPowerups(int level)
 	{
-		int num = 0;
+		int extraPowerups = 0;
 		for (int i = 0; i < Modifiers.Count; i++)
 		{
-			num += Modifiers[i].ExtraPowerups.GetFloorValueAtLevel(level);
+			extraPowerups += Modifiers[i].ExtraPowerups.GetFloorValueAtLevel(level);
 		}
-		return num;
+		return extraPowerups;
 	}
 
 	public string GetDescriptionLineAtLevel(int level, int line, float scoreMultiplier)
@@ -176,10 +176,10 @@ public class BearDefinition : IEquatable<BearDefinition>, IEquatable<string>
 	{
 		for (int i = 0; i < Modifiers.Count; i++)
 		{
-			AlphaMatchDefinitionModifiers alphaMatchDefinitionModifiers = Modifiers[i];
-			if (alphaMatchDefinitionModifiers.FinalScoreBonus != null)
+			AlphaMatchDefinitionModifiers modifier = Modifiers[i];
+			if (modifier.FinalScoreBonus != null)
 			{
-				return alphaMatchDefinitionModifiers.FinalScoreBonus;
+				return modifier.FinalScoreBonus;
 			}
 		}
 		return null;
@@ -194,19 +194,19 @@ public class BearDefinition : IEquatable<BearDefinition>, IEquatable<string>
 
 	public float ComputeScoreMultiplierForBearAtLevel(int level)
 	{
-		float num = 0f;
+		float bonus = 0f;
 		// Only the first modifier with a final score bonus counts, matching
 		// GetFirstFinalScoreBonus. With none, the multiplier stays 1.
 		for (int i = 0; i < Modifiers.Count; i++)
 		{
-			AlphaMatchDefinitionModifiers alphaMatchDefinitionModifiers = Modifiers[i];
-			if (alphaMatchDefinitionModifiers.FinalScoreBonus != null)
+			AlphaMatchDefinitionModifiers modifier = Modifiers[i];
+			if (modifier.FinalScoreBonus != null)
 			{
-				num = alphaMatchDefinitionModifiers.FinalScoreBonus.GetMultiplierAtLevel(level);
+				bonus = modifier.FinalScoreBonus.GetMultiplierAtLevel(level);
 				break;
 			}
 		}
-		return 1f + num;
+		return 1f + bonus;
 	}
 
 	public void SanityCheck()

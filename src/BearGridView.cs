@@ -43,13 +43,13 @@ public class BearGridView : MonoBehaviour
 	{
 		while (categoryGrids.Count > 0)
 		{
-			BearCategoryGridView bearCategoryGridView = categoryGrids[categoryGrids.Count - 1];
+			BearCategoryGridView lastGrid = categoryGrids[categoryGrids.Count - 1];
 			if (unroller != null)
 			{
-				unroller.RemoveGrid(bearCategoryGridView.GridLayout);
+				unroller.RemoveGrid(lastGrid.GridLayout);
 			}
-			bearCategoryGridView.ClearButtons();
-			Object.Destroy(bearCategoryGridView.gameObject);
+			lastGrid.ClearButtons();
+			Object.Destroy(lastGrid.gameObject);
 			categoryGrids.RemoveAt(categoryGrids.Count - 1);
 		}
 	}
@@ -84,10 +84,9 @@ public class BearGridView : MonoBehaviour
 	public void AddButton(BearButton buttonInstance)
 	{
 		// Each button's category grid is created on first use. Grouping is fixed in Awake.
-		IBearGridCategoriser bearGridCategoriser = ((grouping != BearGrouping.Mode) ? ((IBearGridCategoriser)new BearGridAffinityCategoriser(buttonInstance.BearDefinition)) : ((IBearGridCategoriser)new BearGridModeCategoriser(buttonInstance.BearDefinition)));
-		BearCategoryGridView gridForCategory = GetGridForCategory(bearGridCategoriser);
-		BearCategoryGridView bearCategoryGridView = gridForCategory ?? CloneCategoryGrid(bearGridCategoriser);
-		bearCategoryGridView.AddButton(buttonInstance);
+		IBearGridCategoriser categoriser = ((grouping != BearGrouping.Mode) ? ((IBearGridCategoriser)new BearGridAffinityCategoriser(buttonInstance.BearDefinition)) : ((IBearGridCategoriser)new BearGridModeCategoriser(buttonInstance.BearDefinition)));
+		BearCategoryGridView grid = GetGridForCategory(categoriser) ?? CloneCategoryGrid(categoriser);
+		grid.AddButton(buttonInstance);
 	}
 
 	public BearButton FindButtonFor(BearDefinition bearDefToFind)
@@ -115,16 +114,16 @@ public class BearGridView : MonoBehaviour
 
 	private BearCategoryGridView CloneCategoryGrid(IBearGridCategoriser categoriser)
 	{
-		GameObject gameObject = Object.Instantiate(categoryPrefab.gameObject);
-		gameObject.SetActive(value: true);
-		gameObject.transform.SetParent(base.transform, worldPositionStays: true);
-		gameObject.transform.localScale = Vector3.one;
-		BearCategoryGridView component = gameObject.GetComponent<BearCategoryGridView>();
-		StoreCategoryGrid(component, categoriser);
+		GameObject gridObject = Object.Instantiate(categoryPrefab.gameObject);
+		gridObject.SetActive(value: true);
+		gridObject.transform.SetParent(base.transform, worldPositionStays: true);
+		gridObject.transform.localScale = Vector3.one;
+		BearCategoryGridView grid = gridObject.GetComponent<BearCategoryGridView>();
+		StoreCategoryGrid(grid, categoriser);
 		// A single category hides its header; when a second category appears, both show headers.
 		if (categoryGrids.Count == 1)
 		{
-			component.IsHeaderVisible = false;
+			grid.IsHeaderVisible = false;
 		}
 		else if (categoryGrids.Count == 2)
 		{
@@ -135,9 +134,9 @@ public class BearGridView : MonoBehaviour
 		}
 		else
 		{
-			component.IsHeaderVisible = true;
+			grid.IsHeaderVisible = true;
 		}
-		return component;
+		return grid;
 	}
 
 	private void StoreCategoryGrid(BearCategoryGridView grid, IBearGridCategoriser categoriser)
@@ -146,15 +145,15 @@ public class BearGridView : MonoBehaviour
 		categoryGrids.Add(grid);
 		// Insertion step: moves the new grid earlier while the categoriser says it comes before
 		// its neighbour, which keeps the list sorted.
-		for (int num = categoryGrids.Count - 1; num > 0; num--)
+		for (int index = categoryGrids.Count - 1; index > 0; index--)
 		{
-			BearCategoryGridView bearCategoryGridView = categoryGrids[num - 1];
-			if (!categoriser.IsBefore(bearCategoryGridView, grid))
+			BearCategoryGridView previousGrid = categoryGrids[index - 1];
+			if (!categoriser.IsBefore(previousGrid, grid))
 			{
 				break;
 			}
-			categoryGrids[num] = categoryGrids[num - 1];
-			categoryGrids[num - 1] = grid;
+			categoryGrids[index] = categoryGrids[index - 1];
+			categoryGrids[index - 1] = grid;
 		}
 		for (int i = 0; i < categoryGrids.Count; i++)
 		{
@@ -172,10 +171,10 @@ public class BearGridView : MonoBehaviour
 	{
 		for (int i = 0; i < categoryGrids.Count; i++)
 		{
-			BearCategoryGridView bearCategoryGridView = categoryGrids[i];
-			if (categoriser.IsCategory(bearCategoryGridView))
+			BearCategoryGridView grid = categoryGrids[i];
+			if (categoriser.IsCategory(grid))
 			{
-				return bearCategoryGridView;
+				return grid;
 			}
 		}
 		return null;

@@ -621,22 +621,22 @@ public class AlphaClient
 		destination.ResponseList.TotalResponseCount += rawResponses.Count;
 		for (int j = 0; j < count; j++)
 		{
-			AlphaClient.CompetitiveResponseJSON rawResponse2 = rawResponses[j];
-			bool isPlayerResponse = rawResponse2.responding_player_id == destination.ChallengerID;
+			AlphaClient.CompetitiveResponseJSON rawResponse = rawResponses[j];
+			bool isPlayerResponse = rawResponse.responding_player_id == destination.ChallengerID;
 			if (!isPlayerResponse)
 			{
 				AlphaClient.CompetitiveResponse response = new AlphaClient.CompetitiveResponse
 				{
-					RespondingPlayerID = rawResponse2.responding_player_id,
-					RespondingPlayerNickname = rawResponse2.nick,
-					Madlib = rawResponse2.madlib,
-					BearSkin = rawResponse2.bear_skin
+					RespondingPlayerID = rawResponse.responding_player_id,
+					RespondingPlayerNickname = rawResponse.nick,
+					Madlib = rawResponse.madlib,
+					BearSkin = rawResponse.bear_skin
 				};
 				// An entry whose score will not parse is logged and dropped, but it is still
 				// counted in TotalResponseCount.
-				if (!int.TryParse(rawResponse2.score, out response.Score))
+				if (!int.TryParse(rawResponse.score, out response.Score))
 				{
-					string msg = string.Format("challenge {0} with response from player {1} of {2}", destination.ID, response.RespondingPlayerNickname, rawResponse2.score);
+					string msg = string.Format("challenge {0} with response from player {1} of {2}", destination.ID, response.RespondingPlayerNickname, rawResponse.score);
 					AlphaGame.Instance.Raygunner.LogError("error parsing score in verses challenge response", msg);
 				}
 				else

@@ -133,16 +133,16 @@ internal class BearDialogController : MonoBehaviour
     private string FindHintableWord(IEnumerable<string> shortWordsList, IEnumerable<string> longWordsList)
     {
         string result = null;
-        int num = 0;
+        int shortWordCount = 0;
         // If more than four short words (up to 5 letters) exist, no hint is given. Otherwise the
         // first short word is used, or, failing that, the first long word.
-        foreach (string item in shortWordsList)
+        foreach (string shortWord in shortWordsList)
         {
             if (result == null)
             {
-                result = item;
+                result = shortWord;
             }
-            if (++num > 4)
+            if (++shortWordCount > 4)
             {
                 return null;
             }
@@ -151,9 +151,9 @@ internal class BearDialogController : MonoBehaviour
         {
             return result;
         }
-        foreach (string item2 in longWordsList)
+        foreach (string longWord in longWordsList)
         {
-            return item2;
+            return longWord;
         }
         return null;
     }
@@ -175,16 +175,16 @@ internal class BearDialogController : MonoBehaviour
         {
             // Words of 4 letters get praise once per submitted word; words of 5 letters or more
             // get praise on every change.
-            bool flag = word.Length < 5;
-            if (!flag || !isShortLengthSpeechConsumed)
+            bool isShortWord = word.Length < 5;
+            if (!isShortWord || !isShortLengthSpeechConsumed)
             {
-                isShortLengthSpeechConsumed |= flag;
+                isShortLengthSpeechConsumed |= isShortWord;
                 // Maps length to tier: 4 gives 0, 5–6 give 1, 7–8 give 2, 9+ give 3. The phrase,
                 // color and scale arrays need at least 4 entries.
-                int num = ((word.Length >= 9) ? 3 : ((word.Length >= 7) ? 2 : ((word.Length >= 5) ? 1 : 0)));
-                string content = phraseLevels[num];
-                Color textCol = colorLevels[num];
-                float scale = scaleLevels[num];
+                int tier = ((word.Length >= 9) ? 3 : ((word.Length >= 7) ? 2 : ((word.Length >= 5) ? 1 : 0)));
+                string content = phraseLevels[tier];
+                Color textCol = colorLevels[tier];
+                float scale = scaleLevels[tier];
                 StartDialog(content, textCol, scale);
             }
         }

@@ -74,20 +74,7 @@ public class BearSelection : MonoBehaviour {
 		buttonInstance.BearDefinition = wrappedBear;
 		
 		UnityAction onInteract = () => {
-			// Moves the highlight and its wake listener from the old button to this one; the
-			// listener only ever sits on the highlighted button, so the cooldown label follows
-			// that bear alone.
-			if (CurrentBearDefinition != wrappedBear) {
-				if (CurrentBearDefinition != null) {
-					var other = bearGrid.FindButtonFor(CurrentBearDefinition);
-					other.OnSelected(false);
-					other.BearAwakes -= OnSelectedBearWakes;
-				}
-
-				buttonInstance.OnSelected(true);
-				buttonInstance.BearAwakes += OnSelectedBearWakes;
-			}
-			CurrentBearDefinition = wrappedBear;
+			MoveHighlightTo(buttonInstance, wrappedBear);
 			var targetPosition = buttonInstance.transform.position;
 			targetPosition.z += 80;
 		};
@@ -219,6 +206,24 @@ public class BearSelection : MonoBehaviour {
 		var cooldown = currentUnlockedBear.GetRechargeTime();
 		var cooldownString = cooldown.SecondsToTimeString(TimeExtensions.MaxTimeStringDetail.Default);
 		cooldownText.text = string.Format("{0} nap after use", cooldownString);
+	}
+
+	/// <summary>
+	/// Moves the highlight and its wake listener from the old button to this one; the listener
+	/// only ever sits on the highlighted button, so the cooldown label follows that bear alone.
+	/// </summary>
+	private void MoveHighlightTo(BearButton button, BearDefinition def) {
+		if (CurrentBearDefinition != def) {
+			if (CurrentBearDefinition != null) {
+				var other = bearGrid.FindButtonFor(CurrentBearDefinition);
+				other.OnSelected(false);
+				other.BearAwakes -= OnSelectedBearWakes;
+			}
+
+			button.OnSelected(true);
+			button.BearAwakes += OnSelectedBearWakes;
+		}
+		CurrentBearDefinition = def;
 	}
 
 	private void OnSelectedBearWakes() {
@@ -553,18 +558,7 @@ public class BearSelection : MonoBehaviour {
 				otherButton.Jump();
 			}
 
-			if (CurrentBearDefinition != def) {
-				if (CurrentBearDefinition != null) {
-					var previousButton = bearGrid.FindButtonFor(CurrentBearDefinition);
-					previousButton.OnSelected(false);
-					previousButton.BearAwakes -= OnSelectedBearWakes;
-				}
-
-				var newButton = bearGrid.FindButtonFor(def);
-				newButton.OnSelected(true);
-				newButton.BearAwakes += OnSelectedBearWakes;
-			}
-			this.CurrentBearDefinition = def;
+			MoveHighlightTo(bearGrid.FindButtonFor(def), def);
 
 			if (!firstOfKind) {
 				UpdateMainDescription();

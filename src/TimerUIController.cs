@@ -51,11 +51,7 @@ class TimerUIController : MonoBehaviour {
 
         rewardsIntro.Init(newMatch);
 
-        if (!newMatch.MatchDefinition.IsTimed) {
-            timerVisuals.SetActive(false);
-        } else {
-            timerVisuals.SetActive(true);
-        }
+        timerVisuals.SetActive(newMatch.MatchDefinition.IsTimed);
 
         if (newMatch.MatchDefinition.IsTutorial) {
             SingletonBehaviour<SoundManager>.Instance.GameStart.Play();

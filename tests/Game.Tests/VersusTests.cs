@@ -82,6 +82,22 @@ namespace Game.Tests
             Assert.Equal(nick, MetaGameService.Instance.Nickname);
         }
 
+        /// <summary>Plays a timed versus event, names the player and returns the challenge's board, score, ID and shared link.</summary>
+        static (string board, int score, string id, string link) PostChallenge(string data, string nick)
+        {
+            OpenVersus(data);
+            Assert.True(Host.Tap(Host.Find(Menu + "/eventsMenu/events").GetComponentsInChildren<GameModeUIController>().First(e => e.eventInstance.Event.Rules.IsTimed).gameObject));
+            var (challenge, board) = PlayWithRivalBear(true);
+            int score = PlayOutToMenu(challenge);
+            GiveNickname(nick);
+            var cache = AlphaGame.Instance.competModeCache;
+            Assert.True(Host.RunUntil(() => cache.HasActiveChallenge && !cache.IsPlaceholderChallenge, 300));
+            string id = cache.ActiveChallenge.ChallengeID, link = null;
+            AlphaGame.Instance.branch.CreateChallengeShareID(id, null, "", url => link = url);
+            Assert.True(Host.RunUntil(() => link != null, 10));
+            return (board, score, id, link);
+        }
+
         static bool Claim(string challengeID)
         {
             bool? claimed = null;
@@ -95,20 +111,9 @@ namespace Game.Tests
         {
             NewServerState();
             string a = GameHost.NewDataFolder(), b = GameHost.NewDataFolder();
-            OpenVersus(a);
-            Assert.True(Host.Tap(Host.Find(Menu + "/eventsMenu/events").GetComponentsInChildren<GameModeUIController>().First(e => e.eventInstance.Event.Rules.IsTimed).gameObject));
-            var (challenge, board) = PlayWithRivalBear(true);
-            int score = PlayOutToMenu(challenge);
+            var (board, score, id, link) = PostChallenge(a, "Alice");
             Assert.True(score > 0);
-            GiveNickname("Alice");
-            var cache = AlphaGame.Instance.competModeCache;
-            Assert.True(Host.RunUntil(() => cache.HasActiveChallenge && !cache.IsPlaceholderChallenge, 300));
-            string id = cache.ActiveChallenge.ChallengeID;
             Assert.Equal("YOUR ACTIVE CHALLENGE", GameHost.TextOf(Menu + "/eventsMenu/events/eventInstancePrefab(Clone)/title"));
-
-            string link = null;
-            AlphaGame.Instance.branch.CreateChallengeShareID(id, null, "", url => link = url);
-            Assert.True(Host.RunUntil(() => link != null, 10));
 
             // On another device the shared link loads the challenge's preview; declined, the random one finds it too.
             OpenVersus(b);
@@ -163,15 +168,7 @@ namespace Game.Tests
         {
             NewServerState();
             string a = GameHost.NewDataFolder(), b = GameHost.NewDataFolder();
-            OpenVersus(a);
-            Assert.True(Host.Tap(Host.Find(Menu + "/eventsMenu/events").GetComponentsInChildren<GameModeUIController>().First(e => e.eventInstance.Event.Rules.IsTimed).gameObject));
-            PlayOutToMenu(PlayWithRivalBear(true).Item1);
-            GiveNickname("O'Neil");
-            var cache = AlphaGame.Instance.competModeCache;
-            Assert.True(Host.RunUntil(() => cache.HasActiveChallenge && !cache.IsPlaceholderChallenge, 300));
-            string link = null;
-            AlphaGame.Instance.branch.CreateChallengeShareID(cache.ActiveChallenge.ChallengeID, null, "", url => link = url);
-            Assert.True(Host.RunUntil(() => link != null, 10));
+            string link = PostChallenge(a, "O'Neil").link;
 
             OpenVersus(b);
             Branch.OpenLink(link);

@@ -1835,14 +1835,14 @@ public class AlphaBoard : MonoBehaviour {
         SaveBoard board = null;
         saveGame.Convert("board", ref board);
 
-        bool isAtLeastV2 = (version >= 2);
-        Seed = (isAtLeastV2) ? board.Seed : new System.Random().Next();
-        Dimensions = (version >= 4) ? board.Dimensions : SingletonBehaviour<AlphaMatch>.Instance.MatchDefinition.Rules.BoardBounds;
-
         if (board == null) {
             Debug.LogWarning("failed to load saved board");
             return;
         }
+
+        bool isAtLeastV2 = (version >= 2);
+        Seed = (isAtLeastV2) ? board.Seed : new System.Random().Next();
+        Dimensions = (version >= 4) ? board.Dimensions : SingletonBehaviour<AlphaMatch>.Instance.MatchDefinition.Rules.BoardBounds;
 
         // Order of restore is bears, then letters, then rocks. If tiles overlap, the later one
         // evicts the earlier through AddAlphaTile.

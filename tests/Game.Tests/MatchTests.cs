@@ -212,6 +212,17 @@ namespace Game.Tests
             Assert.True(resumedBoard.Split(',').Length >= board.Split(',').Length - 3);
             Assert.InRange(resumed.secondsLeft, secondsLeft - 6f, secondsLeft - 4f);
             Assert.Empty(Runtime.Exceptions);
+
+            // A save that has lost its board resumes the match on a fresh one.
+            Host.Quit();
+            var save = System.IO.Path.Combine(data, "match-save.json");
+            var saved = System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(save)).AsObject();
+            Assert.True(saved.Remove("board"));
+            System.IO.File.WriteAllText(save, saved.ToJsonString());
+            GameHost.Boot(data);
+            Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance && AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 3000));
+            Assert.NotEmpty(Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(AlphaMatch.Instance.transform) && l.IsSelectable));
+            Assert.Empty(Runtime.Exceptions);
         }
 
         [Fact]

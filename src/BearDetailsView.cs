@@ -16,7 +16,7 @@ internal class BearDetailsView : MonoBehaviour
 
 	public void SetBear(BearDefinition newBear)
 	{
-		nameLabel.text = newBear.Name.ToUpper();
+		nameLabel.text = newBear.DisplayName.ToUpper();
 		if (descLabel != null)
 		{
 			string line1 = ((newBear.Line1 != null) ? newBear.Line1 : string.Empty);

@@ -7,9 +7,6 @@ public class BuildLabel : MonoBehaviour {
 		var info = SingletonBehaviour<AlphaGame>.Instance.Info;
         // The build time is formatted as day and abbreviated month, for example "3 Feb".
         this.buildLabel = string.Format("{0} {1}, {2}", info.BuildNumber, info.Version, info.BuildTime.ToString("d MMM"));
-		// Disabling stops Update only; OnGUI is also skipped while disabled, so the label draws
-		// just once before this.
-		this.enabled = false; // no need to update
     }
 
     void OnGUI()

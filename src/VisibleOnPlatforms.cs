@@ -11,11 +11,23 @@ class VisibleOnPlatforms : MonoBehaviour
     [SerializeField] bool facebook;
 
     /// <summary>
-    /// Only the android flag is read. The object is destroyed at startup when that flag is unset.
+    /// The flag of the platform built for is read. The object is destroyed at startup when that
+    /// flag is unset.
     /// </summary>
     void Awake()
     {
-        if (!android)
+#if UNITY_IOS
+        bool visible = iOS;
+#elif UNITY_STANDALONE_OSX
+        bool visible = osxStandalone;
+#elif UNITY_STANDALONE_WIN
+        bool visible = winStandalone;
+#elif UNITY_WEBGL
+        bool visible = web;
+#else
+        bool visible = android;
+#endif
+        if (!visible)
             Destroy(gameObject);
     }
 }

@@ -181,6 +181,12 @@ namespace Game.Tests
             Assert.Empty(Runtime.Exceptions);
         }
 
+        /// <summary>The match's selectable letters as "x:yC", in order.</summary>
+        static string BoardOf(AlphaMatch match)
+        {
+            return string.Join(",", Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(match.transform) && l.IsSelectable).Select(l => l.Tile.x + ":" + l.Tile.y + l.Characters).OrderBy(x => x));
+        }
+
         [Fact]
         public void AMatchLeftByQuittingResumesWithTheSameBoardScoreAndWordsLessTheTimePenalty()
         {
@@ -192,7 +198,7 @@ namespace Game.Tests
             Settle();
             int score = match.CurrentScore;
             var words = match.AllSubmittedWords.ToList();
-            var board = string.Join(",", Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(match.transform) && l.IsSelectable).Select(l => l.Tile.x + ":" + l.Tile.y + l.Characters).OrderBy(x => x));
+            var board = BoardOf(match);
             float secondsLeft = match.secondsLeft;
             double playtime = MetaGameService.Instance.GetTotalPlaytime();
             Host.Quit();
@@ -205,7 +211,7 @@ namespace Game.Tests
             Assert.InRange(MetaGameService.Instance.GetTotalPlaytime(), playtime, playtime + 1);
             Assert.Equal(score, resumed.CurrentScore);
             Assert.Equal(words, resumed.AllSubmittedWords.ToList());
-            var resumedBoard = string.Join(",", Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(resumed.transform) && l.IsSelectable).Select(l => l.Tile.x + ":" + l.Tile.y + l.Characters).OrderBy(x => x));
+            var resumedBoard = BoardOf(resumed);
             // The resumed board holds the saved letters at their cells; the word's used letters,
             // still leaving the screen when the game was quit, are not part of it.
             Assert.Subset(board.Split(',').ToHashSet(), resumedBoard.Split(',').ToHashSet());
@@ -221,7 +227,7 @@ namespace Game.Tests
             System.IO.File.WriteAllText(save, saved.ToJsonString());
             GameHost.Boot(data);
             Assert.True(Host.RunUntil(() => AlphaMatch.HasInstance && AlphaMatch.Instance.CurrentState == AlphaMatch.State.Playing, 3000));
-            Assert.NotEmpty(Object.FindObjectsOfType<AlphaLetter>().Where(l => l.transform.IsChildOf(AlphaMatch.Instance.transform) && l.IsSelectable));
+            Assert.NotEmpty(BoardOf(AlphaMatch.Instance));
             Assert.Empty(Runtime.Exceptions);
         }
 
